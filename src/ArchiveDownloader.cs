@@ -1,0 +1,64 @@
+using System;
+
+public class ArchiveDownloader : ApiRequest
+{
+    #region properties
+    protected override void AssignStatus()
+    {
+        Status = string.Format(StringTable.Get(44350), account.Value, ProfileManager.Current.getVaultName(account.Name));
+    }
+    #endregion
+
+    /// <summary>
+    /// Starts as an empty array, so chunks.Length is 0 rather than a null error.
+    /// </summary>
+    public Header[] chunks = new Header[0];
+
+    #region constructors
+    public ArchiveDownloader(NameValue source) : base(source)
+    {
+        AssignStatus();
+    }
+    #endregion
+
+    public override bool Do()
+    {
+        if (!base.Do())
+            return false;
+
+        if (this.isStopped)
+            return true;
+
+        // When LogTag equals entry 44762, no request is sent and chunks keeps its earlier value;
+        // the status line still reports its count.
+        if (StringTable.Get(44762) != LogTag)
+        {
+            BeginRequest();
+
+            System.Net.WebResponse response = GetRequest(StringTable.Get(44741), StringTable.Get(44745)).GetResponse();
+            try
+            {
+                System.IO.Stream stream = response.GetResponseStream();
+                try
+                {
+                    // chunks is replaced only when parsing finishes.
+                    chunks = HeaderJson.ParseHeaders(stream);
+                }
+                finally
+                {
+                    if (stream != null)
+                        ((IDisposable)stream).Dispose();
+                }
+            }
+            finally
+            {
+                if (response != null)
+                    ((IDisposable)response).Dispose();
+            }
+        }
+
+        AddStatusLine(string.Format(StringTable.Get(44748), chunks.Length, account.Value, ProfileManager.Current.getVaultName(account.Name)));
+
+        return true;
+    }
+}

@@ -1,0 +1,59 @@
+using System.Threading;
+
+public class ArchiveEventSource : ArchiveFileFilter
+{
+  private static object sHandlerLock = new object();
+
+  public ArchiveEntry LastEntry;
+
+  public string LastMessage;
+
+  /// <summary>
+  /// Hides the base conflict event of the same name. InvokeBefore raises this one, not the conflict
+  /// callback.
+  /// </summary>
+  public static new event ArchiveEventSource.FileCallback RuleResolver;
+
+  public static event ArchiveEventSource.FileCallback AfterFile;
+
+  public bool InvokeBefore(string _file_name, ref ArchiveEntry _entry, ref string _message)
+  {
+    return this.Dispatch(ArchiveEventSource.RuleResolver, _file_name, ref _entry, ref _message);
+  }
+
+  public bool InvokeAfter(string _file_name, ref ArchiveEntry _entry, ref string _message)
+  {
+    return this.Dispatch(ArchiveEventSource.AfterFile, _file_name, ref _entry, ref _message);
+  }
+
+  private bool Dispatch(ArchiveEventSource.FileCallback _handler, string _file_name, ref ArchiveEntry _entry, ref string _message)
+  {
+    // The lock is static, so dispatch is serialized across all instances.
+    object obj = ArchiveEventSource.sHandlerLock;
+    try
+    {
+      Monitor.Enter(obj);
+      if (_handler == null)
+      {
+        AppLogger.Instance.Warning(string.Format(StringTable.Get(43722), (object) _file_name));
+        // False only when nothing is subscribed. Otherwise true, whatever the handler reports.
+        return false;
+      }
+      bool flag = false;
+      _handler(_file_name, ref _entry, ref flag, ref _message);
+      // LastEntry and LastMessage change only when the handler marks the file handled.
+      if (flag)
+      {
+        this.LastEntry = _entry;
+        this.LastMessage = _message;
+      }
+    }
+    finally
+    {
+      Monitor.Exit(obj);
+    }
+    return true;
+  }
+
+  public delegate void FileCallback(string _file_name, ref ArchiveEntry _entry, ref bool _handled, ref string _message);
+}

@@ -1,0 +1,292 @@
+using Ionic.Zip;
+using Ionic.Zlib;
+using System;
+using System.IO;
+
+/// <summary>
+/// Base for jobs that download a file or one byte range of it into a temp file, check its length
+/// and hash, then move or unpack it to BodyText.
+/// </summary>
+public abstract class ArchiveJob : DownloadTaskBase
+{
+    public ArchiveEventSource Archive;
+    protected bool SkipTempCopy;
+    protected bool UseAltTarget;
+    protected string ResolvedPath;
+    protected string TargetPath;
+    private ArchiveEntry entryDecision;
+    protected bool IsCompleted;
+    protected bool IsFailed;
+    protected bool IsCancelRequested;
+    protected bool IsRunning;
+
+    private static readonly string EmptyHash = StringTable.a(54878);
+
+    /// <summary>
+    /// Order matters: an explicit Status wins, then running, then the completed/failed
+    /// combinations; cancel-requested only shows when neither flag is set.
+    /// </summary>
+    public override string Status
+    {
+        get
+        {
+            if (base.Status != null)
+            {
+                return base.Status;
+            }
+            if (IsRunning)
+            {
+                return string.Format(StringTable.a(43686), account.Value, Current.asl.d);
+            }
+            if (IsCompleted && !IsFailed)
+            {
+                return string.Format(StringTable.a(43594), account.Value, Current.asl.d);
+            }
+            if (!IsCompleted && IsFailed)
+            {
+                return string.Format(StringTable.a(43644), account.Value, Current.asl.d);
+            }
+            if (IsCompleted && IsFailed)
+            {
+                return string.Format(StringTable.a(43537), account.Value, Current.asl.d);
+            }
+            if (IsCancelRequested)
+            {
+                return string.Format(StringTable.a(43572), account.Value, Current.asl.d);
+            }
+            return string.Format(StringTable.a(43987), account.Value, Current.asl.d, ByteRangeText);
+        }
+    }
+
+    protected string TempFolder
+    {
+        get
+        {
+            return PathHelper.GetParentDirectory(BodyText);
+        }
+    }
+
+    protected virtual string TmpFileName
+    {
+        get
+        {
+            return PathHelper.CombinePaths(TempFolder, StringTools.Hashing.ComputeHash(Current.aso) + StringTable.a(43977));
+        }
+    }
+
+    protected string ByteRangeText
+    {
+        get
+        {
+            // Inclusive end offset: start 100 with length 50 shows 100 to 149.
+            if (!this.current.s)
+            {
+                return string.Format(StringTable.a(43980), this.ElapsedTicks);
+            }
+            return string.Format(StringTable.a(44026), this.current.q, this.current.q + this.current.r - 1L);
+        }
+    }
+
+    protected override void AssignStatus()
+    {
+        // Clearing Status lets the getter fall through to the text built from the job flags.
+        Status = null;
+    }
+
+    protected ArchiveJob(NameValue item, ByteRange range) : base(item)
+    {
+        this.current = range;
+        BodyText = range.asl.h;
+        // ElapsedTicks starts as the length the downloaded file is checked against.
+        this.ElapsedTicks = this.current.asp;
+        AssignStatus();
+        this.Archive = HandlerCache.GetOrCreate(item);
+    }
+
+    protected static bool HasEnoughFreeSpace(string path, long space)
+    {
+        // Long-path-prefixed paths skip the check and count as having room.
+        if (PathHelper.HasLongPathPrefix(path))
+        {
+            AppLogger.Instance.Info(StringTable.a(43839));
+            return true;
+        }
+        try
+        {
+            // Only the first character is used as the drive; a path not starting with a drive
+            // letter makes DriveInfo throw, which lands in the catch.
+            DriveInfo drive = new DriveInfo(path.Substring(0, 1));
+            return drive.AvailableFreeSpace > space;
+        }
+        catch (Exception ex)
+        {
+            AppLogger.Instance.Warning(string.Format(StringTable.a(54523), path, ex));
+            // Any failure reports enough space, so the job is not blocked.
+            return true;
+        }
+    }
+
+    protected bool IsFileValid(string expectedHash, string path, long expectedLength)
+    {
+        using (FileStream stream = PathHelper.OpenFileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+        {
+            // Length is compared first, so a wrong-sized file is never hashed.
+            if (expectedLength != stream.Length)
+            {
+                LogTag = StringTable.a(54411);
+                this.EndpointName = StringTable.a(54459);
+                return false;
+            }
+            // Plain string comparison, so the expected hash must use the same hex case HexEncoder
+            // produces.
+            if (HexEncoder.ToHexString(this.ComputeLockedChunkHash(stream, stream.Length)) != expectedHash)
+            {
+                LogTag = StringTable.a(54348);
+                this.EndpointName = StringTable.a(54396);
+                return false;
+            }
+            return true;
+        }
+    }
+
+    protected bool VerifyEntryChecksum(string expectedHash, string path, long expectedLength)
+    {
+        // A zero-length entry is judged by its hash alone and the file is never opened, so it need
+        // not exist.
+        if (expectedLength == 0L)
+        {
+            return expectedHash == EmptyHash;
+        }
+        using (FileStream stream = PathHelper.OpenFileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+        {
+            if (expectedLength != stream.Length)
+            {
+                LogTag = StringTable.a(54321);
+                this.EndpointName = StringTable.a(54305);
+                return false;
+            }
+            if (HexEncoder.ToHexString(this.ComputeFileHash(stream, stream.Length)) != expectedHash)
+            {
+                LogTag = StringTable.a(54778);
+                this.EndpointName = StringTable.a(54762);
+                return false;
+            }
+            return true;
+        }
+    }
+
+    protected bool PrepareExtraction()
+    {
+        // With no target rule the default move is used.
+        if (this.current.asl.f == null)
+        {
+            return true;
+        }
+        this.SkipTempCopy = this.current.asl.f.IsAbsolute;
+        this.UseAltTarget = this.current.asl.f.IsSliding;
+        this.TargetPath = this.current.asl.f.Key;
+        if (!this.UseAltTarget)
+        {
+            return true;
+        }
+        bool flag;
+        CompressionLevel level;
+        // Both bool outputs land in one discarded local and the level is ignored; only LastMessage
+        // is kept.
+        RuleStore.FindMatch(account, this.current.asl.d, out flag, out flag, out level, out this.Archive.LastMessage);
+        if (this.ResolveEntry())
+        {
+            return true;
+        }
+        LogTag = StringTable.a(54719);
+        LogTag = StringTable.a(54696);
+        return false;
+    }
+
+    private bool ResolveEntry()
+    {
+        if (this.Archive == null)
+        {
+            this.Archive = new ArchiveEventSource();
+        }
+        ArchiveEventSource archive = this.Archive;
+        // Held while reading the stored decision and asking for a new one, so jobs holding the
+        // same Archive instance don't ask at once.
+        lock (archive)
+        {
+            // A decision already stored on the archive is reused before InvokeBefore is asked.
+            if (this.IsDecisionAccepted(this.Archive.LastEntry, this.Archive.LastMessage))
+            {
+                this.ResolvedPath = this.Archive.LastMessage;
+                return true;
+            }
+            if (!this.Archive.InvokeBefore(this.current.asl.d, ref this.entryDecision, ref this.ResolvedPath))
+            {
+                return false;
+            }
+            return this.IsDecisionAccepted(this.entryDecision, this.ResolvedPath);
+        }
+    }
+
+    private bool IsDecisionAccepted(ArchiveEntry decision, string path)
+    {
+        // d cancels this job yet counts as accepted, so preparation still reports success.
+        if (decision == ArchiveEntry.d)
+        {
+            this.Cancel();
+            return true;
+        }
+        if (decision == ArchiveEntry.c)
+        {
+            return true;
+        }
+        // a and b are only accepted with a non-empty path; unlisted values are rejected.
+        if (decision == ArchiveEntry.b || decision == ArchiveEntry.a)
+        {
+            return !string.IsNullOrEmpty(path);
+        }
+        return false;
+    }
+
+    protected string BuildTempFileName(string path)
+    {
+        // Without the 54874 marker in the file name the id is appended to the path; otherwise it
+        // goes before the last '.' of the whole path, and the marker takes that dot's place.
+        if (!PathHelper.GetFileName(path).Contains(StringTable.a(54874)))
+        {
+            return path + StringTable.a(54872) + IdGenerator.NewShortId();
+        }
+        int dot = path.LastIndexOf('.');
+        return path.Substring(0, dot) + StringTable.a(54872) + IdGenerator.NewShortId() + StringTable.a(54874) + path.Substring(dot + 1);
+    }
+
+    protected bool NeedsExtraction
+    {
+        get
+        {
+            if (this.Archive == null)
+            {
+                return true;
+            }
+            bool rename;
+            // Every read that gets rename back gives BodyText a new id, so each read can change
+            // the target.
+            if (!this.Archive.ShouldFileBeProcessed(Current.aso, BodyText, out rename))
+            {
+                return false;
+            }
+            if (rename)
+            {
+                BodyText = this.BuildTempFileName(BodyText);
+            }
+            return true;
+        }
+    }
+
+    private void OnExtractProgress(object sender, ExtractProgressEventArgs e)
+    {
+        this.StartTicks = e.BytesTransferred;
+        // Setting e.Cancel stops DotNetZip mid-extraction once the job is stopped.
+        e.Cancel = this.isStopped;
+    }
+}

@@ -1,0 +1,216 @@
+using System;
+using System.IO;
+using Ionic.Zip;
+using Ionic.Zlib;
+
+public abstract class ArchiveWriter : ArchiveOperation
+{
+	public long OriginalSize;
+	public long CompressedSize;
+	public long EntryCount;
+	protected string ArchiveFileName;
+	public bool Recursive;
+	public bool Flatten;
+	CompressionLevel compressionLevel;
+	string extraSetting;
+	protected bool IsReadOnly;
+	protected bool IsSourceMissing;
+	protected bool IsDestinationMissing;
+	protected bool HasFailed;
+	public bool ReuseExisting;
+	public string Comment;
+	public string SourcePath;
+
+	/// <summary>
+	/// Base status wins; otherwise the missing-file cases are checked, and failure is reported only
+	/// when neither source nor destination is missing. Null means nothing to report.
+	/// </summary>
+	public override string Status
+	{
+		get
+		{
+			var status = base.Status;
+			if (status != null)
+            {
+				return base.Status;
+            }
+			else if (this.IsSourceMissing && this.IsDestinationMissing == false)
+            {
+				return string.Format(StringTable.Get(53859), SourcePath);
+            }
+			else if (this.IsSourceMissing == false && this.IsDestinationMissing)
+            {
+				return string.Format(StringTable.Get(53779), SourcePath);
+            }
+			else if (this.IsSourceMissing && this.IsDestinationMissing)
+            {
+				return string.Format(StringTable.Get(53788), SourcePath);
+            }
+			if (this.HasFailed)
+            {
+				return string.Format(StringTable.Get(53821), SourcePath);
+            }
+
+			return null;
+        }
+    }
+
+    protected override void AssignStatus()
+    {
+        Status = null;
+    }
+
+	public SegmentTracker ActiveSelection
+	{
+		get
+	    {
+	        return this.Selection;
+	    }
+	    set
+	    {
+	        this.Selection = value;
+	    }
+	}
+
+	public string ArchiveFile
+    {
+	    get
+	    {
+	        return this.ArchiveFileName;
+	    }
+	}
+
+	protected SegmentTracker Selection = new SegmentTracker(new CancellationHandle[0], 0L);
+	public ArchiveWriter(NameValue request, string archiveFileName) : base(request)
+	{
+		ArchiveFileName = archiveFileName;
+	}
+
+	static readonly object zipLock = new object();
+
+	/// <summary>
+	/// Mirrors the bytes DotNetZip has saved into the progress counter, and cancels the save once
+	/// the operation has been stopped.
+	/// </summary>
+	void saveProgress(object obj, SaveProgressEventArgs e)
+	{
+		this.StartTicks = e.BytesTransferred;
+		e.Cancel = this.isStopped;
+	}
+
+	/// <summary>
+	/// The name comes from a hash of the path, so the same path always maps to the same file in the
+	/// data folder. Failures are rethrown with the full inner exception text.
+	/// </summary>
+	static string GetTempPath(string path)
+	{
+		try
+		{
+			return Path.Combine(AppSettings.Instance.DataFolder, string.Format(StringTable.Get(53806), StringTools.Hashing.ComputeHash(path)));
+		}
+		catch (Exception ex)
+		{
+			throw new Exception(StringTable.Get(54213) + ex.ToString());
+		}
+	}
+
+	/// <summary>
+	/// The entry is named by file name only, so folders are not kept. DotNetZip reads a stream
+	/// entry during Save, which is why the input stays open until the output is written.
+	/// </summary>
+	static void SaveSingleEntryZip(ZipFile zip, string sourceFile, string targetFile)
+	{
+		using (var input = PathHelper.OpenReadStream(sourceFile))
+        {
+			zip.AddEntry(PathHelper.GetFileName(sourceFile), input);
+
+			using (var output = PathHelper.OpenWriteStream(targetFile))
+            {
+                zip.Save(output);
+            }
+        }
+	}
+
+	public void ApplySettings()
+	{
+		try
+		{
+			// One header object is shared by the context metadata and the transport. The source
+			// length is read here, so a missing source throws and is wrapped.
+			base.Context.Metadata.Options = this.transport.Options = new EntryHeader(this.Recursive, this.Flatten, this.Comment, PathHelper.GetFileLength(this.SourcePath));
+		}
+		catch (Exception ex)
+		{
+			throw new Exception(StringTable.Get(54017) + ex.ToString());
+		}
+	}
+
+	public void InitializeState()
+	{
+		// Runs before the options are cleared, so the previous target is queued first.
+		this.UpdateTargetPath();
+		this.ReuseExisting = false;
+		this.Comment = null;
+		if (this.Session != null && this.Session.Metadata != null)
+		{
+			this.Session.Metadata.Options.Reset();
+		}
+
+		if (this.transport != null)
+		{
+			this.transport.Options.Reset();
+		}
+	}
+
+	/// <summary>
+	/// Does nothing unless both paths are set. A replaced target is queued, and ElapsedTicks, the
+	/// total CopyStream stops at, is updated only when the file exists.
+	/// </summary>
+	public void UpdateTargetPath()
+	{
+		if (string.IsNullOrEmpty(this.BodyText) || string.IsNullOrEmpty(this.SourcePath))
+		{
+			return;
+		}
+
+		if (this.BodyText != this.SourcePath)
+		{
+			PendingFileQueue.Enqueue(this.BodyText);
+		}
+
+		this.BodyText = this.SourcePath;
+		if (PathHelper.FileExists(this.BodyText))
+		{
+			this.ElapsedTicks = PathHelper.GetFileLength(this.BodyText);
+		}
+	}
+
+	public override void Finally()
+	{
+		// The archive is handed on only after success. It is registered as a temp file only when
+		// the worker pool accepts the job; base.Finally always runs.
+		if (this.State == OperationResult.Success)
+		{
+			if (!string.IsNullOrEmpty(this.ArchiveFileName))
+			{
+				var track = new Track(this.ArchiveFileName, this.Session.Metadata);
+				if (WorkerPool.ProcessTask(new ArchiveJob2(this.account, track) { Credentials = this.Credentials }))
+				{
+					TempFiles.Default.Add(this.ArchiveFileName);
+				}
+			}
+		}
+		base.Finally();
+	}
+
+	public override void Cancel()
+	{
+		// Set first so copy and hash loops that poll isStopped end at their next check.
+		this.isStopped = true;
+		lock (this.BodyText)
+		{
+			this.UpdateTargetPath();
+		}
+		base.Cancel();
+	}
+}

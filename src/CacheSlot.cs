@@ -1,0 +1,19 @@
+public class CacheSlot
+{
+	/// <summary>
+	/// Dedicated lock object, so this slot can be locked without locking the instance.
+	/// </summary>
+	public object Gate = new object();
+
+	public long Timestamp;
+
+	public Playlist Owner;
+
+	public bool IsDirty;
+
+	public CacheSlot(long timestamp, Playlist owner)
+	{
+		Timestamp = timestamp;
+		Owner = owner;
+	}
+}

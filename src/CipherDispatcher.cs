@@ -1,0 +1,40 @@
+using System.Security.Cryptography;
+using System;
+
+public static class CipherDispatcher
+{
+    public static string Encrypt(string toEncrypt, string key, int _version)
+    {
+        if (1 == _version)
+            return Cipher.Encrypt(toEncrypt, key);
+
+        if (2 == _version)
+            return RijndaelCipher.Encrypt(toEncrypt, key);
+
+        return DesCipher.Encrypt(toEncrypt, key);
+    }
+
+    public static string Decrypt(string toDecrypt, string key, int _version)
+    {
+        try
+        {
+            if (1 == _version)
+                return Cipher.Decrypt(toDecrypt, key);
+
+            if (2 == _version)
+                return RijndaelCipher.Decrypt(toDecrypt, key);
+
+            return DesCipher.Decrypt(toDecrypt, key);
+
+        }
+        catch (CryptographicException)
+        {
+            return null;
+        }
+        catch (Exception)
+        {
+            // Rethrow and preserve stack trace
+            throw;
+        }
+    }
+}

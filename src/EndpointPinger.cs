@@ -1,0 +1,55 @@
+using System;
+
+/// <summary>
+/// Sends one request for the account and reports success; nothing is kept from the reply.
+/// </summary>
+public class EndpointPinger : ApiRequest
+{
+    #region properties
+    protected override void AssignStatus()
+    {
+        Status = string.Format(StringTable.Get(41951), account.Value, ProfileManager.Current.getVaultName(account.Name));
+    }
+    #endregion
+
+    #region constructors
+    public EndpointPinger(NameValue source) : base(source)
+    {
+        AssignStatus();
+    }
+    #endregion
+
+    public override bool Do()
+    {
+        if (!base.Do())
+            return false;
+        if (this.isStopped)
+            return true;
+
+        BeginRequest();
+
+        System.Net.WebResponse response = GetRequest(StringTable.Get(41983)).GetResponse();
+        try
+        {
+            System.IO.Stream sr = response.GetResponseStream();
+            try
+            {
+                // The body is read and thrown away. GetResponse throws on an error status, so the
+                // status line below is only added after a successful reply.
+                string s = new System.IO.StreamReader(sr).ReadToEnd();
+            }
+            finally
+            {
+                if (sr != null)
+                    ((IDisposable)sr).Dispose();
+            }
+        }
+        finally
+        {
+            if (response != null)
+                ((IDisposable)response).Dispose();
+        }
+        AddStatusLine(string.Format(StringTable.Get(41955), account.Value, ProfileManager.Current.getVaultName(account.Name)));
+        return true;
+    }
+}

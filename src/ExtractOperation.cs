@@ -1,0 +1,78 @@
+using System;
+
+public class ExtractOperation : ArchiveJob
+{
+    public ExtractOperation(NameValue item, ByteRange range) : base(item, range)
+    {
+    }
+
+    /// <summary>
+    /// Skip check, target setup, download, hash check, then move or hand-off; a stopped job returns
+    /// true rather than failure.
+    /// </summary>
+    public override bool Do()
+    {
+        if (!NeedsExtraction)
+        {
+            string message = string.Concat(StringTable.a(54909), BodyText, StringTable.a(54887));
+            this.v(message);
+            return true;
+        }
+        if (!this.PrepareExtraction())
+        {
+            return false;
+        }
+        if (!base.Do())
+        {
+            return false;
+        }
+        if (this.isStopped)
+        {
+            return true;
+        }
+        this.y(string.Format(StringTable.a(54811), account.Value, this.current.asl.d));
+        if (!this.IsFileValid(this.current.m, TmpFileName, this.ElapsedTicks))
+        {
+            // Progress is reset so a retry starts from zero.
+            this.StartTicks = 0L;
+            this.z(string.Format(StringTable.a(55248), account.Value, this.current.asl.d));
+            return false;
+        }
+        this.y(string.Format(StringTable.a(55289), account.Value, this.current.asl.d));
+        if (!NeedsExtraction)
+        {
+            this.v(string.Concat(StringTable.a(54909), BodyText, StringTable.a(54887)));
+            return true;
+        }
+        // These targets go through g, and the modified time is not set on this path.
+        if (this.SkipTempCopy || this.UseAltTarget)
+        {
+            return this.g(TmpFileName, BodyText);
+        }
+        PathHelper.MoveFile(TmpFileName, BodyText);
+        try
+        {
+            // MinValue means no known time; a time the file system rejects is only logged and the
+            // job still succeeds.
+            if (Current.asl.i > DateTime.MinValue)
+            {
+                PathHelper.SetLastWriteTime(BodyText, Current.asl.i);
+            }
+        }
+        catch (ArgumentOutOfRangeException ex)
+        {
+            AppLogger.Instance.Warning(string.Concat(StringTable.a(55175), Current.asl.i.ToString(), StringTable.a(55125), ex.Message));
+        }
+        return true;
+    }
+
+    public override void Finally()
+    {
+        // A leftover temp file is queued on every outcome before the base cleanup.
+        if (PathHelper.FileExists(TmpFileName))
+        {
+            PendingFileQueue.Enqueue(TmpFileName);
+        }
+        base.Finally();
+    }
+}

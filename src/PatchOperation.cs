@@ -1,0 +1,153 @@
+using System;
+using System.IO;
+
+/// <summary>
+/// Downloads one byte range as its own piece; the job whose piece completes the set joins all
+/// pieces into base.TmpFileName and checks the whole file.
+/// </summary>
+public class PatchOperation : ArchiveJob
+{
+    public PageIndex Patcher;
+
+    public PatchOperation(NameValue item, ByteRange range)
+        : base(item, range)
+    {
+        // Each piece is checked against its range length, not the whole file.
+        this.ElapsedTicks = range.r;
+        this.Patcher = PageIndexRegistry.Open(TempFolder, range.aso, range.asp);
+        AssignStatus();
+    }
+
+    protected override string TmpFileName
+    {
+        get
+        {
+            // Per-range piece path; base.TmpFileName is the joined file.
+            return this.Patcher.ReadRange(this.current);
+        }
+    }
+
+    public override bool Do()
+    {
+        if (!NeedsExtraction)
+        {
+            string message = string.Concat(StringTable.a(55131), BodyText, StringTable.a(55133));
+            this.v(message);
+            return true;
+        }
+        this.Patcher.AddEntry(this);
+        this.ElapsedTicks = Current.r;
+        if (!this.PrepareExtraction())
+        {
+            return false;
+        }
+        // A piece already on disk is not downloaded again.
+        if (!this.Patcher.IsLoaded(this))
+        {
+            if (!base.Do())
+            {
+                return false;
+            }
+        }
+        if (this.isStopped)
+        {
+            return true;
+        }
+        this.y(string.Format(StringTable.a(55153), ByteRangeText, account.Value, this.current.asl.d));
+        if (!this.IsFileValid(this.current.m, TmpFileName, this.ElapsedTicks))
+        {
+            this.StartTicks = 0L;
+            this.z(string.Format(StringTable.a(55052), ByteRangeText, account.Value, this.current.asl.d));
+            return false;
+        }
+        this.y(string.Format(StringTable.a(53441), ByteRangeText, account.Value, this.current.asl.d));
+        // A piece is only marked loaded after it passes its own check.
+        this.Patcher.MarkPageLoaded(Current.q, Current.r);
+        if (!this.Patcher.IsComplete)
+        {
+            // Other pieces are still missing; this job is done.
+            return true;
+        }
+        this.y(string.Format(StringTable.a(53403), account.Value, this.current.asl.d));
+        Status = string.Format(StringTable.a(53410), account.Value, this.current.asl.d);
+        // Progress now runs over the whole file length.
+        this.ElapsedTicks = this.Patcher.ExpectedLength;
+        this.ResetProgress();
+        this.ProgressTimer.Enabled = true;
+        using (FileStream output = PathHelper.OpenWriteStream(base.TmpFileName))
+        {
+            // Presizing to the full length lets every page be written at its own offset.
+            output.SetLength(Current.asp);
+            foreach (PageIndex.PageRange page in this.Patcher.Pages)
+            {
+                output.Seek(page.Start, SeekOrigin.Begin);
+                string pagePath = this.Patcher.ReadPage(page);
+                using (FileStream input = PathHelper.OpenReadStream(pagePath))
+                {
+                    long pageLength = PathHelper.GetFileLength(pagePath);
+                    int copied = 0;
+                    byte[] buffer = new byte[65536];
+                    do
+                    {
+                        int read = input.Read(buffer, 0, 65536);
+                        output.Write(buffer, 0, read);
+                        copied += read;
+                        this.StartTicks += read;
+                    }
+                    while (copied < pageLength && !this.isStopped);
+                }
+            }
+        }
+        this.ResetProgress();
+        this.ProgressTimer.Enabled = false;
+        // A stop during joining returns without the whole-file check.
+        if (this.isStopped)
+        {
+            return true;
+        }
+        this.y(string.Format(StringTable.a(53334), account.Value, this.current.asl.d));
+        Status = string.Format(StringTable.a(53357), account.Value, this.current.asl.d);
+        if (!this.IsFileValid(this.current.asq, base.TmpFileName, this.current.asp))
+        {
+            this.StartTicks = 0L;
+            this.z(string.Format(StringTable.a(53297), account.Value, this.current.asl.d));
+            return false;
+        }
+        this.y(string.Format(StringTable.a(53722), account.Value, this.current.asl.d));
+        // Pieces and the registry entry are only dropped after the whole file passes, so a failed
+        // check keeps them.
+        this.Patcher.Clear();
+        PageIndexRegistry.Remove(this.current.asl.h);
+        if (!NeedsExtraction)
+        {
+            this.v(string.Concat(StringTable.a(55131), BodyText, StringTable.a(55133)));
+            return true;
+        }
+        if (this.SkipTempCopy || this.UseAltTarget)
+        {
+            if (!this.g(base.TmpFileName, BodyText))
+            {
+                // A failed hand-off marks the job Finished but reports failure.
+                State = OperationResult.Finished;
+                return false;
+            }
+            PendingFileQueue.Enqueue(base.TmpFileName);
+        }
+        else
+        {
+            PathHelper.MoveFile(base.TmpFileName, BodyText);
+        }
+        try
+        {
+            if (Current.asl.i > DateTime.MinValue)
+            {
+                PathHelper.SetLastWriteTime(BodyText, Current.asl.i);
+            }
+        }
+        catch (ArgumentOutOfRangeException ex)
+        {
+            AppLogger.Instance.Warning(string.Concat(StringTable.a(53728), Current.asl.i.ToString(), StringTable.a(53690), ex.Message));
+        }
+        return true;
+    }
+}

@@ -1,0 +1,331 @@
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.IO;
+using System.Threading;
+
+/// <summary>
+/// Keeps the track list; every member that reads or changes m_cache first locks on m_cache itself,
+/// so all of them serialize on one monitor.
+/// </summary>
+public class Playlist
+{
+    private List<Track> m_cache = new List<Track>();
+    public string Title;
+    public DateTime CreatedOn = DateTime.MinValue;
+
+    public Track[] Tracks
+    {
+        // Copies the list under the lock, so callers can enumerate the array while other threads
+        // add or remove tracks.
+        get
+        {
+            //lock the list and return the tracks
+            object @lock = this.m_cache;
+            Track[] array;
+            bool lockTaken = false;
+            try
+            {
+                // With the ref lockTaken overload, the finally block exits only if the monitor was
+                // actually entered.
+                Monitor.Enter(@lock, ref lockTaken);
+                array = m_cache.ToArray();
+            }
+            finally
+            {
+                if (lockTaken)
+                {
+                    Monitor.Exit(@lock);
+                }
+            }
+            return array;
+        }
+    }
+
+    public bool IsEmpty
+    {
+        get
+        {
+            object @lock = this.m_cache;
+            bool result;
+            bool lockTaken = false;
+            try
+            {
+                Monitor.Enter(@lock, ref lockTaken);
+                result = (m_cache.Count < 1);
+            }
+            finally
+            {
+                if (lockTaken)
+                {
+                    Monitor.Exit(@lock);
+                }
+            }
+            return result;
+        }
+    }
+
+    /// <summary>
+    /// Sums Duration over all tracks, e.g. 100, 200 and 50 give 350; an empty list gives 0.
+    /// </summary>
+    public long TotalDuration
+    {
+        get
+        {
+            //total duration of all tracks
+            long num = 0L;
+            object @lock = this.m_cache;
+            bool lockTaken = false;
+            try
+            {
+                Monitor.Enter(@lock, ref lockTaken);
+                foreach (Track track in m_cache)
+                {
+                    num += track.Duration;
+                }
+            }
+            finally
+            {
+                if (lockTaken)
+                {
+                    Monitor.Exit(@lock);
+                }
+            }
+            return num;
+        }
+    }
+
+    /// <summary>
+    /// Reads header keys until "entries", then turns each following object into a Track. Any
+    /// exception is logged, and the tracks read so far are still returned.
+    /// </summary>
+    public static Playlist Load(Stream stream)
+    {
+        bool flag = false;
+        Playlist playlist = new Playlist();
+        JsonTextReader jsonTextReader = null;
+        try
+        {
+            jsonTextReader = new JsonTextReader(new StreamReader(stream));
+            while (jsonTextReader.Read())
+            {
+                //parse json
+                if (!flag)
+                {
+                    // Tokens with no value, such as object or array starts, are skipped while
+                    // looking for header keys.
+                    if (jsonTextReader.Value == null)
+                    {
+                        continue;
+                    }
+                    string text = (string)jsonTextReader.Value;
+                    if (!(text != ("nextPageToken")))
+                    {
+                        // Advances from the property name to its value token.
+                        jsonTextReader.Read();
+                        playlist.Title = (string)jsonTextReader.Value;
+                    }
+                    else if (text != "lastSync")
+                    {
+                        if (text == "entries")
+                        {
+                            // Once set, this stays set; later property names are ignored and only
+                            // object starts are handled.
+                            flag = true;
+                        }
+                    }
+                    else
+                    {
+                        jsonTextReader.Read();
+                        try
+                        {
+                            // The reader may hand back the date already as a DateTime or as a
+                            // string. If both fail, CreatedOn keeps DateTime.MinValue.
+                            if (jsonTextReader.Value is DateTime)
+                            {
+                                playlist.CreatedOn = ((DateTime)jsonTextReader.Value);
+                            }
+                            else
+                            {
+                                playlist.CreatedOn = DateTime.Parse((string)jsonTextReader.Value);
+                            }
+                        }
+                        catch
+                        {
+                            AppLogger.Instance.Warning("Cannot parse Last backup iso time: " + jsonTextReader.Value.ToString());
+                        }
+                    }
+                }
+                else if (JsonToken.StartObject == jsonTextReader.TokenType)
+                {
+                    // ReadFrom consumes tokens through the entry's EndObject, so this loop resumes
+                    // after that entry.
+                    playlist.AddTrack(Track.ReadFrom(jsonTextReader));
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            AppLogger.Instance.Warning("Error reading cache: " + ex.ToString());
+        }
+        finally
+        {
+            if (jsonTextReader != null)
+            {
+                // Closing the reader also closes the StreamReader and, with it, the passed stream.
+                jsonTextReader.Close();
+                jsonTextReader = null;
+            }
+        }
+        return playlist;
+    }
+
+    //writes the list to a temporary file and moves it into place
+    public void Save(string file)
+    {
+        // Writes to file + ".tmp" and moves it over the target only after a full write. If writing
+        // throws, the move is never reached and the target is left as it was.
+        string tempFile = file + (".tmp");
+        Stream stream = File.Open(tempFile, FileMode.Create, FileAccess.Write, FileShare.Read);
+        try
+        {
+            // {0} is "version", {1} Title, {3} "lastSync", {2} the formatted CreatedOn, {4}
+            // "entries"; note {3} comes before {2}.
+            string value = string.Format("{{{0}:{1},{3}:{2},{4}:[", new object[]
+			{
+				"version",
+				this.Title,
+				TimeOffsetHelper.FormatUtcLong(this.CreatedOn),
+				"lastSync",
+				"entries"
+			});
+            // ASCIIEncoding writes any non-ASCII character as '?'.
+            stream.Write(this.m_Encoding.GetBytes(value), 0, this.m_Encoding.GetByteCount(value));
+            object mCache2 = m_cache;
+            bool lockTaken = false;
+            try
+            {
+                // The lock is held for the whole loop so Count and indexing see the same list, and
+                // only the last entry drops the comma.
+                Monitor.Enter(mCache2, ref lockTaken);
+                for (int i = 0; i < m_cache.Count; i++)
+                {
+                    Track track = m_cache[i];
+                    string text = string.Concat(new string[]
+					{
+						"{",
+						track.Title,
+						":",
+						track.Metadata.Serialize(),
+						":",
+						string.Format("{0},", track.AddedOn),
+						string.Format("{0},", track.Duration),
+						StringTable.a(46981),
+						track.Artist,
+						"}",
+						(i + 1 < m_cache.Count) ? ",\r\n" : "\r\n"
+					});
+                    stream.Write(this.m_Encoding.GetBytes(text), 0, this.m_Encoding.GetByteCount(text));
+                }
+            }
+            finally
+            {
+                if (lockTaken)
+                {
+                    Monitor.Exit(mCache2);
+                }
+            }
+            string value2 = "]}";
+            stream.Write(this.m_Encoding.GetBytes(value2), 0, this.m_Encoding.GetByteCount(value2));
+        }
+        finally
+        {
+            if (stream != null)
+            {
+                stream.Dispose();
+            }
+        }
+        // The stream is disposed first, so the temp file's handle is released before the move.
+        PathHelper.MoveFile(tempFile, file);
+    }
+
+    /// <summary>
+    /// Removes only the first track whose Title matches; if none matches, it logs a warning and
+    /// leaves the list unchanged.
+    /// </summary>
+    public void RemoveTrack(string title)
+    {
+        object @lock = this.m_cache;
+        bool lockTaken = false;
+        try
+        {
+            Monitor.Enter(@lock, ref lockTaken);
+            Track found = null;
+            foreach (Track track in m_cache)
+            {
+                if (track.Title == title)
+                {
+                    found = track;
+                    break;
+                }
+            }
+            if (found != null)
+            {
+                m_cache.Remove(found);
+            }
+            else
+            {
+                AppLogger.Instance.Warning("Could not find file to remove in cache!");
+            }
+        }
+        finally
+        {
+            if (lockTaken)
+            {
+                Monitor.Exit(@lock);
+            }
+        }
+    }
+
+    public void AddTrack(Track e)
+    {
+        //lock the list, add the track
+        object @lock = this.m_cache;
+        bool lockTaken = false;
+        try
+        {
+            Monitor.Enter(@lock, ref lockTaken);
+            this.m_cache.Add(e);
+        }
+        finally
+        {
+            if (lockTaken)
+            {
+                Monitor.Exit(@lock);
+            }
+        }
+    }
+
+    public void Clear()
+    {
+        //lock the list and clear
+        object @lock = this.m_cache;
+        bool lockTaken = false;
+        try
+        {
+            Monitor.Enter(@lock, ref lockTaken);
+            this.m_cache.Clear();
+        }
+        finally
+        {
+            if (lockTaken)
+            {
+                Monitor.Exit(@lock);
+            }
+        }
+    }
+
+    private ASCIIEncoding m_Encoding = new ASCIIEncoding();
+}

@@ -1,0 +1,65 @@
+using System;
+using Newtonsoft.Json.Linq;
+using System.Collections.Generic;
+
+public class TagFetch : ArchiveWriter
+{
+	public ByteRange2[] Entries
+	{
+		get
+		{
+			return this.ranges.ToArray();
+		}
+	}
+
+	protected override void AssignStatus()
+	{
+		Status = string.Format(StringTable.a(56056), base.ActiveSelection.atj);
+	}
+
+	private List<ByteRange2> ranges = new List<ByteRange2>();
+
+	public TagFetch(NameValue value, string tag) : base(value, null)
+	{
+		base.ActiveSelection.atj = tag;
+		AssignStatus();
+	}
+
+	public override bool Do()
+	{
+		if (!base.Do())
+		{
+			return false;
+		}
+		if (this.isStopped)
+		{
+			return true;
+		}
+		this.x();
+		string marker = null;
+		// Cleared first, so a repeated Do never keeps ranges from an earlier run.
+		this.ranges.Clear();
+		do
+		{
+			if (!string.IsNullOrEmpty(marker))
+			{
+				this.o(StringTable.a(55936), marker);
+			}
+			// The tag is appended to the path on every page.
+			using (var response = GetRequest(StringTable.a(55945), StringTable.a(55949) + base.ActiveSelection.atj).GetResponse())
+			{
+				using (var stream = response.GetResponseStream())
+				{
+					var manifest = RangeManifest.Parse(stream);
+					this.ranges.AddRange(manifest.Ranges);
+					// A null or empty version stops paging; any other value is passed back as the
+					// marker.
+					marker = manifest.Version;
+				}
+			}
+		}
+		while (!string.IsNullOrEmpty(marker));
+		this.y(string.Format(StringTable.a(55970), this.ranges.Count, base.ActiveSelection.atj));
+		return true;
+	}
+}

@@ -1,0 +1,39 @@
+using System.IO;
+
+public class TagRefresh : ArchiveWriter
+{
+	protected override void AssignStatus()
+	{
+		Status = string.Format(StringTable.a(55877), ActiveSelection.atj);
+	}
+
+	public TagRefresh(NameValue value, string tag) : base(value, null)
+	{
+		ActiveSelection.atj = tag;
+		AssignStatus();
+	}
+
+	public override bool Do()
+	{
+		if (!base.Do())
+		{
+			return false;
+		}
+		if (this.isStopped)
+		{
+			return true;
+		}
+		this.x();
+		using (var response = GetRequest(StringTable.a(55911), StringTable.a(55912) + ActiveSelection.atj).GetResponse())
+		{
+			using (var stream = response.GetResponseStream())
+			{
+				// The body is read to the end and discarded; only reaching the status message
+				// after it matters.
+				new StreamReader(stream).ReadToEnd();
+			}
+		}
+		this.y(string.Format(StringTable.a(55837), ActiveSelection.atj));
+		return true;
+	}
+}

@@ -1,0 +1,165 @@
+using System;
+using System.Linq;
+using System.Text;
+using Newtonsoft.Json;
+
+/// <summary>
+/// Title and Artist are held as UTF-8 bytes; their getters return an empty string when unset.
+/// </summary>
+public class Track
+{
+    private byte[] m_Filename;
+    public long Duration;
+    private byte[] m_ParentID;
+    public TrackMetadata Metadata = new TrackMetadata((string)null);
+    public DateTime AddedOn = DateTime.MinValue;
+
+    public Track(string title, TrackMetadata metadata)
+    {
+        this.Title = title;
+        this.Metadata = metadata;
+    }
+
+    /// <summary>
+    /// Used by ReadFrom, which fills fields as they appear; missing keys keep their defaults.
+    /// </summary>
+    private Track()
+    {
+    }
+
+    public string Title
+    {
+        get
+        {
+            if (this.m_Filename != null && this.m_Filename.Length != 0)
+            {
+                return Track.m_Encoding.GetString(this.m_Filename);
+            }
+            return string.Empty;
+        }
+        set
+        {
+            // A null or empty value is ignored, so once set the title cannot be cleared.
+            if (string.IsNullOrEmpty(value))
+            {
+                return;
+            }
+            this.m_Filename = Track.m_Encoding.GetBytes(value);
+        }
+    }
+
+    public string Artist
+    {
+        get
+        {
+            if (this.m_ParentID != null && this.m_ParentID.Length != 0)
+            {
+                return Track.m_Encoding.GetString(this.m_ParentID);
+            }
+            return string.Empty;
+        }
+        set
+        {
+            if (string.IsNullOrEmpty(value))
+            {
+                return;
+            }
+            this.m_ParentID = Track.m_Encoding.GetBytes(value);
+        }
+    }
+
+    public bool IsPlaceholder
+    {
+        get
+        {
+            return this.Metadata.Source.EndsWith(StringTable.a(46965));
+        }
+    }
+
+    //read a track record from the reader
+    public static Track ReadFrom(JsonTextReader reader)
+    {
+        Track track = new Track();
+        while (reader.Read())
+        {
+            if (JsonToken.EndObject == reader.TokenType)
+            {
+                break;
+            }
+            object value = reader.Value;
+            if (value == null)
+            {
+                continue;
+            }
+            string text = (string)reader.Value;
+            if (!(text != ("entryName")))
+            {
+                // Moves from the property name to its value.
+                reader.Read();
+                track.Title = (string)reader.Value;
+            }
+            else if (!(text != ("entryDate")))
+            {
+                try
+                {
+                    reader.Read();
+                    // Accepts a reader-converted DateTime or a string; on failure it logs and
+                    // AddedOn stays MinValue.
+                    if (reader.Value is DateTime)
+                    {
+                        track.AddedOn = ((DateTime)reader.Value);
+                    }
+                    else
+                    {
+                        track.AddedOn = DateTime.Parse((string)reader.Value);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    AppLogger.Instance.Warning(string.Format("Error parsing iso8601 date: {0}: {1}", reader.Value, ex.ToString()));
+                }
+            }
+            else if (!(text != ("entrySize")))
+            {
+                reader.Read();
+                // Size may arrive as an integer token or a string. A non-numeric string throws
+                // here; nothing here catches it, so it ends Load's reading loop.
+                if (reader.Value is long)
+                {
+                    track.Duration = (long)reader.Value;
+                }
+                else
+                {
+                    track.Duration = long.Parse((string)reader.Value);
+                }
+            }
+            else if (!(text != ("entryHash")))
+            {
+                reader.Read();
+                track.Artist = ((string)reader.Value);
+            }
+            else if (!(text != ("entryMeta")))
+            {
+                reader.Read();
+                string metadata = (string)reader.Value;
+                try
+                {
+                    track.Metadata = TrackMetadata.Parse(metadata);
+                    // The title fallback works only if entryName came before entryMeta in the
+                    // object.
+                    if (string.IsNullOrEmpty(track.Metadata.Source))
+                    {
+                        track.Metadata.Source = track.Title;
+                    }
+                }
+                catch (Exception ex2)
+                {
+                    AppLogger.Instance.Warning(string.Format("Error parsing metadata: {0}: {1}", metadata, ex2.ToString()));
+                }
+            }
+        }
+        return track;
+    }
+
+    private static UTF8Encoding m_Encoding = new UTF8Encoding();
+}

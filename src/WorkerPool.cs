@@ -1,0 +1,262 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Threading;
+using System.Web.Script.Serialization;
+
+public partial class WorkerPool
+{
+	public delegate void TaskHandler(ApiRequest task);
+
+	public delegate void IdleHandler();
+
+	private List<Thread> workers = new List<Thread>();
+
+	private Queue<ApiRequest> queue = new Queue<ApiRequest>();
+
+	private int maxThreads;
+
+	private int activeCount;
+
+	public int MaxThreads
+	{
+		get
+		{
+			return maxThreads;
+		}
+		set
+		{
+			maxThreads = value;
+			StartWorkers();
+		}
+	}
+
+	public long QueuedCount
+	{
+		get
+		{
+			lock (queue)
+			{
+				return queue.Count;
+			}
+		}
+	}
+
+	public bool IsAccepting => activeCount <= 0;
+
+	public event TaskHandler TaskCompleted;
+
+	public event TaskHandler TaskFailed;
+
+	public event IdleHandler Drained;
+
+	private static void RaiseTask(TaskHandler handler, ApiRequest task)
+	{
+		if (handler != null)
+		{
+			handler(task);
+		}
+	}
+
+	public WorkerPool(int threadCount)
+	{
+		maxThreads = threadCount;
+	}
+
+	public void StartWorkers()
+	{
+		lock (workers)
+		{
+			// Only adds threads; lowering MaxThreads never stops running workers.
+			if (workers.Count >= maxThreads)
+			{
+				return;
+			}
+			int num = maxThreads - workers.Count;
+			int num2 = 0;
+			while (num2 < num)
+			{
+				// Background threads do not keep the process alive.
+				Thread thread = new Thread(WorkerLoop)
+				{
+					IsBackground = true
+				};
+				thread.Start();
+				workers.Add(thread);
+				num2++;
+			}
+		}
+	}
+
+	public static bool ProcessTask(ApiRequest task)
+	{
+		bool result = false;
+		// Retries until Attempts passes ErrorCode, a call succeeds, or the task is stopped.
+		while (task.Attempts <= task.ErrorCode && !result && !task.isStopped)
+		{
+			if (task.Attempts > 0)
+			{
+				// Pauses only before retries, never before the first attempt; the setting is in
+				// seconds.
+				Thread.Sleep(AppSettings.Instance.Level.g * 1000);
+			}
+			try
+			{
+				task.State = OperationResult.Receiving;
+				if (!task.Do())
+				{
+					CheckFatalError(task);
+					task.Attempts++;
+					continue;
+				}
+			}
+			catch (WebException ex)
+			{
+				task.EndpointName = ex.Message;
+				WebResponse response = ex.Response;
+				if (response == null)
+				{
+					AppLogger.Instance.Warning(ex.ToString() + StringTable.a(50850) + task.Sequence);
+					task.Attempts++;
+					continue;
+				}
+				HttpWebResponse httpResponse = response as HttpWebResponse;
+				if (httpResponse != null)
+				{
+					task.LogTag = httpResponse.StatusCode.ToString();
+				}
+				string body = string.Empty;
+				using (Stream stream = response.GetResponseStream())
+				{
+					body = new StreamReader(stream).ReadToEnd();
+				}
+				// Replies without the expected content type are logged and retried without reading
+				// their body as JSON.
+				if (!response.ContentType.Contains(StringTable.a(50856)))
+				{
+					AppLogger.Instance.Warning(ex.ToString() + StringTable.a(50850) + task.Sequence);
+					task.Attempts++;
+					continue;
+				}
+				AppLogger.Instance.Warning(body);
+				if (!string.IsNullOrEmpty(body))
+				{
+					Dictionary<string, object> json = new JavaScriptSerializer().DeserializeObject(body) as Dictionary<string, object>;
+					if (json.ContainsKey(StringTable.a(50770)) && json[StringTable.a(50770)] != null)
+					{
+						task.LogTag = json[StringTable.a(50770)].ToString();
+					}
+					if (json.ContainsKey(StringTable.a(50773)) && json[StringTable.a(50773)] != null)
+					{
+						task.EndpointName = json[StringTable.a(50773)].ToString();
+					}
+				}
+				bool otherCode = StringTable.a(50781) != task.LogTag;
+				if (otherCode && task.Attempts + 1 == task.ErrorCode)
+				{
+					AppLogger.Instance.Warning(task.LogTag + StringTable.a(50811) + task.EndpointName + StringTable.a(50850) + task.Sequence);
+					task.aa(task.LogTag);
+				}
+				else
+				{
+					AppLogger.Instance.Info(task.LogTag + StringTable.a(50811) + task.EndpointName + StringTable.a(50850) + task.Sequence);
+				}
+				// Applies the service's time header to the local clock offset only for this one
+				// tag.
+				if (StringTable.a(50808) == task.LogTag && response.Headers[StringTable.a(50710)] != null)
+				{
+					TimeOffsetHelper.SetReferenceTime(response.Headers[StringTable.a(50710)]);
+				}
+				// Runs after the tag is taken from the JSON reply, so a code in the body can also
+				// end the retries.
+				CheckFatalError(task);
+				if (otherCode && !task.isStopped)
+				{
+					task.State = OperationResult.Finished;
+				}
+				task.Attempts++;
+				continue;
+			}
+			catch (ThreadAbortException)
+			{
+				task.Attempts++;
+				continue;
+			}
+			catch (Exception ex3)
+			{
+				task.LogTag = ex3.GetType().ToString();
+				task.EndpointName = ex3.Message;
+				AppLogger.Instance.Warning(ex3.ToString() + StringTable.a(50850) + task.Sequence);
+				task.Attempts++;
+				continue;
+			}
+			result = true;
+		}
+		// Only a task still marked Receiving gets its final state here; one already marked
+		// Finished keeps it.
+		if (OperationResult.Receiving == task.State)
+		{
+			task.State = ((!result) ? OperationResult.Cancelled : OperationResult.Failed);
+		}
+		task.Finally();
+		return result;
+	}
+
+	private static void CheckFatalError(ApiRequest task)
+	{
+		string text = task.LogTag;
+		if (text == StringTable.a(50713) || text == StringTable.a(50739) || text == StringTable.a(50729))
+		{
+			// Sets one below int.MaxValue so the increment after this call lands exactly on
+			// int.MaxValue without wrapping negative; the loop then ends unless ErrorCode is
+			// int.MaxValue.
+			task.Attempts = int.MaxValue - 1;
+		}
+	}
+
+	public void Stop()
+	{
+		lock (queue)
+		{
+			queue.Clear();
+		}
+		lock (workers)
+		{
+			foreach (Thread item in workers)
+			{
+				// Waits up to 100 ms per worker before aborting it.
+				if (!item.Join(100))
+				{
+					item.Abort();
+				}
+			}
+			workers.Clear();
+		}
+		AppLogger.Instance.Reserved(StringTable.a(51147));
+	}
+
+	public void PurgeFinished()
+	{
+		lock (queue)
+		{
+			int count = queue.Count;
+			if (count == 0)
+			{
+				return;
+			}
+			ApiRequest[] array = queue.ToArray();
+			Queue<ApiRequest> kept = new Queue<ApiRequest>();
+			for (int n = 0; n < array.Length; n++)
+			{
+				ApiRequest task = array[n];
+				// Keeps queue order and drops only Cancelled and Failed tasks.
+				if (OperationResult.Cancelled != task.State && OperationResult.Failed != task.State)
+				{
+					kept.Enqueue(task);
+				}
+			}
+			queue = kept;
+		}
+	}
+}

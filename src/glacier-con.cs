@@ -1,0 +1,522 @@
+using System;
+using System.IO;
+using System.Collections.Generic;
+using System.Linq;
+using System.Web.Script.Serialization;
+using Ionic.Zip;
+using Newtonsoft.Json;
+using System.Security.Cryptography;
+using System.Xml.Serialization;
+using System.Management;
+
+/// <summary>
+/// This class represents the information regarding a segment of a download.
+/// </summary>
+public class SegmentTracker
+{
+    public string Tag;
+
+    public bool IsActive;
+
+    long totalSize;
+
+    CancellationHandle[] handles;
+
+    List<ByteRange2> members = new List<ByteRange2>();
+
+    public int SelectedIndex = -1;
+
+    public SegmentTracker( CancellationHandle[] handles, long totalSize )
+    {
+        this.handles = handles;
+
+        this.totalSize = totalSize;
+    }
+
+    public void AddSegment( ByteRange2 range )
+    {
+        lock (members)
+        {
+            // Only an exact repeat of start and length is skipped, so the same bytes added with
+            // different bounds are stored and counted again.
+            if (ContainsRange(range.Start, range.Length) == false)
+                members.Add( range );
+        }
+    }
+
+    public bool ContainsRange( long offset, long length )
+    {
+        // AddSegment already holds this lock when it calls here. Monitor locks are re-entrant, so
+        // this does not block.
+        lock (members)
+        {
+            foreach(var member in members)
+            {
+                if (member.Start == offset && member.Length == length)
+                    return true;
+            }
+
+            return false;
+        }
+    }
+
+    public bool IsFullyCovered
+    {
+        get
+        {
+            long r = 0;
+
+            lock( members )
+            {
+                foreach( var member in members )
+                {
+                    r += member.Length;
+                }
+            }
+
+            // Coverage is judged only by the summed lengths, not by position. This is true only
+            // when the stored lengths add up to exactly totalSize.
+            return r == totalSize;
+        }
+    }
+
+    public bool HasTag
+    {
+        get
+        {
+            return !string.IsNullOrEmpty( Tag );
+        }
+    }
+
+    public void CancelAll()
+    {
+        if( handles == null )
+            return;
+
+        lock( handles )
+        {
+            // The loop uses a local copy of the array because the field is cleared once the loop
+            // finishes.
+            CancellationHandle[] current = handles;
+
+            for( int n = 0; n < current.Length; n++ )
+            {
+                current[n].Cancel();
+            }
+
+            // Clearing the array makes any later call return at the null check, so each handle is
+            // cancelled at most once through this tracker.
+            handles = null;
+        }
+    }
+}
+
+/// <summary>
+/// Helper class containing information of a list of byte ranges.
+/// </summary>
+public class RangeManifest
+{
+    /// <summary>
+    /// The byte ranges
+    /// </summary>
+    public ByteRange2[] Ranges
+    {
+        get
+        {
+            // Each read returns a new array copy, so changing it does not alter the manifest.
+            return this.f.ToArray();
+        }
+    }
+
+    public string Version
+    {
+        get
+        {
+            return this.m_Marker;
+        }
+    }
+
+    List<ByteRange2> f = new List<ByteRange2>();
+
+    string m_Marker = string.Empty;
+
+    /// <summary>
+    /// Constructor of an RangeManifest objects
+    /// </summary>
+    RangeManifest()
+    {
+    }
+
+    /// <summary>
+    /// Helper method to create a range manifest structure given a stream.
+    /// </summary>
+    /// <param name="stream">The stream.</param>
+    /// <returns></returns>
+    public static RangeManifest Parse( Stream stream )
+    {
+        string json = new StreamReader( stream ).ReadToEnd();
+
+        var obj = new JavaScriptSerializer().DeserializeObject( json ) as Dictionary<string, object>;
+
+        RangeManifest toReturn = new RangeManifest();
+
+        // A missing or null "fileInfo" gives an empty range list rather than an error.
+        if( obj.ContainsKey( "fileInfo" ) )
+        {
+            if( obj[ "fileInfo" ] != null )
+            {
+                var elements = obj[ "fileInfo" ] as object[];
+                foreach( var element in elements )
+                {
+                    toReturn.f.Add( ByteRange2.FromObject( element ) );
+                }
+            }
+        }
+
+        // Version stays an empty string when the marker is absent or null.
+        if( obj.ContainsKey( "marker" ) )
+        {
+            if(obj["marker"] != null)
+                toReturn.m_Marker = obj[ "marker" ].ToString();
+        }
+
+        return toReturn;
+    }
+}
+
+/// <summary>
+/// Byte range
+/// </summary>
+public class ByteRange2
+{
+    /// <summary>
+    /// Offset to start download in the archive
+    /// </summary>
+    public long Start;
+
+    /// <summary>
+    /// Amount of bytes to download
+    /// </summary>
+    public long Length;
+
+    /// <summary>
+    /// The hash
+    /// </summary>
+    public string Label;
+
+    /// <summary>
+    /// Prevents a default instance of the <see cref="ByteRange2"/> class from being created.
+    /// </summary>
+    ByteRange2()
+    { 
+    }
+
+    public ByteRange2( long start, long length, string label )
+    {
+        Start = start;
+        this.Length = length;
+        this.Label = label;
+    }
+
+    /// <summary>
+    /// Helper method to create a byte range given a object.
+    /// </summary>
+    /// <param name="obj">The obj.</param>
+    /// <returns></returns>
+    public static ByteRange2 FromObject( object obj )
+    {
+        ByteRange2 result = new ByteRange2();
+        var dict = obj as Dictionary<string, object>;
+
+        //Get the information range of this file
+        if( dict[ "range" ] != null )
+        {
+            string range = dict[ "range" ].ToString();
+            int index = range.IndexOf( '-' );
+
+            // Only the first dash splits start from end. Text with no dash is rejected here rather
+            // than parsed as one number.
+            if( index == -1 ) throw new Exception( "Unknown byte range format: " + range );
+
+            result.Start = long.Parse( range.Substring( 0, index ) );
+            // The range text is inclusive at both ends, so the length adds one. For example,
+            // "0-1048575" gives Start 0 and Length 1048576.
+            result.Length = long.Parse( range.Substring( index + 1 ) ) - result.Start + 1;
+        }
+        if( dict[ "hash" ] != null )
+            result.Label = dict[ "hash" ].ToString();
+
+        return result;
+    }
+}
+
+/// <summary>
+/// This class represents a manifest (list of entries and a marker)
+/// </summary>
+public class Manifest
+{
+    /// <summary>
+    /// List of entries of the manifest.
+    /// </summary>
+    public ManifestEntry[] Entries
+    {
+        get
+        {
+            return this.fui.ToArray();
+        }
+    }
+
+    public string Version
+    {
+        get
+        {
+            return this.m_Marker;
+        }
+    }
+
+    List<ManifestEntry> fui = new List<ManifestEntry>();
+
+    string m_Marker = string.Empty;
+
+    /// <summary>
+    /// Prevents a default instance of the <see cref="Manifest"/> class from being created.
+    /// </summary>
+    Manifest()
+    { 
+    }
+
+    /// <summary>
+    /// Helper method to create a manifest given a stream.
+    /// </summary>
+    /// <param name="stream">The stream.</param>
+    /// <returns></returns>
+    public static Manifest Parse( Stream stream )
+    {
+        string json = new StreamReader( stream ).ReadToEnd();
+
+        var obj = new JavaScriptSerializer().DeserializeObject( json ) as Dictionary<string, object>;
+
+        Manifest response = new Manifest();
+        // A missing or null "flexUrlInfo" gives an empty entry list.
+        if( obj.ContainsKey( "flexUrlInfo" ) )
+        {
+            if( obj[ "flexUrlInfo" ] != null )
+            {
+                var elements = obj[ "flexUrlInfo" ] as object[];
+                foreach( var element in elements )
+                {
+                    response.fui.Add( ManifestEntry.FromObject( element ) );
+                }
+            }
+        }
+
+        if( obj.ContainsKey( "marker" ) )
+        {
+            if( obj[ "marker" ] != null )
+                response.m_Marker = obj[ "marker" ].ToString();
+        }
+
+        return response;
+    }
+}
+
+/// <summary>
+/// This class represents a manifest entry
+/// </summary>
+public class ManifestEntry
+{
+    public TrackMetadata Checksum = new TrackMetadata( (string)null );
+
+    /// <summary>
+    /// The time
+    /// </summary>
+    public DateTime Modified = DateTime.MinValue;
+
+    public string Name;
+
+    /// <summary>
+    /// Size of the content of this item
+    /// </summary>
+    public long Size;
+
+    public string Hash;
+
+    public ManifestEntry()
+    {
+    }
+
+    /// <summary>
+    /// Creates a manifest entry object given an object.
+    /// </summary>
+    /// <param name="obj">The obj.</param>
+    /// <returns></returns>
+    public static ManifestEntry FromObject( object obj )
+    {
+        ManifestEntry des = new ManifestEntry();
+
+        var dict = obj as Dictionary<string, object>;
+
+        if( dict[ "url" ] != null )
+        {
+            string url = dict[ "url" ].ToString();
+            des.Checksum = TrackMetadata.Parse( url );
+        }
+
+        if( dict[ "time" ] != null )
+        {
+            // DateTime.Parse uses the current culture. When "time" is null, Modified stays
+            // DateTime.MinValue.
+            des.Modified = DateTime.Parse( dict[ "time" ].ToString() );
+        }
+
+        if( dict[ "name" ] != null )
+            des.Name = dict[ "name" ].ToString();
+
+        if( dict[ "contentLength" ] != null )
+        {
+            // The value goes through ToString before parsing, so both a JSON number and a numeric
+            // string are accepted.
+            des.Size = long.Parse( dict[ "contentLength" ].ToString() );
+        }
+
+        // The rangeHeader value is stored in Hash.
+        if( dict[ "rangeHeader" ] != null )
+            des.Hash = dict[ "rangeHeader" ].ToString();
+
+        return des;
+    }
+}
+
+/// <summary>
+/// A name/value pair
+/// </summary>
+public class Header
+{
+    public string Key;
+
+    public string Value;
+
+    public Header( string key, string value )
+    {
+        Key = key;
+        this.Value = value;
+    }
+}
+
+/// <summary>
+/// Converter class of Header[] to json object and vice-versa
+/// </summary>
+public static class HeaderJson
+{
+    /// <summary>
+    /// Converts a header array to a json (map)
+    /// </summary>
+    /// <param name="headers">The headers.</param>
+    /// <returns></returns>
+    public static string SerializeAsMap( Header[] headers )
+    {
+        var map = new Dictionary<string, object>();
+
+        foreach( var header in headers )
+        {
+            // Dictionary.Add throws ArgumentException on a duplicate key, so the header keys must
+            // be unique.
+            map.Add( header.Key, header.Value );
+        }
+
+        var rv = new Dictionary<string, object>();
+
+        // The output shape is {"dictionary":{...}}, which is the same shape ParseHeaders reads
+        // back.
+        rv.Add( "dictionary", map );
+
+        return new JavaScriptSerializer().Serialize( rv );
+    }
+
+    /// <summary>
+    /// Converts the keys of a header array to a json (array)
+    /// </summary>
+    /// <param name="headers">The headers.</param>
+    /// <returns></returns>
+    public static string SerializeAsList( Header[] headers )
+    {
+        var keys = new List<object>();
+
+        foreach( var header in headers )
+        {
+            keys.Add( header.Key );
+        }
+
+        var rv = new Dictionary<string, object>();
+
+        // Only the keys are written, so the values cannot be rebuilt from this form.
+        rv.Add( "keys", keys.ToArray() );
+
+        return new JavaScriptSerializer().Serialize( rv );
+    }
+
+    /// <summary>
+    /// Converts a json (map) to a header array
+    /// </summary>
+    /// <param name="fs">The fs.</param>
+    /// <returns></returns>
+    public static Header[] ParseHeaders( Stream fs )
+    {
+        string json = new StreamReader( fs ).ReadToEnd();
+
+        var obj = new JavaScriptSerializer().DeserializeObject( json ) as Dictionary<string, object>;
+
+        List<Header> nvp = new List<Header>();
+
+        // A missing or null "dictionary" gives an empty array.
+        if( obj.ContainsKey( "dictionary" ) )
+        {
+            if( obj[ "dictionary" ] != null )
+            {
+                var dict = obj[ "dictionary" ] as Dictionary<string, object>;
+                foreach( var key in dict.Keys )
+                {
+                    nvp.Add( new Header( key, dict[ key ].ToString() ) );
+                }
+            }
+        }
+
+        return nvp.ToArray();
+    }
+}
+
+public static class ModeConverter
+{
+    public static string ToText( Mode rar )
+    {
+        switch( rar )
+        {
+            case Mode.Finish:
+                return "finish";
+            case Mode.Disregard:
+                return "disregard";
+            case Mode.Retry:
+                return "retry";
+            case Mode.Unknown:
+            // Values with no case of their own also become "unknown", which FromText turns back
+            // into Mode.Unknown.
+            default:
+                return "unknown";
+        }
+    }
+
+    public static Mode FromText( string value )
+    {
+        // Matching is exact and case-sensitive. Any other text, including null, maps to Unknown.
+        if( value == "finish" )
+            return Mode.Finish;
+
+        if( value == "disregard" )
+            return Mode.Disregard;
+
+        if( value == "retry" )
+            return Mode.Retry;
+
+        return Mode.Unknown;
+    }
+}
