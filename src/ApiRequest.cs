@@ -551,7 +551,7 @@ public abstract class ApiRequest
             Headers.Add(headerName, strippedHeaderValue);
     }
 
-    public void SetHeader(NameValueEntry refToHeaderStruct)
+    public void SetHeader(NameValue refToHeaderStruct)
     {
         this.SetHeader(refToHeaderStruct.Name, refToHeaderStruct.Value);
     }

@@ -15,7 +15,7 @@ public class PagedListFetch : ApiRequest
 
 	protected override void AssignStatus()
 	{
-		Status = string.Format(StringTable.a(55668), account.e, ProfileManager.Units.e(account.d));
+		Status = string.Format(StringTable.a(55668), account.Value, ProfileManager.Units.e(account.Name));
 	}
 
 	private List<ManifestEntry> entries = new List<ManifestEntry>();
@@ -59,7 +59,7 @@ public class PagedListFetch : ApiRequest
 			}
 		}
 		while (!string.IsNullOrEmpty(marker));
-		this.y(string.Format(StringTable.a(55590), this.entries.Count, account.e, ProfileManager.Units.e(account.d)));
+		this.y(string.Format(StringTable.a(55590), this.entries.Count, account.Value, ProfileManager.Units.e(account.Name)));
 		return true;
 	}
 }

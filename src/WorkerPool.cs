@@ -197,7 +197,7 @@ public partial class WorkerPool
 		// Finished keeps it.
 		if (OperationResult.Receiving == task.State)
 		{
-			task.State = ((!result) ? OperationResult.Cancelled : OperationResult.Failed);
+			task.State = ((!result) ? OperationResult.Cancelled : OperationResult.Succeeded);
 		}
 		task.Finally();
 		return result;

@@ -1,0 +1,1 @@
+public class CancellationHandle : ArchiveWriter { }
