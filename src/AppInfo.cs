@@ -16,13 +16,13 @@ public class PostItemsTask : ApiRequest
     private Header[] headers;
     protected override void AssignStatus()
     {
-        Status = String.Format(StringTable.Get(44640), this.headers.Length, account.Value, ProfileManager.Current.FormatName(account.Name));
+        Status = String.Format(StringTable.Get(44640), this.headers.Length, account.Value, ProfileManager.Current.GetRegionName(account.Name));
     }
 
     public PostItemsTask(NameValue account, Header[] headers) : base(account)
     {
         this.headers = headers;
-        AddParameter(StringTable.Get(44551), StringTable.Get(44557));
+        SetParameter(StringTable.Get(44551), StringTable.Get(44557));
         AssignStatus();
     }
     public override bool Do()
@@ -53,7 +53,7 @@ public class PostItemsTask : ApiRequest
             // GetResponse throws on an error status.
             new StreamReader(stream).ReadToEnd();
         }
-        this.Finish(String.Format(StringTable.Get(44604), this.headers.Length, account.Value, ProfileManager.Current.FormatName(account.Name)));
+        this.SetStatusInfo(String.Format(StringTable.Get(44604), this.headers.Length, account.Value, ProfileManager.Current.GetRegionName(account.Name)));
 
         return true;
     }
@@ -63,7 +63,7 @@ public class PageListTask : ApiRequest
 	public ByteRange[] Completed { get { return this.entries.ToArray(); } }
     protected override void AssignStatus()
     {
-        Status = StringTable.Get(45007) + account.Value + StringTable.Get(45053) + ProfileManager.Current.FormatName(account.Name);
+        Status = StringTable.Get(45007) + account.Value + StringTable.Get(45053) + ProfileManager.Current.GetRegionName(account.Name);
     }
 
 	private List<ByteRange> entries = new List<ByteRange>();
@@ -89,7 +89,7 @@ public class PageListTask : ApiRequest
             // The first page is requested without a marker. An empty marker from the service ends
             // the paging.
             if (!String.IsNullOrEmpty(marker))
-                this.AddParameter(StringTable.Get(45027), marker);
+                this.SetParameter(StringTable.Get(45027), marker);
 
             using (WebResponse webResp = GetRequest(StringTable.Get(45028), StringTable.Get(45032)).GetResponse())
             using (Stream stream = webResp.GetResponseStream())
@@ -101,7 +101,7 @@ public class PageListTask : ApiRequest
         }
         while (!String.IsNullOrEmpty(marker) && !this.isStopped);
 
-        this.Finish(String.Format(StringTable.Get(44947), this.entries.Count, account.Value) + ProfileManager.Current.FormatName(account.Name));
+        this.SetStatusInfo(String.Format(StringTable.Get(44947), this.entries.Count, account.Value) + ProfileManager.Current.GetRegionName(account.Name));
         return true;
     }
 }
@@ -244,7 +244,7 @@ public class ResourceFetchTask : ApiRequest
 {
     protected override void AssignStatus()
     {
-        Status = String.Format(StringTable.Get(43170), this.Info.Id, ProfileManager.Current.FormatName(account.Name));
+        Status = String.Format(StringTable.Get(43170), this.Info.Id, ProfileManager.Current.GetRegionName(account.Name));
     }
 
     public ByteRange Info = new ByteRange();
@@ -267,7 +267,7 @@ public class ResourceFetchTask : ApiRequest
         using (Stream stream = webResp.GetResponseStream())
 		    this.Info = ByteRange.Parse(stream);
 
-        this.Finish(String.Format(StringTable.Get(43127), this.Info.Id));
+        this.SetStatusInfo(String.Format(StringTable.Get(43127), this.Info.Id));
         return true;
     }
 }
@@ -305,7 +305,7 @@ public abstract class HttpPostTask : ApiRequest
                 new StreamReader(stream).ReadToEnd();
         }
 
-        this.Finish(String.Format(StringTable.Get(43021), new object[] { ByteRange.KindName(this.Info.Kind), account.Value, this.Info.Record.Description, ProfileManager.Current.FormatName(account.Name) }));
+        this.SetStatusInfo(String.Format(StringTable.Get(43021), new object[] { ByteRange.KindName(this.Info.Kind), account.Value, this.Info.Record.Description, ProfileManager.Current.GetRegionName(account.Name) }));
         
         return true;
     }
@@ -314,7 +314,7 @@ public class ListingRequestTask : HttpPostTask
 {
     protected override void AssignStatus()
     {
-        Status = String.Format(StringTable.Get(43487), ByteRange.KindName(this.Info.Kind), account.Value, ProfileManager.Current.FormatName(account.Name));
+        Status = String.Format(StringTable.Get(43487), ByteRange.KindName(this.Info.Kind), account.Value, ProfileManager.Current.GetRegionName(account.Name));
     }
 
     public ListingRequestTask(NameValue account) : base(account)
@@ -331,7 +331,7 @@ public class ResourceTask : HttpPostTask
             String.Format(StringTable.Get(43489), ByteRange.KindName(this.Info.Kind), this.Info.RangeStart, this.Info.RangeStart + this.Info.RangeLength - 1) :
             ByteRange.KindName(this.Info.Kind);
 
-        Status = String.Format(StringTable.Get(43419), new object[] { kindText, account.Value, this.Info.Record.Description, ProfileManager.Current.FormatName(account.Name), ModeConverter.ToText(this.Info.Mode).ToLower() });
+        Status = String.Format(StringTable.Get(43419), new object[] { kindText, account.Value, this.Info.Record.Description, ProfileManager.Current.GetRegionName(account.Name), ModeConverter.ToText(this.Info.Mode).ToLower() });
     }
     
     public ResourceTask(NameValue account, Track track, string folder, Mode mode) : base(account)
@@ -451,7 +451,7 @@ public class FileDownloadTask : DownloadTaskBase
         if (this.isStopped)
             return true;
 
-        this.Finish(String.Format(StringTable.Get(43268), this.playlist.CreatedOn.ToString(), account.Value, ProfileManager.Current.FormatName(account.Name)));
+        this.SetStatusInfo(String.Format(StringTable.Get(43268), this.playlist.CreatedOn.ToString(), account.Value, ProfileManager.Current.GetRegionName(account.Name)));
         return true;
     }
 }

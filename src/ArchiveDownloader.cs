@@ -5,7 +5,7 @@ public class ArchiveDownloader : ApiRequest
     #region properties
     protected override void AssignStatus()
     {
-        Status = string.Format(StringTable.Get(44350), account.Value, ProfileManager.Current.getVaultName(account.Name));
+        Status = string.Format(StringTable.Get(44350), account.Value, ProfileManager.Current.GetRegionName(account.Name));
     }
     #endregion
 
@@ -33,7 +33,7 @@ public class ArchiveDownloader : ApiRequest
         // the status line still reports its count.
         if (StringTable.Get(44762) != LogTag)
         {
-            BeginRequest();
+            PrepareRequest();
 
             System.Net.WebResponse response = GetRequest(StringTable.Get(44741), StringTable.Get(44745)).GetResponse();
             try
@@ -57,7 +57,7 @@ public class ArchiveDownloader : ApiRequest
             }
         }
 
-        AddStatusLine(string.Format(StringTable.Get(44748), chunks.Length, account.Value, ProfileManager.Current.getVaultName(account.Name)));
+        SetStatusInfo(string.Format(StringTable.Get(44748), chunks.Length, account.Value, ProfileManager.Current.GetRegionName(account.Name)));
 
         return true;
     }

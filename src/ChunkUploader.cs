@@ -5,7 +5,7 @@ public class ChunkUploader : ApiRequest
     #region properties
     protected override void AssignStatus()
     {
-        Status = string.Format(StringTable.Get(44702), headers.Length, account.Value, ProfileManager.Current.getVaultName(account.Name));
+        Status = string.Format(StringTable.Get(44702), headers.Length, account.Value, ProfileManager.Current.GetRegionName(account.Name));
     }
     #endregion
 
@@ -18,7 +18,7 @@ public class ChunkUploader : ApiRequest
         headers = items;
         AssignStatus();
         // Added once here, so every call to Do carries this parameter.
-        AddParameter(StringTable.Get(44733), StringTable.Get(44715));
+        SetParameter(StringTable.Get(44733), StringTable.Get(44715));
     }
     #endregion
 
@@ -34,7 +34,7 @@ public class ChunkUploader : ApiRequest
         if (headers.Length == 0)
             return true;
 
-        BeginRequest();
+        PrepareRequest();
 
         string body = HeaderJson.SerializeAsMap(headers);
         Signature = BuildTempFileName(body);
@@ -74,7 +74,7 @@ public class ChunkUploader : ApiRequest
                 ((IDisposable)response).Dispose();
         }
 
-        AddStatusLine(string.Format(StringTable.Get(44629), headers.Length, account.Value, ProfileManager.Current.getVaultName(account.Name)));
+        SetStatusInfo(string.Format(StringTable.Get(44629), headers.Length, account.Value, ProfileManager.Current.GetRegionName(account.Name)));
 
         return true;
     }

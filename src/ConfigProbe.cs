@@ -10,7 +10,7 @@ public class ConfigProbe : ApiRequest
     #region properties
     protected override void AssignStatus()
     {
-        Status = string.Format(StringTable.Get(44451), account.Value, ProfileManager.Current.getVaultName(account.Name));
+        Status = string.Format(StringTable.Get(44451), account.Value, ProfileManager.Current.GetRegionName(account.Name));
     }
     #endregion
 
@@ -28,7 +28,7 @@ public class ConfigProbe : ApiRequest
         if (isStopped)
             return true;
 
-        BeginRequest();
+        PrepareRequest();
 
         System.Net.WebResponse response = GetRequest(StringTable.Get(44365), StringTable.Get(44406)).GetResponse();
         try
@@ -52,7 +52,7 @@ public class ConfigProbe : ApiRequest
                 ((IDisposable)response).Dispose();
         }
 
-        AddStatusLine(string.Format(StringTable.Get(44384), account.Value, ProfileManager.Current.getVaultName(account.Name)));
+        SetStatusInfo(string.Format(StringTable.Get(44384), account.Value, ProfileManager.Current.GetRegionName(account.Name)));
 
         return true;
     }

@@ -8,7 +8,7 @@ public class EndpointPinger : ApiRequest
     #region properties
     protected override void AssignStatus()
     {
-        Status = string.Format(StringTable.Get(41951), account.Value, ProfileManager.Current.getVaultName(account.Name));
+        Status = string.Format(StringTable.Get(41951), account.Value, ProfileManager.Current.GetRegionName(account.Name));
     }
     #endregion
 
@@ -26,7 +26,7 @@ public class EndpointPinger : ApiRequest
         if (this.isStopped)
             return true;
 
-        BeginRequest();
+        PrepareRequest();
 
         System.Net.WebResponse response = GetRequest(StringTable.Get(41983)).GetResponse();
         try
@@ -49,7 +49,7 @@ public class EndpointPinger : ApiRequest
             if (response != null)
                 ((IDisposable)response).Dispose();
         }
-        AddStatusLine(string.Format(StringTable.Get(41955), account.Value, ProfileManager.Current.getVaultName(account.Name)));
+        SetStatusInfo(string.Format(StringTable.Get(41955), account.Value, ProfileManager.Current.GetRegionName(account.Name)));
         return true;
     }
 }

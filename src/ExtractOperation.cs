@@ -15,7 +15,7 @@ public class ExtractOperation : ArchiveJob
         if (!NeedsExtraction)
         {
             string message = string.Concat(StringTable.a(54909), BodyText, StringTable.a(54887));
-            this.v(message);
+            this.SetStatusInfo(message);
             return true;
         }
         if (!this.PrepareExtraction())
@@ -30,18 +30,18 @@ public class ExtractOperation : ArchiveJob
         {
             return true;
         }
-        this.y(string.Format(StringTable.a(54811), account.Value, this.current.asl.d));
+        this.SetStatusInfo(string.Format(StringTable.a(54811), account.Value, this.current.asl.d));
         if (!this.IsFileValid(this.current.m, TmpFileName, this.ElapsedTicks))
         {
             // Progress is reset so a retry starts from zero.
             this.StartTicks = 0L;
-            this.z(string.Format(StringTable.a(55248), account.Value, this.current.asl.d));
+            this.SetStatusWarning(string.Format(StringTable.a(55248), account.Value, this.current.asl.d));
             return false;
         }
-        this.y(string.Format(StringTable.a(55289), account.Value, this.current.asl.d));
+        this.SetStatusInfo(string.Format(StringTable.a(55289), account.Value, this.current.asl.d));
         if (!NeedsExtraction)
         {
-            this.v(string.Concat(StringTable.a(54909), BodyText, StringTable.a(54887)));
+            this.SetStatusInfo(string.Concat(StringTable.a(54909), BodyText, StringTable.a(54887)));
             return true;
         }
         // These targets go through g, and the modified time is not set on this path.

@@ -6,7 +6,7 @@ public class JsonInfoLoader : ApiRequest
     #region properties
     protected override void AssignStatus()
     {
-        Status = string.Format(StringTable.Get(41570), account.Value, ProfileManager.Current.getVaultName(account.Name));
+        Status = string.Format(StringTable.Get(41570), account.Value, ProfileManager.Current.GetRegionName(account.Name));
     }
     #endregion
 
@@ -30,7 +30,7 @@ public class JsonInfoLoader : ApiRequest
         if (isStopped)
             return true;
 
-        BeginRequest();
+        PrepareRequest();
 
         // The reader is disposed before the response, the reverse of the order they were opened.
         System.Net.WebResponse response = GetRequest(StringTable.Get(41487)).GetResponse();
@@ -57,7 +57,7 @@ public class JsonInfoLoader : ApiRequest
                 ((IDisposable)response).Dispose();
         }
 
-        AddStatusLine(string.Format(StringTable.Get(41523), account.Value, ProfileManager.Current.getVaultName(account.Name)));
+        SetStatusInfo(string.Format(StringTable.Get(41523), account.Value, ProfileManager.Current.GetRegionName(account.Name)));
 
         return true;
     }

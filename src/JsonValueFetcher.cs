@@ -5,7 +5,7 @@ public class JsonValueFetcher : ApiRequest
     #region properties
     protected override void AssignStatus()
     {
-        Status = string.Format(StringTable.Get(44207), account.Value, ProfileManager.Current.getVaultName(account.Name));
+        Status = string.Format(StringTable.Get(44207), account.Value, ProfileManager.Current.GetRegionName(account.Name));
     }
     #endregion
 
@@ -29,7 +29,7 @@ public class JsonValueFetcher : ApiRequest
         if (isStopped)
             return true;
 
-        BeginRequest();
+        PrepareRequest();
 
         System.Net.WebResponse response = GetRequest(StringTable.Get(44154), StringTable.Get(44158)).GetResponse();
         try
@@ -53,7 +53,7 @@ public class JsonValueFetcher : ApiRequest
                 ((IDisposable)response).Dispose();
         }
 
-        AddStatusLine(string.Format(StringTable.Get(44136), account.Value, ProfileManager.Current.getVaultName(account.Name)));
+        SetStatusInfo(string.Format(StringTable.Get(44136), account.Value, ProfileManager.Current.GetRegionName(account.Name)));
 
         return true;
     }

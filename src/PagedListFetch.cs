@@ -15,7 +15,7 @@ public class PagedListFetch : ApiRequest
 
 	protected override void AssignStatus()
 	{
-		Status = string.Format(StringTable.a(55668), account.Value, ProfileManager.Units.e(account.Name));
+		Status = string.Format(StringTable.a(55668), account.Value, ProfileManager.Current.GetRegionName(account.Name));
 	}
 
 	private List<ManifestEntry> entries = new List<ManifestEntry>();
@@ -35,7 +35,7 @@ public class PagedListFetch : ApiRequest
 		{
 			return true;
 		}
-		this.x();
+		this.PrepareRequest();
 		string marker = null;
 		// Cleared before paging, so running Do again replaces the listing instead of appending a
 		// second copy.
@@ -44,7 +44,7 @@ public class PagedListFetch : ApiRequest
 		{
 			if (!string.IsNullOrEmpty(marker))
 			{
-				this.o(StringTable.a(55563), marker);
+				this.SetParameter(StringTable.a(55563), marker);
 			}
 			using (var response = GetRequest(StringTable.a(55564), StringTable.a(55600)).GetResponse())
 			{
@@ -59,7 +59,7 @@ public class PagedListFetch : ApiRequest
 			}
 		}
 		while (!string.IsNullOrEmpty(marker));
-		this.y(string.Format(StringTable.a(55590), this.entries.Count, account.Value, ProfileManager.Units.e(account.Name)));
+		this.SetStatusInfo(string.Format(StringTable.a(55590), this.entries.Count, account.Value, ProfileManager.Current.GetRegionName(account.Name)));
 		return true;
 	}
 }

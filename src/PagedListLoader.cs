@@ -11,7 +11,7 @@ public class PagedListLoader : ApiRequest
     #region properties
     protected override void AssignStatus()
     {
-        Status = StringTable.Get(41624) + ProfileManager.Current.getVaultName(account.Name);
+        Status = StringTable.Get(41624) + ProfileManager.Current.GetRegionName(account.Name);
     }
     #endregion
 
@@ -31,7 +31,7 @@ public class PagedListLoader : ApiRequest
         if (isStopped)
             return true;
 
-        BeginRequest();
+        PrepareRequest();
         string marker = null;
         // Cleared first so that a second Do does not append to the items of an earlier run.
         iListItems.Clear();
@@ -42,7 +42,7 @@ public class PagedListLoader : ApiRequest
             // The first page goes without a marker; each later page sends the label returned by
             // the page before it.
             if (!string.IsNullOrEmpty(marker))
-                AddParameter(StringTable.Get(41648), marker);
+                SetParameter(StringTable.Get(41648), marker);
             using (System.Net.WebResponse response = GetRequest(StringTable.Get(41657)).GetResponse())
             {
                 using (System.IO.Stream rs = response.GetResponseStream())
@@ -54,7 +54,7 @@ public class PagedListLoader : ApiRequest
             }
         } while (!string.IsNullOrEmpty(marker) && !isStopped);
 
-        AddStatusLine(string.Format(StringTable.Get(41661), ProfileManager.Current.getVaultName(account.Name), iListItems.Count));
+        SetStatusInfo(string.Format(StringTable.Get(41661), ProfileManager.Current.GetRegionName(account.Name), iListItems.Count));
         return true;
     }
 }

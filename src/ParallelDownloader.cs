@@ -12,7 +12,7 @@ public class ParallelDownloader : ArchiveOperation
     #region properties
     protected override void AssignStatus()
     {
-        Status = string.Format(StringTable.Get(41781), account.Value, ProfileManager.Current.getVaultName(account.Name));
+        Status = string.Format(StringTable.Get(41781), account.Value, ProfileManager.Current.GetRegionName(account.Name));
     }
     #endregion
 
@@ -31,12 +31,12 @@ public class ParallelDownloader : ArchiveOperation
         if (isStopped)
             return true;
 
-        BeginRequest();
+        PrepareRequest();
         ResetProgress();
         ProgressTimer.Enabled = true;
         try
         {
-            Playlist playlist = DataCache.Load(Credentials.AccountId, account);
+            Playlist playlist = DataCache.Load(Credentials.DisplayName, account);
             ElapsedTicks = playlist.TotalDuration;
             Track[] tracks = playlist.Tracks;
             for (int i = 0; i < tracks.Length; i++)
@@ -56,11 +56,11 @@ public class ParallelDownloader : ArchiveOperation
                 ((ApiRequest)job).Completed += OnJobCompleted;
                 NotifyHub.Instance.FourthNotice.Enqueue(job);
                 Interlocked.Increment(ref runningCount);
-                Status = string.Format(StringTable.Get(44246), account.Value, ProfileManager.Current.getVaultName(account.Name), completedCount, playlist.Tracks.Length);
+                Status = string.Format(StringTable.Get(44246), account.Value, ProfileManager.Current.GetRegionName(account.Name), completedCount, playlist.Tracks.Length);
             }
             // Runs once every track is queued, not once every job has finished.
             playlist.Clear();
-            DataCache.Store(Credentials.AccountId, account, playlist);
+            DataCache.Store(Credentials.DisplayName, account, playlist);
             PageCacheHost.Notify(account, playlist);
         }
         finally
@@ -69,7 +69,7 @@ public class ParallelDownloader : ArchiveOperation
             ProgressTimer.Enabled = false;
         }
 
-        AddStatusLine(string.Format(StringTable.Get(44176), account.Value, ProfileManager.Current.getVaultName(account.Name)));
+        SetStatusInfo(string.Format(StringTable.Get(44176), account.Value, ProfileManager.Current.GetRegionName(account.Name)));
 
         return true;
     }

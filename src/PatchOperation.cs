@@ -32,7 +32,7 @@ public class PatchOperation : ArchiveJob
         if (!NeedsExtraction)
         {
             string message = string.Concat(StringTable.a(55131), BodyText, StringTable.a(55133));
-            this.v(message);
+            this.SetStatusInfo(message);
             return true;
         }
         this.Patcher.AddEntry(this);
@@ -53,14 +53,14 @@ public class PatchOperation : ArchiveJob
         {
             return true;
         }
-        this.y(string.Format(StringTable.a(55153), ByteRangeText, account.Value, this.current.asl.d));
+        this.SetStatusInfo(string.Format(StringTable.a(55153), ByteRangeText, account.Value, this.current.asl.d));
         if (!this.IsFileValid(this.current.m, TmpFileName, this.ElapsedTicks))
         {
             this.StartTicks = 0L;
-            this.z(string.Format(StringTable.a(55052), ByteRangeText, account.Value, this.current.asl.d));
+            this.SetStatusWarning(string.Format(StringTable.a(55052), ByteRangeText, account.Value, this.current.asl.d));
             return false;
         }
-        this.y(string.Format(StringTable.a(53441), ByteRangeText, account.Value, this.current.asl.d));
+        this.SetStatusInfo(string.Format(StringTable.a(53441), ByteRangeText, account.Value, this.current.asl.d));
         // A piece is only marked loaded after it passes its own check.
         this.Patcher.MarkPageLoaded(Current.q, Current.r);
         if (!this.Patcher.IsComplete)
@@ -68,7 +68,7 @@ public class PatchOperation : ArchiveJob
             // Other pieces are still missing; this job is done.
             return true;
         }
-        this.y(string.Format(StringTable.a(53403), account.Value, this.current.asl.d));
+        this.SetStatusInfo(string.Format(StringTable.a(53403), account.Value, this.current.asl.d));
         Status = string.Format(StringTable.a(53410), account.Value, this.current.asl.d);
         // Progress now runs over the whole file length.
         this.ElapsedTicks = this.Patcher.ExpectedLength;
@@ -105,22 +105,22 @@ public class PatchOperation : ArchiveJob
         {
             return true;
         }
-        this.y(string.Format(StringTable.a(53334), account.Value, this.current.asl.d));
+        this.SetStatusInfo(string.Format(StringTable.a(53334), account.Value, this.current.asl.d));
         Status = string.Format(StringTable.a(53357), account.Value, this.current.asl.d);
         if (!this.IsFileValid(this.current.asq, base.TmpFileName, this.current.asp))
         {
             this.StartTicks = 0L;
-            this.z(string.Format(StringTable.a(53297), account.Value, this.current.asl.d));
+            this.SetStatusWarning(string.Format(StringTable.a(53297), account.Value, this.current.asl.d));
             return false;
         }
-        this.y(string.Format(StringTable.a(53722), account.Value, this.current.asl.d));
+        this.SetStatusInfo(string.Format(StringTable.a(53722), account.Value, this.current.asl.d));
         // Pieces and the registry entry are only dropped after the whole file passes, so a failed
         // check keeps them.
         this.Patcher.Clear();
         PageIndexRegistry.Remove(this.current.asl.h);
         if (!NeedsExtraction)
         {
-            this.v(string.Concat(StringTable.a(55131), BodyText, StringTable.a(55133)));
+            this.SetStatusInfo(string.Concat(StringTable.a(55131), BodyText, StringTable.a(55133)));
             return true;
         }
         if (this.SkipTempCopy || this.UseAltTarget)

@@ -5,7 +5,7 @@ public class PostFetcher : ApiRequest
     #region properties
     protected override void AssignStatus()
     {
-        Status = string.Format(StringTable.Get(44069), account.Value, ProfileManager.Current.getVaultName(account.Name));
+        Status = string.Format(StringTable.Get(44069), account.Value, ProfileManager.Current.GetRegionName(account.Name));
     }
     #endregion
 
@@ -28,7 +28,7 @@ public class PostFetcher : ApiRequest
         if (this.isStopped)
             return true;
 
-        BeginRequest();
+        PrepareRequest();
 
         // Computed from the exact body that is sent below.
         Signature = BuildTempFileName(body);
@@ -70,7 +70,7 @@ public class PostFetcher : ApiRequest
                 ((IDisposable)response).Dispose();
         }
 
-        AddStatusLine(string.Format(StringTable.Get(44517), account.Value, ProfileManager.Current.getVaultName(account.Name)));
+        SetStatusInfo(string.Format(StringTable.Get(44517), account.Value, ProfileManager.Current.GetRegionName(account.Name)));
 
         return true;
     }

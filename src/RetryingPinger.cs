@@ -8,7 +8,7 @@ public class RetryingPinger : ApiRequest
     #region properties
     protected override void AssignStatus()
     {
-        Status = string.Format(StringTable.Get(41906), account.Value, ProfileManager.Current.getVaultName(account.Name));
+        Status = string.Format(StringTable.Get(41906), account.Value, ProfileManager.Current.GetRegionName(account.Name));
     }
     #endregion
 
@@ -27,15 +27,15 @@ public class RetryingPinger : ApiRequest
         if (this.isStopped)
             return true;
 
-        BeginRequest();
+        PrepareRequest();
 
         // An XmlItem account is imported into the current profile and the profiles are reloaded,
         // with no network call at all.
         if (account is XmlItem)
         {
-            ProfileManager.Current.Import(account as XmlItem);
+            ProfileManager.Current.AddOption(account as XmlItem);
             ProfileManager.Reload();
-            AddStatusLine(string.Format(StringTable.Get(41902), account.Value));
+            SetStatusInfo(string.Format(StringTable.Get(41902), account.Value));
             return true;
         }
 
@@ -60,7 +60,7 @@ public class RetryingPinger : ApiRequest
                 ((IDisposable)response).Dispose();
         }
 
-        AddStatusLine(string.Format(StringTable.Get(41830), account.Value, ProfileManager.Current.getVaultName(account.Name)));
+        SetStatusInfo(string.Format(StringTable.Get(41830), account.Value, ProfileManager.Current.GetRegionName(account.Name)));
 
         return true;
     }

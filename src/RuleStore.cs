@@ -97,8 +97,8 @@ public static class RuleStore
 				}
 				// A blank criterion matches every file. Each criterion that is set must match, or
 				// the rule is skipped.
-				if (!string.IsNullOrEmpty(uploadRule.arr)) {
-					if (item.Name != uploadRule.arr) {
+				if (!string.IsNullOrEmpty(uploadRule.name)) {
+					if (item.Name != uploadRule.name) {
 						continue;
 					}
 				}

@@ -357,7 +357,7 @@ public static class SystemDiagnostics
         // The recent application log is always appended last, whatever includeLogs is.
         try
         {
-            builder.Append(string.Format(StringTable.Get(36559), AppLogger.Instance2.ReadRecentLog()));
+            builder.Append(string.Format(StringTable.Get(36559), AppLogger.Instance.ReadRecentLog()));
         }
         catch (Exception ex)
         {

@@ -14,14 +14,14 @@ public class TagFetch : ArchiveWriter
 
 	protected override void AssignStatus()
 	{
-		Status = string.Format(StringTable.a(56056), base.ActiveSelection.atj);
+		Status = string.Format(StringTable.a(56056), base.ActiveSelection.Tag);
 	}
 
 	private List<ByteRange2> ranges = new List<ByteRange2>();
 
 	public TagFetch(NameValue value, string tag) : base(value, null)
 	{
-		base.ActiveSelection.atj = tag;
+		base.ActiveSelection.Tag = tag;
 		AssignStatus();
 	}
 
@@ -35,7 +35,7 @@ public class TagFetch : ArchiveWriter
 		{
 			return true;
 		}
-		this.x();
+		this.PrepareRequest();
 		string marker = null;
 		// Cleared first, so a repeated Do never keeps ranges from an earlier run.
 		this.ranges.Clear();
@@ -43,10 +43,10 @@ public class TagFetch : ArchiveWriter
 		{
 			if (!string.IsNullOrEmpty(marker))
 			{
-				this.o(StringTable.a(55936), marker);
+				this.SetParameter(StringTable.a(55936), marker);
 			}
 			// The tag is appended to the path on every page.
-			using (var response = GetRequest(StringTable.a(55945), StringTable.a(55949) + base.ActiveSelection.atj).GetResponse())
+			using (var response = GetRequest(StringTable.a(55945), StringTable.a(55949) + base.ActiveSelection.Tag).GetResponse())
 			{
 				using (var stream = response.GetResponseStream())
 				{
@@ -59,7 +59,7 @@ public class TagFetch : ArchiveWriter
 			}
 		}
 		while (!string.IsNullOrEmpty(marker));
-		this.y(string.Format(StringTable.a(55970), this.ranges.Count, base.ActiveSelection.atj));
+		this.SetStatusInfo(string.Format(StringTable.a(55970), this.ranges.Count, base.ActiveSelection.Tag));
 		return true;
 	}
 }

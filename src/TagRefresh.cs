@@ -4,12 +4,12 @@ public class TagRefresh : ArchiveWriter
 {
 	protected override void AssignStatus()
 	{
-		Status = string.Format(StringTable.a(55877), ActiveSelection.atj);
+		Status = string.Format(StringTable.a(55877), ActiveSelection.Tag);
 	}
 
 	public TagRefresh(NameValue value, string tag) : base(value, null)
 	{
-		ActiveSelection.atj = tag;
+		ActiveSelection.Tag = tag;
 		AssignStatus();
 	}
 
@@ -23,8 +23,8 @@ public class TagRefresh : ArchiveWriter
 		{
 			return true;
 		}
-		this.x();
-		using (var response = GetRequest(StringTable.a(55911), StringTable.a(55912) + ActiveSelection.atj).GetResponse())
+		this.PrepareRequest();
+		using (var response = GetRequest(StringTable.a(55911), StringTable.a(55912) + ActiveSelection.Tag).GetResponse())
 		{
 			using (var stream = response.GetResponseStream())
 			{
@@ -33,7 +33,7 @@ public class TagRefresh : ArchiveWriter
 				new StreamReader(stream).ReadToEnd();
 			}
 		}
-		this.y(string.Format(StringTable.a(55837), ActiveSelection.atj));
+		this.SetStatusInfo(string.Format(StringTable.a(55837), ActiveSelection.Tag));
 		return true;
 	}
 }

@@ -156,7 +156,7 @@ public partial class WorkerPool
 				if (otherCode && task.Attempts + 1 == task.ErrorCode)
 				{
 					AppLogger.Instance.Warning(task.LogTag + StringTable.a(50811) + task.EndpointName + StringTable.a(50850) + task.Sequence);
-					task.aa(task.LogTag);
+					task.SetFailed(task.LogTag);
 				}
 				else
 				{
