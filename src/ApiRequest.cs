@@ -45,7 +45,36 @@ public abstract class ApiRequest
 
     public delegate void CompletedHandler(ApiRequest sender);
 
+    private static Int32 lastSequence;
+
+    /// <summary>
+    /// The number of retries ProcessTask allows after the first attempt.
+    /// </summary>
+    private const Int32 DefaultRetries = 5;
+
     protected abstract void AssignStatus();
+
+    /// <summary>
+    /// isCancelled set means the request needs credentials; local tasks clear it.
+    /// </summary>
+    protected ApiRequest(NameValue account)
+    {
+        ApiRequest.ConfigureServicePoints();
+        this.account = account;
+        this.m_statusLocker = new Object();
+        this.m_sequence = System.Threading.Interlocked.Increment(ref ApiRequest.lastSequence);
+        this.m_errorCode = ApiRequest.DefaultRetries;
+        this.isCancelled = true;
+    }
+
+    /// <summary>
+    /// Called after the checks at the top of Do and before the first request.
+    /// </summary>
+    protected void PrepareRequest()
+    {
+        this.State = OperationResult.Sending;
+        this.LogStatus();
+    }
 
     private static void ConfigureServicePoints()
     {

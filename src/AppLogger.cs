@@ -149,7 +149,7 @@ public sealed class AppLogger
 
 	private void WriteToFile()
 	{
-		if (!AppSettings.Instance.CheckCertificate.i)
+		if (!AppSettings.Instance.CheckCertificate.Value)
 		{
 			return;
 		}

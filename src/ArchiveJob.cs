@@ -36,25 +36,25 @@ public abstract class ArchiveJob : DownloadTaskBase
             }
             if (IsRunning)
             {
-                return string.Format(StringTable.a(43686), account.Value, Current.asl.d);
+                return string.Format(StringTable.a(43686), account.Value, Current.Record.Description);
             }
             if (IsCompleted && !IsFailed)
             {
-                return string.Format(StringTable.a(43594), account.Value, Current.asl.d);
+                return string.Format(StringTable.a(43594), account.Value, Current.Record.Description);
             }
             if (!IsCompleted && IsFailed)
             {
-                return string.Format(StringTable.a(43644), account.Value, Current.asl.d);
+                return string.Format(StringTable.a(43644), account.Value, Current.Record.Description);
             }
             if (IsCompleted && IsFailed)
             {
-                return string.Format(StringTable.a(43537), account.Value, Current.asl.d);
+                return string.Format(StringTable.a(43537), account.Value, Current.Record.Description);
             }
             if (IsCancelRequested)
             {
-                return string.Format(StringTable.a(43572), account.Value, Current.asl.d);
+                return string.Format(StringTable.a(43572), account.Value, Current.Record.Description);
             }
-            return string.Format(StringTable.a(43987), account.Value, Current.asl.d, ByteRangeText);
+            return string.Format(StringTable.a(43987), account.Value, Current.Record.Description, ByteRangeText);
         }
     }
 
@@ -70,7 +70,7 @@ public abstract class ArchiveJob : DownloadTaskBase
     {
         get
         {
-            return PathHelper.CombinePaths(TempFolder, StringTools.Hashing.ComputeHash(Current.aso) + StringTable.a(43977));
+            return PathHelper.CombinePaths(TempFolder, StringTools.Hashing.ComputeHash(Current.Title) + StringTable.a(43977));
         }
     }
 
@@ -79,11 +79,11 @@ public abstract class ArchiveJob : DownloadTaskBase
         get
         {
             // Inclusive end offset: start 100 with length 50 shows 100 to 149.
-            if (!this.current.s)
+            if (!this.current.HasRange)
             {
                 return string.Format(StringTable.a(43980), this.ElapsedTicks);
             }
-            return string.Format(StringTable.a(44026), this.current.q, this.current.q + this.current.r - 1L);
+            return string.Format(StringTable.a(44026), this.current.RangeStart, this.current.RangeStart + this.current.RangeLength - 1L);
         }
     }
 
@@ -96,11 +96,45 @@ public abstract class ArchiveJob : DownloadTaskBase
     protected ArchiveJob(NameValue item, ByteRange range) : base(item)
     {
         this.current = range;
-        BodyText = range.asl.h;
+        BodyText = range.Record.Key;
         // ElapsedTicks starts as the length the downloaded file is checked against.
-        this.ElapsedTicks = this.current.asp;
+        this.ElapsedTicks = this.current.ArchiveSize;
         AssignStatus();
         this.Archive = HandlerCache.GetOrCreate(item);
+    }
+
+    /// <summary>
+    /// Downloads the job's output into TmpFileName, sized to ElapsedTicks; a positive StartTicks
+    /// resumes from that offset.
+    /// </summary>
+    public override bool Do()
+    {
+        if (!base.Do())
+        {
+            return false;
+        }
+        if (this.isStopped)
+        {
+            return true;
+        }
+        PrepareRequest();
+        System.Net.HttpWebRequest httpRequest = GetRequest(StringTable.Get(43283), StringTable.Get(43287) + this.current.Id + StringTable.Get(43289));
+        // No timeout, so a large output is never cut off by the request timeout.
+        httpRequest.Timeout = -1;
+        if (this.StartTicks > 0)
+        {
+            SetRangeHeader(httpRequest, this.StartTicks);
+        }
+        PathHelper.EnsureDirectoryTree(TempFolder);
+        using (System.Net.WebResponse response = httpRequest.GetResponse())
+        using (Stream input = new ChunkedStream(response.GetResponseStream(), (long)ChunkSize))
+        using (FileStream output = PathHelper.OpenWriteStream(TmpFileName))
+        {
+            output.SetLength(this.ElapsedTicks);
+            output.Seek(this.StartTicks, SeekOrigin.Begin);
+            this.CopyStream(input, output, false);
+        }
+        return true;
     }
 
     protected static bool HasEnoughFreeSpace(string path, long space)
@@ -178,13 +212,13 @@ public abstract class ArchiveJob : DownloadTaskBase
     protected bool PrepareExtraction()
     {
         // With no target rule the default move is used.
-        if (this.current.asl.f == null)
+        if (this.current.Record.f == null)
         {
             return true;
         }
-        this.SkipTempCopy = this.current.asl.f.IsAbsolute;
-        this.UseAltTarget = this.current.asl.f.IsSliding;
-        this.TargetPath = this.current.asl.f.Key;
+        this.SkipTempCopy = this.current.Record.f.Recursive;
+        this.UseAltTarget = this.current.Record.f.Flatten;
+        this.TargetPath = this.current.Record.f.Comment;
         if (!this.UseAltTarget)
         {
             return true;
@@ -193,13 +227,13 @@ public abstract class ArchiveJob : DownloadTaskBase
         CompressionLevel level;
         // Both bool outputs land in one discarded local and the level is ignored; only LastMessage
         // is kept.
-        RuleStore.FindMatch(account, this.current.asl.d, out flag, out flag, out level, out this.Archive.LastMessage);
+        RuleStore.FindMatch(account, this.current.Record.Description, out flag, out flag, out level, out this.Archive.LastMessage);
         if (this.ResolveEntry())
         {
             return true;
         }
         LogTag = StringTable.a(54719);
-        LogTag = StringTable.a(54696);
+        this.EndpointName = StringTable.a(54696);
         return false;
     }
 
@@ -220,7 +254,7 @@ public abstract class ArchiveJob : DownloadTaskBase
                 this.ResolvedPath = this.Archive.LastMessage;
                 return true;
             }
-            if (!this.Archive.InvokeBefore(this.current.asl.d, ref this.entryDecision, ref this.ResolvedPath))
+            if (!this.Archive.InvokeBefore(this.current.Record.Description, ref this.entryDecision, ref this.ResolvedPath))
             {
                 return false;
             }
@@ -271,7 +305,7 @@ public abstract class ArchiveJob : DownloadTaskBase
             bool rename;
             // Every read that gets rename back gives BodyText a new id, so each read can change
             // the target.
-            if (!this.Archive.ShouldFileBeProcessed(Current.aso, BodyText, out rename))
+            if (!this.Archive.ShouldFileBeProcessed(Current.Title, BodyText, out rename))
             {
                 return false;
             }
@@ -281,6 +315,43 @@ public abstract class ArchiveJob : DownloadTaskBase
             }
             return true;
         }
+    }
+
+    /// <summary>
+    /// Unpacks the one entry of a downloaded file that was compressed or encrypted into to, with
+    /// ResolvedPath as the secret when it was encrypted, and checks the result against the
+    /// checksum and length of the original file.
+    /// </summary>
+    protected bool g(string from, string to)
+    {
+        using (FileStream input = PathHelper.OpenReadStream(from))
+        using (ZipFile zip = ZipFile.Read(input))
+        {
+            zip.ExtractProgress += this.OnExtractProgress;
+            ZipEntry entry = zip[0];
+            this.ElapsedTicks = entry.UncompressedSize;
+            this.ResetProgress();
+            this.ProgressTimer.Enabled = true;
+            using (FileStream output = PathHelper.OpenWriteStream(to))
+            {
+                // The target is opened without truncation, so a longer file it replaces is cut.
+                output.SetLength(0L);
+                if (this.UseAltTarget)
+                {
+                    entry.ExtractWithPassword(output, this.ResolvedPath);
+                }
+                else
+                {
+                    entry.Extract(output);
+                }
+            }
+            this.ProgressTimer.Enabled = false;
+        }
+        if (this.isStopped)
+        {
+            return true;
+        }
+        return this.VerifyEntryChecksum(this.TargetPath, to, this.current.Record.f.Length);
     }
 
     private void OnExtractProgress(object sender, ExtractProgressEventArgs e)

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using Ionic.Zip;
 using Ionic.Zlib;
 
@@ -131,6 +132,81 @@ public abstract class ArchiveWriter : ArchiveOperation
         }
 	}
 
+	/// <summary>
+	/// Zips the file into the data folder with the level and secret the upload rules give for this
+	/// archive's remote path, and returns the zip's path. Recursive and Flatten record whether it
+	/// was compressed and encrypted.
+	/// </summary>
+	protected string CompressFile(string sourceFile)
+	{
+		bool useCompression;
+		bool useSecret;
+		RuleStore.FindMatch(this.account, this.transport.Source, out useCompression, out useSecret, out this.compressionLevel, out this.extraSetting);
+		this.Recursive = useCompression;
+		this.Flatten = useSecret;
+		string targetFile = GetTempPath(sourceFile);
+		lock (zipLock)
+		{
+			using (ZipFile zip = new ZipFile())
+			{
+				zip.CompressionLevel = this.compressionLevel;
+				// Set before the entry is added, so the entry is encrypted.
+				if (useSecret)
+				{
+					zip.Encryption = EncryptionAlgorithm.WinZipAes256;
+					zip.Password = this.extraSetting;
+				}
+				zip.SaveProgress += this.saveProgress;
+				SaveSingleEntryZip(zip, sourceFile, targetFile);
+			}
+		}
+		return targetFile;
+	}
+
+	/// <summary>
+	/// Returns the tree hash of length bytes from offset and sets their SHA-256 as the payload
+	/// hash; the stream is left at offset.
+	/// </summary>
+	protected string HashRange(FileStream input, long offset, long length)
+	{
+		input.Seek(offset, SeekOrigin.Begin);
+		string treeHash = HexEncoder.ToHexString(this.ComputeLockedChunkHash(input, length));
+		input.Seek(offset, SeekOrigin.Begin);
+		// An empty body keeps the default payload hash, the hash of no bytes.
+		this.Signature = length > 0 ? HexEncoder.ToHexString(this.ComputeFileHashWithAlgorithm(input, length)) : null;
+		input.Seek(offset, SeekOrigin.Begin);
+		return treeHash;
+	}
+
+	/// <summary>
+	/// Sends length bytes of the stream from its position as the body of one request, with the
+	/// hashes the service checks, and returns the reply.
+	/// </summary>
+	protected WebResponse SendBody(string method, string path, Stream input, long length, string treeHash)
+	{
+		this.SetHeader("x-amz-sha256-tree-hash", treeHash);
+		this.SetHeader("x-amz-content-sha256", this.Signature);
+		this.ElapsedTicks = length;
+		HttpWebRequest request = this.GetRequest(method, path);
+		request.ContentLength = length;
+		using (Stream output = request.GetRequestStream())
+		{
+			this.CopyStream(new ChunkedStream(input, (long)this.ChunkSize), output, true);
+		}
+		return request.GetResponse();
+	}
+
+	/// <summary>
+	/// The new archive becomes Context, the entry added to the cached listing.
+	/// </summary>
+	protected void StoreArchive(string archiveId, long size, string treeHash)
+	{
+		this.Session.Title = archiveId;
+		this.Session.Duration = size;
+		this.Session.Artist = treeHash;
+		this.Session.AddedOn = DateTime.Now;
+	}
+
 	public void ApplySettings()
 	{
 		try
@@ -187,9 +263,10 @@ public abstract class ArchiveWriter : ArchiveOperation
 
 	public override void Finally()
 	{
-		// The archive is handed on only after success. It is registered as a temp file only when
-		// the worker pool accepts the job; base.Finally always runs.
-		if (this.State == OperationResult.Success)
+		// The replaced archive is deleted only once this writer stored the new one (a compression
+		// or a part that did not complete the upload has none). It is registered as a temp file
+		// only when the worker pool accepts the job; base.Finally always runs.
+		if (this.State == OperationResult.Success && !string.IsNullOrEmpty(this.Session.Title))
 		{
 			if (!string.IsNullOrEmpty(this.ArchiveFileName))
 			{

@@ -5,8 +5,9 @@ public static class CipherDispatcher
 {
     public static string Encrypt(string toEncrypt, string key, int _version)
     {
+        // Version 1 has no cipher of its own in this source; it is read and written as the DES one.
         if (1 == _version)
-            return Cipher.Encrypt(toEncrypt, key);
+            return DesCipher.Encrypt(toEncrypt, key);
 
         if (2 == _version)
             return RijndaelCipher.Encrypt(toEncrypt, key);
@@ -19,7 +20,7 @@ public static class CipherDispatcher
         try
         {
             if (1 == _version)
-                return Cipher.Decrypt(toDecrypt, key);
+                return DesCipher.Decrypt(toDecrypt, key);
 
             if (2 == _version)
                 return RijndaelCipher.Decrypt(toDecrypt, key);

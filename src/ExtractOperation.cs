@@ -30,38 +30,44 @@ public class ExtractOperation : ArchiveJob
         {
             return true;
         }
-        this.SetStatusInfo(string.Format(StringTable.a(54811), account.Value, this.current.asl.d));
+        this.SetStatusInfo(string.Format(StringTable.a(54811), account.Value, this.current.Record.Description));
         if (!this.IsFileValid(this.current.m, TmpFileName, this.ElapsedTicks))
         {
             // Progress is reset so a retry starts from zero.
             this.StartTicks = 0L;
-            this.SetStatusWarning(string.Format(StringTable.a(55248), account.Value, this.current.asl.d));
+            this.SetStatusWarning(string.Format(StringTable.a(55248), account.Value, this.current.Record.Description));
             return false;
         }
-        this.SetStatusInfo(string.Format(StringTable.a(55289), account.Value, this.current.asl.d));
+        this.SetStatusInfo(string.Format(StringTable.a(55289), account.Value, this.current.Record.Description));
         if (!NeedsExtraction)
         {
             this.SetStatusInfo(string.Concat(StringTable.a(54909), BodyText, StringTable.a(54887)));
             return true;
         }
-        // These targets go through g, and the modified time is not set on this path.
+        // These targets go through g; the leftover temp file is queued in Finally.
         if (this.SkipTempCopy || this.UseAltTarget)
         {
-            return this.g(TmpFileName, BodyText);
+            if (!this.g(TmpFileName, BodyText))
+            {
+                return false;
+            }
         }
-        PathHelper.MoveFile(TmpFileName, BodyText);
+        else
+        {
+            PathHelper.MoveFile(TmpFileName, BodyText);
+        }
         try
         {
             // MinValue means no known time; a time the file system rejects is only logged and the
             // job still succeeds.
-            if (Current.asl.i > DateTime.MinValue)
+            if (Current.Record.i > DateTime.MinValue)
             {
-                PathHelper.SetLastWriteTime(BodyText, Current.asl.i);
+                PathHelper.SetLastWriteTime(BodyText, Current.Record.i);
             }
         }
         catch (ArgumentOutOfRangeException ex)
         {
-            AppLogger.Instance.Warning(string.Concat(StringTable.a(55175), Current.asl.i.ToString(), StringTable.a(55125), ex.Message));
+            AppLogger.Instance.Warning(string.Concat(StringTable.a(55175), Current.Record.i.ToString(), StringTable.a(55125), ex.Message));
         }
         return true;
     }

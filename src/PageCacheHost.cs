@@ -328,8 +328,9 @@ public class PageCacheHost
         CompressTask task = new CompressTask(account, metadata, title, localPath);
         task.Credentials = credentials;
         task.ErrorInfo = slot;
-        // The compression task never decrements the counter. The one count taken in LoadResource
-        // is consumed by the upload or the parts queued from OnCompressed.
+        // The compression task does not decrement the counter itself. The one count taken in
+        // LoadResource is consumed by the upload or the parts queued from OnCompressed, or by
+        // OnCompressed when the compression failed.
         task.Completed += OnCompressed;
 
         if (enqueue)
@@ -350,9 +351,13 @@ public class PageCacheHost
     private static void OnCompressed(ApiRequest request)
     {
         CompressTask task = request as CompressTask;
-        // Only a Pending result goes on. Any other state stops here and queues nothing.
+        // Only a Pending result goes on. Any other state queues nothing and ends the file's count
+        // as a finished transfer would.
         if (request.State != OperationResult.Pending)
+        {
+            OnFetchFailed(request);
             return;
+        }
 
         // BodyText is used as the path of the compressed output.
         long size = PathHelper.GetFileLength(request.BodyText);

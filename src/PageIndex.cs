@@ -197,7 +197,7 @@ public class PageIndex : ArchiveFileFilter
 
     public string ReadRange(ByteRange range)
     {
-        return GetPagePath(range.q, range.r);
+        return GetPagePath(range.RangeStart, range.RangeLength);
     }
 
     public string ReadPage(PageRange page)
@@ -244,7 +244,7 @@ public class PageIndex : ArchiveFileFilter
 
     public bool ContainsEntry(PatchOperation entry)
     {
-        return ContainsRange(((DownloadTaskBase)entry).Current.q, ((DownloadTaskBase)entry).Current.r);
+        return ContainsRange(((DownloadTaskBase)entry).Current.RangeStart, ((DownloadTaskBase)entry).Current.RangeLength);
     }
 
     public bool ContainsRange(long _start, long _count)
@@ -255,7 +255,7 @@ public class PageIndex : ArchiveFileFilter
 
     public bool IsLoaded(PatchOperation entry)
     {
-        PageRange page = FindPage(((DownloadTaskBase)entry).Current.q, ((DownloadTaskBase)entry).Current.r);
+        PageRange page = FindPage(((DownloadTaskBase)entry).Current.RangeStart, ((DownloadTaskBase)entry).Current.RangeLength);
 
         if (page == null)
         {
@@ -284,7 +284,7 @@ public class PageIndex : ArchiveFileFilter
         {
             // The page gets its start and size from the entry's Current range. Entries whose range
             // is already present are dropped by the check above.
-            pages.Add(new PageRange(((DownloadTaskBase)entry).Current.q, ((DownloadTaskBase)entry).Current.r));
+            pages.Add(new PageRange(((DownloadTaskBase)entry).Current.RangeStart, ((DownloadTaskBase)entry).Current.RangeLength));
             entries.Add(entry);
         }
 

@@ -13,8 +13,8 @@ public class PatchOperation : ArchiveJob
         : base(item, range)
     {
         // Each piece is checked against its range length, not the whole file.
-        this.ElapsedTicks = range.r;
-        this.Patcher = PageIndexRegistry.Open(TempFolder, range.aso, range.asp);
+        this.ElapsedTicks = range.RangeLength;
+        this.Patcher = PageIndexRegistry.Open(TempFolder, range.Title, range.ArchiveSize);
         AssignStatus();
     }
 
@@ -36,7 +36,7 @@ public class PatchOperation : ArchiveJob
             return true;
         }
         this.Patcher.AddEntry(this);
-        this.ElapsedTicks = Current.r;
+        this.ElapsedTicks = Current.RangeLength;
         if (!this.PrepareExtraction())
         {
             return false;
@@ -53,23 +53,23 @@ public class PatchOperation : ArchiveJob
         {
             return true;
         }
-        this.SetStatusInfo(string.Format(StringTable.a(55153), ByteRangeText, account.Value, this.current.asl.d));
+        this.SetStatusInfo(string.Format(StringTable.a(55153), ByteRangeText, account.Value, this.current.Record.Description));
         if (!this.IsFileValid(this.current.m, TmpFileName, this.ElapsedTicks))
         {
             this.StartTicks = 0L;
-            this.SetStatusWarning(string.Format(StringTable.a(55052), ByteRangeText, account.Value, this.current.asl.d));
+            this.SetStatusWarning(string.Format(StringTable.a(55052), ByteRangeText, account.Value, this.current.Record.Description));
             return false;
         }
-        this.SetStatusInfo(string.Format(StringTable.a(53441), ByteRangeText, account.Value, this.current.asl.d));
+        this.SetStatusInfo(string.Format(StringTable.a(53441), ByteRangeText, account.Value, this.current.Record.Description));
         // A piece is only marked loaded after it passes its own check.
-        this.Patcher.MarkPageLoaded(Current.q, Current.r);
+        this.Patcher.MarkPageLoaded(Current.RangeStart, Current.RangeLength);
         if (!this.Patcher.IsComplete)
         {
             // Other pieces are still missing; this job is done.
             return true;
         }
-        this.SetStatusInfo(string.Format(StringTable.a(53403), account.Value, this.current.asl.d));
-        Status = string.Format(StringTable.a(53410), account.Value, this.current.asl.d);
+        this.SetStatusInfo(string.Format(StringTable.a(53403), account.Value, this.current.Record.Description));
+        Status = string.Format(StringTable.a(53410), account.Value, this.current.Record.Description);
         // Progress now runs over the whole file length.
         this.ElapsedTicks = this.Patcher.ExpectedLength;
         this.ResetProgress();
@@ -77,7 +77,7 @@ public class PatchOperation : ArchiveJob
         using (FileStream output = PathHelper.OpenWriteStream(base.TmpFileName))
         {
             // Presizing to the full length lets every page be written at its own offset.
-            output.SetLength(Current.asp);
+            output.SetLength(Current.ArchiveSize);
             foreach (PageIndex.PageRange page in this.Patcher.Pages)
             {
                 output.Seek(page.Start, SeekOrigin.Begin);
@@ -105,19 +105,19 @@ public class PatchOperation : ArchiveJob
         {
             return true;
         }
-        this.SetStatusInfo(string.Format(StringTable.a(53334), account.Value, this.current.asl.d));
-        Status = string.Format(StringTable.a(53357), account.Value, this.current.asl.d);
-        if (!this.IsFileValid(this.current.asq, base.TmpFileName, this.current.asp))
+        this.SetStatusInfo(string.Format(StringTable.a(53334), account.Value, this.current.Record.Description));
+        Status = string.Format(StringTable.a(53357), account.Value, this.current.Record.Description);
+        if (!this.IsFileValid(this.current.asq, base.TmpFileName, this.current.ArchiveSize))
         {
             this.StartTicks = 0L;
-            this.SetStatusWarning(string.Format(StringTable.a(53297), account.Value, this.current.asl.d));
+            this.SetStatusWarning(string.Format(StringTable.a(53297), account.Value, this.current.Record.Description));
             return false;
         }
-        this.SetStatusInfo(string.Format(StringTable.a(53722), account.Value, this.current.asl.d));
+        this.SetStatusInfo(string.Format(StringTable.a(53722), account.Value, this.current.Record.Description));
         // Pieces and the registry entry are only dropped after the whole file passes, so a failed
         // check keeps them.
         this.Patcher.Clear();
-        PageIndexRegistry.Remove(this.current.asl.h);
+        PageIndexRegistry.Remove(this.current.Title);
         if (!NeedsExtraction)
         {
             this.SetStatusInfo(string.Concat(StringTable.a(55131), BodyText, StringTable.a(55133)));
@@ -139,14 +139,14 @@ public class PatchOperation : ArchiveJob
         }
         try
         {
-            if (Current.asl.i > DateTime.MinValue)
+            if (Current.Record.i > DateTime.MinValue)
             {
-                PathHelper.SetLastWriteTime(BodyText, Current.asl.i);
+                PathHelper.SetLastWriteTime(BodyText, Current.Record.i);
             }
         }
         catch (ArgumentOutOfRangeException ex)
         {
-            AppLogger.Instance.Warning(string.Concat(StringTable.a(53728), Current.asl.i.ToString(), StringTable.a(53690), ex.Message));
+            AppLogger.Instance.Warning(string.Concat(StringTable.a(53728), Current.Record.i.ToString(), StringTable.a(53690), ex.Message));
         }
         return true;
     }

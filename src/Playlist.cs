@@ -121,15 +121,15 @@ public class Playlist
                         continue;
                     }
                     string text = (string)jsonTextReader.Value;
-                    if (!(text != ("nextPageToken")))
+                    if (!(text != ("VaultARN")))
                     {
                         // Advances from the property name to its value token.
                         jsonTextReader.Read();
                         playlist.Title = (string)jsonTextReader.Value;
                     }
-                    else if (text != "lastSync")
+                    else if (text != "InventoryDate")
                     {
-                        if (text == "entries")
+                        if (text == "ArchiveList")
                         {
                             // Once set, this stays set; later property names are ignored and only
                             // object starts are handled.
@@ -191,15 +191,15 @@ public class Playlist
         Stream stream = File.Open(tempFile, FileMode.Create, FileAccess.Write, FileShare.Read);
         try
         {
-            // {0} is "version", {1} Title, {3} "lastSync", {2} the formatted CreatedOn, {4}
-            // "entries"; note {3} comes before {2}.
-            string value = string.Format("{{{0}:{1},{3}:{2},{4}:[", new object[]
+            // {0} is "VaultARN", {1} Title, {3} "InventoryDate", {2} the formatted CreatedOn, {4}
+            // "ArchiveList"; note {3} comes before {2}.
+            string value = string.Format("{{\"{0}\":\"{1}\",\"{3}\":\"{2}\",\"{4}\":[", new object[]
 			{
-				"version",
+				"VaultARN",
 				this.Title,
 				TimeOffsetHelper.FormatUtcLong(this.CreatedOn),
-				"lastSync",
-				"entries"
+				"InventoryDate",
+				"ArchiveList"
 			});
             // ASCIIEncoding writes any non-ASCII character as '?'.
             stream.Write(this.m_Encoding.GetBytes(value), 0, this.m_Encoding.GetByteCount(value));
@@ -215,16 +215,17 @@ public class Playlist
                     Track track = m_cache[i];
                     string text = string.Concat(new string[]
 					{
-						"{",
+						"{\"ArchiveId\":\"",
 						track.Title,
-						":",
-						track.Metadata.Serialize(),
-						":",
-						string.Format("{0},", track.AddedOn),
-						string.Format("{0},", track.Duration),
+						"\",\"ArchiveDescription\":",
+						JsonConvert.ToString(track.Metadata.Serialize()),
+						",\"CreationDate\":",
+						string.Format("\"{0}\",", track.AddedOn),
+						string.Format("\"Size\":{0},\"", track.Duration),
 						StringTable.a(46981),
+						"\":\"",
 						track.Artist,
-						"}",
+						"\"}",
 						(i + 1 < m_cache.Count) ? ",\r\n" : "\r\n"
 					});
                     stream.Write(this.m_Encoding.GetBytes(text), 0, this.m_Encoding.GetByteCount(text));

@@ -306,7 +306,8 @@ public static class ProfileManager
 		{
 			if (profiles == null)
 			{
-				profiles = new List<CloudAccount>();
+				// The saved profiles are loaded first, or the save below would drop them.
+				profiles = new List<CloudAccount>(LoadProfiles());
 			}
 			profiles.Add(y);
 		}

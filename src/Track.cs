@@ -92,13 +92,13 @@ public class Track
                 continue;
             }
             string text = (string)reader.Value;
-            if (!(text != ("entryName")))
+            if (!(text != ("ArchiveId")))
             {
                 // Moves from the property name to its value.
                 reader.Read();
                 track.Title = (string)reader.Value;
             }
-            else if (!(text != ("entryDate")))
+            else if (!(text != ("CreationDate")))
             {
                 try
                 {
@@ -119,7 +119,7 @@ public class Track
                     AppLogger.Instance.Warning(string.Format("Error parsing iso8601 date: {0}: {1}", reader.Value, ex.ToString()));
                 }
             }
-            else if (!(text != ("entrySize")))
+            else if (!(text != ("Size")))
             {
                 reader.Read();
                 // Size may arrive as an integer token or a string. A non-numeric string throws
@@ -133,12 +133,12 @@ public class Track
                     track.Duration = long.Parse((string)reader.Value);
                 }
             }
-            else if (!(text != ("entryHash")))
+            else if (!(text != ("SHA256TreeHash")) || text == StringTable.a(46981))
             {
                 reader.Read();
                 track.Artist = ((string)reader.Value);
             }
-            else if (!(text != ("entryMeta")))
+            else if (!(text != ("ArchiveDescription")))
             {
                 reader.Read();
                 string metadata = (string)reader.Value;

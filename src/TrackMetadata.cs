@@ -34,6 +34,18 @@ public class TrackMetadata
     }
 
     /// <summary>
+    /// The part of Source after its last separator: remote names use '/', a plain path another
+    /// client wrote may use '\'.
+    /// </summary>
+    public string FileName
+    {
+        get
+        {
+            return this.Source.Substring(this.Source.LastIndexOfAny(new char[] { '/', '\\' }) + 1);
+        }
+    }
+
+    /// <summary>
     /// Source is Base64 of its UTF-8 bytes, so any characters survive the surrounding text. The
     /// options part is added only when HasExpiry is true.
     /// </summary>

@@ -76,7 +76,7 @@ public class TreeBuildTask : ErrorReportingBase
                     return;
                 }
 
-                Status = StringTable.Get(42441) + track.Metadata.Path;
+                Status = StringTable.Get(42441) + track.Metadata.Source;
 
                 // Notifies the sink at most about every 500 ms rather than once per item.
                 // StartedAt doubles as the time of the last notification.
@@ -90,7 +90,7 @@ public class TreeBuildTask : ErrorReportingBase
                     StartedAt = DateTime.Now;
                 }
 
-                string name = track.Metadata.Path;
+                string name = track.Metadata.Source;
                 if (!string.IsNullOrEmpty(prefix))
                 {
                     if (!name.StartsWith(prefix))
@@ -130,10 +130,10 @@ public class TreeBuildTask : ErrorReportingBase
                 TreeNode file = new TreeNode(name) { Title = track.Title, Timestamp = track.Metadata.Modified };
                 // Items without remote data use Duration and Artist as size and location, and are
                 // marked for TreeHash checks.
-                if (track.Metadata.Remote.IsAvailable)
+                if (track.Metadata.Options.HasExpiry)
                 {
-                    file.OwnSize = track.Metadata.Remote.Size;
-                    file.Location = track.Metadata.Remote.Checksum;
+                    file.OwnSize = track.Metadata.Options.Length;
+                    file.Location = track.Metadata.Options.Comment;
                     file.Payload = ContentMode.FileHash;
                 }
                 else
@@ -147,7 +147,7 @@ public class TreeBuildTask : ErrorReportingBase
             }
             catch (Exception ex)
             {
-                ReportError(ex, track.Metadata.Path);
+                ReportError(ex, track.Metadata.Source);
             }
         }
     }

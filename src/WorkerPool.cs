@@ -99,7 +99,7 @@ public partial class WorkerPool
 			{
 				// Pauses only before retries, never before the first attempt; the setting is in
 				// seconds.
-				Thread.Sleep(AppSettings.Instance.Level.g * 1000);
+				Thread.Sleep(AppSettings.Instance.Level.Value * 1000);
 			}
 			try
 			{
@@ -193,9 +193,9 @@ public partial class WorkerPool
 			}
 			result = true;
 		}
-		// Only a task still marked Receiving gets its final state here; one already marked
-		// Finished keeps it.
-		if (OperationResult.Receiving == task.State)
+		// Only a task still in progress (Starting, Sending or Receiving) gets its final state here;
+		// one already marked Finished, Failed or Cancelled keeps it.
+		if (OperationResult.Receiving == task.State || OperationResult.Sending == task.State || OperationResult.Starting == task.State)
 		{
 			task.State = ((!result) ? OperationResult.Cancelled : OperationResult.Succeeded);
 		}

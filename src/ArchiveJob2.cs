@@ -1,0 +1,46 @@
+using System.Net;
+
+/// <summary>
+/// Deletes one archive; the track's Title is the archive id.
+/// </summary>
+public class ArchiveJob2 : ApiRequest
+{
+    private Track track;
+
+    /// <summary>
+    /// The archive id, as Playlist.RemoveTrack takes it.
+    /// </summary>
+    public string TrackKey
+    {
+        get { return this.track.Title; }
+    }
+
+    protected override void AssignStatus()
+    {
+        Status = string.Format("Delete archive {0} from {1} ({2})", this.TrackKey, account.Value, ProfileManager.Current.GetRegionName(account.Name));
+    }
+
+    public ArchiveJob2(NameValue account, Track track) : base(account)
+    {
+        this.track = track;
+        this.ElapsedTicks = track.Duration;
+        AssignStatus();
+    }
+
+    public override bool Do()
+    {
+        if (!base.Do())
+            return false;
+
+        if (this.isStopped)
+            return true;
+
+        PrepareRequest();
+        using (WebResponse response = GetRequest("DELETE", "archives/" + this.TrackKey).GetResponse())
+        {
+        }
+
+        this.SetStatusInfo(string.Format("Deleted archive {0} from {1}", this.TrackKey, account.Value));
+        return true;
+    }
+}
