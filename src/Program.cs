@@ -1,1 +1,385 @@
-public static class Program { public static int Main(string[] args) { return 0; } }
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using glacier_ui;
+
+/// <summary>
+/// The start: opens the program as its window would (settings, log, saved adapter addresses,
+/// profiles, the worker pools and the listeners its events need, which answer from the settings
+/// and rules or decline, never prompt), then runs typed commands: the arguments as one command,
+/// or with no arguments one command a line from standard input.
+/// </summary>
+public static class Program
+{
+    public static int Main(string[] args)
+    {
+        Open();
+        if (args.Length > 0)
+            Run(args);
+        else
+            for (string line; (line = Console.ReadLine()) != null;)
+                Run(line.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries));
+        AppLogger.Instance.Flush();
+        return 0;
+    }
+
+    private static void Open()
+    {
+        AppSettings settings = AppSettings.Instance;
+        AppLogger.Instance.Info("Program started");
+        MacAddressFilter.RefreshSavedAddresses();
+        // No profile is made up when none exists, and keys are decrypted under the region name
+        // they were stored under (an account added here has none); a wrong one ends the attempt.
+        ProfileManager.ProfileSwitching += (sender, e) => e.Flag = true;
+        ProfileManager.ErrorRaised += (sender, e) => Console.WriteLine("profile error: " + e.Message);
+        CloudAccount.DecryptRequested += (sender, e) => e.RegionName = ((CloudAccount)sender).RegionName;
+        CloudAccount.KeysDecrypted += (sender, e) => e.Flag = true;
+        // A download target that exists is handled as the LogTarget setting says; where it says to
+        // ask, the file is skipped. An archive secret comes from the rules or the job is cancelled.
+        ArchiveFileFilter.RuleResolver += (string file, out bool justThisOne) => { justThisOne = true; return FileDecision.Skip; };
+        ArchiveEventSource.RuleResolver += (string file, ref ArchiveEntry entry, ref bool handled, ref string message) => { entry = ArchiveEntry.d; handled = true; };
+        NotifyHub.Instance.Notified += pool => { pool.TaskCompleted += Print; pool.TaskFailed += Print; };
+        foreach (WorkerPool pool in Pools()) { }
+    }
+
+    private static WorkerPool[] Pools()
+    {
+        NotifyHub hub = NotifyHub.Instance;
+        return new WorkerPool[] { hub.FirstNotice, hub.SecondNotice, hub.ThirdNotice, hub.FourthNotice, hub.FifthNotice, hub.LazyNotice };
+    }
+
+    /// <summary>
+    /// A pool is done when its queue is empty and no task runs; a task may queue more work in
+    /// another pool before it ends, so all of them are checked together.
+    /// </summary>
+    private static void WaitForPools()
+    {
+        Thread.Sleep(100);
+        while (Array.Exists(Pools(), pool => pool.QueuedCount > 0 || !pool.IsAccepting))
+            Thread.Sleep(100);
+    }
+
+    private static void Print(ApiRequest task)
+    {
+        Console.WriteLine("{0} {1}: {2} [{3}] {4}", task.GetType().Name, task.State, task.Status, task.LogTag, task.EndpointName);
+    }
+
+    private static bool RunTask(ApiRequest task)
+    {
+        bool result = WorkerPool.ProcessTask(task);
+        Print(task);
+        return result;
+    }
+
+    private static Playlist Listing(NameValue vault)
+    {
+        return DataCache.Load(ProfileManager.Current.DisplayName, vault);
+    }
+
+    private static Track FindTrack(NameValue vault, string archiveId)
+    {
+        Track track = Array.Find(Listing(vault).Tracks, t => t.Title == archiveId);
+        if (track == null)
+            throw new ArgumentException("archive " + archiveId + " is not in the cached listing of " + vault.Value);
+        return track;
+    }
+
+    private static Header[] ParseTags(string[] a, int start)
+    {
+        List<Header> headers = new List<Header>();
+        for (int i = start; i < a.Length; i++)
+        {
+            int equals = a[i].IndexOf('=');
+            headers.Add(equals < 0 ? new Header(a[i], null) : new Header(a[i].Substring(0, equals), a[i].Substring(equals + 1)));
+        }
+        return headers.ToArray();
+    }
+
+    private static void Need(string[] a, int count, string usage)
+    {
+        if (a.Length < count)
+            throw new ArgumentException("usage: " + usage);
+    }
+
+    public static void Run(string[] a)
+    {
+        if (a.Length == 0)
+            return;
+        try
+        {
+            Execute(a);
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine("error: " + ex.Message);
+        }
+    }
+
+    private static readonly string[] LocalCommands = { "account", "accounts", "settings", "filter", "filters", "rule", "rules", "report", "send-report", "log" };
+
+    private static void Execute(string[] a)
+    {
+        if (Array.IndexOf(LocalCommands, a[0]) < 0 && ProfileManager.Current == null)
+            throw new InvalidOperationException("no current profile; add one with: account TYPE NAME ACCESSKEY SECRETKEY");
+        NameValue vault = a.Length > 2 ? new NameValue(a[1], a[2]) : null;
+        switch (a[0])
+        {
+        case "account":
+            Need(a, 3, "account TYPE NAME [ACCESSKEY SECRETKEY]");
+            CloudAccount added = CloudAccount.Create((AccountType)Enum.Parse(typeof(AccountType), a[1], true));
+            added.DisplayName = a[2];
+            if (a.Length > 4)
+            {
+                added.AccessKey = a[3];
+                added.SecretKey = a[4];
+            }
+            ProfileManager.AddProfile(added);
+            ProfileManager.Current = added;
+            goto case "accounts";
+        case "accounts":
+            foreach (CloudAccount profile in ProfileManager.Profiles)
+                Console.WriteLine("{0} {1} {2} keys:{3}", profile == ProfileManager.Current ? "*" : " ", profile.DisplayName, profile.Type, profile.AreKeysMissing ? "missing" : "set");
+            break;
+        case "settings":
+            foreach (FieldInfo field in typeof(AppSettings).GetFields(BindingFlags.Public | BindingFlags.Instance))
+            {
+                SettingNode node = field.GetValue(AppSettings.Instance) as SettingNode;
+                if (node == null)
+                    continue;
+                if (a.Length > 2 && node.Name == a[1])
+                {
+                    node.StringValue = a[2];
+                    AppSettings.Instance.WriteToDisk();
+                }
+                Console.WriteLine("{0} = {1}", node.Name, node.StringValue);
+            }
+            Console.WriteLine("pools: {0}", string.Join(" ", Array.ConvertAll(Pools(), pool => pool.MaxThreads.ToString())));
+            break;
+        case "vaults":
+            Need(a, 2, "vaults REGION");
+            PagedListLoader list = new PagedListLoader(a[1]);
+            if (RunTask(list))
+                ProfileManager.Current.RecordUsage(a[1], list.Completed);
+            foreach (StoredItem item in list.Completed)
+                Console.WriteLine("{0} archives:{1} bytes:{2} created:{3}", item.VaultName, item.NumberOfArchives, item.Offset, item.CreationDate);
+            Console.WriteLine("total usage: {0}", ByteFormatter.FormatSize(ProfileManager.Current.TotalUsage, true));
+            break;
+        case "vault":
+            Need(a, 3, "vault REGION VAULT");
+            JsonInfoLoader info = new JsonInfoLoader(vault);
+            RunTask(info);
+            Console.WriteLine("{0} archives:{1} bytes:{2} created:{3} inventory:{4}", info.Detail.VaultName, info.Detail.NumberOfArchives, info.Detail.Offset, info.Detail.CreationDate, info.Detail.LastInventoryDate);
+            break;
+        case "probe":
+            Need(a, 3, "probe REGION VAULT");
+            RunTask(new ConfigProbe(vault));
+            break;
+        case "ping":
+            Need(a, 3, "ping REGION VAULT");
+            RunTask(new EndpointPinger(vault));
+            break;
+        case "retry-ping":
+            Need(a, 3, "retry-ping REGION VAULT");
+            RunTask(new RetryingPinger(vault));
+            break;
+        case "import":
+            Need(a, 4, "import REGION VAULT ACCOUNTID");
+            RunTask(new RetryingPinger(new XmlItem(a[1], a[2], a[3])));
+            break;
+        case "notifications":
+            Need(a, 3, "notifications REGION VAULT [VALUE]");
+            if (a.Length > 3)
+            {
+                RunTask(new PostFetcher(vault, a[3]));
+                break;
+            }
+            JsonValueFetcher notifications = new JsonValueFetcher(vault);
+            RunTask(notifications);
+            Console.WriteLine(notifications.Value);
+            break;
+        case "tags":
+            Need(a, 3, "tags REGION VAULT");
+            ArchiveDownloader tags = new ArchiveDownloader(vault);
+            RunTask(tags);
+            foreach (Header tag in tags.chunks)
+                Console.WriteLine("{0}={1}", tag.Key, tag.Value);
+            break;
+        case "tag-add":
+            Need(a, 4, "tag-add REGION VAULT KEY=VALUE...");
+            RunTask(new ChunkUploader(vault, ParseTags(a, 3)));
+            break;
+        case "tag-remove":
+            Need(a, 4, "tag-remove REGION VAULT KEY...");
+            RunTask(new PostItemsTask(vault, ParseTags(a, 3)));
+            break;
+        case "jobs":
+            Need(a, 3, "jobs REGION VAULT");
+            PageListTask jobs = new PageListTask(vault);
+            RunTask(jobs);
+            foreach (ByteRange job in jobs.Completed)
+                PrintJob(job);
+            break;
+        case "job":
+            Need(a, 4, "job REGION VAULT JOBID");
+            ResourceFetchTask described = new ResourceFetchTask(vault, a[3]);
+            if (RunTask(described))
+                PrintJob(described.Info);
+            break;
+        case "inventory":
+            Need(a, 3, "inventory REGION VAULT");
+            ListingRequestTask request = new ListingRequestTask(vault);
+            if (!RunTask(request))
+                break;
+            CooldownTask inventoryWait = new CooldownTask(vault, request.Info);
+            if (!RunTask(inventoryWait))
+                break;
+            FileDownloadTask inventory = new FileDownloadTask(vault, inventoryWait.Target);
+            if (RunTask(inventory))
+                DataCache.Store(inventory.CredentialId, vault, inventory.Completed);
+            goto case "archives";
+        case "archives":
+            Need(a, 3, "archives REGION VAULT");
+            foreach (Track track in Listing(vault).Tracks)
+                Console.WriteLine("{0} {1} bytes:{2} added:{3}", track.Title, track.Metadata.Source, track.Duration, track.AddedOn);
+            break;
+        case "upload":
+            Need(a, 5, "upload REGION VAULT REMOTEPATH LOCALPATH...");
+            string[] paths = new string[a.Length - 4];
+            Array.Copy(a, 4, paths, 0, paths.Length);
+            PageCacheHost.QueueFetch(vault, a[3], paths, Listing(vault));
+            WaitForPools();
+            break;
+        case "uploads":
+            Need(a, 3, "uploads REGION VAULT");
+            PagedListFetch uploads = new PagedListFetch(vault);
+            RunTask(uploads);
+            foreach (ManifestEntry upload in uploads.Completed)
+                Console.WriteLine("{0} {1} part:{2} created:{3}", upload.Name, upload.Checksum.Source, upload.Size, upload.Modified);
+            break;
+        case "parts":
+            Need(a, 4, "parts REGION VAULT UPLOADID");
+            TagFetch parts = new TagFetch(vault, a[3]);
+            RunTask(parts);
+            foreach (ByteRange2 part in parts.Entries)
+                Console.WriteLine("{0} {1}", part.Start, part.Length);
+            break;
+        case "abort":
+            Need(a, 4, "abort REGION VAULT UPLOADID");
+            RunTask(new TagRefresh(vault, a[3]));
+            break;
+        case "download":
+            Need(a, 5, "download REGION VAULT ARCHIVEID FOLDER [START LENGTH]");
+            Track archive = FindTrack(vault, a[3]);
+            ResourceTask retrieval = a.Length > 6 ? new RangedResourceTask(vault, archive, a[4], long.Parse(a[5]), long.Parse(a[6]), Mode.Standard) : new ResourceTask(vault, archive, a[4], Mode.Standard);
+            if (!RunTask(retrieval))
+                break;
+            CooldownTask retrievalWait = new CooldownTask(vault, retrieval.Info);
+            if (!RunTask(retrievalWait))
+                break;
+            RunTask(retrievalWait.Target.HasRange ? (ApiRequest)new PatchOperation(vault, retrievalWait.Target) : new ExtractOperation(vault, retrievalWait.Target));
+            break;
+        case "delete":
+            Need(a, 4, "delete REGION VAULT ARCHIVEID...");
+            List<Track> doomed = new List<Track>();
+            for (int i = 3; i < a.Length; i++)
+                doomed.Add(FindTrack(vault, a[i]));
+            PageCacheHost.LoadEntries(vault, doomed.ToArray(), Listing(vault));
+            WaitForPools();
+            break;
+        case "delete-all":
+            Need(a, 3, "delete-all REGION VAULT");
+            RunTask(new ParallelDownloader(vault));
+            WaitForPools();
+            break;
+        case "compare":
+        case "sync":
+            Need(a, 4, a[0] + " FOLDER REGION VAULT [PREFIX]");
+            Compare(a[0] == "sync", a[1], new NameValue(a[2], a[3]), a.Length > 4 ? a[4] : string.Empty);
+            break;
+        case "filter":
+            Need(a, 5, "filter INCLUDE KIND COMPARISON VALUE");
+            AddFilter(bool.Parse(a[1]), (ConditionKind)Enum.Parse(typeof(ConditionKind), a[2], true), (ComparisonKind)Enum.Parse(typeof(ComparisonKind), a[3], true), a[4]);
+            goto case "filters";
+        case "filters":
+            foreach (FileMatchCondition condition in AppStore.Instance.PersistentEntries)
+                Console.WriteLine(condition.ToConfigString());
+            break;
+        case "rule":
+            Need(a, 5, "rule REGION VAULTPATTERN PATHPATTERN LEVEL [SECRET]");
+            List<ServerProfile> rules = new List<ServerProfile>(RuleStore.Rules);
+            rules.Add(new ServerProfile(true, a[1], a[2], a[3], (Ionic.Zlib.CompressionLevel)int.Parse(a[4]), a.Length > 5 ? a[5] : null));
+            RuleStore.Save(rules.ToArray());
+            goto case "rules";
+        case "rules":
+            foreach (ServerProfile rule in RuleStore.Rules)
+                Console.WriteLine("{0} {1} {2} level:{3} secret:{4}", rule.name, rule.address, rule.userName, (int)rule.compression, !string.IsNullOrEmpty(rule.secret));
+            break;
+        case "report":
+            Console.WriteLine(SystemDiagnostics.BuildReport(true));
+            break;
+        case "send-report":
+            RunTask(new PayloadPoster(SystemDiagnostics.BuildReport(true)));
+            break;
+        case "log":
+            AppLogger.Instance.Flush();
+            Console.WriteLine(AppLogger.Instance.ReadRecentLog());
+            break;
+        default:
+            Console.WriteLine("error: unknown command " + a[0]);
+            break;
+        }
+    }
+
+    private static void PrintJob(ByteRange job)
+    {
+        Console.WriteLine("{0} {1} {2} complete:{3} archive:{4} range:{5}+{6} target:{7}", job.Id, ByteRange.KindName(job.Kind), job.Mode, job.IsComplete, job.Title, job.RangeStart, job.RangeLength, job.Record.Key);
+    }
+
+    private static void AddFilter(bool inclusive, ConditionKind kind, ComparisonKind comparison, string value)
+    {
+        FileMatchCondition condition;
+        switch (kind)
+        {
+        case ConditionKind.FileName:
+            condition = new NameCondition(inclusive, comparison, value);
+            break;
+        case ConditionKind.FileSize:
+            condition = new SizeCondition(inclusive, comparison, value);
+            break;
+        case ConditionKind.FileAttributes:
+            condition = new AttributeCondition(inclusive, comparison, value);
+            break;
+        case ConditionKind.DateCreated:
+            condition = new WriteTimeCondition(inclusive, comparison, value);
+            break;
+        default:
+            condition = new AccessTimeCondition(inclusive, comparison, value);
+            break;
+        }
+        List<FileMatchCondition> filters = new List<FileMatchCondition>(AppStore.Instance.PersistentEntries);
+        filters.Add(condition);
+        AppStore.Instance.PersistentEntries = filters.ToArray();
+    }
+
+    private static void Compare(bool sync, string folder, NameValue vault, string prefix)
+    {
+        Playlist playlist = Listing(vault);
+        TreeNode local = new TreeNode(folder);
+        TreeNode remote = new TreeNode(vault.Value);
+        RunTask(new FileListTask(local, folder));
+        RunTask(new TreeBuildTask(remote, playlist.Tracks, prefix));
+        ReportSettings settings = new ReportSettings { ReportExtra = true, ReportChanged = true, ReportMissing = true };
+        List<TreeNode> differing = new List<TreeNode>();
+        TreeCompareTask compare = new TreeCompareTask(local, remote, settings);
+        compare.ExtraItemFound = node => { Console.WriteLine("extra: " + node.FullPath); differing.Add(node); };
+        compare.ChangedItemFound = node => { Console.WriteLine("changed: " + node.FullPath); differing.Add(node); };
+        compare.MissingItemFound = node => Console.WriteLine("missing: " + node.FullPath);
+        RunTask(compare);
+        if (!sync)
+            return;
+        PageCacheHost.ProcessBatch(vault, prefix, differing.ToArray(), folder, playlist, settings);
+        WaitForPools();
+    }
+}
