@@ -41,7 +41,7 @@ public class PostItemsTask : ApiRequest
         string urlEncodedParams = HeaderJson.SerializeAsList(this.headers);
         Signature = BuildTempFileName(urlEncodedParams);
         System.Net.HttpWebRequest webRequest = GetRequest(StringTable.Get(44598), StringTable.Get(44601));
-        webRequest.ContentLength = urlEncodedParams.Length;
+        webRequest.ContentLength = Encoding.UTF8.GetByteCount(urlEncodedParams);
         using (var writer = new StreamWriter(webRequest.GetRequestStream()))
         {
             writer.Write(urlEncodedParams);

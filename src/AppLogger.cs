@@ -134,10 +134,6 @@ public sealed class AppLogger
 					}
 				}
 				this.WriteToFile();
-				lock (entries)
-				{
-					entries.Clear();
-				}
 			}
 			catch (Exception ex)
 			{
@@ -149,8 +145,14 @@ public sealed class AppLogger
 
 	private void WriteToFile()
 	{
+		// Entries are taken and cleared under one lock, so each is written once, whether the flush
+		// loop or Flush takes it, and none added meanwhile is lost.
 		if (!AppSettings.Instance.CheckCertificate.Value)
 		{
+			lock (entries)
+			{
+				entries.Clear();
+			}
 			return;
 		}
 		try
@@ -162,6 +164,7 @@ public sealed class AppLogger
 				{
 					sb.AppendLine(FormatEntry(entry));
 				}
+				entries.Clear();
 			}
 			// The file has its own lock, separate from entries, so ReadRecentLog waits only for
 			// the append itself.

@@ -160,12 +160,12 @@ public class RangeManifest
 
         RangeManifest toReturn = new RangeManifest();
 
-        // A missing or null "fileInfo" gives an empty range list rather than an error.
-        if( obj.ContainsKey( "fileInfo" ) )
+        // A missing or null "Parts" gives an empty range list rather than an error.
+        if( obj.ContainsKey( "Parts" ) )
         {
-            if( obj[ "fileInfo" ] != null )
+            if( obj[ "Parts" ] != null )
             {
-                var elements = obj[ "fileInfo" ] as object[];
+                var elements = obj[ "Parts" ] as object[];
                 foreach( var element in elements )
                 {
                     toReturn.f.Add( ByteRange2.FromObject( element ) );
@@ -174,10 +174,10 @@ public class RangeManifest
         }
 
         // Version stays an empty string when the marker is absent or null.
-        if( obj.ContainsKey( "marker" ) )
+        if( obj.ContainsKey( "Marker" ) )
         {
-            if(obj["marker"] != null)
-                toReturn.m_Marker = obj[ "marker" ].ToString();
+            if(obj["Marker"] != null)
+                toReturn.m_Marker = obj[ "Marker" ].ToString();
         }
 
         return toReturn;
@@ -229,9 +229,9 @@ public class ByteRange2
         var dict = obj as Dictionary<string, object>;
 
         //Get the information range of this file
-        if( dict[ "range" ] != null )
+        if( dict[ "RangeInBytes" ] != null )
         {
-            string range = dict[ "range" ].ToString();
+            string range = dict[ "RangeInBytes" ].ToString();
             int index = range.IndexOf( '-' );
 
             // Only the first dash splits start from end. Text with no dash is rejected here rather
@@ -243,8 +243,8 @@ public class ByteRange2
             // "0-1048575" gives Start 0 and Length 1048576.
             result.Length = long.Parse( range.Substring( index + 1 ) ) - result.Start + 1;
         }
-        if( dict[ "hash" ] != null )
-            result.Label = dict[ "hash" ].ToString();
+        if( dict[ "SHA256TreeHash" ] != null )
+            result.Label = dict[ "SHA256TreeHash" ].ToString();
 
         return result;
     }
@@ -297,12 +297,12 @@ public class Manifest
         var obj = new JavaScriptSerializer().DeserializeObject( json ) as Dictionary<string, object>;
 
         Manifest response = new Manifest();
-        // A missing or null "flexUrlInfo" gives an empty entry list.
-        if( obj.ContainsKey( "flexUrlInfo" ) )
+        // A missing or null "UploadsList" gives an empty entry list.
+        if( obj.ContainsKey( "UploadsList" ) )
         {
-            if( obj[ "flexUrlInfo" ] != null )
+            if( obj[ "UploadsList" ] != null )
             {
-                var elements = obj[ "flexUrlInfo" ] as object[];
+                var elements = obj[ "UploadsList" ] as object[];
                 foreach( var element in elements )
                 {
                     response.fui.Add( ManifestEntry.FromObject( element ) );
@@ -310,10 +310,10 @@ public class Manifest
             }
         }
 
-        if( obj.ContainsKey( "marker" ) )
+        if( obj.ContainsKey( "Marker" ) )
         {
-            if( obj[ "marker" ] != null )
-                response.m_Marker = obj[ "marker" ].ToString();
+            if( obj[ "Marker" ] != null )
+                response.m_Marker = obj[ "Marker" ].ToString();
         }
 
         return response;
@@ -356,32 +356,32 @@ public class ManifestEntry
 
         var dict = obj as Dictionary<string, object>;
 
-        if( dict[ "url" ] != null )
+        if( dict[ "ArchiveDescription" ] != null )
         {
-            string url = dict[ "url" ].ToString();
+            string url = dict[ "ArchiveDescription" ].ToString();
             des.Checksum = TrackMetadata.Parse( url );
         }
 
-        if( dict[ "time" ] != null )
+        if( dict[ "CreationDate" ] != null )
         {
-            // DateTime.Parse uses the current culture. When "time" is null, Modified stays
+            // DateTime.Parse uses the current culture. When "CreationDate" is null, Modified stays
             // DateTime.MinValue.
-            des.Modified = DateTime.Parse( dict[ "time" ].ToString() );
+            des.Modified = DateTime.Parse( dict[ "CreationDate" ].ToString() );
         }
 
-        if( dict[ "name" ] != null )
-            des.Name = dict[ "name" ].ToString();
+        if( dict[ "MultipartUploadId" ] != null )
+            des.Name = dict[ "MultipartUploadId" ].ToString();
 
-        if( dict[ "contentLength" ] != null )
+        if( dict[ "PartSizeInBytes" ] != null )
         {
             // The value goes through ToString before parsing, so both a JSON number and a numeric
             // string are accepted.
-            des.Size = long.Parse( dict[ "contentLength" ].ToString() );
+            des.Size = long.Parse( dict[ "PartSizeInBytes" ].ToString() );
         }
 
-        // The rangeHeader value is stored in Hash.
-        if( dict[ "rangeHeader" ] != null )
-            des.Hash = dict[ "rangeHeader" ].ToString();
+        // The VaultARN value is stored in Hash.
+        if( dict[ "VaultARN" ] != null )
+            des.Hash = dict[ "VaultARN" ].ToString();
 
         return des;
     }
@@ -426,9 +426,9 @@ public static class HeaderJson
 
         var rv = new Dictionary<string, object>();
 
-        // The output shape is {"dictionary":{...}}, which is the same shape ParseHeaders reads
+        // The output shape is {"Tags":{...}}, which is the same shape ParseHeaders reads
         // back.
-        rv.Add( "dictionary", map );
+        rv.Add( "Tags", map );
 
         return new JavaScriptSerializer().Serialize( rv );
     }
@@ -450,7 +450,7 @@ public static class HeaderJson
         var rv = new Dictionary<string, object>();
 
         // Only the keys are written, so the values cannot be rebuilt from this form.
-        rv.Add( "keys", keys.ToArray() );
+        rv.Add( "TagKeys", keys.ToArray() );
 
         return new JavaScriptSerializer().Serialize( rv );
     }
@@ -468,12 +468,12 @@ public static class HeaderJson
 
         List<Header> nvp = new List<Header>();
 
-        // A missing or null "dictionary" gives an empty array.
-        if( obj.ContainsKey( "dictionary" ) )
+        // A missing or null "Tags" gives an empty array.
+        if( obj.ContainsKey( "Tags" ) )
         {
-            if( obj[ "dictionary" ] != null )
+            if( obj[ "Tags" ] != null )
             {
-                var dict = obj[ "dictionary" ] as Dictionary<string, object>;
+                var dict = obj[ "Tags" ] as Dictionary<string, object>;
                 foreach( var key in dict.Keys )
                 {
                     nvp.Add( new Header( key, dict[ key ].ToString() ) );

@@ -1,0 +1,109 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Xunit;
+
+/// <summary>
+/// Job 7: the inventory is downloaded into the cache and the cached listing is read back, with
+/// each archive's description read by the reader that accepts its form.
+/// </summary>
+public class InventoryTests : IDisposable
+{
+    private readonly string cacheFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+
+    public InventoryTests()
+    {
+        // The cache folder comes from this (hidden-name) environment variable when it is set.
+        Environment.SetEnvironmentVariable(StringTable.Get(48326), cacheFolder);
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable(StringTable.Get(48326), null);
+        if (Directory.Exists(cacheFolder))
+            Directory.Delete(cacheFolder, true);
+    }
+
+    /// <summary>DataCache is internal: calls one of its members (Load, Store) by name.</summary>
+    public static object Cache(string member, params object[] args)
+    {
+        return typeof(Playlist).Assembly.GetType("DataCache").GetMethod(member).Invoke(null, args);
+    }
+
+    private const string Inventory =
+        "{\"VaultARN\":\"arn:aws:glacier:r:1:vaults/v\",\"InventoryDate\":\"2021-03-04T05:06:07Z\",\"ArchiveList\":[" +
+        "{\"ArchiveId\":\"id-1\",\"ArchiveDescription\":\"docs/a.txt|2020-01-02 03:04:05\",\"CreationDate\":\"2020-01-03T00:00:00Z\",\"Size\":11,\"SHA256TreeHash\":\"aa11\"}," +
+        "{\"ArchiveId\":\"id-2\",\"ArchiveDescription\":\"C:\\\\old\\\\b.bin\",\"CreationDate\":\"2020-02-03T00:00:00Z\",\"Size\":22,\"SHA256TreeHash\":\"bb22\"}]}";
+
+    /// <summary>
+    /// The inventory job is started, waited for (its description gives the size), its output
+    /// downloaded and stored in the cache as the inventory command does, over a listing that was
+    /// read (empty) earlier in the process.
+    /// </summary>
+    [Fact]
+    public void InventoryIsRequestedWaitedForAndDownloadedIntoTheCache()
+    {
+        string describe = "{\"JobId\":\"job-7\",\"Action\":\"InventoryRetrieval\",\"Completed\":true,\"StatusCode\":\"Succeeded\",\"InventorySizeInBytes\":" + Encoding.UTF8.GetByteCount(Inventory) + "}";
+        using (var listener = new ServiceListener(r =>
+        {
+            if (r.Method == StringTable.Get(43028))
+            {
+                var started = ServiceListener.Response.Json("{}", 202);
+                started.Headers[StringTable.Get(43010)] = "job-7";
+                return started;
+            }
+            return ServiceListener.Response.Json(r.Method == StringTable.Get(43081) ? describe : Inventory);
+        }))
+        {
+            var account = ServiceListener.Account();
+            var vault = new NameValue("str38837", "inv-" + Guid.NewGuid().ToString("N"));
+            Assert.True(((Playlist)Cache("Load", account.DisplayName, vault)).IsEmpty);
+
+            var start = new ListingRequestTask(vault) { Credentials = account };
+            Assert.True(WorkerPool.ProcessTask(start));
+            var wait = new CooldownTask(vault, start.Info) { Credentials = account };
+            Assert.True(WorkerPool.ProcessTask(wait));
+            var download = new FileDownloadTask(vault, wait.Target) { Credentials = account };
+            Assert.True(WorkerPool.ProcessTask(download));
+            Cache("Store", account.DisplayName, vault, download.Completed);
+            Assert.Contains("job-7", listener.Requests.Last().Path);
+            Assert.Equal(new DateTime(2021, 3, 4, 5, 6, 7, DateTimeKind.Utc), download.Completed.CreatedOn.ToUniversalTime());
+
+            Playlist cached = (Playlist)Cache("Load", account.DisplayName, vault);
+            Assert.Equal("arn:aws:glacier:r:1:vaults/v", cached.Title);
+            Track[] tracks = cached.Tracks;
+            Assert.Equal(new[] { "id-1", "id-2" }, tracks.Select(t => t.Title));
+            Assert.Equal(new long[] { 11, 22 }, tracks.Select(t => t.Duration));
+            Assert.Equal(new[] { "aa11", "bb22" }, tracks.Select(t => t.Artist));
+            Assert.Equal(new DateTime(2020, 1, 3, 0, 0, 0, DateTimeKind.Utc), tracks[0].AddedOn.ToUniversalTime());
+            Assert.Equal("docs/a.txt", tracks[0].Metadata.Source);
+            Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5), tracks[0].Metadata.Modified);
+            Assert.Equal("b.bin", tracks[1].Metadata.FileName);
+        }
+    }
+
+    [Fact]
+    public void EachReaderReadsItsForm()
+    {
+        string json = "{\"Source\":\"docs/c.txt\",\"Modified\":\"2020-01-02T03:04:05\",\"Options\":{\"Recursive\":true,\"Flatten\":false,\"Comment\":\"abc\",\"Length\":5}}";
+        foreach (string form in new[] { json, Convert.ToBase64String(Encoding.UTF8.GetBytes(json)) })
+        {
+            TrackMetadata meta = MetadataParser.Parse(form);
+            Assert.Equal("docs/c.txt", meta.Source);
+            Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5), meta.Modified);
+            Assert.True(meta.Options.Recursive);
+            Assert.False(meta.Options.Flatten);
+            Assert.Equal("abc", meta.Options.Comment);
+            Assert.Equal(5, meta.Options.Length);
+        }
+
+        TrackMetadata delimited = MetadataParser.Parse("docs/d.txt|2020-01-02 03:04:05");
+        Assert.Equal("docs/d.txt", delimited.Source);
+        Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5), delimited.Modified);
+
+        // The fallback: a plain path (another client's), and the empty description.
+        Assert.Equal("plain name with | two | bars", MetadataParser.Parse("plain name with | two | bars").Source);
+        Assert.Equal(string.Empty, MetadataParser.Parse(null).Source);
+    }
+}
