@@ -13,6 +13,7 @@ public class Bits : ApiRequest
     private string[] paths;
     private string pendingLocal;
     private string pendingRemote;
+    private bool counted;
 
     protected override void AssignStatus()
     {
@@ -34,6 +35,15 @@ public class Bits : ApiRequest
         if (this.isStopped)
             return true;
 
+        // The scan holds a count of the batch while it runs, so transfers that end before the
+        // last file is handed on cannot bring it to zero; Finally releases it.
+        if (this.ErrorInfo != null && !this.counted)
+        {
+            lock (this.ErrorInfo.Gate)
+                this.ErrorInfo.Timestamp++;
+            this.counted = true;
+        }
+
         this.pendingLocal = null;
         this.pendingRemote = null;
         foreach (string path in this.paths)
@@ -49,6 +59,14 @@ public class Bits : ApiRequest
 
         this.SetStatusInfo(string.Format("Scanned {0} local paths for {1} in {2}", this.paths.Length, this.remotePath, account.Value));
         return true;
+    }
+
+    public override void Finally()
+    {
+        base.Finally();
+        // Releases the scan's count as a finished transfer would, raising Evicted when it is the last.
+        if (this.counted)
+            PageCacheHost.OnFetchFailed(this);
     }
 
     private void Scan(string localPath, string remotePath)

@@ -171,20 +171,27 @@ public class PageCacheHost
         // One slot is shared by all nodes, so Evicted follows the whole batch and not each file.
         CacheSlot slot = new CacheSlot(0L, playlist);
         remotePrefix = PathUtil.AddTrailingSlash(remotePrefix);
-        foreach (TreeNode node in nodes)
+        bool accepted;
+        // Completions wait on the slot's Gate until every node is queued, so an early one cannot
+        // bring the counter to zero and end the batch.
+        lock (slot.Gate)
         {
-            // node.FullPath must begin with basePath. A shorter path makes Remove throw.
-            string remoteName = string.Concat(remotePrefix, node.FullPath.Remove(0, basePath.Length).Trim(new char[] { StringTable.Get(36585)[0] }).Replace(StringTable.Get(36585), StringTable.Get(36591)));
-            // A title is passed only when ReportChanged is off and the node has an Anchor.
-            string title = !settings.ReportChanged && node.Anchor != null ? node.Anchor.Title : null;
-            LoadResource(account, remoteName, title, node.FullPath, null, null, slot, true);
+            foreach (TreeNode node in nodes)
+            {
+                // node.FullPath must begin with basePath. A shorter path makes Remove throw.
+                string remoteName = string.Concat(remotePrefix, node.FullPath.Remove(0, basePath.Length).Trim(new char[] { StringTable.Get(36585)[0] }).Replace(StringTable.Get(36585), StringTable.Get(36591)));
+                // A title is passed only when ReportChanged is off and the node has an Anchor.
+                string title = !settings.ReportChanged && node.Anchor != null ? node.Anchor.Title : null;
+                LoadResource(account, remoteName, title, node.FullPath, null, null, slot, true);
+            }
+            accepted = slot.Timestamp > 0L;
         }
 
         Reporting.Reset();
 
         // When no file was accepted, the counter stays at zero and no completion will ever raise
         // Evicted. It is raised here with a null sender instead.
-        if (slot.Timestamp > 0L)
+        if (accepted)
             return;
 
         EventHandler evicted = Evicted;
@@ -509,6 +516,11 @@ public class PageCacheHost
             // ElapsedTicks.
             if (request.State == OperationResult.Pending && request.ElapsedTicks > 0L)
                 request.ErrorInfo.Owner.AddTrack((request as ArchiveWriter).Context);
+
+            // The archive this upload replaced leaves the listing once its delete was accepted.
+            ArchiveWriter writer = request as ArchiveWriter;
+            if (request.State == OperationResult.Pending && writer != null && Array.IndexOf(TempFiles.Default.Entries, writer.ArchiveFile) >= 0)
+                request.ErrorInfo.Owner.RemoveTrack(writer.ArchiveFile);
 
             if (request.Credentials == null)
             {

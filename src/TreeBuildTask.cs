@@ -121,7 +121,8 @@ public class TreeBuildTask : ErrorReportingBase
                     folders.Add(name);
 
                     // The folder takes its title and timestamp from the first item found below it.
-                    TreeNode folder = new TreeNode(name) { Title = track.Title, Timestamp = track.Metadata.Modified };
+                    // The node is named without the separator, as the local folder it is compared with.
+                    TreeNode folder = new TreeNode(name.Substring(0, separator)) { Title = track.Title, Timestamp = track.Metadata.Modified };
                     parent.AddChild(folder);
                     AddTracks(folder, tracks, prefix + name);
                     continue;
