@@ -86,6 +86,12 @@ public static class Program
         return track;
     }
 
+    private static void Exists(string path)
+    {
+        if (!PathHelper.FileExists(path) && !PathHelper.DirectoryExists(path))
+            throw new FileNotFoundException("no such file or folder: " + path);
+    }
+
     private static Header[] ParseTags(string[] a, int start)
     {
         List<Header> headers = new List<Header>();
@@ -169,8 +175,8 @@ public static class Program
         case "vault":
             Need(a, 3, "vault REGION VAULT");
             JsonInfoLoader info = new JsonInfoLoader(vault);
-            RunTask(info);
-            Console.WriteLine("{0} archives:{1} bytes:{2} created:{3} inventory:{4}", info.Detail.VaultName, info.Detail.NumberOfArchives, info.Detail.Offset, info.Detail.CreationDate, info.Detail.LastInventoryDate);
+            if (RunTask(info))
+                Console.WriteLine("{0} archives:{1} bytes:{2} created:{3} inventory:{4}", info.Detail.VaultName, info.Detail.NumberOfArchives, info.Detail.Offset, info.Detail.CreationDate, info.Detail.LastInventoryDate);
             break;
         case "probe":
             Need(a, 3, "probe REGION VAULT");
@@ -196,8 +202,8 @@ public static class Program
                 break;
             }
             JsonValueFetcher notifications = new JsonValueFetcher(vault);
-            RunTask(notifications);
-            Console.WriteLine(notifications.Value);
+            if (RunTask(notifications))
+                Console.WriteLine(notifications.Value);
             break;
         case "tags":
             Need(a, 3, "tags REGION VAULT");
@@ -248,6 +254,7 @@ public static class Program
             Need(a, 5, "upload REGION VAULT REMOTEPATH LOCALPATH...");
             string[] paths = new string[a.Length - 4];
             Array.Copy(a, 4, paths, 0, paths.Length);
+            Array.ForEach(paths, Exists);
             PageCacheHost.QueueFetch(vault, a[3], paths, Listing(vault));
             WaitForPools();
             break;
@@ -296,6 +303,7 @@ public static class Program
         case "compare":
         case "sync":
             Need(a, 4, a[0] + " FOLDER REGION VAULT [PREFIX]");
+            Exists(a[1]);
             Compare(a[0] == "sync", a[1], new NameValue(a[2], a[3]), a.Length > 4 ? a[4] : string.Empty);
             break;
         case "filter":
