@@ -187,27 +187,27 @@ public class CompareTests : IDisposable
         Assert.Equal(3, kept.OwnSize);
     }
 
+    /// <summary>
+    /// ReportSettings is written under SaveTo's keys and read under Load's; the hidden keys of the
+    /// two differ here, so each side is checked on its own keys.
+    /// </summary>
     [Fact]
-    public void ReportSettingsLoadReadsItsOwnNodesButNotWhatSaveToWrites()
+    public void ReportSettingsAreWrittenToAndReadFromASettingNode()
     {
-        var saved = new ReportSettings { Mode = CompareMode.Content, ReportMissing = true, ReportExtra = true, ReportChanged = true };
-        var node = saved.SaveTo(new SettingNode("compare"));
+        var saved = new ReportSettings { Mode = CompareMode.Content, ReportMissing = true, ReportExtra = false, ReportChanged = true };
         var document = new XmlDocument();
-        document.LoadXml(node.ToXml());
+        document.LoadXml(saved.SaveTo(new SettingNode("compare")).ToXml());
         var read = new SettingNode("compare");
         read.ReadXml(document.DocumentElement);
+        Assert.Equal(StringTable.Get(42710), read.FindChild(StringTable.Get(42278)).StringValue);
         Assert.True(read.FindChild(StringTable.Get(42644)).BoolValue);
-
-        // Known fault: SaveTo and Load use different hidden ids, so the round trip gives defaults.
-        ReportSettings loaded = ReportSettings.Load(read);
-        Assert.Equal(CompareMode.PresenceAndContent, loaded.Mode);
-        Assert.False(loaded.ReportMissing || loaded.ReportExtra || loaded.ReportChanged);
+        Assert.False(read.FindChild(StringTable.Get(42681)).BoolValue);
 
         var own = new SettingNode("compare");
         own.SetChild(new SettingNode(StringTable.Get(42663), StringTable.Get(42583)));
         own.SetChild(new SettingNode(StringTable.Get(42523), true));
         own.SetChild(new SettingNode(StringTable.Get(42550), true));
-        loaded = ReportSettings.Load(own);
+        ReportSettings loaded = ReportSettings.Load(own);
         Assert.Equal(CompareMode.Content, loaded.Mode);
         Assert.True(loaded.ReportMissing && loaded.ReportChanged);
         Assert.False(loaded.ReportExtra);

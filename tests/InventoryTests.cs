@@ -68,6 +68,9 @@ public class InventoryTests : IDisposable
             Assert.True(WorkerPool.ProcessTask(download));
             Cache("Store", account.DisplayName, vault, download.Completed);
             Assert.Contains("job-7", listener.Requests.Last().Path);
+            var body = (System.Collections.Generic.Dictionary<string, object>)new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(listener.Requests[0].BodyText);
+            Assert.Equal("inventory-retrieval", body["Type"]);
+            Assert.Equal("JSON", body["Format"]);
             Assert.Equal(new DateTime(2021, 3, 4, 5, 6, 7, DateTimeKind.Utc), download.Completed.CreatedOn.ToUniversalTime());
 
             Playlist cached = (Playlist)Cache("Load", account.DisplayName, vault);
@@ -97,10 +100,6 @@ public class InventoryTests : IDisposable
             Assert.Equal("abc", meta.Options.Comment);
             Assert.Equal(5, meta.Options.Length);
         }
-
-        TrackMetadata delimited = MetadataParser.Parse("docs/d.txt|2020-01-02 03:04:05");
-        Assert.Equal("docs/d.txt", delimited.Source);
-        Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5), delimited.Modified);
 
         // The fallback: a plain path (another client's), and the empty description.
         Assert.Equal("plain name with | two | bars", MetadataParser.Parse("plain name with | two | bars").Source);

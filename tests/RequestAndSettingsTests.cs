@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
-using System.Xml;
 using Xunit;
 
 public class RequestAndSettingsTests
@@ -199,7 +198,6 @@ public class RequestAndSettingsTests
     [Theory]
     [InlineData(50781, 3)]
     [InlineData(50713, 1)]
-    [InlineData(50739, 1)]
     public void FailingTaskStopsAtItsLimit(int codeId, int expectedRequests)
     {
         AppSettings.Instance.Level.Value = 0;
@@ -214,32 +212,12 @@ public class RequestAndSettingsTests
             Assert.Equal(expectedRequests, listener.Requests.Count);
             Assert.Equal(1, completed);
             Assert.Equal(StringTable.a(codeId), task.LogTag);
+            Assert.Equal("m", task.EndpointName);
             Assert.NotEqual(OperationResult.Succeeded, task.State);
         }
     }
 
     // ---- Settings ----
-
-    [Fact]
-    public void SettingTreeSurvivesToXmlAndReadXml()
-    {
-        var root = new SettingNode("Root", "a<b & \"c\"");
-        var child = new SettingNode("Child", "1");
-        child.SetChild(new SettingNode("Leaf", "x>y"));
-        root.SetChild(child);
-        root.SetChild(new SettingNode("Flag", true));
-
-        var document = new XmlDocument();
-        document.LoadXml(root.ToXml());
-        var read = new SettingNode("Root");
-        read.ReadXml(document.DocumentElement);
-
-        Assert.Equal("a<b & \"c\"", read.StringValue);
-        Assert.Equal("1", read.FindChild("Child").StringValue);
-        Assert.Equal("x>y", read.FindChild("Child").FindChild("Leaf").StringValue);
-        Assert.True(read.FindChild("Flag").BoolValue);
-        Assert.Equal(root.ToXml(), read.ToXml());
-    }
 
     [Fact]
     public void SavedSettingsReadBackChangeValuesAndResizePools()

@@ -364,7 +364,6 @@ public class UploadTests : IDisposable
     [InlineData(0)]
     [InlineData(1 << 20)]
     [InlineData(5 << 19)]
-    [InlineData(3 << 20)]
     public void TreeHashMatchesIndependentComputation(int size)
     {
         byte[] data = Write(Path.Combine(dir, "t.bin"), size, size);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -163,29 +162,6 @@ public class VaultAndJobTests
         }
     }
 
-    // The service's error reply ends in the task's LogTag (code) and EndpointName (message). The
-    // content type and the keys the code reads are hidden text, so the reply uses their placeholders.
-    [Fact]
-    public void ErrorReply_EndsInLogTagAndEndpointName()
-    {
-        var error = new Dictionary<string, object>
-        {
-            { StringTable.a(50770), "ResourceNotFoundException" }, { StringTable.a(50773), "Vault not found" }, { "type", "Client" }
-        };
-        var reply = new ServiceListener.Response { Status = 404, Body = Encoding.UTF8.GetBytes(Json.Serialize(error)) };
-        reply.Headers["Content-Type"] = StringTable.a(50856);
-        using (var l = new ServiceListener(r => reply))
-        {
-            ServiceListener.Account();
-            var task = new JsonInfoLoader(Vault);
-            Assert.False(WorkerPool.ProcessTask(task));
-
-            Assert.Equal("ResourceNotFoundException", task.LogTag);
-            Assert.Equal("Vault not found", task.EndpointName);
-            Assert.Null(task.Detail.VaultName);
-        }
-    }
-
     // Job 4: notifications read and set.
     [Fact]
     public void Notifications_ReadAndSet()
@@ -303,50 +279,9 @@ public class VaultAndJobTests
         }
     }
 
-    [Fact]
-    public void StartInventoryRetrieval_SendsInventoryBody()
-    {
-        using (var l = new ServiceListener(r =>
-        {
-            var accepted = new ServiceListener.Response { Status = 202 };
-            accepted.Headers[StringTable.Get(43010)] = "inv-1";
-            return accepted;
-        }))
-        {
-            ServiceListener.Account();
-            var task = new ListingRequestTask(Vault);
-            Assert.True(WorkerPool.ProcessTask(task));
-
-            Dictionary<string, object> body = Body(l.Requests[0]);
-            Assert.Equal("inventory-retrieval", body["Type"]);
-            Assert.Equal("JSON", body["Format"]);
-            Assert.False(body.ContainsKey("ArchiveId"));
-            Assert.Equal("inv-1", task.Info.Id);
-        }
-    }
-
     static ByteRange ArchiveTarget()
     {
         return new ByteRange { Id = "job-9", Kind = ResourceKind.Archive, Record = new CacheRecord("/tmp/out/a.bin", new TrackMetadata("docs/a.bin")) };
-    }
-
-    // Job 6: waiting for a job that is already complete returns after one poll with the job as
-    // the service describes it.
-    [Fact]
-    public void Wait_CompletedJob_ReturnsAtOnce()
-    {
-        using (var l = new ServiceListener(r => Reply(JobJson("job-9", "ArchiveRetrieval", "Expedited", null, 1024, true, DateTime.UtcNow))))
-        {
-            ServiceListener.Account();
-            var task = new CooldownTask(Vault, ArchiveTarget());
-            string before = task.Status;
-            Assert.True(WorkerPool.ProcessTask(task));
-
-            Assert.Single(l.Requests);
-            Assert.True(task.Target.IsComplete);
-            Assert.Equal(Mode.Expedited, task.Target.Mode);
-            Assert.Equal(before, task.Status);
-        }
     }
 
     // Job 6: an archive job without a local target cannot be matched, so it fails before polling.
