@@ -24,7 +24,6 @@ public class ByteRange
     public string Title;
     public DateTime CreationDate = DateTime.MinValue;
     public bool IsComplete;
-    public string StatusCode;
     /// <summary>
     /// The tree hash of the whole archive.
     /// </summary>
@@ -93,7 +92,6 @@ public class ByteRange
         result.InventorySize = Number(job, "InventorySizeInBytes");
         result.Mode = TierFromName(Text(job, "Tier"));
         result.Record = CacheRecord.Parse(Text(job, "JobDescription"));
-        result.StatusCode = Text(job, "StatusCode");
         result.asq = Text(job, "ArchiveSHA256TreeHash");
         result.m = Text(job, "SHA256TreeHash");
         object completed;

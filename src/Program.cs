@@ -41,7 +41,8 @@ public static class Program
         ArchiveFileFilter.RuleResolver += (string file, out bool justThisOne) => { justThisOne = true; return FileDecision.Skip; };
         ArchiveEventSource.RuleResolver += (string file, ref ArchiveEntry entry, ref bool handled, ref string message) => { entry = ArchiveEntry.d; handled = true; };
         NotifyHub.Instance.Notified += pool => { pool.TaskCompleted += Print; pool.TaskFailed += Print; };
-        foreach (WorkerPool pool in Pools()) { }
+        // Reading the pools creates them, so each is heard of by the listener above.
+        Pools();
     }
 
     private static WorkerPool[] Pools()

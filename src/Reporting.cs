@@ -6,21 +6,14 @@ public static class Reporting
 {
     public delegate void ChangedHandler();
 
-    /// <summary>
-    /// Raised with a task that was not queued. The task keeps its state and its requestQueue, so
-    /// Requeue runs it later.
-    /// </summary>
-    public static event ApiRequest.CompletedHandler Published;
-
     public static event ChangedHandler Changed;
 
+    /// <summary>
+    /// Takes a task that was not queued. The task keeps its state and its requestQueue, so
+    /// Requeue runs it later.
+    /// </summary>
     public static void Publish(ApiRequest task)
     {
-        ApiRequest.CompletedHandler handler = Published;
-        if (handler != null)
-        {
-            handler(task);
-        }
         Reset();
     }
 

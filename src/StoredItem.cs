@@ -9,7 +9,6 @@ public class StoredItem
 {
     public string Region;
     public string VaultName;
-    public string VaultARN;
     public DateTime CreationDate = DateTime.MinValue;
     /// <summary>
     /// MinValue while the vault has had no inventory.
@@ -33,8 +32,6 @@ public class StoredItem
         object value;
         if (vault.TryGetValue("VaultName", out value) && value != null)
             result.VaultName = value.ToString();
-        if (vault.TryGetValue("VaultARN", out value) && value != null)
-            result.VaultARN = value.ToString();
         if (vault.TryGetValue("CreationDate", out value) && value != null)
             result.CreationDate = DateTime.Parse(value.ToString(), CultureInfo.InvariantCulture);
         if (vault.TryGetValue("LastInventoryDate", out value) && value != null)
