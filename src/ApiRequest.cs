@@ -259,13 +259,12 @@ public abstract class ApiRequest
     }
 
     /// <summary>
-    /// Returns the lowercase-free hex SHA-256 of the ASCII bytes. Non-ASCII characters are encoded
-    /// as '?' before hashing.
+    /// Returns the lowercase-free hex SHA-256 of the UTF-8 bytes, the bytes that a body is sent as.
     /// </summary>
     protected String BuildTempFileName(String hashTarget)
     {
         return HexEncoder.ToHexString(
-            SHA256.Create().ComputeHash(new ASCIIEncoding().GetBytes(hashTarget))
+            SHA256.Create().ComputeHash(new UTF8Encoding().GetBytes(hashTarget))
         );
     }
 

@@ -90,6 +90,8 @@ public class PageListTask : ApiRequest
             // the paging.
             if (!String.IsNullOrEmpty(marker))
                 this.SetParameter(StringTable.Get(45027), marker);
+            else
+                this.RemoveParameter(StringTable.Get(45027));
 
             using (WebResponse webResp = GetRequest(StringTable.Get(45028), StringTable.Get(45032)).GetResponse())
             using (Stream stream = webResp.GetResponseStream())

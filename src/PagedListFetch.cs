@@ -46,6 +46,10 @@ public class PagedListFetch : ApiRequest
 			{
 				this.SetParameter(StringTable.a(55563), marker);
 			}
+			else
+			{
+				this.RemoveParameter(StringTable.a(55563));
+			}
 			using (var response = GetRequest(StringTable.a(55564), StringTable.a(55600)).GetResponse())
 			{
 				using (var stream = response.GetResponseStream())

@@ -43,6 +43,8 @@ public class PagedListLoader : ApiRequest
             // the page before it.
             if (!string.IsNullOrEmpty(marker))
                 SetParameter(StringTable.Get(41648), marker);
+            else
+                RemoveParameter(StringTable.Get(41648));
             using (System.Net.WebResponse response = GetRequest(StringTable.Get(41657)).GetResponse())
             {
                 using (System.IO.Stream rs = response.GetResponseStream())

@@ -45,6 +45,10 @@ public class TagFetch : ArchiveWriter
 			{
 				this.SetParameter(StringTable.a(55936), marker);
 			}
+			else
+			{
+				this.RemoveParameter(StringTable.a(55936));
+			}
 			// The tag is appended to the path on every page.
 			using (var response = GetRequest(StringTable.a(55945), StringTable.a(55949) + base.ActiveSelection.Tag).GetResponse())
 			{

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -68,22 +69,25 @@ public class VaultAndJobTests
         };
     }
 
-    // Job 3: the vault list follows the marker over two pages, and its sizes make the usage.
+    // Job 3: the vault list follows the marker over two pages, and its sizes make the usage. The
+    // second page fails once; the retry starts again at the first page, without a marker.
     [Fact]
-    public void VaultList_FollowsMarker_AndRecordsUsage()
+    public void VaultList_FollowsMarker_RetryStartsAtFirstPage_AndRecordsUsage()
     {
         string marker = "arn:aws:glacier:" + Region + ":012345678901:vaults/b";
-        int n = 0;
-        using (var l = new ServiceListener(r => n++ == 0
+        int failures = 0;
+        using (var l = new ServiceListener(r => r.Query == ""
             ? Reply(new { VaultList = new[] { VaultJson("a", 100) }, Marker = marker })
+            : failures++ == 0 ? ServiceListener.Response.Json("{\"code\":\"ServiceUnavailableException\"}", 503)
             : Reply(new { VaultList = new[] { VaultJson("b", 250), VaultJson("c", 0) }, Marker = (string)null })))
         {
             CloudAccount account = ServiceListener.Account();
             var task = new PagedListLoader(Region);
             Assert.True(WorkerPool.ProcessTask(task));
 
-            Assert.Equal(2, l.Requests.Count);
+            Assert.Equal(4, l.Requests.Count);
             Assert.Equal(StringTable.Get(41648) + "=" + marker, Uri.UnescapeDataString(l.Requests[1].Query));
+            Assert.Equal("", l.Requests[2].Query);
             Assert.Equal(new[] { "a", "b", "c" }, task.Completed.Select(v => v.VaultName));
             account.RecordUsage(Region, task.Completed);
             Assert.Equal(350, account.TotalUsage);
@@ -198,7 +202,10 @@ public class VaultAndJobTests
         }))
         {
             ServiceListener.Account();
-            Assert.True(WorkerPool.ProcessTask(new ChunkUploader(Vault, new[] { new Header("owner", "ana"), new Header("größe", "groß"), new Header("kind", "raw") })));
+            var add = new ChunkUploader(Vault, new[] { new Header("owner", "ana"), new Header("größe", "groß"), new Header("kind", "raw") });
+            Assert.True(WorkerPool.ProcessTask(add));
+            // The payload hash that is signed is the hash of the UTF-8 bytes received.
+            Assert.Equal(HexEncoder.ToHexString(SHA256.Create().ComputeHash(l.Requests[0].Body)), add.Signature);
             var remove = new PostItemsTask(Vault, new[] { new Header("größe", null), new Header("kind", null) });
             Assert.True(WorkerPool.ProcessTask(remove));
             var list = new ArchiveDownloader(Vault);
