@@ -320,7 +320,7 @@ public abstract class ArchiveJob : DownloadTaskBase
     /// <summary>
     /// Unpacks the one entry of a downloaded file that was compressed or encrypted into to, with
     /// ResolvedPath as the secret when it was encrypted, and checks the result against the
-    /// checksum and length of the original file.
+    /// checksum and length of the original file; a file that fails the check is removed again.
     /// </summary>
     protected bool g(string from, string to)
     {
@@ -351,7 +351,12 @@ public abstract class ArchiveJob : DownloadTaskBase
         {
             return true;
         }
-        return this.VerifyEntryChecksum(this.TargetPath, to, this.current.Record.f.Length);
+        if (this.VerifyEntryChecksum(this.TargetPath, to, this.current.Record.f.Length))
+        {
+            return true;
+        }
+        PathHelper.DeleteFile(to);
+        return false;
     }
 
     private void OnExtractProgress(object sender, ExtractProgressEventArgs e)

@@ -194,10 +194,10 @@ public partial class WorkerPool
 			result = true;
 		}
 		// Only a task still in progress (Starting, Sending or Receiving) gets its final state here;
-		// one already marked Finished, Failed or Cancelled keeps it.
+		// one already marked Finished, Failed or Cancelled keeps it, and a stopped one is Cancelled.
 		if (OperationResult.Receiving == task.State || OperationResult.Sending == task.State || OperationResult.Starting == task.State)
 		{
-			task.State = ((!result) ? OperationResult.Cancelled : OperationResult.Succeeded);
+			task.State = ((!result || task.isStopped) ? OperationResult.Cancelled : OperationResult.Succeeded);
 		}
 		task.Finally();
 		return result;

@@ -156,15 +156,7 @@ public class DownloadTests : IDisposable
         }
     }
 
-    /// <summary>
-    /// A compressed archive unpacks, an encrypted one with the secret the prompt gives; the result
-    /// must match the original file's checksum.
-    /// </summary>
-    [Theory]
-    [InlineData(null, true)]
-    [InlineData("s3cret", true)]
-    [InlineData(null, false)]
-    public void ZippedArchiveUnpacksAndIsChecked(string secret, bool rightChecksum)
+    private MemoryStream Zipped(string secret)
     {
         var zipped = new MemoryStream();
         using (var zip = new ZipFile())
@@ -173,6 +165,21 @@ public class DownloadTests : IDisposable
             zip.AddEntry("report.txt", data);
             zip.Save(zipped);
         }
+        return zipped;
+    }
+
+    /// <summary>
+    /// A compressed archive unpacks, an encrypted one with the secret the prompt gives; the result
+    /// must match the original file's checksum, and one that does not is removed, so every retry
+    /// fails and the job ends Cancelled.
+    /// </summary>
+    [Theory]
+    [InlineData(null, true)]
+    [InlineData("s3cret", true)]
+    [InlineData(null, false)]
+    public void ZippedArchiveUnpacksAndIsChecked(string secret, bool rightChecksum)
+    {
+        MemoryStream zipped = Zipped(secret);
         ArchiveEventSource.FileCallback prompt = (string name, ref ArchiveEntry entry, ref bool handled, ref string message) =>
         {
             entry = ArchiveEntry.c;
@@ -187,6 +194,8 @@ public class DownloadTests : IDisposable
                 string md5 = HexEncoder.ToHexString(MD5.Create().ComputeHash(rightChecksum ? data : new byte[] { 1 }));
                 var download = new ExtractOperation(vault, Job(zipped.ToArray(), new EntryHeader(true, secret != null, md5, data.Length))) { Credentials = account };
                 Assert.Equal(rightChecksum, WorkerPool.ProcessTask(download));
+                Assert.Equal(rightChecksum ? OperationResult.Succeeded : OperationResult.Cancelled, download.State);
+                Assert.Equal(rightChecksum, File.Exists(Target));
                 if (rightChecksum)
                     Assert.Equal(data, File.ReadAllBytes(Target));
             }
@@ -194,6 +203,36 @@ public class DownloadTests : IDisposable
         finally
         {
             ArchiveEventSource.RuleResolver -= prompt;
+        }
+    }
+
+    /// <summary>An encrypted archive for which no secret is given is cancelled before it is fetched.</summary>
+    [Fact]
+    public void EncryptedArchiveWithNoSecretEndsCancelled()
+    {
+        byte[] zipped = Zipped("s3cret").ToArray();
+        ArchiveEventSource.FileCallback decline = (string name, ref ArchiveEntry entry, ref bool handled, ref string message) =>
+        {
+            entry = ArchiveEntry.d;
+            handled = true;
+        };
+        ArchiveEventSource.RuleResolver += decline;
+        try
+        {
+            using (var listener = new ServiceListener(r => Output(zipped)))
+            {
+                var account = ServiceListener.Account();
+                string md5 = HexEncoder.ToHexString(MD5.Create().ComputeHash(data));
+                var download = new ExtractOperation(vault, Job(zipped, new EntryHeader(true, true, md5, data.Length))) { Credentials = account };
+                WorkerPool.ProcessTask(download);
+                Assert.Equal(OperationResult.Cancelled, download.State);
+                Assert.Empty(listener.Requests);
+                Assert.False(File.Exists(Target));
+            }
+        }
+        finally
+        {
+            ArchiveEventSource.RuleResolver -= decline;
         }
     }
 
