@@ -127,6 +127,8 @@ public abstract class ArchiveWriter : ArchiveOperation
 
 			using (var output = PathHelper.OpenWriteStream(targetFile))
             {
+                // The file is opened without truncation, so a longer zip written there before is cut.
+                output.SetLength(0L);
                 zip.Save(output);
             }
         }

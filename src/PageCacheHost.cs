@@ -271,13 +271,15 @@ public class PageCacheHost
             }
 
             TrackMetadata metadata = new TrackMetadata(remotePath, PathHelper.GetLastWriteTime(localPath));
-            // When UseCompression is off, every file goes as a single transfer whatever its size.
-            if (AppSettings.Instance.UseCompression.BoolValue && size > AppSettings.Instance.MaxMessageSize.LongValue)
+            // A file that a rule matches is compressed (or encrypted) whatever its size. When
+            // UseCompression is off, every other file goes as a single transfer whatever its size.
+            if (RuleStore.Matches(account, metadata.Source))
             {
-                if (RuleStore.Matches(account, metadata.Source))
-                    QueueCompression(account, metadata, localPath, credentials, slot, title, enqueue);
-                else
-                    SplitIntoChunks(account, metadata, localPath, localPath, credentials, slot, tag, title, enqueue);
+                QueueCompression(account, metadata, localPath, credentials, slot, title, enqueue);
+            }
+            else if (AppSettings.Instance.UseCompression.BoolValue && size > AppSettings.Instance.MaxMessageSize.LongValue)
+            {
+                SplitIntoChunks(account, metadata, localPath, localPath, credentials, slot, tag, title, enqueue);
             }
             else
             {

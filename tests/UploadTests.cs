@@ -325,6 +325,36 @@ public class UploadTests : IDisposable
         });
     }
 
+    // A file smaller than MaxMessageSize that a rule with a secret matches is zipped all the same;
+    // a zip made again for a shorter file replaces the longer one whole.
+    [Fact]
+    public void RuleWithSecretZipsASmallFileThatOpensOnlyWithTheSecret()
+    {
+        WithRules(new[] { new ServerProfile(true, null, null, "*.sec", CompressionLevel.Default, "pw") }, () =>
+        {
+            using (var l = new ServiceListener(Service))
+            {
+                ServiceListener.Account();
+                byte[] data = null;
+                foreach (int size in new[] { 5000, 500 })
+                {
+                    data = Write(Path.Combine(dir, "pin.sec"), size, 9);
+                    PageCacheHost.QueueFetch(vault, "r", new[] { Path.Combine(dir, "pin.sec") }, listing);
+                    WaitIdle();
+                }
+
+                var sent = Posts(l, "/-/vault/archives").Last();
+                using (var zip = ZipFile.Read(new MemoryStream(sent.Body)))
+                using (var unpacked = new MemoryStream())
+                {
+                    Assert.Throws<BadPasswordException>(() => zip.Entries.Single().ExtractWithPassword(new MemoryStream(), "other"));
+                    zip.Entries.Single().ExtractWithPassword(unpacked, "pw");
+                    Assert.Equal(data, unpacked.ToArray());
+                }
+            }
+        });
+    }
+
     [Fact]
     public void FilterKeepsFileOut()
     {
