@@ -116,7 +116,7 @@ public class ByteRange
         return result;
     }
 
-    private static string TierName(Mode mode)
+    public static string TierName(Mode mode)
     {
         switch (mode)
         {

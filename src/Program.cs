@@ -130,7 +130,7 @@ public static class Program
     {
         if (Array.IndexOf(LocalCommands, a[0]) < 0 && ProfileManager.Current == null)
             throw new InvalidOperationException("no current profile; add one with: account TYPE NAME ACCESSKEY SECRETKEY");
-        NameValue vault = a.Length > 2 ? new NameValue(a[1], a[2]) : null;
+        NameValue vault = a.Length > 2 ? Vault(a[1], a[2]) : null;
         switch (a[0])
         {
         case "account":
@@ -171,6 +171,9 @@ public static class Program
                 ProfileManager.Current.RecordUsage(a[1], list.Completed);
             foreach (StoredItem item in list.Completed)
                 Console.WriteLine("{0} archives:{1} bytes:{2} created:{3}", item.VaultName, item.NumberOfArchives, item.Offset, item.CreationDate);
+            foreach (XmlItem imported in ProfileManager.Current.Options)
+                if (imported.Name == a[1])
+                    Console.WriteLine("{0} imported from account {1}", imported.Value, imported.Description);
             Console.WriteLine("total usage: {0}", ByteFormatter.FormatSize(ProfileManager.Current.TotalUsage, true));
             break;
         case "vault":
@@ -305,7 +308,7 @@ public static class Program
         case "sync":
             Need(a, 4, a[0] + " FOLDER REGION VAULT [PREFIX]");
             Exists(a[1]);
-            Compare(a[0] == "sync", a[1], new NameValue(a[2], a[3]), a.Length > 4 ? a[4] : string.Empty);
+            Compare(a[0] == "sync", a[1], Vault(a[2], a[3]), a.Length > 4 ? a[4] : string.Empty);
             break;
         case "filter":
             Need(a, 5, "filter INCLUDE KIND COMPARISON VALUE");
@@ -341,9 +344,20 @@ public static class Program
         }
     }
 
+    /// <summary>
+    /// An imported vault of the current profile is addressed as the XmlItem kept for it, as the
+    /// window does with the vaults it lists.
+    /// </summary>
+    private static NameValue Vault(string region, string name)
+    {
+        CloudAccount current = ProfileManager.Current;
+        XmlItem imported = current == null ? null : Array.Find(current.Options, item => item.Name == region && item.Value == name);
+        return imported ?? new NameValue(region, name);
+    }
+
     private static void PrintJob(ByteRange job)
     {
-        Console.WriteLine("{0} {1} {2} complete:{3} archive:{4} range:{5}+{6} target:{7}", job.Id, ByteRange.KindName(job.Kind), job.Mode, job.IsComplete, job.Title, job.RangeStart, job.RangeLength, job.Record.Key);
+        Console.WriteLine("{0} {1} {2} complete:{3} archive:{4} range:{5}+{6} target:{7}", job.Id, ByteRange.KindName(job.Kind), ByteRange.TierName(job.Mode), job.IsComplete, job.Title, job.RangeStart, job.RangeLength, job.Record.Key);
     }
 
     private static void AddFilter(bool inclusive, ConditionKind kind, ComparisonKind comparison, string value)
@@ -367,6 +381,8 @@ public static class Program
             condition = new AccessTimeCondition(inclusive, comparison, value);
             break;
         }
+        if (Array.IndexOf(condition.SupportedComparisonTypes, comparison) < 0)
+            throw new ArgumentException("a " + kind + " filter does not take " + comparison);
         List<FileMatchCondition> filters = new List<FileMatchCondition>(AppStore.Instance.PersistentEntries);
         filters.Add(condition);
         AppStore.Instance.PersistentEntries = filters.ToArray();
@@ -379,7 +395,7 @@ public static class Program
         TreeNode remote = new TreeNode(vault.Value);
         RunTask(new FileListTask(local, folder));
         RunTask(new TreeBuildTask(remote, playlist.Tracks, prefix));
-        ReportSettings settings = new ReportSettings { ReportExtra = true, ReportChanged = true, ReportMissing = true };
+        ReportSettings settings = new ReportSettings { ReportExtra = true, ReportMissing = true };
         List<TreeNode> differing = new List<TreeNode>();
         TreeCompareTask compare = new TreeCompareTask(local, remote, settings);
         compare.ExtraItemFound = node => { Console.WriteLine("extra: " + node.FullPath); differing.Add(node); };

@@ -3,7 +3,8 @@ using System.IO;
 using Xunit;
 
 /// <summary>
-/// The start: a command's error prints one line and the next command still runs.
+/// The start: a command's error prints one line and the next command still runs; a filter's
+/// comparison must be one its condition takes; an imported vault is addressed to its account.
 /// </summary>
 public class StartTests
 {
@@ -30,5 +31,37 @@ public class StartTests
         Assert.StartsWith("error: no such file or folder", lines[1]);
         Assert.StartsWith("error: unknown command", lines[2]);
         Assert.Contains(lines, line => line.StartsWith("RetryCount = "));
+    }
+
+    [Fact]
+    public void AComparisonTheConditionDoesNotTakeIsRefusedAndNotSaved()
+    {
+        FileMatchCondition[] saved = AppStore.Instance.PersistentEntries;
+        TextWriter console = Console.Out;
+        var output = new StringWriter();
+        Console.SetOut(output);
+        try
+        {
+            Program.Run(new[] { "filter", "false", "FileName", "GreaterThan", "*.log" });
+            Assert.StartsWith("error: ", output.ToString());
+            Assert.Equal(saved.Length, AppStore.Instance.PersistentEntries.Length);
+        }
+        finally
+        {
+            Console.SetOut(console);
+            AppStore.Instance.PersistentEntries = saved;
+        }
+    }
+
+    [Fact]
+    public void AnImportedVaultIsAddressedToItsAccount()
+    {
+        using (var l = new ServiceListener(r => ServiceListener.Response.Json("{}")))
+        {
+            CloudAccount account = ServiceListener.Account();
+            account.AddOption(new XmlItem(StringTable.a(38837), "shared", "123456789012"));
+            Program.Run(new[] { "vault", StringTable.a(38837), "shared" });
+            Assert.Equal("/123456789012/shared", Assert.Single(l.Requests).Path);
+        }
     }
 }
