@@ -156,7 +156,11 @@ public class DownloadTests : IDisposable
         }
     }
 
-    private MemoryStream Zipped(string secret)
+    /// <summary>
+    /// Serves the data zipped with the secret (none when null) while the secret prompt is answered
+    /// by the given callback, and runs the test with the listener, the account and the zip.
+    /// </summary>
+    private void WithZipped(string secret, ArchiveEventSource.FileCallback prompt, Action<ServiceListener, CloudAccount, byte[]> run)
     {
         var zipped = new MemoryStream();
         using (var zip = new ZipFile())
@@ -165,7 +169,16 @@ public class DownloadTests : IDisposable
             zip.AddEntry("report.txt", data);
             zip.Save(zipped);
         }
-        return zipped;
+        ArchiveEventSource.RuleResolver += prompt;
+        try
+        {
+            using (var listener = new ServiceListener(r => Output(zipped.ToArray())))
+                run(listener, ServiceListener.Account(), zipped.ToArray());
+        }
+        finally
+        {
+            ArchiveEventSource.RuleResolver -= prompt;
+        }
     }
 
     /// <summary>
@@ -179,61 +192,39 @@ public class DownloadTests : IDisposable
     [InlineData(null, false)]
     public void ZippedArchiveUnpacksAndIsChecked(string secret, bool rightChecksum)
     {
-        MemoryStream zipped = Zipped(secret);
-        ArchiveEventSource.FileCallback prompt = (string name, ref ArchiveEntry entry, ref bool handled, ref string message) =>
+        WithZipped(secret, (string name, ref ArchiveEntry entry, ref bool handled, ref string message) =>
         {
             entry = ArchiveEntry.c;
             message = secret;
-        };
-        ArchiveEventSource.RuleResolver += prompt;
-        try
+        }, (listener, account, zipped) =>
         {
-            using (var listener = new ServiceListener(r => Output(zipped.ToArray())))
-            {
-                var account = ServiceListener.Account();
-                string md5 = HexEncoder.ToHexString(MD5.Create().ComputeHash(rightChecksum ? data : new byte[] { 1 }));
-                var download = new ExtractOperation(vault, Job(zipped.ToArray(), new EntryHeader(true, secret != null, md5, data.Length))) { Credentials = account };
-                Assert.Equal(rightChecksum, WorkerPool.ProcessTask(download));
-                Assert.Equal(rightChecksum ? OperationResult.Succeeded : OperationResult.Cancelled, download.State);
-                Assert.Equal(rightChecksum, File.Exists(Target));
-                if (rightChecksum)
-                    Assert.Equal(data, File.ReadAllBytes(Target));
-            }
-        }
-        finally
-        {
-            ArchiveEventSource.RuleResolver -= prompt;
-        }
+            string md5 = HexEncoder.ToHexString(MD5.Create().ComputeHash(rightChecksum ? data : new byte[] { 1 }));
+            var download = new ExtractOperation(vault, Job(zipped, new EntryHeader(true, secret != null, md5, data.Length))) { Credentials = account };
+            Assert.Equal(rightChecksum, WorkerPool.ProcessTask(download));
+            Assert.Equal(rightChecksum ? OperationResult.Succeeded : OperationResult.Cancelled, download.State);
+            Assert.Equal(rightChecksum, File.Exists(Target));
+            if (rightChecksum)
+                Assert.Equal(data, File.ReadAllBytes(Target));
+        });
     }
 
     /// <summary>An encrypted archive for which no secret is given is cancelled before it is fetched.</summary>
     [Fact]
     public void EncryptedArchiveWithNoSecretEndsCancelled()
     {
-        byte[] zipped = Zipped("s3cret").ToArray();
-        ArchiveEventSource.FileCallback decline = (string name, ref ArchiveEntry entry, ref bool handled, ref string message) =>
+        WithZipped("s3cret", (string name, ref ArchiveEntry entry, ref bool handled, ref string message) =>
         {
             entry = ArchiveEntry.d;
             handled = true;
-        };
-        ArchiveEventSource.RuleResolver += decline;
-        try
+        }, (listener, account, zipped) =>
         {
-            using (var listener = new ServiceListener(r => Output(zipped)))
-            {
-                var account = ServiceListener.Account();
-                string md5 = HexEncoder.ToHexString(MD5.Create().ComputeHash(data));
-                var download = new ExtractOperation(vault, Job(zipped, new EntryHeader(true, true, md5, data.Length))) { Credentials = account };
-                WorkerPool.ProcessTask(download);
-                Assert.Equal(OperationResult.Cancelled, download.State);
-                Assert.Empty(listener.Requests);
-                Assert.False(File.Exists(Target));
-            }
-        }
-        finally
-        {
-            ArchiveEventSource.RuleResolver -= decline;
-        }
+            string md5 = HexEncoder.ToHexString(MD5.Create().ComputeHash(data));
+            var download = new ExtractOperation(vault, Job(zipped, new EntryHeader(true, true, md5, data.Length))) { Credentials = account };
+            WorkerPool.ProcessTask(download);
+            Assert.Equal(OperationResult.Cancelled, download.State);
+            Assert.Empty(listener.Requests);
+            Assert.False(File.Exists(Target));
+        });
     }
 
     /// <summary>An existing target is skipped, replaced or kept beside a renamed copy, as answered.</summary>

@@ -8,25 +8,32 @@ using Xunit;
 /// </summary>
 public class StartTests
 {
-    [Fact]
-    public void AnErrorInACommandPrintsALineAndTheNextCommandRuns()
+    /// <summary>Runs the commands as the start does and returns the lines they print.</summary>
+    private static string[] Run(params string[][] commands)
     {
-        ServiceListener.Account();
         TextWriter console = Console.Out;
         var output = new StringWriter();
         Console.SetOut(output);
         try
         {
-            Program.Run(new[] { "filter", "true" });
-            Program.Run(new[] { "upload", "str38837", "v", "docs", Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) });
-            Program.Run(new[] { "nosuch" });
-            Program.Run(new[] { "settings" });
+            foreach (string[] command in commands)
+                Program.Run(command);
         }
         finally
         {
             Console.SetOut(console);
         }
-        string[] lines = output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+        return output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+    }
+
+    [Fact]
+    public void AnErrorInACommandPrintsALineAndTheNextCommandRuns()
+    {
+        ServiceListener.Account();
+        string[] lines = Run(new[] { "filter", "true" },
+            new[] { "upload", "str38837", "v", "docs", Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) },
+            new[] { "nosuch" },
+            new[] { "settings" });
         Assert.StartsWith("error: usage: filter", lines[0]);
         Assert.StartsWith("error: no such file or folder", lines[1]);
         Assert.StartsWith("error: unknown command", lines[2]);
@@ -37,18 +44,13 @@ public class StartTests
     public void AComparisonTheConditionDoesNotTakeIsRefusedAndNotSaved()
     {
         FileMatchCondition[] saved = AppStore.Instance.PersistentEntries;
-        TextWriter console = Console.Out;
-        var output = new StringWriter();
-        Console.SetOut(output);
         try
         {
-            Program.Run(new[] { "filter", "false", "FileName", "GreaterThan", "*.log" });
-            Assert.StartsWith("error: ", output.ToString());
+            Assert.StartsWith("error: ", Assert.Single(Run(new[] { "filter", "false", "FileName", "GreaterThan", "*.log" })));
             Assert.Equal(saved.Length, AppStore.Instance.PersistentEntries.Length);
         }
         finally
         {
-            Console.SetOut(console);
             AppStore.Instance.PersistentEntries = saved;
         }
     }
