@@ -353,7 +353,7 @@ public abstract class CloudAccount
 		{
 			s.Append(StringTable.Get(38561));
 			var ol = Options;
-			foreach (var o in ol) s.AppendFormat(o.ToXml(), new object[0]);
+			foreach (var o in ol) s.Append(o.ToXml());
 			s.Append(StringTable.Get(38480));
 		}
 		if (!string.IsNullOrEmpty(Tag)) s.AppendFormat(StringTable.Get(38470), SecurityElement.Escape(Tag));
