@@ -99,7 +99,7 @@ public class IniFile
                 else if (mConfigManager.Keys.Count > 0)
                 {
                     // 配置项
-                    string[] keyValue = configString.Split(new char[] { KENGTHS[0] }, StringSplitOptions.RemoveEmptyEntries); ;
+                    string[] keyValue = configString.Split(new char[] { KENGTHS[0] }, 2, StringSplitOptions.RemoveEmptyEntries); ;
                     if (keyValue.Length > 1)
                     {
                         // A key repeated within one section makes Add throw.
