@@ -55,9 +55,9 @@ public static class ProfileManager
 				{
 					profiles = new List<CloudAccount>(LoadProfiles());
 				}
+				// A copy is returned, so callers cannot change the stored list.
+				return profiles.ToArray();
 			}
-			// A copy is returned, so callers cannot change the stored list.
-			return profiles.ToArray();
 		}
 	}
 
@@ -136,6 +136,11 @@ public static class ProfileManager
 					return;
 				}
 				XmlDocument xmlDocument = LoadDocument();
+				// A malformed file without a readable backup is not rewritten here.
+				if (xmlDocument == null)
+				{
+					return;
+				}
 				if (!xmlDocument.DocumentElement.HasAttributes || xmlDocument.DocumentElement.Attributes["currentItem"] == null)
 				{
 					XmlAttribute xmlAttribute = xmlDocument.CreateAttribute("currentItem");
@@ -256,6 +261,8 @@ public static class ProfileManager
 	{
 		bool flag = false;
 		StringBuilder stringBuilder = new StringBuilder();
+		// currentLock is taken first, in the order the Current getter takes both locks.
+		lock (currentLock)
 		lock (profilesLock)
 		{
 			profiles = new List<CloudAccount>(x);
