@@ -39,7 +39,7 @@ public static class DesCipher
 
                     using (var csEncrypt = new CryptoStream(msEncrypt, encryptor, CryptoStreamMode.Write))
                     {
-                        var bytes = Encoding.Default.GetBytes(plainText);
+                        var bytes = Encoding.UTF8.GetBytes(plainText);
                         csEncrypt.Write(bytes, 0, bytes.Length);
 
                         csEncrypt.FlushFinalBlock();
