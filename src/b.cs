@@ -207,13 +207,13 @@ public class ChinaAccount : CloudAccount
         {
             0.039f,
             0.013f,
-            0.325f
+            0.00325f
         }),
         new EndpointRegion(StringTable.a(37153), StringTable.a(37586), new float[]
         {
             0.039f,
             0.013f,
-            0.325f
+            0.00325f
         })
     };
 }
@@ -269,13 +269,13 @@ public class GovCloudAccount : CloudAccount
         {
             0.039f,
             0.013f,
-            0.325f
+            0.00325f
         }),
         new EndpointConfig(StringTable.a(37504), StringTable.a(37554), new float[]
         {
             0.039f,
             0.013f,
-            0.325f
+            0.00325f
         })
     };
 }
@@ -358,8 +358,9 @@ public class Ec2RoleAccount : DefaultAccount
     /// </summary>
     private void RefreshIfExpiring()
     {
-        System.DateTime now = System.DateTime.Now;
-        if (now.AddMinutes(1d) < this.expiration)
+        // Both sides are compared in UTC, as the role service gives the expiration in UTC.
+        System.DateTime now = System.DateTime.UtcNow;
+        if (now.AddMinutes(1d) < this.expiration.ToUniversalTime())
         {
             return;
         }
