@@ -174,4 +174,63 @@ public class ProfileTests
         Assert.Null(offline.AccessKey);
         Assert.True(offline.TryToDecryptAccessKeys());
     }
+
+    [Fact]
+    public void AnAccountWithABraceInAnImportedVaultNameIsWritten()
+    {
+        CloudAccount a = CloudAccount.Create(AccountType.Default);
+        var item = new XmlItem("region", "{vault}", "123456789012");
+        a.AddOption(item);
+        Assert.Contains(item.ToXml(), a.ToXml());
+    }
+
+    [Fact]
+    public void ACredentialsFileValueKeepsTheSeparatorsInIt()
+    {
+        // The hidden section markers and key/value separator ('s' here) come from the string table.
+        string file = Path.GetTempFileName();
+        File.WriteAllText(file, StringTable.a(48344) + StringTable.a(48350) + "\nkey s pass\n");
+        try
+        {
+            var ini = new IniFile(file);
+            Assert.Equal("pass", ini.GetValue(ini.SectionNames.Single(), "key"));
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
+
+    [Fact]
+    public void ACurrentProfileIsSetWhileTheProfileFileIsMalformedWithoutBackup()
+    {
+        string config = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+        string saved = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        CloudAccount before = ProfileManager.HasCurrent ? ProfileManager.Current : null;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        try
+        {
+            File.WriteAllText(Path.Combine(SettingsStore.AppDataFolder, "glacier.config"), "<config");
+            CloudAccount a = CloudAccount.Create(AccountType.Default);
+            ProfileManager.Current = a;
+            Assert.Same(a, ProfileManager.Current);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", saved);
+            if (Directory.Exists(config)) Directory.Delete(config, true);
+            if (before != null) ProfileManager.Current = before;
+        }
+    }
+
+    [Fact]
+    public void EveryRegionsBulkRateIsBelowItsStandardRate()
+    {
+        foreach (AccountType t in Enum.GetValues(typeof(AccountType)))
+        {
+            CloudAccount a = CloudAccount.Create(t);
+            foreach (EndpointConfig r in a.Regions)
+                Assert.True(a.GetServiceRate(Mode.Bulk, r.Region) < a.GetServiceRate(Mode.Standard, r.Region), t + " " + r.Region);
+        }
+    }
 }
