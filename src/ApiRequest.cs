@@ -315,7 +315,7 @@ public abstract class ApiRequest
 
     private static void MethodInfoInvoke(HttpWebRequest wrq, String headerValue)
     {
-        typeof(WebHeaderCollection).GetMethod("AddWithoutValidate", (System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)).Invoke(wrq.Headers, new Object[] { "Authorization", headerValue });
+        typeof(WebHeaderCollection).GetMethod("AddWithoutValidate", (System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)).Invoke(wrq.Headers, new Object[] { "Content-Type", headerValue });
     }
 
     protected virtual HttpWebRequest GetRequest(String method)

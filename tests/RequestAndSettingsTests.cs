@@ -115,6 +115,24 @@ public class RequestAndSettingsTests
     }
 
     [Fact]
+    public void ContentTypeHeaderIsSentAndSigned()
+    {
+        using (var listener = new ServiceListener(r => ServiceListener.Response.Json("{}")))
+        {
+            CloudAccount account = ServiceListener.Account();
+            var task = new PostFetcher(new NameValue(Region, "v"), "x");
+            task.SetHeader("Content-Type", "application/json");
+            bool ok = false;
+            DateTime[] times = WithPinnedClock(() => ok = WorkerPool.ProcessTask(task));
+
+            Assert.True(ok);
+            ServiceListener.Request request = Assert.Single(listener.Requests);
+            Assert.Equal("application/json", request.Headers["Content-Type"]);
+            AssertSigned(request, account, times);
+        }
+    }
+
+    [Fact]
     public void NextPageMarkerIsSignedAsSentInTheQuery()
     {
         const string marker = "a/b+c=d e~";
