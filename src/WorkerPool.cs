@@ -142,12 +142,20 @@ public partial class WorkerPool
 				AppLogger.Instance.Warning(body);
 				if (!string.IsNullOrEmpty(body))
 				{
-					Dictionary<string, object> json = new JavaScriptSerializer().DeserializeObject(body) as Dictionary<string, object>;
-					if (json.ContainsKey(StringTable.a(50770)) && json[StringTable.a(50770)] != null)
+					// A body that is no JSON object carries no code or message.
+					Dictionary<string, object> json = null;
+					try
+					{
+						json = new JavaScriptSerializer().DeserializeObject(body) as Dictionary<string, object>;
+					}
+					catch (ArgumentException)
+					{
+					}
+					if (json != null && json.ContainsKey(StringTable.a(50770)) && json[StringTable.a(50770)] != null)
 					{
 						task.LogTag = json[StringTable.a(50770)].ToString();
 					}
-					if (json.ContainsKey(StringTable.a(50773)) && json[StringTable.a(50773)] != null)
+					if (json != null && json.ContainsKey(StringTable.a(50773)) && json[StringTable.a(50773)] != null)
 					{
 						task.EndpointName = json[StringTable.a(50773)].ToString();
 					}

@@ -235,6 +235,28 @@ public class RequestAndSettingsTests
         }
     }
 
+    /// <summary>An error reply of the JSON content type whose body is no JSON object is retried.</summary>
+    [Theory]
+    [InlineData("[1]")]
+    [InlineData("<html>")]
+    public void ErrorReplyThatIsNoJsonObjectIsRetried(string body)
+    {
+        AppSettings.Instance.Level.Value = 0;
+        var reply = new ServiceListener.Response { Status = 500, Body = Encoding.UTF8.GetBytes(body) };
+        reply.Headers["Content-Type"] = StringTable.a(50856);
+        using (var listener = new ServiceListener(r => reply))
+        {
+            ServiceListener.Account();
+            var task = new PostFetcher(new NameValue(Region, "v"), "x") { ErrorCode = 1 };
+            int completed = 0;
+            task.Completed += t => completed++;
+
+            Assert.False(WorkerPool.ProcessTask(task));
+            Assert.Equal(2, listener.Requests.Count);
+            Assert.Equal(1, completed);
+        }
+    }
+
     // ---- Settings ----
 
     [Fact]
