@@ -254,17 +254,17 @@ public partial class WorkerPool
 				return;
 			}
 			ApiRequest[] array = queue.ToArray();
-			Queue<ApiRequest> kept = new Queue<ApiRequest>();
+			// Refilled in place, so every thread keeps locking the same object.
+			queue.Clear();
 			for (int n = 0; n < array.Length; n++)
 			{
 				ApiRequest task = array[n];
 				// Keeps queue order and drops only Cancelled and Failed tasks.
 				if (OperationResult.Cancelled != task.State && OperationResult.Failed != task.State)
 				{
-					kept.Enqueue(task);
+					queue.Enqueue(task);
 				}
 			}
-			queue = kept;
 		}
 	}
 }
