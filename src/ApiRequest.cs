@@ -504,6 +504,9 @@ public abstract class ApiRequest
                 case OperationResult.Failed:
                     return "Failed";
 
+                case OperationResult.Cancelled:
+                    return "Cancelled";
+
                 // Any state not listed logs a warning and yields an empty string.
                 default:
                     this.SetStatusWarning("StatusString getter Unhandled: ");

@@ -161,7 +161,7 @@ public partial class WorkerPool
 					}
 				}
 				bool otherCode = StringTable.a(50781) != task.LogTag;
-				if (otherCode && task.Attempts + 1 == task.ErrorCode)
+				if (otherCode && task.Attempts == task.ErrorCode)
 				{
 					AppLogger.Instance.Warning(task.LogTag + StringTable.a(50811) + task.EndpointName + StringTable.a(50850) + task.Sequence);
 					task.SetFailed(task.LogTag);
