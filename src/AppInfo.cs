@@ -445,6 +445,8 @@ public class FileDownloadTask : DownloadTaskBase
 
             // The cache path only receives the file after the copy finishes. The playlist is then
             // loaded from that final path.
+            if (this.isStopped)
+                return true;
             PathHelper.MoveFile(tempPath, path);
             using (FileStream f = PathHelper.OpenReadStream(path))
                 this.playlist = Playlist.Load(f);
