@@ -120,7 +120,7 @@ public class Playlist
                     {
                         continue;
                     }
-                    string text = (string)jsonTextReader.Value;
+                    string text = jsonTextReader.Value as string;
                     if (!(text != ("VaultARN")))
                     {
                         // Advances from the property name to its value token.
@@ -193,10 +193,10 @@ public class Playlist
         {
             // {0} is "VaultARN", {1} Title, {3} "InventoryDate", {2} the formatted CreatedOn, {4}
             // "ArchiveList"; note {3} comes before {2}.
-            string value = string.Format("{{\"{0}\":\"{1}\",\"{3}\":\"{2}\",\"{4}\":[", new object[]
+            string value = string.Format("{{\"{0}\":{1},\"{3}\":\"{2}\",\"{4}\":[", new object[]
 			{
 				"VaultARN",
-				this.Title,
+				JsonConvert.ToString(this.Title),
 				TimeOffsetHelper.FormatUtcLong(this.CreatedOn),
 				"InventoryDate",
 				"ArchiveList"
@@ -215,17 +215,17 @@ public class Playlist
                     Track track = m_cache[i];
                     string text = string.Concat(new string[]
 					{
-						"{\"ArchiveId\":\"",
-						track.Title,
-						"\",\"ArchiveDescription\":",
+						"{\"ArchiveId\":",
+						JsonConvert.ToString(track.Title),
+						",\"ArchiveDescription\":",
 						JsonConvert.ToString(track.Metadata.Serialize()),
 						",\"CreationDate\":",
 						string.Format("\"{0}\",", track.AddedOn),
 						string.Format("\"Size\":{0},\"", track.Duration),
 						StringTable.a(46981),
-						"\":\"",
-						track.Artist,
-						"\"}",
+						"\":",
+						JsonConvert.ToString(track.Artist),
+						"}",
 						(i + 1 < m_cache.Count) ? ",\r\n" : "\r\n"
 					});
                     stream.Write(this.m_Encoding.GetBytes(text), 0, this.m_Encoding.GetByteCount(text));

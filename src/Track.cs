@@ -91,7 +91,7 @@ public class Track
             {
                 continue;
             }
-            string text = (string)reader.Value;
+            string text = reader.Value as string;
             if (!(text != ("ArchiveId")))
             {
                 // Moves from the property name to its value.
