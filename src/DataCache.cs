@@ -58,12 +58,13 @@ internal static class DataCache
     /// </summary>
     public static Playlist Load(string name, NameValue key)
     {
-        // Read before taking the lock; writes to MemoryCache happen only under mLocker.
-        Playlist result = MemoryCache.TryGetEntry(name, key);
+        // MemoryCache is read and written only under mLocker.
+        Playlist result = null;
         try
         {
             lock (mLocker)
             {
+                result = MemoryCache.TryGetEntry(name, key);
                 if (result != null)
                 {
                     // Callers share the cached instance, so changes made to it are seen by later
@@ -96,7 +97,7 @@ internal static class DataCache
     }
 
     /// <summary>
-    /// Has no lock of its own; callers hold mLocker for writes.
+    /// Has no lock of its own; callers hold mLocker.
     /// </summary>
     private static class MemoryCache
     {
