@@ -86,6 +86,49 @@ public class InventoryTests : IDisposable
         }
     }
 
+    /// <summary>A download stopped before its copy ends leaves the cached inventory as it was.</summary>
+    [Fact]
+    public void AStoppedDownloadKeepsTheCachedInventory()
+    {
+        var vault = new NameValue("str38837", "inv-" + Guid.NewGuid().ToString("N"));
+        FileDownloadTask download = null;
+        using (new ServiceListener(r => { download.Stop(); return ServiceListener.Response.Json(Inventory); }))
+        {
+            var account = ServiceListener.Account();
+            string path = (string)Cache("GetCachePath", account.DisplayName, vault);
+            File.WriteAllText(path, Inventory);
+            download = new FileDownloadTask(vault, new ByteRange { Id = "job-7", InventorySize = 4000 }) { Credentials = account };
+            WorkerPool.ProcessTask(download);
+            Assert.Equal(Inventory, File.ReadAllText(path));
+        }
+    }
+
+    /// <summary>Fields that the reader does not take are skipped, whatever their value.</summary>
+    [Fact]
+    public void ANumberOrBooleanFieldIsSkipped()
+    {
+        string json = "{\"Version\":1,\"VaultARN\":\"v\",\"ArchiveList\":[{\"ArchiveId\":\"id-1\",\"Extra\":true,\"Size\":11}]}";
+        Playlist read = Playlist.Load(new MemoryStream(Encoding.UTF8.GetBytes(json)));
+        Assert.Equal("id-1", read.Tracks.Single().Title);
+        Assert.Equal(11, read.Tracks[0].Duration);
+    }
+
+    [Fact]
+    public void ASavedListingWithQuotesLoadsAgain()
+    {
+        var saved = new Playlist { Title = "a \"b\" c:{d}" };
+        saved.AddTrack(new Track("id \"2\"", new TrackMetadata("x")) { Artist = "h\\1", Duration = 5 });
+        string file = Path.Combine(cacheFolder, "saved");
+        Directory.CreateDirectory(cacheFolder);
+        saved.Save(file);
+        Playlist back = Playlist.Load(File.OpenRead(file));
+        Assert.Equal(saved.Title, back.Title);
+        Track track = back.Tracks.Single();
+        Assert.Equal("id \"2\"", track.Title);
+        Assert.Equal("h\\1", track.Artist);
+        Assert.Equal(5, track.Duration);
+    }
+
     [Fact]
     public void EachReaderReadsItsForm()
     {
