@@ -125,12 +125,14 @@ public sealed class AppLogger
 				{
 					continue;
 				}
-				if (Flushed != null)
+				// Read once, so a listener that leaves after the check cannot make the call fail.
+				FlushHandler flushed = Flushed;
+				if (flushed != null)
 				{
 					// Listeners get an array copy taken under the lock, not the live list.
 					lock (entries)
 					{
-						Flushed(entries.ToArray());
+						flushed(entries.ToArray());
 					}
 				}
 				this.WriteToFile();

@@ -38,13 +38,16 @@ public static class SystemDiagnostics
         builder.AppendFormat(StringTable.Get(33430));
         try
         {
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(StringTable.Get(33439));
-            foreach (ManagementObject managementObject in searcher.Get())
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(StringTable.Get(33439)))
+            using (ManagementObjectCollection results = searcher.Get())
             {
-                // A null property value throws, and the empty catch ends the loop, leaving
-                // whatever was appended so far.
-                builder.Append(managementObject.Properties[StringTable.Get(33445)].Value.ToString().Trim());
-                managementObject.Dispose();
+                foreach (ManagementObject managementObject in results)
+                {
+                    // A null property value throws, and the empty catch ends the loop, leaving
+                    // whatever was appended so far.
+                    builder.Append(managementObject.Properties[StringTable.Get(33445)].Value.ToString().Trim());
+                    managementObject.Dispose();
+                }
             }
         }
         catch
@@ -58,7 +61,9 @@ public static class SystemDiagnostics
     public static string ProcessModulesReport()
     {
         StringBuilder builder = new StringBuilder();
-        PropertyInfo[] properties = Process.GetCurrentProcess().GetType().GetProperties();
+        // One process object serves every property and is disposed when the report is built.
+        Process process = Process.GetCurrentProcess();
+        PropertyInfo[] properties = process.GetType().GetProperties();
         for (int i = 0; i < properties.Length; i++)
         {
             // Each property has its own try, so a getter that throws drops only that property and
@@ -75,7 +80,7 @@ public static class SystemDiagnostics
                 if (StringTable.Get(33301) == properties[i].Name)
                     continue;
 
-                object value = properties[i].GetValue(Process.GetCurrentProcess(), null);
+                object value = properties[i].GetValue(process, null);
                 if (value is long && properties[i].Name.EndsWith(StringTable.Get(33296)))
                 {
                     // Converts bytes to megabytes, for example 52428800 / 1048576 = 50. Float
@@ -117,6 +122,7 @@ public static class SystemDiagnostics
             {
             }
         }
+        process.Dispose();
         return builder.ToString();
     }
 
@@ -127,22 +133,28 @@ public static class SystemDiagnostics
     public static string DeviceInfo()
     {
         StringBuilder builder = new StringBuilder();
-        ManagementObjectSearcher searcher = new ManagementObjectSearcher(StringTable.Get(33749));
-        builder.AppendFormat(StringTable.Get(33783), Environment.ProcessorCount);
-        // Only the first result is used; the break skips any further instances.
-        foreach (ManagementObject managementObject in searcher.Get())
+        using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(StringTable.Get(33749)))
+        using (ManagementObjectCollection results = searcher.Get())
         {
-            builder.AppendFormat(StringTable.Get(33773), managementObject.Properties[StringTable.Get(33668)].Value.ToString().Trim());
-            builder.AppendFormat(StringTable.Get(33679), managementObject.Properties[StringTable.Get(33701)].Value.ToString().Trim());
-            managementObject.Dispose();
-            break;
+            builder.AppendFormat(StringTable.Get(33783), Environment.ProcessorCount);
+            // Only the first result is used; the break skips any further instances.
+            foreach (ManagementObject managementObject in results)
+            {
+                builder.AppendFormat(StringTable.Get(33773), managementObject.Properties[StringTable.Get(33668)].Value.ToString().Trim());
+                builder.AppendFormat(StringTable.Get(33679), managementObject.Properties[StringTable.Get(33701)].Value.ToString().Trim());
+                managementObject.Dispose();
+                break;
+            }
         }
-        ManagementObjectSearcher securitySearcher = new ManagementObjectSearcher(StringTable.Get(33709));
-        foreach (ManagementObject managementObject in securitySearcher.Get())
+        using (ManagementObjectSearcher securitySearcher = new ManagementObjectSearcher(StringTable.Get(33709)))
+        using (ManagementObjectCollection results = securitySearcher.Get())
         {
-            builder.AppendFormat(StringTable.Get(33538), managementObject.Properties[StringTable.Get(33593)].Value);
-            builder.AppendFormat(StringTable.Get(33649), managementObject.Properties[StringTable.Get(33641)].Value);
-            managementObject.Dispose();
+            foreach (ManagementObject managementObject in results)
+            {
+                builder.AppendFormat(StringTable.Get(33538), managementObject.Properties[StringTable.Get(33593)].Value);
+                builder.AppendFormat(StringTable.Get(33649), managementObject.Properties[StringTable.Get(33641)].Value);
+                managementObject.Dispose();
+            }
         }
         return builder.ToString();
     }
@@ -187,7 +199,8 @@ public static class SystemDiagnostics
         StringBuilder builder = new StringBuilder();
         using (EventLogReader reader = new EventLogReader(new EventLogQuery(logName, PathType.LogName, StringTable.Get(35986))))
         {
-            for (EventRecord eventdetail = null; (eventdetail = reader.ReadEvent()) != null; )
+            // Each record is disposed when its turn ends, skipped or written.
+            for (EventRecord eventdetail = null; (eventdetail = reader.ReadEvent()) != null; eventdetail.Dispose())
             {
                 string description = eventdetail.FormatDescription();
                 if (string.IsNullOrEmpty(description))
