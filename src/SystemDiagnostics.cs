@@ -101,10 +101,10 @@ public static class SystemDiagnostics
                     StringBuilder moduleList = new StringBuilder(StringTable.Get(33292));
                     foreach (ProcessModule module in (ProcessModuleCollection)value)
                     {
-                        // If this machine variable is unset, StartsWith receives null and throws,
-                        // and the catch drops the whole module list.
+                        // If this machine variable is unset (Mono on Linux reads none), no module
+                        // is left out.
                         string programFiles = Environment.GetEnvironmentVariable(StringTable.Get(33329), EnvironmentVariableTarget.Machine);
-                        if (!module.FileName.StartsWith(programFiles, StringComparison.InvariantCultureIgnoreCase))
+                        if (programFiles == null || !module.FileName.StartsWith(programFiles, StringComparison.InvariantCultureIgnoreCase))
                             moduleList.AppendFormat(StringTable.Get(33338), module.FileName, module.FileVersionInfo.FileVersion);
                     }
                     // Trailing line breaks are removed so the list does not end with a blank line
