@@ -188,6 +188,11 @@ public abstract class ArchiveOperation : ApiRequest
 
 					algorithm.TransformFinalBlock(buffer, 0, count);
 				}
+				// A zero length skips the loop, so the final block of no bytes is hashed here.
+				if (length <= 0)
+				{
+					algorithm.TransformFinalBlock(buffer, 0, 0);
+				}
 
 				// Copied out because the algorithm is disposed when the using block ends.
 				var result = new byte[algorithm.Hash.Length];
@@ -320,7 +325,10 @@ public abstract class ArchiveOperation : ApiRequest
 
     byte[] HashBlock(byte[] data, int count)
     {
-        return SHA256.Create().ComputeHash(data, 0, count);
+        using (SHA256 sha = SHA256.Create())
+        {
+            return sha.ComputeHash(data, 0, count);
+        }
     }
 
 	public override void Finally()
