@@ -286,7 +286,7 @@ public abstract class ArchiveWriter : ArchiveOperation
 	{
 		// Set first so copy and hash loops that poll isStopped end at their next check.
 		this.isStopped = true;
-		lock (this.BodyText)
+		lock (this)
 		{
 			this.UpdateTargetPath();
 		}

@@ -93,11 +93,13 @@ public class SegmentTracker
         if( handles == null )
             return;
 
-        lock( handles )
+        lock( members )
         {
             // The loop uses a local copy of the array because the field is cleared once the loop
-            // finishes.
+            // finishes; a call that waited here while another cleared it finds null and returns.
             CancellationHandle[] current = handles;
+            if( current == null )
+                return;
 
             for( int n = 0; n < current.Length; n++ )
             {
