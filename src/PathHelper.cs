@@ -86,7 +86,7 @@ return System.IO.Directory.Exists(normalized);
         string normalized = NormalizePath(path);
 		uint attributes; if (normalized.Length >= 248) {
 			attributes = ConstantCatalog.GetFileAttributes(AddLongPathPrefix(normalized));
-			return uint.MaxValue != attributes && 0u != attributes;
+			return uint.MaxValue != attributes && (16u & attributes) == 0u;
 		}
 return System.IO.File.Exists(normalized);
 	}
@@ -158,10 +158,11 @@ return entries.ToArray();
 			return System.IO.Path.GetExtension(normalized);
 		}
 int dotIndex = normalized.LastIndexOf('.');
-		if (dotIndex <= 0) {
+		if (dotIndex <= 0 || dotIndex < normalized.LastIndexOf(System.IO.Path.DirectorySeparatorChar)) {
 			return string.Empty;
 		}
-		// The result includes the dot; an index of 0 or less gives an empty string.
+		// The result includes the dot; an index of 0 or less, or a dot in a folder name, gives an
+		// empty string.
 		return normalized.Substring(dotIndex, normalized.Length - dotIndex);
 	}
 
@@ -204,10 +205,11 @@ Microsoft.Win32.SafeHandles.SafeFileHandle createdHandle = ConstantCatalog.Creat
 		ConstantCatalog.FileTime creationTime = default(ConstantCatalog.FileTime);
 		ConstantCatalog.FileTime lastWriteTime = default(ConstantCatalog.FileTime);
 		if (!ConstantCatalog.GetFileTime(handle, ref creationTime, System.IntPtr.Zero, ref lastWriteTime)) {
+			handle.Close();
 			throw new System.ComponentModel.Win32Exception(StringTable.Get(48489));
 		}
 // The two 32-bit halves form one 64-bit file time, e.g. High=1, Low=2 gives 4294967298.
-System.DateTime result = System.DateTime.FromFileTimeUtc((long)lastWriteTime.HighDateTime << 32 | lastWriteTime.LowDateTime);
+System.DateTime result = System.DateTime.FromFileTime((long)lastWriteTime.HighDateTime << 32 | lastWriteTime.LowDateTime);
 		handle.Close(); return result;
 	}
 
@@ -245,16 +247,21 @@ Microsoft.Win32.SafeHandles.SafeFileHandle createdHandle = ConstantCatalog.Creat
 		ConstantCatalog.FileTime creationTime = default(ConstantCatalog.FileTime);
 		ConstantCatalog.FileTime lastWriteTime = default(ConstantCatalog.FileTime);
 		if (!ConstantCatalog.GetFileTime(handle, ref creationTime, System.IntPtr.Zero, ref lastWriteTime)) {
+			handle.Close();
 			throw new System.ComponentModel.Win32Exception(StringTable.Get(48835));
 		}
-System.DateTime result = System.DateTime.FromFileTimeUtc((long)creationTime.HighDateTime << 32 | creationTime.LowDateTime);
+System.DateTime result = System.DateTime.FromFileTime((long)creationTime.HighDateTime << 32 | creationTime.LowDateTime);
 		handle.Close(); return result;
 	}
 
 	public static System.IO.FileAttributes GetAttributes(string path) {
         string normalized = NormalizePath(path);
 		if (normalized.Length >= 248) {
-			return (System.IO.FileAttributes)(int)ConstantCatalog.GetFileAttributes(AddLongPathPrefix(normalized));
+			uint attributes = ConstantCatalog.GetFileAttributes(AddLongPathPrefix(normalized));
+			if (uint.MaxValue == attributes) {
+				throw new System.ComponentModel.Win32Exception();
+			}
+			return (System.IO.FileAttributes)(int)attributes;
 		}
 return System.IO.File.GetAttributes(normalized);
 	}
@@ -314,7 +321,11 @@ return new System.IO.FileStream(handle, access);
 			System.IO.File.Delete(normalized);
 			return;
 		}
-ConstantCatalog.DeleteFile(AddLongPathPrefix(normalized));
+// A missing file is no failure, as in the short branch; any other failure throws an IOException
+// like File.Delete's, which the removal queue catches.
+if (!ConstantCatalog.DeleteFile(AddLongPathPrefix(normalized)) && System.Runtime.InteropServices.Marshal.GetLastWin32Error() != 2) {
+			throw new System.IO.IOException(new System.ComponentModel.Win32Exception().Message);
+		}
 	}
 
 	public static void MoveFile(string sourcePath, string targetPath) {
@@ -338,7 +349,9 @@ string source = NormalizePath(sourcePath);
 			}
 			return;
 		}
-		ConstantCatalog.MoveFile(AddLongPathPrefix(source), AddLongPathPrefix(target));
+		if (!ConstantCatalog.MoveFile(AddLongPathPrefix(source), AddLongPathPrefix(target))) {
+			throw new System.ComponentModel.Win32Exception();
+		}
 	}
 
 	public static string NormalizePath(string path) {
