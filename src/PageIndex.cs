@@ -149,7 +149,10 @@ public class PageIndex : ArchiveFileFilter
     {
         get
         {
-            return entries.ToArray();
+            lock (objPages)
+            {
+                return entries.ToArray();
+            }
         }
     }
 
@@ -275,15 +278,15 @@ public class PageIndex : ArchiveFileFilter
     /// <param name="entry"></param>
     public void AddEntry(PatchOperation entry)
     {
-        if (this.ContainsEntry(entry))
-        {
-            return;
-        }
-
         lock (objPages)
         {
+            if (this.ContainsEntry(entry))
+            {
+                return;
+            }
+
             // The page gets its start and size from the entry's Current range. Entries whose range
-            // is already present are dropped by the check above.
+            // is already present are dropped by the check above, made under the same lock.
             pages.Add(new PageRange(((DownloadTaskBase)entry).Current.RangeStart, ((DownloadTaskBase)entry).Current.RangeLength));
             entries.Add(entry);
         }

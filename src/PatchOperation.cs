@@ -61,63 +61,68 @@ public class PatchOperation : ArchiveJob
             return false;
         }
         this.SetStatusInfo(string.Format(StringTable.a(53441), ByteRangeText, account.Value, this.current.Record.Description));
-        // A piece is only marked loaded after it passes its own check.
-        this.Patcher.MarkPageLoaded(Current.RangeStart, Current.RangeLength);
-        if (!this.Patcher.IsComplete)
+        // Held from marking the piece until the pieces are dropped, so of two pieces that end at
+        // once only one sees the set complete and joins it; the other then finds it cleared.
+        lock (this.Patcher)
         {
-            // Other pieces are still missing; this job is done.
-            return true;
-        }
-        this.SetStatusInfo(string.Format(StringTable.a(53403), account.Value, this.current.Record.Description));
-        Status = string.Format(StringTable.a(53410), account.Value, this.current.Record.Description);
-        // Progress now runs over the whole file length.
-        this.ElapsedTicks = this.Patcher.ExpectedLength;
-        this.ResetProgress();
-        this.ProgressTimer.Enabled = true;
-        using (FileStream output = PathHelper.OpenWriteStream(base.TmpFileName))
-        {
-            // Presizing to the full length lets every page be written at its own offset.
-            output.SetLength(Current.ArchiveSize);
-            foreach (PageIndex.PageRange page in this.Patcher.Pages)
+            // A piece is only marked loaded after it passes its own check.
+            this.Patcher.MarkPageLoaded(Current.RangeStart, Current.RangeLength);
+            if (!this.Patcher.IsComplete)
             {
-                output.Seek(page.Start, SeekOrigin.Begin);
-                string pagePath = this.Patcher.ReadPage(page);
-                using (FileStream input = PathHelper.OpenReadStream(pagePath))
+                // Other pieces are still missing; this job is done.
+                return true;
+            }
+            this.SetStatusInfo(string.Format(StringTable.a(53403), account.Value, this.current.Record.Description));
+            Status = string.Format(StringTable.a(53410), account.Value, this.current.Record.Description);
+            // Progress now runs over the whole file length.
+            this.ElapsedTicks = this.Patcher.ExpectedLength;
+            this.ResetProgress();
+            this.ProgressTimer.Enabled = true;
+            using (FileStream output = PathHelper.OpenWriteStream(base.TmpFileName))
+            {
+                // Presizing to the full length lets every page be written at its own offset.
+                output.SetLength(Current.ArchiveSize);
+                foreach (PageIndex.PageRange page in this.Patcher.Pages)
                 {
-                    long pageLength = PathHelper.GetFileLength(pagePath);
-                    int copied = 0;
-                    byte[] buffer = new byte[65536];
-                    do
+                    output.Seek(page.Start, SeekOrigin.Begin);
+                    string pagePath = this.Patcher.ReadPage(page);
+                    using (FileStream input = PathHelper.OpenReadStream(pagePath))
                     {
-                        int read = input.Read(buffer, 0, 65536);
-                        output.Write(buffer, 0, read);
-                        copied += read;
-                        this.StartTicks += read;
+                        long pageLength = PathHelper.GetFileLength(pagePath);
+                        long copied = 0;
+                        byte[] buffer = new byte[65536];
+                        do
+                        {
+                            int read = input.Read(buffer, 0, 65536);
+                            output.Write(buffer, 0, read);
+                            copied += read;
+                            this.StartTicks += read;
+                        }
+                        while (copied < pageLength && !this.isStopped);
                     }
-                    while (copied < pageLength && !this.isStopped);
                 }
             }
+            this.ResetProgress();
+            this.ProgressTimer.Enabled = false;
+            // A stop during joining returns without the whole-file check.
+            if (this.isStopped)
+            {
+                return true;
+            }
+            this.SetStatusInfo(string.Format(StringTable.a(53334), account.Value, this.current.Record.Description));
+            Status = string.Format(StringTable.a(53357), account.Value, this.current.Record.Description);
+            if (!this.IsFileValid(this.current.asq, base.TmpFileName, this.current.ArchiveSize))
+            {
+                this.StartTicks = 0L;
+                this.SetStatusWarning(string.Format(StringTable.a(53297), account.Value, this.current.Record.Description));
+                return false;
+            }
+            this.SetStatusInfo(string.Format(StringTable.a(53722), account.Value, this.current.Record.Description));
+            // Pieces and the registry entry are only dropped after the whole file passes, so a
+            // failed check keeps them.
+            this.Patcher.Clear();
+            PageIndexRegistry.Remove(this.current.Title);
         }
-        this.ResetProgress();
-        this.ProgressTimer.Enabled = false;
-        // A stop during joining returns without the whole-file check.
-        if (this.isStopped)
-        {
-            return true;
-        }
-        this.SetStatusInfo(string.Format(StringTable.a(53334), account.Value, this.current.Record.Description));
-        Status = string.Format(StringTable.a(53357), account.Value, this.current.Record.Description);
-        if (!this.IsFileValid(this.current.asq, base.TmpFileName, this.current.ArchiveSize))
-        {
-            this.StartTicks = 0L;
-            this.SetStatusWarning(string.Format(StringTable.a(53297), account.Value, this.current.Record.Description));
-            return false;
-        }
-        this.SetStatusInfo(string.Format(StringTable.a(53722), account.Value, this.current.Record.Description));
-        // Pieces and the registry entry are only dropped after the whole file passes, so a failed
-        // check keeps them.
-        this.Patcher.Clear();
-        PageIndexRegistry.Remove(this.current.Title);
         if (!NeedsExtraction)
         {
             this.SetStatusInfo(string.Concat(StringTable.a(55131), BodyText, StringTable.a(55133)));
