@@ -77,7 +77,8 @@ public class ParallelDownloader : ArchiveOperation
     private void OnJobCompleted(ApiRequest request)
     {
         Interlocked.Decrement(ref runningCount);
-        StartTicks += request.ElapsedTicks;
-        completedCount++;
+        lock (this)
+            StartTicks += request.ElapsedTicks;
+        Interlocked.Increment(ref completedCount);
     }
 }

@@ -216,7 +216,8 @@ public class TreeCompareTask : ErrorReportingBase
                     continue;
                 }
 
-                if (node.HasChildren)
+                // An unmatched folder with no handler to report it has nothing to walk.
+                if (match != null && node.HasChildren)
                 {
                     FindMissing(node, match);
                 }
