@@ -180,7 +180,7 @@ public abstract class ApiRequest
 
         if (this.account != null)
         {
-            XmlItem item = ((Object)this.account) as XmlItem;
+            XmlItem item = this.account as XmlItem;
             if (item != null && !String.IsNullOrEmpty(item.Description)) accountId = item.Description;
         }
 
@@ -465,17 +465,15 @@ public abstract class ApiRequest
         set
         {
             // Only the setter takes the lock; reads are not synchronized.
-            Object hd = m_statusLocker;
-
             bool lockTaken = false;
             try
             {
-                System.Threading.Monitor.Enter(hd, ref lockTaken);
+                System.Threading.Monitor.Enter(m_statusLocker, ref lockTaken);
                 m_status = value;
             }
             finally
             {
-                if (lockTaken) System.Threading.Monitor.Exit(hd);
+                if (lockTaken) System.Threading.Monitor.Exit(m_statusLocker);
             }
         }
     }
