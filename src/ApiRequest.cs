@@ -8,7 +8,7 @@ using System.Security.Cryptography;
 
 public abstract class ApiRequest
 {
-    private static Boolean setprots;
+    private static Boolean servicePointsConfigured;
     private OperationResult m_status;
     private Object m_statusLocker;
 
@@ -82,14 +82,14 @@ public abstract class ApiRequest
         {
             // The flag is set only after configuration succeeds, so a failed attempt is retried on
             // the next call.
-            if (ApiRequest.setprots) return;
+            if (ApiRequest.servicePointsConfigured) return;
 
             // Allows up to 1024 parallel connections per host. Turning off Expect: 100-continue
             // avoids an extra round trip before each body is sent.
             ServicePointManager.DefaultConnectionLimit = 1024;
             ServicePointManager.Expect100Continue = false;
             EnableSecurityProtocols();
-            ApiRequest.setprots = true;
+            ApiRequest.servicePointsConfigured = true;
         }
         catch (Exception e2)
         {
@@ -313,7 +313,7 @@ public abstract class ApiRequest
         return sb.ToString();
     }
 
-    private static void MethodInfoInvoke(HttpWebRequest wrq, String headerValue)
+    private static void AddContentTypeUnchecked(HttpWebRequest wrq, String headerValue)
     {
         typeof(WebHeaderCollection).GetMethod("AddWithoutValidate", (System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)).Invoke(wrq.Headers, new Object[] { "Content-Type", headerValue });
     }
@@ -392,7 +392,7 @@ public abstract class ApiRequest
 
         if (this.Headers.ContainsKey("Content-Type"))
         {
-            MethodInfoInvoke(wrq, this.Headers["Content-Type"]);
+            AddContentTypeUnchecked(wrq, this.Headers["Content-Type"]);
             this.RemoveHeader("Content-Type");
         }
 
