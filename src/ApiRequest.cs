@@ -16,7 +16,7 @@ public abstract class ApiRequest
     public NameValue account;
     public TrackMetadata transport;
 
-    private String m_signature;
+    private String m_payloadHash;
     private SortedDictionary<String, String> m_parameters;
     private SortedDictionary<String, String> m_headers;
 
@@ -26,7 +26,7 @@ public abstract class ApiRequest
 
     public Object tag;
     protected CacheSlot errorInfo;
-    private Int32 m_errorCode;
+    private Int32 m_retryLimit;
     private Int32 m_attempts;
     private Int32 m_sequence;
     public Boolean isStopped;
@@ -34,11 +34,11 @@ public abstract class ApiRequest
     public static Boolean isBlocked;
 
     private CloudAccount m_credentials;
-    private String m_logTag;
-    private String m_endpointName;
-    private Int64 m_startTicks;
-    private Int64 m_endTicks;
-    private Int64 m_elapsedTicks;
+    private String m_failureCode;
+    private String m_failureMessage;
+    private Int64 m_bytesTransferred;
+    private Int64 m_bytesPerSecond;
+    private Int64 m_totalBytes;
     private String m_statusText;
 
     public event ApiRequest.CompletedHandler Completed;
@@ -63,7 +63,7 @@ public abstract class ApiRequest
         this.account = account;
         this.m_statusLocker = new Object();
         this.m_sequence = System.Threading.Interlocked.Increment(ref ApiRequest.lastSequence);
-        this.m_errorCode = ApiRequest.DefaultRetries;
+        this.m_retryLimit = ApiRequest.DefaultRetries;
         this.isCancelled = true;
     }
 
@@ -519,13 +519,13 @@ public abstract class ApiRequest
     {
         get
         {
-            if (String.IsNullOrEmpty(m_signature))
+            if (String.IsNullOrEmpty(m_payloadHash))
                 return this.BuildTempFileName(String.Empty);
-            return m_signature;
+            return m_payloadHash;
         }
         set
         {
-            m_signature = value;
+            m_payloadHash = value;
         }
     }
 
@@ -628,11 +628,11 @@ public abstract class ApiRequest
     {
         get
         {
-            return this.m_errorCode;
+            return this.m_retryLimit;
         }
         set
         {
-            this.m_errorCode = value;
+            this.m_retryLimit = value;
         }
     }
 
@@ -683,11 +683,11 @@ public abstract class ApiRequest
     {
         get
         {
-            return this.m_logTag;
+            return this.m_failureCode;
         }
         set
         {
-            this.m_logTag = value;
+            this.m_failureCode = value;
         }
     }
 
@@ -695,11 +695,11 @@ public abstract class ApiRequest
     {
         get
         {
-            return this.m_endpointName;
+            return this.m_failureMessage;
         }
         set
         {
-            this.m_endpointName = value;
+            this.m_failureMessage = value;
         }
     }
 
@@ -707,11 +707,11 @@ public abstract class ApiRequest
     {
         get
         {
-            return this.m_startTicks;
+            return this.m_bytesTransferred;
         }
         set
         {
-            this.m_startTicks = value;
+            this.m_bytesTransferred = value;
         }
     }
 
@@ -719,11 +719,11 @@ public abstract class ApiRequest
     {
         get
         {
-            return this.m_endTicks;
+            return this.m_bytesPerSecond;
         }
         set
         {
-            this.m_endTicks = value;
+            this.m_bytesPerSecond = value;
         }
     }
 
@@ -731,11 +731,11 @@ public abstract class ApiRequest
     {
         get
         {
-            return this.m_elapsedTicks;
+            return this.m_totalBytes;
         }
         set
         {
-            this.m_elapsedTicks = value;
+            this.m_totalBytes = value;
         }
     }
 
