@@ -41,7 +41,7 @@ public static class AppInfo2
     /// The release the program was built as: its informational version, else its assembly
     /// version.
     /// </summary>
-    public static string Channel
+    public static string Version
     {
         get
         {
