@@ -73,9 +73,9 @@ public partial class WorkerPool
 			{
 				return;
 			}
-			int num = maxThreads - workers.Count;
-			int num2 = 0;
-			while (num2 < num)
+			int missing = maxThreads - workers.Count;
+			int started = 0;
+			while (started < missing)
 			{
 				// Background threads do not keep the process alive.
 				Thread thread = new Thread(WorkerLoop)
@@ -84,7 +84,7 @@ public partial class WorkerPool
 				};
 				thread.Start();
 				workers.Add(thread);
-				num2++;
+				started++;
 			}
 		}
 	}
@@ -191,11 +191,11 @@ public partial class WorkerPool
 				task.Attempts++;
 				continue;
 			}
-			catch (Exception ex3)
+			catch (Exception ex)
 			{
-				task.LogTag = ex3.GetType().ToString();
-				task.EndpointName = ex3.Message;
-				AppLogger.Instance.Warning(ex3.ToString() + StringTable.a(50850) + task.Sequence);
+				task.LogTag = ex.GetType().ToString();
+				task.EndpointName = ex.Message;
+				AppLogger.Instance.Warning(ex.ToString() + StringTable.a(50850) + task.Sequence);
 				task.Attempts++;
 				continue;
 			}
@@ -213,8 +213,8 @@ public partial class WorkerPool
 
 	private static void CheckFatalError(ApiRequest task)
 	{
-		string text = task.LogTag;
-		if (text == StringTable.a(50713) || text == StringTable.a(50739) || text == StringTable.a(50729))
+		string failureCode = task.LogTag;
+		if (failureCode == StringTable.a(50713) || failureCode == StringTable.a(50739) || failureCode == StringTable.a(50729))
 		{
 			// Sets one below int.MaxValue so the increment after this call lands exactly on
 			// int.MaxValue without wrapping negative; the loop then ends unless ErrorCode is
