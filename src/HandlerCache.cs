@@ -2,17 +2,17 @@ using System.Collections.Generic;
 
 public static class HandlerCache
 {
-  private static Dictionary<string, ArchiveEventSource> mapper = new Dictionary<string, ArchiveEventSource>();
+  private static Dictionary<string, ArchiveEventSource> sources = new Dictionary<string, ArchiveEventSource>();
 
-  public static ArchiveEventSource GetOrCreate(NameValue _credentials)
+  public static ArchiveEventSource GetOrCreate(NameValue account)
   {
     // One instance per name-and-value string, created on first request and never removed.
-    string key = _credentials.Name + _credentials.Value;
-    lock (HandlerCache.mapper)
+    string key = account.Name + account.Value;
+    lock (HandlerCache.sources)
     {
-      if (!HandlerCache.mapper.ContainsKey(key))
-        HandlerCache.mapper.Add(key, new ArchiveEventSource());
-      return HandlerCache.mapper[key];
+      if (!HandlerCache.sources.ContainsKey(key))
+        HandlerCache.sources.Add(key, new ArchiveEventSource());
+      return HandlerCache.sources[key];
     }
   }
 }
