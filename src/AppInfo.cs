@@ -38,13 +38,13 @@ public class PostItemsTask : ApiRequest
             return true;
 
         PrepareRequest();
-        string urlEncodedParams = HeaderJson.SerializeAsList(this.headers);
-        Signature = BuildTempFileName(urlEncodedParams);
+        string body = HeaderJson.SerializeAsList(this.headers);
+        Signature = BuildTempFileName(body);
         System.Net.HttpWebRequest webRequest = GetRequest(StringTable.Get(44598), StringTable.Get(44601));
-        webRequest.ContentLength = Encoding.UTF8.GetByteCount(urlEncodedParams);
+        webRequest.ContentLength = Encoding.UTF8.GetByteCount(body);
         using (var writer = new StreamWriter(webRequest.GetRequestStream()))
         {
-            writer.Write(urlEncodedParams);
+            writer.Write(body);
         }
         using (System.Net.WebResponse response = webRequest.GetResponse())
         using (var stream = response.GetResponseStream())
@@ -288,15 +288,15 @@ public abstract class HttpPostTask : ApiRequest
             return true;
 
         PrepareRequest();
-        string urlEncodedParams = Info.ToRequestBody();
-        Signature = BuildTempFileName(urlEncodedParams);
-        AppLogger.Instance.Debug(urlEncodedParams);
+        string body = Info.ToRequestBody();
+        Signature = BuildTempFileName(body);
+        AppLogger.Instance.Debug(body);
         System.Net.HttpWebRequest httpRequest = GetRequest(StringTable.Get(43028), StringTable.Get(43039));
-        httpRequest.ContentLength = urlEncodedParams.Length;
+        httpRequest.ContentLength = body.Length;
         // ASCII writes one byte per character, so ContentLength taken from the string length
         // matches the bytes sent.
         using (var writer = new StreamWriter(httpRequest.GetRequestStream(), System.Text.Encoding.ASCII))
-            writer.Write(urlEncodedParams);
+            writer.Write(body);
 
         using (System.Net.WebResponse response = httpRequest.GetResponse())
         {
@@ -448,8 +448,8 @@ public class FileDownloadTask : DownloadTaskBase
             if (this.isStopped)
                 return true;
             PathHelper.MoveFile(tempPath, path);
-            using (FileStream f = PathHelper.OpenReadStream(path))
-                this.playlist = Playlist.Load(f);
+            using (FileStream file = PathHelper.OpenReadStream(path))
+                this.playlist = Playlist.Load(file);
         }
 
         if (this.isStopped)
