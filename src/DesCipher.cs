@@ -23,19 +23,19 @@ public static class DesCipher
         string outStr = null; // Encrypted string to return
         using (var rfc2898 = new Rfc2898DeriveBytes(sharedSecret, SALT))
         {
-            using (var rijndaelManaged = new DESCryptoServiceProvider())
+            using (var des = new DESCryptoServiceProvider())
             {
-                rijndaelManaged.Key = rfc2898.GetBytes(rijndaelManaged.KeySize / 8);
+                des.Key = rfc2898.GetBytes(des.KeySize / 8);
                 // Create an encryptor to perform the stream transform.
-                var encryptor = rijndaelManaged.CreateEncryptor(rijndaelManaged.Key, rijndaelManaged.IV);
+                var encryptor = des.CreateEncryptor(des.Key, des.IV);
 
                 // Create the streams used for encryption.
                 using (var msEncrypt = new MemoryStream())
                 {
                     // prepend IV length
-                    msEncrypt.Write(BitConverter.GetBytes(rijndaelManaged.IV.Length), 0, sizeof(Int32));
+                    msEncrypt.Write(BitConverter.GetBytes(des.IV.Length), 0, sizeof(Int32));
                     // Prepend the IV
-                    msEncrypt.Write(rijndaelManaged.IV, 0, rijndaelManaged.IV.Length);
+                    msEncrypt.Write(des.IV, 0, des.IV.Length);
 
                     using (var csEncrypt = new CryptoStream(msEncrypt, encryptor, CryptoStreamMode.Write))
                     {
@@ -70,12 +70,12 @@ public static class DesCipher
         {
             using (var rfc = new Rfc2898DeriveBytes(sharedSecret, SALT))
             {
-                using (var rijndaelManaged = new DESCryptoServiceProvider())
+                using (var des = new DESCryptoServiceProvider())
                 {
-                    rijndaelManaged.Key = rfc.GetBytes(rijndaelManaged.KeySize / 8);
-                    rijndaelManaged.IV = GetIV(ms);
+                    des.Key = rfc.GetBytes(des.KeySize / 8);
+                    des.IV = GetIV(ms);
                     // Create a decrytor to perform the stream transform.
-                    var decryptor = rijndaelManaged.CreateDecryptor(rijndaelManaged.Key, rijndaelManaged.IV);
+                    var decryptor = des.CreateDecryptor(des.Key, des.IV);
 
                     // Create the streams used for decryption.
                     using (var csDecrypt = new CryptoStream(ms, decryptor, CryptoStreamMode.Read))
