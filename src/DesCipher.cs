@@ -92,18 +92,18 @@ public static class DesCipher
     }
 
     // read the IV, prefixed by its length, from the stream
-    private static byte[] GetIV(Stream iv)
+    private static byte[] GetIV(Stream stream)
     {
         var ivBytes = new byte[sizeof(int)];
 
         // read the IV_size
-        if (iv.Read(ivBytes, 0, ivBytes.Length) != ivBytes.Length)
+        if (stream.Read(ivBytes, 0, ivBytes.Length) != ivBytes.Length)
             throw new SystemException("stream read failure 1");
 
         var result = new byte[BitConverter.ToInt32(ivBytes, 0)];
 
         // read the IV
-        if (iv.Read(result, 0, result.Length) != result.Length)
+        if (stream.Read(result, 0, result.Length) != result.Length)
             throw new SystemException("stream read failure 2");
 
         return result;
