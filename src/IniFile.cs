@@ -10,7 +10,7 @@ public class IniFile
 {
     private static readonly string TITLE_START = StringTable.a(48344);
     private static readonly string TITLE_END = StringTable.a(48350);
-    private static readonly string KENGTHS = StringTable.a(48322);
+    private static readonly string KEY_VALUE_SEPARATOR = StringTable.a(48322);
     private static readonly string COMMENT_START = StringTable.a(48320);
     private static readonly string COMMENT_START2 = StringTable.a(48348);
 
@@ -91,7 +91,7 @@ public class IniFile
                 // 配置项名称
                 if (IsConfigTitleLine(configString))
                 {
-                    configTitle = ConfigTitleLine(configString);
+                    configTitle = GetConfigTitle(configString);
                     // Dictionary.Add throws on a repeated section name, and the exception leaves
                     // ReadConfig.
                     mConfigManager.Add(configTitle, new Dictionary<string, string>());
@@ -99,7 +99,7 @@ public class IniFile
                 else if (mConfigManager.Keys.Count > 0)
                 {
                     // 配置项
-                    string[] keyValue = configString.Split(new char[] { KENGTHS[0] }, 2, StringSplitOptions.RemoveEmptyEntries); ;
+                    string[] keyValue = configString.Split(new char[] { KEY_VALUE_SEPARATOR[0] }, 2, StringSplitOptions.RemoveEmptyEntries);
                     if (keyValue.Length > 1)
                     {
                         // A key repeated within one section makes Add throw.
@@ -127,7 +127,7 @@ public class IniFile
     /// </summary>
     /// <param name="configString"></param>
     /// <returns></returns>
-    private static string ConfigTitleLine(string configString)
+    private static string GetConfigTitle(string configString)
     {
         // Every leading copy of TITLE_START's first character and trailing copy of TITLE_END's
         // first character is removed, then spaces.
