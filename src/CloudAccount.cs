@@ -232,7 +232,7 @@ public abstract class CloudAccount
 	{
 		get
 		{
-			return Regions[0].ProfileName;
+			return Regions[0].DisplayName;
 		}
 	}
 	public string DefaultRegionCode
@@ -265,7 +265,7 @@ public abstract class CloudAccount
 			for (var i = 0; i < rl.Length; i++)
 			{
 				var r = rl[i];
-				l.Add(r.ProfileName);
+				l.Add(r.DisplayName);
 			}
 			return l.ToArray();
 		}
@@ -276,7 +276,7 @@ public abstract class CloudAccount
 		for (var i = 0; i < rl.Length; i++)
 		{
 			var r = rl[i];
-			if (g == r.ProfileName) return r.Region;
+			if (g == r.DisplayName) return r.Region;
 		}
 		return DefaultRegionCode;
 	}
@@ -286,7 +286,7 @@ public abstract class CloudAccount
 		for (var i = 0; i < rl.Length; i++)
 		{
 			var r = rl[i];
-			if (h == r.Region) return r.ProfileName;
+			if (h == r.Region) return r.DisplayName;
 		}
 		return DefaultRegionLabel;
 	}
@@ -302,7 +302,7 @@ public abstract class CloudAccount
 	}
 	/// <summary>
 	/// Returns float.MaxValue for an unknown region code, so that region compares as the most
-	/// expensive. The mode value indexes Samples directly.
+	/// expensive. The mode value indexes Rates directly.
 	/// </summary>
 	public float GetServiceRate(Mode i, string j)
 	{
@@ -310,7 +310,7 @@ public abstract class CloudAccount
 		for (var i2 = 0; i2 < rl.Length; i2++)
 		{
 			var r = rl[i2];
-			if (j == r.Region) return r.Samples[(int)i];
+			if (j == r.Region) return r.Rates[(int)i];
 		}
 		return float.MaxValue;
 	}

@@ -6,8 +6,8 @@ public class EndpointConfig
     /// Configs start enabled, not ready.
     /// </summary>
     public Boolean IsEnabled = true, IsReady;
-    private string region, profileName;
-    private float[] samples;
+    private string region, displayName;
+    private float[] rates;
 
     public string Region
     {
@@ -17,11 +17,11 @@ public class EndpointConfig
 
         }
     }
-    public string ProfileName
+    public string DisplayName
     {
         get
         {
-            return profileName;
+            return displayName;
         }
     }
     public virtual string ApiEndpoint
@@ -33,18 +33,18 @@ public class EndpointConfig
             return prefix + Region + StringTable.a(38390);
         }
     }
-    public float[] Samples
+    public float[] Rates
     {
         get
         {
-            return samples;
+            return rates;
         }
     }
-    public EndpointConfig(string region, string profileName, float[] samples)
+    public EndpointConfig(string region, string displayName, float[] rates)
     {
         this.region = region;
-        this.profileName = profileName;
-        // Stored by reference, so caller edits to the array show through Samples.
-        this.samples = samples;
+        this.displayName = displayName;
+        // Stored by reference, so caller edits to the array show through Rates.
+        this.rates = rates;
     }
 }
