@@ -28,9 +28,8 @@ public class EndpointConfig
     {
         get
         {
-            var prefix = StringTable.a(38351);
             // A null Region concatenates as empty text.
-            return prefix + Region + StringTable.a(38390);
+            return StringTable.a(38351) + Region + StringTable.a(38390);
         }
     }
     public float[] Rates

@@ -196,8 +196,7 @@ public class ChinaAccount : CloudAccount
     {
         get
         {
-            EndpointConfig[] result = this.regions;
-            return result;
+            return this.regions;
         }
     }
 
