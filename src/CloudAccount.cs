@@ -183,27 +183,27 @@ public abstract class CloudAccount
 			}
 		}
 	}
-	public void AddOption(XmlItem d)
+	public void AddOption(XmlItem option)
 	{
 		lock (m_options)
 		{
-			m_options.Add(d);
+			m_options.Add(option);
 		}
 	}
-	public void RemoveOption(XmlItem e)
+	public void RemoveOption(XmlItem option)
 	{
 		lock (m_options)
 		{
-			m_options.Remove(e);
+			m_options.Remove(option);
 		}
 	}
 
 	/// <summary>
 	/// An unknown type is logged and falls back to DefaultAccount rather than failing.
 	/// </summary>
-	public static CloudAccount Create(AccountType f)
+	public static CloudAccount Create(AccountType type)
 	{
-		switch (f)
+		switch (type)
 		{
 			case AccountType.Default:
 				return new DefaultAccount();
@@ -220,7 +220,7 @@ public abstract class CloudAccount
 			case AccountType.ConfigFile:
 				return new ConfigFileAccount();
 			default:
-				AppLogger.Instance.Warning(StringTable.Get(38236) + f.ToString());
+				AppLogger.Instance.Warning(StringTable.Get(38236) + type.ToString());
 				return new DefaultAccount();
 		}
 	}
@@ -270,33 +270,33 @@ public abstract class CloudAccount
 			return l.ToArray();
 		}
 	}
-	public string GetRegionCode(string g)
+	public string GetRegionCode(string displayName)
 	{
 		var rl = Regions;
 		for (var i = 0; i < rl.Length; i++)
 		{
 			var r = rl[i];
-			if (g == r.DisplayName) return r.Region;
+			if (displayName == r.DisplayName) return r.Region;
 		}
 		return DefaultRegionCode;
 	}
-	public string GetRegionName(string h)
+	public string GetRegionName(string regionCode)
 	{
 		var rl = Regions;
 		for (var i = 0; i < rl.Length; i++)
 		{
 			var r = rl[i];
-			if (h == r.Region) return r.DisplayName;
+			if (regionCode == r.Region) return r.DisplayName;
 		}
 		return DefaultRegionLabel;
 	}
-	public virtual string GetApiEndpoint(string _region_code)
+	public virtual string GetApiEndpoint(string regionCode)
 	{
 		var rl = Regions;
 		for (var i = 0; i < rl.Length; i++)
 		{
 			var r = rl[i];
-			if (_region_code == r.Region) return r.ApiEndpoint;
+			if (regionCode == r.Region) return r.ApiEndpoint;
 		}
 		return DefaultEndpoint;
 	}
@@ -304,13 +304,13 @@ public abstract class CloudAccount
 	/// Returns float.MaxValue for an unknown region code, so that region compares as the most
 	/// expensive. The mode value indexes Rates directly.
 	/// </summary>
-	public float GetServiceRate(Mode i, string j)
+	public float GetServiceRate(Mode mode, string regionCode)
 	{
 		var rl = Regions;
-		for (var i2 = 0; i2 < rl.Length; i2++)
+		for (var i = 0; i < rl.Length; i++)
 		{
-			var r = rl[i2];
-			if (j == r.Region) return r.Rates[(int)i];
+			var r = rl[i];
+			if (regionCode == r.Region) return r.Rates[(int)mode];
 		}
 		return float.MaxValue;
 	}
@@ -445,5 +445,5 @@ public abstract class CloudAccount
 		public string RegionName;
 	}
 
-	public delegate void DecryptEventHandler(object p, DecryptEventArgs q);
+	public delegate void DecryptEventHandler(object sender, DecryptEventArgs e);
 }
