@@ -416,10 +416,9 @@ public abstract class CloudAccount
 		{
 			if (!m_accounting_data.ContainsKey(project_id)) m_accounting_data.Add(project_id, 0);
 			else m_accounting_data[project_id] = 0;
-			foreach (var f in items)
+			foreach (var item in items)
 			{
-				var x = project_id;
-				m_accounting_data[x] = m_accounting_data[x] + f.Offset;
+				m_accounting_data[project_id] = m_accounting_data[project_id] + item.Offset;
 			}
 		}
 	}
