@@ -61,7 +61,7 @@ public static class ProfileManager
 		}
 	}
 
-	public static CloudAccount FindProfile(string w)
+	public static CloudAccount FindProfile(string displayName)
 	{
 		CloudAccount[] all = Profiles;
 		int num = 0;
@@ -69,7 +69,7 @@ public static class ProfileManager
 		{
 			CloudAccount account = all[num];
 			// Names match exactly and the first match is returned, or null when none matches.
-			if (!(account.DisplayName != w))
+			if (!(account.DisplayName != displayName))
 			{
 				return account;
 			}
@@ -257,15 +257,15 @@ public static class ProfileManager
 		});
 	}
 
-	public static void SaveAll(CloudAccount[] x)
+	public static void SaveAll(CloudAccount[] accounts)
 	{
-		bool flag = false;
+		bool currentFound = false;
 		StringBuilder stringBuilder = new StringBuilder();
 		// currentLock is taken first, in the order the Current getter takes both locks.
 		lock (currentLock)
 		lock (profilesLock)
 		{
-			profiles = new List<CloudAccount>(x);
+			profiles = new List<CloudAccount>(accounts);
 			foreach (CloudAccount account in profiles)
 			{
 				stringBuilder.Append(account.ToXml());
@@ -273,16 +273,16 @@ public static class ProfileManager
 				// the setter rewrites currentItem in the file.
 				if (Current.DisplayName == account.DisplayName)
 				{
-					flag = true;
+					currentFound = true;
 					Current = account;
 				}
 			}
 		}
-		if (!flag)
+		if (!currentFound)
 		{
-			if (x.Length != 0)
+			if (accounts.Length != 0)
 			{
-				Current = x[0];
+				Current = accounts[0];
 			}
 			else
 			{
@@ -307,7 +307,7 @@ public static class ProfileManager
 		File.Copy(BackupPath, ConfigPath, true);
 	}
 
-	public static void AddProfile(CloudAccount y)
+	public static void AddProfile(CloudAccount profile)
 	{
 		lock (profilesLock)
 		{
@@ -316,7 +316,7 @@ public static class ProfileManager
 				// The saved profiles are loaded first, or the save below would drop them.
 				profiles = new List<CloudAccount>(LoadProfiles());
 			}
-			profiles.Add(y);
+			profiles.Add(profile);
 		}
 		// The whole list is saved before ProfileAdded fires, so handlers see it on disk.
 		Reload();
@@ -327,7 +327,7 @@ public static class ProfileManager
 		}
 		handler(null, new ProfileManager.ProfileEventArgs
 		{
-			ChangedProfile = y
+			ChangedProfile = profile
 		});
 	}
 
@@ -343,5 +343,5 @@ public static class ProfileManager
 		public string Message;
 	}
 
-	public delegate void ProfileEventHandler(object ab, ProfileManager.ProfileEventArgs ac);
+	public delegate void ProfileEventHandler(object sender, ProfileManager.ProfileEventArgs e);
 }
