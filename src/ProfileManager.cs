@@ -191,9 +191,8 @@ public static class ProfileManager
 			{
 				currentItemName = xmlDocument.DocumentElement.Attributes["currentItem"].InnerText;
 			}
-			foreach (object obj in xmlDocument.DocumentElement)
+			foreach (XmlNode element in xmlDocument.DocumentElement)
 			{
-				XmlNode element = (XmlNode)obj;
 				list.Add(CloudAccount.FromXml(element));
 			}
 		}
