@@ -57,14 +57,14 @@ public class PageCacheHost
     public static void LoadEntries(NameValue account, Track[] tracks, Playlist playlist)
     {
         // The slot's counter starts at the number of queued entries. Each completion in
-        // OnCacheTick takes one off, and the one that reaches zero does the final store.
+        // OnDeleteCompleted takes one off, and the one that reaches zero does the final store.
         CacheSlot slot = new CacheSlot(tracks.Length, playlist);
         foreach (Track track in tracks)
         {
             ArchiveJob2 job = new ArchiveJob2(account, track);
             job.Credentials = ProfileManager.Current;
             job.ErrorInfo = slot;
-            job.Completed += OnCacheTick;
+            job.Completed += OnDeleteCompleted;
             NotifyHub.Instance.FourthNotice.Enqueue(job);
         }
 
@@ -75,7 +75,7 @@ public class PageCacheHost
     /// Called when a request for a listing entry has finished.
     /// </summary>
     /// <param name="request"></param>
-    public static void OnCacheTick(ApiRequest request)
+    public static void OnDeleteCompleted(ApiRequest request)
     {
         if (request.State == OperationResult.Succeeded)
         {
@@ -538,7 +538,7 @@ public class PageCacheHost
                 lastSave = DateTime.Now;
             }
 
-            // This follows the same counting rule as OnCacheTick, but the last completion raises
+            // This follows the same counting rule as OnDeleteCompleted, but the last completion raises
             // Evicted instead of Expired.
             if (request.ErrorInfo.Timestamp <= 0L)
                 return;
