@@ -208,8 +208,7 @@ public class PageCacheHost
     private static void OnScanCompleted(ApiRequest request)
     {
         Bits scan = (Bits)request;
-        CacheSlot slot = request.ErrorInfo;
-        LoadResource(scan.account, scan.RemotePath, null, scan.LocalPath, null, request.Credentials, slot, true);
+        LoadResource(scan.account, scan.RemotePath, null, scan.LocalPath, null, request.Credentials, request.ErrorInfo, true);
     }
 
     /// <summary>
@@ -441,10 +440,9 @@ public class PageCacheHost
         {
             foreach (CancellationHandle chunk in chunks)
             {
-                ApiRequest request = chunk;
-                request.requestQueue = NotifyHub.Instance.FirstNotice;
-                request.State = OperationResult.Failed;
-                Reporting.Publish(request);
+                chunk.requestQueue = NotifyHub.Instance.FirstNotice;
+                chunk.State = OperationResult.Failed;
+                Reporting.Publish(chunk);
             }
         }
     }
