@@ -8,9 +8,9 @@ using Newtonsoft.Json;
 /// </summary>
 public class Track
 {
-    private byte[] m_Filename;
+    private byte[] m_ArchiveId;
     public long Duration;
-    private byte[] m_ParentID;
+    private byte[] m_TreeHash;
     public TrackMetadata Metadata = new TrackMetadata((string)null);
     public DateTime AddedOn = DateTime.MinValue;
 
@@ -31,9 +31,9 @@ public class Track
     {
         get
         {
-            if (this.m_Filename != null && this.m_Filename.Length != 0)
+            if (this.m_ArchiveId != null && this.m_ArchiveId.Length != 0)
             {
-                return Track.m_Encoding.GetString(this.m_Filename);
+                return Track.m_Encoding.GetString(this.m_ArchiveId);
             }
             return string.Empty;
         }
@@ -44,7 +44,7 @@ public class Track
             {
                 return;
             }
-            this.m_Filename = Track.m_Encoding.GetBytes(value);
+            this.m_ArchiveId = Track.m_Encoding.GetBytes(value);
         }
     }
 
@@ -52,9 +52,9 @@ public class Track
     {
         get
         {
-            if (this.m_ParentID != null && this.m_ParentID.Length != 0)
+            if (this.m_TreeHash != null && this.m_TreeHash.Length != 0)
             {
-                return Track.m_Encoding.GetString(this.m_ParentID);
+                return Track.m_Encoding.GetString(this.m_TreeHash);
             }
             return string.Empty;
         }
@@ -64,7 +64,7 @@ public class Track
             {
                 return;
             }
-            this.m_ParentID = Track.m_Encoding.GetBytes(value);
+            this.m_TreeHash = Track.m_Encoding.GetBytes(value);
         }
     }
 
