@@ -11,7 +11,7 @@ public class Track
     private byte[] m_ArchiveId;
     public long Duration;
     private byte[] m_TreeHash;
-    public TrackMetadata Metadata = new TrackMetadata((string)null);
+    public TrackMetadata Metadata = new TrackMetadata(null);
     public DateTime AddedOn = DateTime.MinValue;
 
     public Track(string title, TrackMetadata metadata)
@@ -86,8 +86,7 @@ public class Track
             {
                 break;
             }
-            object value = reader.Value;
-            if (value == null)
+            if (reader.Value == null)
             {
                 continue;
             }
@@ -145,8 +144,8 @@ public class Track
                 try
                 {
                     track.Metadata = TrackMetadata.Parse(metadata);
-                    // The title fallback works only if entryName came before entryMeta in the
-                    // object.
+                    // The title fallback works only if ArchiveId came before ArchiveDescription in
+                    // the object.
                     if (string.IsNullOrEmpty(track.Metadata.Source))
                     {
                         track.Metadata.Source = track.Title;
