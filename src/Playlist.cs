@@ -103,7 +103,7 @@ public class Playlist
     /// </summary>
     public static Playlist Load(Stream stream)
     {
-        bool flag = false;
+        bool inArchiveList = false;
         Playlist playlist = new Playlist();
         JsonTextReader jsonTextReader = null;
         try
@@ -112,7 +112,7 @@ public class Playlist
             while (jsonTextReader.Read())
             {
                 //parse json
-                if (!flag)
+                if (!inArchiveList)
                 {
                     // Tokens with no value, such as object or array starts, are skipped while
                     // looking for header keys.
@@ -133,7 +133,7 @@ public class Playlist
                         {
                             // Once set, this stays set; later property names are ignored and only
                             // object starts are handled.
-                            flag = true;
+                            inArchiveList = true;
                         }
                     }
                     else
