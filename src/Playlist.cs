@@ -193,7 +193,7 @@ public class Playlist
         {
             // {0} is "VaultARN", {1} Title, {3} "InventoryDate", {2} the formatted CreatedOn, {4}
             // "ArchiveList"; note {3} comes before {2}.
-            string value = string.Format("{{\"{0}\":{1},\"{3}\":\"{2}\",\"{4}\":[", new object[]
+            string header = string.Format("{{\"{0}\":{1},\"{3}\":\"{2}\",\"{4}\":[", new object[]
 			{
 				"VaultARN",
 				JsonConvert.ToString(this.Title),
@@ -202,14 +202,14 @@ public class Playlist
 				"ArchiveList"
 			});
             // ASCIIEncoding writes any non-ASCII character as '?'.
-            stream.Write(this.m_Encoding.GetBytes(value), 0, this.m_Encoding.GetByteCount(value));
-            object mCache2 = m_cache;
+            stream.Write(this.m_Encoding.GetBytes(header), 0, this.m_Encoding.GetByteCount(header));
+            object @lock = m_cache;
             bool lockTaken = false;
             try
             {
                 // The lock is held for the whole loop so Count and indexing see the same list, and
                 // only the last entry drops the comma.
-                Monitor.Enter(mCache2, ref lockTaken);
+                Monitor.Enter(@lock, ref lockTaken);
                 for (int i = 0; i < m_cache.Count; i++)
                 {
                     Track track = m_cache[i];
@@ -235,11 +235,11 @@ public class Playlist
             {
                 if (lockTaken)
                 {
-                    Monitor.Exit(mCache2);
+                    Monitor.Exit(@lock);
                 }
             }
-            string value2 = "]}";
-            stream.Write(this.m_Encoding.GetBytes(value2), 0, this.m_Encoding.GetByteCount(value2));
+            string footer = "]}";
+            stream.Write(this.m_Encoding.GetBytes(footer), 0, this.m_Encoding.GetByteCount(footer));
         }
         finally
         {
@@ -290,7 +290,7 @@ public class Playlist
         }
     }
 
-    public void AddTrack(Track e)
+    public void AddTrack(Track track)
     {
         //lock the list, add the track
         object @lock = this.m_cache;
@@ -298,7 +298,7 @@ public class Playlist
         try
         {
             Monitor.Enter(@lock, ref lockTaken);
-            this.m_cache.Add(e);
+            this.m_cache.Add(track);
         }
         finally
         {
