@@ -28,9 +28,9 @@ public class TrackMetadata
         this.Modified = modified;
     }
 
-    public TrackMetadata(string value)
+    public TrackMetadata(string source)
     {
-        this.Source = value ?? string.Empty;
+        this.Source = source ?? string.Empty;
     }
 
     /// <summary>
