@@ -75,7 +75,7 @@ public class Playlist
         get
         {
             //total duration of all tracks
-            long num = 0L;
+            long total = 0L;
             object @lock = this.m_cache;
             bool lockTaken = false;
             try
@@ -83,7 +83,7 @@ public class Playlist
                 Monitor.Enter(@lock, ref lockTaken);
                 foreach (Track track in m_cache)
                 {
-                    num += track.Duration;
+                    total += track.Duration;
                 }
             }
             finally
@@ -93,7 +93,7 @@ public class Playlist
                     Monitor.Exit(@lock);
                 }
             }
-            return num;
+            return total;
         }
     }
 

@@ -151,9 +151,9 @@ public class Track
                         track.Metadata.Source = track.Title;
                     }
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    AppLogger.Instance.Warning(string.Format("Error parsing metadata: {0}: {1}", metadata, ex2.ToString()));
+                    AppLogger.Instance.Warning(string.Format("Error parsing metadata: {0}: {1}", metadata, ex.ToString()));
                 }
             }
         }
