@@ -322,7 +322,7 @@ public abstract class ArchiveJob : DownloadTaskBase
     /// ResolvedPath as the secret when it was encrypted, and checks the result against the
     /// checksum and length of the original file; a file that fails the check is removed again.
     /// </summary>
-    protected bool g(string from, string to)
+    protected bool UnpackEntry(string from, string to)
     {
         using (FileStream input = PathHelper.OpenReadStream(from))
         using (ZipFile zip = ZipFile.Read(input))

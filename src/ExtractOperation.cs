@@ -44,10 +44,10 @@ public class ExtractOperation : ArchiveJob
             this.SetStatusInfo(string.Concat(StringTable.a(54909), BodyText, StringTable.a(54887)));
             return true;
         }
-        // These targets go through g; the leftover temp file is queued in Finally.
+        // These targets go through UnpackEntry; the leftover temp file is queued in Finally.
         if (this.SkipTempCopy || this.UseAltTarget)
         {
-            if (!this.g(TmpFileName, BodyText))
+            if (!this.UnpackEntry(TmpFileName, BodyText))
             {
                 return false;
             }

@@ -130,7 +130,7 @@ public class PatchOperation : ArchiveJob
         }
         if (this.SkipTempCopy || this.UseAltTarget)
         {
-            if (!this.g(base.TmpFileName, BodyText))
+            if (!this.UnpackEntry(base.TmpFileName, BodyText))
             {
                 // A failed hand-off marks the job Finished but reports failure.
                 State = OperationResult.Finished;
