@@ -10,10 +10,10 @@ using System.IO;
 public abstract class ArchiveJob : DownloadTaskBase
 {
     public ArchiveEventSource Archive;
-    protected bool SkipTempCopy;
-    protected bool UseAltTarget;
-    protected string ResolvedPath;
-    protected string TargetPath;
+    protected bool IsCompressed;
+    protected bool IsEncrypted;
+    protected string Password;
+    protected string OriginalChecksum;
     private ArchiveEntry entryDecision;
     protected bool IsCompleted;
     protected bool IsFailed;
@@ -216,10 +216,10 @@ public abstract class ArchiveJob : DownloadTaskBase
         {
             return true;
         }
-        this.SkipTempCopy = this.current.Record.f.Recursive;
-        this.UseAltTarget = this.current.Record.f.Flatten;
-        this.TargetPath = this.current.Record.f.Comment;
-        if (!this.UseAltTarget)
+        this.IsCompressed = this.current.Record.f.Recursive;
+        this.IsEncrypted = this.current.Record.f.Flatten;
+        this.OriginalChecksum = this.current.Record.f.Comment;
+        if (!this.IsEncrypted)
         {
             return true;
         }
@@ -251,14 +251,14 @@ public abstract class ArchiveJob : DownloadTaskBase
             // A decision already stored on the archive is reused before InvokeBefore is asked.
             if (this.IsDecisionAccepted(this.Archive.LastEntry, this.Archive.LastMessage))
             {
-                this.ResolvedPath = this.Archive.LastMessage;
+                this.Password = this.Archive.LastMessage;
                 return true;
             }
-            if (!this.Archive.InvokeBefore(this.current.Record.Description, ref this.entryDecision, ref this.ResolvedPath))
+            if (!this.Archive.InvokeBefore(this.current.Record.Description, ref this.entryDecision, ref this.Password))
             {
                 return false;
             }
-            return this.IsDecisionAccepted(this.entryDecision, this.ResolvedPath);
+            return this.IsDecisionAccepted(this.entryDecision, this.Password);
         }
     }
 
@@ -319,7 +319,7 @@ public abstract class ArchiveJob : DownloadTaskBase
 
     /// <summary>
     /// Unpacks the one entry of a downloaded file that was compressed or encrypted into to, with
-    /// ResolvedPath as the secret when it was encrypted, and checks the result against the
+    /// Password as the secret when it was encrypted, and checks the result against the
     /// checksum and length of the original file; a file that fails the check is removed again.
     /// </summary>
     protected bool UnpackEntry(string from, string to)
@@ -336,9 +336,9 @@ public abstract class ArchiveJob : DownloadTaskBase
             {
                 // The target is opened without truncation, so a longer file it replaces is cut.
                 output.SetLength(0L);
-                if (this.UseAltTarget)
+                if (this.IsEncrypted)
                 {
-                    entry.ExtractWithPassword(output, this.ResolvedPath);
+                    entry.ExtractWithPassword(output, this.Password);
                 }
                 else
                 {
@@ -351,7 +351,7 @@ public abstract class ArchiveJob : DownloadTaskBase
         {
             return true;
         }
-        if (this.VerifyEntryChecksum(this.TargetPath, to, this.current.Record.f.Length))
+        if (this.VerifyEntryChecksum(this.OriginalChecksum, to, this.current.Record.f.Length))
         {
             return true;
         }

@@ -45,7 +45,7 @@ public class ExtractOperation : ArchiveJob
             return true;
         }
         // These targets go through UnpackEntry; the leftover temp file is queued in Finally.
-        if (this.SkipTempCopy || this.UseAltTarget)
+        if (this.IsCompressed || this.IsEncrypted)
         {
             if (!this.UnpackEntry(TmpFileName, BodyText))
             {

@@ -128,7 +128,7 @@ public class PatchOperation : ArchiveJob
             this.SetStatusInfo(string.Concat(StringTable.a(55131), BodyText, StringTable.a(55133)));
             return true;
         }
-        if (this.SkipTempCopy || this.UseAltTarget)
+        if (this.IsCompressed || this.IsEncrypted)
         {
             if (!this.UnpackEntry(base.TmpFileName, BodyText))
             {
