@@ -282,7 +282,7 @@ public abstract class ArchiveJob : DownloadTaskBase
         return false;
     }
 
-    protected string BuildTempFileName(string path)
+    protected string AddUniqueId(string path)
     {
         // Without the 54874 marker in the file name the id is appended to the path; otherwise it
         // goes before the last '.' of the whole path, and the marker takes that dot's place.
@@ -311,7 +311,7 @@ public abstract class ArchiveJob : DownloadTaskBase
             }
             if (rename)
             {
-                BodyText = this.BuildTempFileName(BodyText);
+                BodyText = this.AddUniqueId(BodyText);
             }
             return true;
         }
