@@ -13,7 +13,7 @@ public abstract class ArchiveWriter : ArchiveOperation
 	public bool Recursive;
 	public bool Flatten;
 	CompressionLevel compressionLevel;
-	string extraSetting;
+	string password;
 	protected bool IsReadOnly;
 	protected bool IsSourceMissing;
 	protected bool IsDestinationMissing;
@@ -143,7 +143,7 @@ public abstract class ArchiveWriter : ArchiveOperation
 	{
 		bool useCompression;
 		bool useSecret;
-		RuleStore.FindMatch(this.account, this.transport.Source, out useCompression, out useSecret, out this.compressionLevel, out this.extraSetting);
+		RuleStore.FindMatch(this.account, this.transport.Source, out useCompression, out useSecret, out this.compressionLevel, out this.password);
 		this.Recursive = useCompression;
 		this.Flatten = useSecret;
 		string targetFile = GetTempPath(sourceFile);
@@ -156,7 +156,7 @@ public abstract class ArchiveWriter : ArchiveOperation
 				if (useSecret)
 				{
 					zip.Encryption = EncryptionAlgorithm.WinZipAes256;
-					zip.Password = this.extraSetting;
+					zip.Password = this.password;
 				}
 				zip.SaveProgress += this.saveProgress;
 				SaveSingleEntryZip(zip, sourceFile, targetFile);
