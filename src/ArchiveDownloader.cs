@@ -47,13 +47,13 @@ public class ArchiveDownloader : ApiRequest
                 finally
                 {
                     if (stream != null)
-                        ((IDisposable)stream).Dispose();
+                        stream.Dispose();
                 }
             }
             finally
             {
                 if (response != null)
-                    ((IDisposable)response).Dispose();
+                    response.Dispose();
             }
         }
 

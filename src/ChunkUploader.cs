@@ -51,7 +51,7 @@ public class ChunkUploader : ApiRequest
         {
             // Closing the writer ends the request stream before GetResponse is called.
             if (writer != null)
-                ((IDisposable)writer).Dispose();
+                writer.Dispose();
         }
 
         System.Net.WebResponse response = request.GetResponse();
@@ -65,13 +65,13 @@ public class ChunkUploader : ApiRequest
             finally
             {
                 if (stream != null)
-                    ((IDisposable)stream).Dispose();
+                    stream.Dispose();
             }
         }
         finally
         {
             if (response != null)
-                ((IDisposable)response).Dispose();
+                response.Dispose();
         }
 
         SetStatusInfo(string.Format(StringTable.Get(44629), headers.Length, account.Value, ProfileManager.Current.GetRegionName(account.Name)));

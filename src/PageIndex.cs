@@ -247,7 +247,7 @@ public class PageIndex : ArchiveFileFilter
 
     public bool ContainsEntry(PatchOperation entry)
     {
-        return ContainsRange(((DownloadTaskBase)entry).Current.RangeStart, ((DownloadTaskBase)entry).Current.RangeLength);
+        return ContainsRange(entry.Current.RangeStart, entry.Current.RangeLength);
     }
 
     public bool ContainsRange(long _start, long _count)
@@ -258,7 +258,7 @@ public class PageIndex : ArchiveFileFilter
 
     public bool IsLoaded(PatchOperation entry)
     {
-        PageRange page = FindPage(((DownloadTaskBase)entry).Current.RangeStart, ((DownloadTaskBase)entry).Current.RangeLength);
+        PageRange page = FindPage(entry.Current.RangeStart, entry.Current.RangeLength);
 
         if (page == null)
         {
@@ -287,7 +287,7 @@ public class PageIndex : ArchiveFileFilter
 
             // The page gets its start and size from the entry's Current range. Entries whose range
             // is already present are dropped by the check above, made under the same lock.
-            pages.Add(new PageRange(((DownloadTaskBase)entry).Current.RangeStart, ((DownloadTaskBase)entry).Current.RangeLength));
+            pages.Add(new PageRange(entry.Current.RangeStart, entry.Current.RangeLength));
             entries.Add(entry);
         }
 

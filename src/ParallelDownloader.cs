@@ -53,7 +53,7 @@ public class ParallelDownloader : ArchiveOperation
                     Thread.Sleep(100);
 
                 ArchiveJob2 job = new ArchiveJob2(account, track);
-                ((ApiRequest)job).Completed += OnJobCompleted;
+                job.Completed += OnJobCompleted;
                 NotifyHub.Instance.FourthNotice.Enqueue(job);
                 Interlocked.Increment(ref runningCount);
                 Status = string.Format(StringTable.Get(44246), account.Value, ProfileManager.Current.GetRegionName(account.Name), completedCount, playlist.Tracks.Length);
