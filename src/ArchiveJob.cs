@@ -243,10 +243,9 @@ public abstract class ArchiveJob : DownloadTaskBase
         {
             this.Archive = new ArchiveEventSource();
         }
-        ArchiveEventSource archive = this.Archive;
         // Held while reading the stored decision and asking for a new one, so jobs holding the
         // same Archive instance don't ask at once.
-        lock (archive)
+        lock (this.Archive)
         {
             // A decision already stored on the archive is reused before InvokeBefore is asked.
             if (this.IsDecisionAccepted(this.Archive.LastEntry, this.Archive.LastMessage))

@@ -14,8 +14,7 @@ public class ExtractOperation : ArchiveJob
     {
         if (!NeedsExtraction)
         {
-            string message = string.Concat(StringTable.a(54909), BodyText, StringTable.a(54887));
-            this.SetStatusInfo(message);
+            this.SetStatusInfo(string.Concat(StringTable.a(54909), BodyText, StringTable.a(54887)));
             return true;
         }
         if (!this.PrepareExtraction())

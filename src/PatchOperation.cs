@@ -31,8 +31,7 @@ public class PatchOperation : ArchiveJob
     {
         if (!NeedsExtraction)
         {
-            string message = string.Concat(StringTable.a(55131), BodyText, StringTable.a(55133));
-            this.SetStatusInfo(message);
+            this.SetStatusInfo(string.Concat(StringTable.a(55131), BodyText, StringTable.a(55133)));
             return true;
         }
         this.Patcher.AddEntry(this);
