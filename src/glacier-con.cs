@@ -126,7 +126,7 @@ public class RangeManifest
         get
         {
             // Each read returns a new array copy, so changing it does not alter the manifest.
-            return this.f.ToArray();
+            return this.ranges.ToArray();
         }
     }
 
@@ -138,7 +138,7 @@ public class RangeManifest
         }
     }
 
-    List<ByteRange2> f = new List<ByteRange2>();
+    List<ByteRange2> ranges = new List<ByteRange2>();
 
     string m_Marker = string.Empty;
 
@@ -170,7 +170,7 @@ public class RangeManifest
                 var elements = obj[ "Parts" ] as object[];
                 foreach( var element in elements )
                 {
-                    toReturn.f.Add( ByteRange2.FromObject( element ) );
+                    toReturn.ranges.Add( ByteRange2.FromObject( element ) );
                 }
             }
         }
@@ -264,7 +264,7 @@ public class Manifest
     {
         get
         {
-            return this.fui.ToArray();
+            return this.entries.ToArray();
         }
     }
 
@@ -276,7 +276,7 @@ public class Manifest
         }
     }
 
-    List<ManifestEntry> fui = new List<ManifestEntry>();
+    List<ManifestEntry> entries = new List<ManifestEntry>();
 
     string m_Marker = string.Empty;
 
@@ -307,7 +307,7 @@ public class Manifest
                 var elements = obj[ "UploadsList" ] as object[];
                 foreach( var element in elements )
                 {
-                    response.fui.Add( ManifestEntry.FromObject( element ) );
+                    response.entries.Add( ManifestEntry.FromObject( element ) );
                 }
             }
         }
