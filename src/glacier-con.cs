@@ -64,19 +64,19 @@ public class SegmentTracker
     {
         get
         {
-            long r = 0;
+            long covered = 0;
 
             lock( members )
             {
                 foreach( var member in members )
                 {
-                    r += member.Length;
+                    covered += member.Length;
                 }
             }
 
             // Coverage is judged only by the summed lengths, not by position. This is true only
             // when the stored lengths add up to exactly totalSize.
-            return r == totalSize;
+            return covered == totalSize;
         }
     }
 
@@ -354,38 +354,38 @@ public class ManifestEntry
     /// <returns></returns>
     public static ManifestEntry FromObject( object obj )
     {
-        ManifestEntry des = new ManifestEntry();
+        ManifestEntry entry = new ManifestEntry();
 
         var dict = obj as Dictionary<string, object>;
 
         if( dict[ "ArchiveDescription" ] != null )
         {
-            string url = dict[ "ArchiveDescription" ].ToString();
-            des.Checksum = TrackMetadata.Parse( url );
+            string description = dict[ "ArchiveDescription" ].ToString();
+            entry.Checksum = TrackMetadata.Parse( description );
         }
 
         if( dict[ "CreationDate" ] != null )
         {
             // DateTime.Parse uses the current culture. When "CreationDate" is null, Modified stays
             // DateTime.MinValue.
-            des.Modified = DateTime.Parse( dict[ "CreationDate" ].ToString() );
+            entry.Modified = DateTime.Parse( dict[ "CreationDate" ].ToString() );
         }
 
         if( dict[ "MultipartUploadId" ] != null )
-            des.Name = dict[ "MultipartUploadId" ].ToString();
+            entry.Name = dict[ "MultipartUploadId" ].ToString();
 
         if( dict[ "PartSizeInBytes" ] != null )
         {
             // The value goes through ToString before parsing, so both a JSON number and a numeric
             // string are accepted.
-            des.Size = long.Parse( dict[ "PartSizeInBytes" ].ToString() );
+            entry.Size = long.Parse( dict[ "PartSizeInBytes" ].ToString() );
         }
 
         // The VaultARN value is stored in Hash.
         if( dict[ "VaultARN" ] != null )
-            des.Hash = dict[ "VaultARN" ].ToString();
+            entry.Hash = dict[ "VaultARN" ].ToString();
 
-        return des;
+        return entry;
     }
 }
 
@@ -489,9 +489,9 @@ public static class HeaderJson
 
 public static class ModeConverter
 {
-    public static string ToText( Mode rar )
+    public static string ToText( Mode mode )
     {
-        switch( rar )
+        switch( mode )
         {
             case Mode.Finish:
                 return "finish";
