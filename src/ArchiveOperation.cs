@@ -40,12 +40,12 @@ public abstract class ArchiveOperation : ApiRequest
             {
                 // Created lazily and fires once a second while a copy or hash runs.
                 this.progressTimer = new Timer(1000);
-                this.progressTimer.Elapsed += ticker_Tick;
+                this.progressTimer.Elapsed += OnProgressTimerElapsed;
             }
             return this.progressTimer;
         }
     }
-    private void ticker_Tick(object sender, ElapsedEventArgs e)
+    private void OnProgressTimerElapsed(object sender, ElapsedEventArgs e)
     {
         // Average bytes per tick since the last reset. At the third tick with 6,000,000 bytes
         // counted, EndTicks is 2,000,000. SampleCount starts at 1, so the divisor is never zero.
