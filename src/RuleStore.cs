@@ -129,12 +129,12 @@ public static class RuleStore
 
 	public static bool Matches(NameValue item, string path)
 	{
-		bool includeFile;
 		bool useCompression;
+		bool useSecret;
 		CompressionLevel compressionLevel;
-		string text;
-		FindMatch(item, path, out includeFile, out useCompression, out compressionLevel, out text);
+		string secret;
+		FindMatch(item, path, out useCompression, out useSecret, out compressionLevel, out secret);
 		// True when any enabled matching rule sets compression or a secret.
-		return includeFile || useCompression;
+		return useCompression || useSecret;
 	}
 }
