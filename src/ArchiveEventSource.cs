@@ -39,10 +39,10 @@ public class ArchiveEventSource : ArchiveFileFilter
         // False only when nothing is subscribed. Otherwise true, whatever the handler reports.
         return false;
       }
-      bool flag = false;
-      _handler(_file_name, ref _entry, ref flag, ref _message);
+      bool handled = false;
+      _handler(_file_name, ref _entry, ref handled, ref _message);
       // LastEntry and LastMessage change only when the handler marks the file handled.
-      if (flag)
+      if (handled)
       {
         this.LastEntry = _entry;
         this.LastMessage = _message;

@@ -13,7 +13,7 @@ public class ArchiveFileFilter
 
   public virtual bool ShouldFileBeProcessed(string _archive_id, string _local_file, out bool _rename)
   {
-    bool flag1 = false;
+    bool process = false;
     _rename = false;
     // Replace short-circuits before the lock and before the existence check, so it overwrites
     // without ever asking.
@@ -23,11 +23,11 @@ public class ArchiveFileFilter
     try
     {
       Monitor.Enter(obj);
-      bool flag2 = false;
+      bool justForThisOne = false;
       // A file that is not there yet has no conflict and is always processed, without asking.
       if (!PathHelper.FileExists(_local_file))
       {
-        flag1 = true;
+        process = true;
       }
       else
       {
@@ -44,25 +44,25 @@ public class ArchiveFileFilter
           return true;
         // The callback is asked only for the first conflict of each archive id. Later conflicts in
         // that archive reuse the stored answer.
-        FileDecision _user_chosen_solution = !this.mArchiveIdToSelectedAction.ContainsKey(_archive_id) ? ArchiveFileFilter.RuleResolver(_local_file, out flag2) : this.mArchiveIdToSelectedAction[_archive_id];
+        FileDecision _user_chosen_solution = !this.mArchiveIdToSelectedAction.ContainsKey(_archive_id) ? ArchiveFileFilter.RuleResolver(_local_file, out justForThisOne) : this.mArchiveIdToSelectedAction[_archive_id];
         if (!this.mArchiveIdToSelectedAction.ContainsKey(_archive_id))
           this.mArchiveIdToSelectedAction.Add(_archive_id, _user_chosen_solution);
         // An answer meant just for this file leaves currentDecision alone. A remembered answer
         // never sets the flag, so it becomes the decision.
-        if (!flag2)
+        if (!justForThisOne)
           this.currentDecision = _user_chosen_solution;
         if (FileDecision.Skip == _user_chosen_solution)
           return false;
         if (FileDecision.Rename == _user_chosen_solution)
           _rename = true;
-        flag1 = true;
+        process = true;
       }
     }
     finally
     {
       Monitor.Exit(obj);
     }
-    return flag1;
+    return process;
   }
 
   public delegate FileDecision ResolveRule(string _local_file, out bool _just_for_this_one);
