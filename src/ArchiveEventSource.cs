@@ -29,13 +29,12 @@ public class ArchiveEventSource : ArchiveFileFilter
   private bool Dispatch(ArchiveEventSource.FileCallback _handler, string _file_name, ref ArchiveEntry _entry, ref string _message)
   {
     // The lock is static, so dispatch is serialized across all instances.
-    object obj = ArchiveEventSource.sHandlerLock;
     try
     {
-      Monitor.Enter(obj);
+      Monitor.Enter(ArchiveEventSource.sHandlerLock);
       if (_handler == null)
       {
-        AppLogger.Instance.Warning(string.Format(StringTable.Get(43722), (object) _file_name));
+        AppLogger.Instance.Warning(string.Format(StringTable.Get(43722), _file_name));
         // False only when nothing is subscribed. Otherwise true, whatever the handler reports.
         return false;
       }
@@ -50,7 +49,7 @@ public class ArchiveEventSource : ArchiveFileFilter
     }
     finally
     {
-      Monitor.Exit(obj);
+      Monitor.Exit(ArchiveEventSource.sHandlerLock);
     }
     return true;
   }

@@ -19,10 +19,9 @@ public class ArchiveFileFilter
     // without ever asking.
     if (FileDecision.Replace == this.currentDecision)
       return true;
-    object obj = this.mSyncRoot;
     try
     {
-      Monitor.Enter(obj);
+      Monitor.Enter(this.mSyncRoot);
       bool justForThisOne = false;
       // A file that is not there yet has no conflict and is always processed, without asking.
       if (!PathHelper.FileExists(_local_file))
@@ -60,7 +59,7 @@ public class ArchiveFileFilter
     }
     finally
     {
-      Monitor.Exit(obj);
+      Monitor.Exit(this.mSyncRoot);
     }
     return process;
   }
