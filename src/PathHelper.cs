@@ -13,10 +13,10 @@ public static class PathHelper
 	}
 
 	public static string GetParentDirectory(string path) {
-        string normalized = NormalizePath(path); int length = normalized.Length;
+        string normalized = NormalizePath(path);
 		// Paths shorter than 248 characters use System.IO; longer ones take the manual branch
 		// below. The same 248 cut-off is used throughout this class.
-		if (length < 248) {
+		if (normalized.Length < 248) {
 			return System.IO.Path.GetDirectoryName(normalized);
 		}
 int separatorIndex = normalized.LastIndexOf(System.IO.Path.DirectorySeparatorChar);
@@ -153,8 +153,8 @@ return entries.ToArray();
 	}
 
 	public static string GetExtension(string path) {
-        string normalized = NormalizePath(path); int length = normalized.Length;
-		if (length < 248) {
+        string normalized = NormalizePath(path);
+		if (normalized.Length < 248) {
 			return System.IO.Path.GetExtension(normalized);
 		}
 int dotIndex = normalized.LastIndexOf('.');
@@ -167,8 +167,8 @@ int dotIndex = normalized.LastIndexOf('.');
 	}
 
 	public static string GetFileName(string path) {
-        string normalized = NormalizePath(path); int length = normalized.Length;
-		if (length < 248) {
+        string normalized = NormalizePath(path);
+		if (normalized.Length < 248) {
 			return System.IO.Path.GetFileName(normalized);
 		}
 int separatorIndex = normalized.LastIndexOf(StringTable.Get(48555));
@@ -193,12 +193,11 @@ using (System.IO.FileStream stream = OpenReadStream(normalized)) {
 	}
 
 	public static System.DateTime GetLastWriteTime(string path) {
-        string normalized = NormalizePath(path); int length = normalized.Length;
-		if (length < 248) {
+        string normalized = NormalizePath(path);
+		if (normalized.Length < 248) {
 			return new System.IO.FileInfo(normalized).LastWriteTime;
 		}
-Microsoft.Win32.SafeHandles.SafeFileHandle createdHandle = ConstantCatalog.CreateFile(AddLongPathPrefix(normalized), ConstantCatalog.FileAccess.Read, System.IO.FileShare.ReadWrite, System.IntPtr.Zero, System.IO.FileMode.Open, System.IO.FileAttributes.Normal, System.IntPtr.Zero);
-		Microsoft.Win32.SafeHandles.SafeFileHandle handle = createdHandle;
+Microsoft.Win32.SafeHandles.SafeFileHandle handle = ConstantCatalog.CreateFile(AddLongPathPrefix(normalized), ConstantCatalog.FileAccess.Read, System.IO.FileShare.ReadWrite, System.IntPtr.Zero, System.IO.FileMode.Open, System.IO.FileAttributes.Normal, System.IntPtr.Zero);
 		if (handle.IsInvalid) {
 			throw new System.ComponentModel.Win32Exception(StringTable.Get(48501));
 		}
@@ -235,12 +234,11 @@ long fileTime = lastWriteTime.ToFileTime();
 	}
 
 	public static System.DateTime GetCreationTime(string path) {
-        string normalized = NormalizePath(path); int length = normalized.Length;
-		if (length < 248) {
+        string normalized = NormalizePath(path);
+		if (normalized.Length < 248) {
 			return new System.IO.FileInfo(normalized).CreationTime;
 		}
-Microsoft.Win32.SafeHandles.SafeFileHandle createdHandle = ConstantCatalog.CreateFile(AddLongPathPrefix(normalized), ConstantCatalog.FileAccess.Read, System.IO.FileShare.ReadWrite, System.IntPtr.Zero, System.IO.FileMode.Open, System.IO.FileAttributes.Normal, System.IntPtr.Zero);
-		Microsoft.Win32.SafeHandles.SafeFileHandle handle = createdHandle;
+Microsoft.Win32.SafeHandles.SafeFileHandle handle = ConstantCatalog.CreateFile(AddLongPathPrefix(normalized), ConstantCatalog.FileAccess.Read, System.IO.FileShare.ReadWrite, System.IntPtr.Zero, System.IO.FileMode.Open, System.IO.FileAttributes.Normal, System.IntPtr.Zero);
 		if (handle.IsInvalid) {
 			throw new System.ComponentModel.Win32Exception(StringTable.Get(48431));
 		}
