@@ -135,13 +135,13 @@ public class TreeBuildTask : ErrorReportingBase
                 {
                     file.OwnSize = track.Metadata.Options.Length;
                     file.Location = track.Metadata.Options.Comment;
-                    file.Payload = ContentMode.FileHash;
+                    file.HashMode = ContentMode.FileHash;
                 }
                 else
                 {
                     file.OwnSize = track.Duration;
                     file.Location = track.Artist;
-                    file.Payload = ContentMode.TreeHash;
+                    file.HashMode = ContentMode.TreeHash;
                 }
 
                 parent.AddChild(file);

@@ -143,11 +143,11 @@ public class TreeCompareTask : ErrorReportingBase
                 if (mSettings.Mode == CompareMode.Content || mSettings.Mode == CompareMode.PresenceAndContent)
                 {
                     // With ReportExtra set, content is compared by checksum, computed in the way
-                    // the target node's Payload asks. Otherwise it is compared by timestamp.
+                    // the target node's HashMode asks. Otherwise it is compared by timestamp.
                     if (mSettings.ReportExtra)
                     {
                         // The local checksum overwrites Location. It is null when hashing failed.
-                        node.Location = ComputeHash(node.FullPath, match.Payload);
+                        node.Location = ComputeHash(node.FullPath, match.HashMode);
                         if (target.FindMatch(node) == null)
                         {
                             ErrorReportingBase.NodeHandler handler = ChangedItemFound;

@@ -7,7 +7,7 @@ public class TreeNode
 	public	string			Name;
 	public	string			Title;
 	public	string			Location;
-	public	ContentMode		Payload;
+	public	ContentMode		HashMode;
 	public	DateTime		Timestamp;
 	public	bool			IsVisible;
 	public	bool			IsError;
@@ -31,7 +31,7 @@ public class TreeNode
 	public	bool			HasChildren			{ get { lock (children) { return this.children.Count > 0; } } }
 
 	/// <summary>
-	/// Copies only the node's own fields. Children, parent, IsMarked, Payload and Anchor are not
+	/// Copies only the node's own fields. Children, parent, IsMarked, HashMode and Anchor are not
 	/// copied.
 	/// </summary>
 	public TreeNode(TreeNode source)
