@@ -15,7 +15,7 @@ public class DirectoryTask : ArchiveWriter
     public DirectoryTask(NameValue account, string remotePath) : base(account, null)
     {
         this.transport = new TrackMetadata(remotePath);
-        this.Session = new Track((string)null, this.transport);
+        this.Session = new Track(null, this.transport);
         AssignStatus();
     }
 

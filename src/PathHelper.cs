@@ -259,7 +259,7 @@ System.DateTime result = System.DateTime.FromFileTime((long)creationTime.HighDat
 			if (uint.MaxValue == attributes) {
 				throw new System.ComponentModel.Win32Exception();
 			}
-			return (System.IO.FileAttributes)(int)attributes;
+			return (System.IO.FileAttributes)attributes;
 		}
 return System.IO.File.GetAttributes(normalized);
 	}
