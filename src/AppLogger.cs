@@ -237,7 +237,7 @@ public sealed class AppLogger
 
 	public static void OpenLogFile()
 	{
-		string arguments = File.Exists(LogFilePath) ? string.Format(StringTable.a(48154), (object)LogFilePath) : LogDirectory;
+		string arguments = File.Exists(LogFilePath) ? string.Format(StringTable.a(48154), LogFilePath) : LogDirectory;
 		Process.Start(StringTable.a(48134), arguments);
 	}
 
@@ -254,7 +254,7 @@ public sealed class AppLogger
 			{
 				if (stream.Length > buffer.Length)
 				{
-					stream.Seek((long)(-1 * buffer.Length), SeekOrigin.End);
+					stream.Seek(-1 * buffer.Length, SeekOrigin.End);
 				}
 				read = stream.Read(buffer, 0, buffer.Length);
 				stream.Close();
@@ -270,17 +270,17 @@ public sealed class AppLogger
 
 	public void InfoFormat(string format, string arg0)
 	{
-		this.Info(string.Format(format, (object)arg0));
+		this.Info(string.Format(format, arg0));
 	}
 
 	public void InfoFormat(string format, string arg0, string arg1)
 	{
-		this.Info(string.Format(format, (object)arg0, (object)arg1));
+		this.Info(string.Format(format, arg0, arg1));
 	}
 
 	public void InfoFormatNumber(string format, int arg0)
 	{
-		this.Info(string.Format(format, (object)arg0));
+		this.Info(string.Format(format, arg0));
 	}
 
 	public void Warning(string message)
@@ -290,17 +290,17 @@ public sealed class AppLogger
 
 	public void WarningFormat(string format, string arg0)
 	{
-		this.Warning(string.Format(format, (object)arg0));
+		this.Warning(string.Format(format, arg0));
 	}
 
 	public void WarningFormat(string format, string arg0, string arg1)
 	{
-		this.Warning(string.Format(format, (object)arg0, (object)arg1));
+		this.Warning(string.Format(format, arg0, arg1));
 	}
 
 	public void WarningFormat(string format, string arg0, string arg1, string arg2)
 	{
-		this.Warning(string.Format(format, (object)arg0, (object)arg1, (object)arg2));
+		this.Warning(string.Format(format, arg0, arg1, arg2));
 	}
 
 	public void Error(string message)
@@ -327,12 +327,12 @@ public sealed class AppLogger
 
 	public void DebugFormat(string format, string arg0)
 	{
-		this.AddEntry(LogLevel.b, string.Format(format, (object)arg0));
+		this.AddEntry(LogLevel.b, string.Format(format, arg0));
 	}
 
 	public void DebugFormat(string format, string arg0, string arg1)
 	{
-		this.AddEntry(LogLevel.b, string.Format(format, (object)arg0, (object)arg1));
+		this.AddEntry(LogLevel.b, string.Format(format, arg0, arg1));
 	}
 
 	public void Reserved(string message)
