@@ -19,12 +19,12 @@ public static class TimeOffsetHelper
     {
       try
       {
-        DateTime nowTime = DateTime.Parse(value);
+        DateTime reference = DateTime.Parse(value);
         var now = DateTime.Now;
         hasReference = true;
-        minuteOffset = nowTime.Minute - now.Minute;
-        hourOffset = nowTime.Hour - now.Hour;
-        referenceTime = nowTime;
+        minuteOffset = reference.Minute - now.Minute;
+        hourOffset = reference.Hour - now.Hour;
+        referenceTime = reference;
       }
       catch (Exception ex)
       {
