@@ -16,12 +16,12 @@ public abstract class SettingsStore
 		get
 		{
 			// The app folder is created whenever it is missing, on any access.
-			string text = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), AppInfo2.CompanyName.Replace(StringTable.a(48986), ""));
-			if (!PathHelper.DirectoryExists(text))
+			string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), AppInfo2.CompanyName.Replace(StringTable.a(48986), ""));
+			if (!PathHelper.DirectoryExists(folder))
 			{
-				PathHelper.CreateDirectory(text);
+				PathHelper.CreateDirectory(folder);
 			}
-			return text;
+			return folder;
 		}
 	}
 
