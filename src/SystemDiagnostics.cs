@@ -233,7 +233,7 @@ public static class SystemDiagnostics
         return builder.ToString();
     }
 
-    public static string ParseXmlConfig()
+    public static string SettingsReport()
     {
         SafeXmlDocument doc = SafeXmlDocument.LoadFromXml(AppSettings.Instance.ToXmlString());
         StringBuilder builder = new StringBuilder();
@@ -325,7 +325,7 @@ public static class SystemDiagnostics
         }
         try
         {
-            builder.AppendFormat(StringTable.Get(36216), ParseXmlConfig());
+            builder.AppendFormat(StringTable.Get(36216), SettingsReport());
         }
         catch (Exception ex)
         {
