@@ -200,9 +200,9 @@ public static class SystemDiagnostics
         using (EventLogReader reader = new EventLogReader(new EventLogQuery(logName, PathType.LogName, StringTable.Get(35986))))
         {
             // Each record is disposed when its turn ends, skipped or written.
-            for (EventRecord eventdetail = null; (eventdetail = reader.ReadEvent()) != null; eventdetail.Dispose())
+            for (EventRecord record = null; (record = reader.ReadEvent()) != null; record.Dispose())
             {
-                string description = eventdetail.FormatDescription();
+                string description = record.FormatDescription();
                 if (string.IsNullOrEmpty(description))
                     continue;
                 // Entries from the application's own log are always kept. Entries from other logs
@@ -213,7 +213,7 @@ public static class SystemDiagnostics
 
                 // FormatDescription is called a second time here, so the text written is not the
                 // string checked above.
-                builder.AppendFormat(StringTable.Get(35954), eventdetail.LevelDisplayName, eventdetail.TimeCreated, eventdetail.FormatDescription());
+                builder.AppendFormat(StringTable.Get(35954), record.LevelDisplayName, record.TimeCreated, record.FormatDescription());
             }
         }
         return builder.ToString();
