@@ -31,17 +31,17 @@ public class EndpointPinger : ApiRequest
         System.Net.WebResponse response = GetRequest(StringTable.Get(41983)).GetResponse();
         try
         {
-            System.IO.Stream sr = response.GetResponseStream();
+            System.IO.Stream stream = response.GetResponseStream();
             try
             {
                 // The body is read and thrown away. GetResponse throws on an error status, so the
                 // status line below is only added after a successful reply.
-                string s = new System.IO.StreamReader(sr).ReadToEnd();
+                new System.IO.StreamReader(stream).ReadToEnd();
             }
             finally
             {
-                if (sr != null)
-                    ((IDisposable)sr).Dispose();
+                if (stream != null)
+                    ((IDisposable)stream).Dispose();
             }
         }
         finally
