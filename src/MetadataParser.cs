@@ -15,9 +15,9 @@ public abstract class MetadataParser
 		if (string.IsNullOrEmpty (metadata)) {
 			return new TrackMetadata (string.Empty);
 		}
-		foreach (MetadataParser mBP in MetadataParser.MBP) {
-			if (mBP.CanParse (metadata)) {
-				return mBP.InternalParse (metadata);
+		foreach (MetadataParser parser in MetadataParser.Parsers) {
+			if (parser.CanParse (metadata)) {
+				return parser.InternalParse (metadata);
 			}
 		}
 		return new TrackMetadata ("migrated");
@@ -32,7 +32,7 @@ public abstract class MetadataParser
 	/// <summary>
 	/// Tried in this order; put more specific formats before more general ones.
 	/// </summary>
-	private static MetadataParser[] MBP = new MetadataParser[] {
+	private static MetadataParser[] Parsers = new MetadataParser[] {
 		new XmlMetadataParser (),
 		new JsonMetadataParser (),
 		new DelimitedMetadataParser (),
