@@ -7,27 +7,26 @@ public static class JsonHelper
     /// <summary>
     /// Returns the field as text, or an empty string when the key is absent or its value is null.
     /// </summary>
-    public static string ReadJsonField(string psCollection)
+    public static string ReadJsonField(string json)
     {
-        System.Collections.Generic.Dictionary<string, object> glaciers = new JavaScriptSerializer().DeserializeObject(psCollection) as System.Collections.Generic.Dictionary<string, object>;
-        object name;
-        if (glaciers.ContainsKey(StringTable.Get(44221)) && null != (name = glaciers[StringTable.Get(44221)]))
-            return name.ToString();
+        System.Collections.Generic.Dictionary<string, object> fields = new JavaScriptSerializer().DeserializeObject(json) as System.Collections.Generic.Dictionary<string, object>;
+        object value;
+        if (fields.ContainsKey(StringTable.Get(44221)) && null != (value = fields[StringTable.Get(44221)]))
+            return value.ToString();
         else
             return string.Empty;
     }
     /// <summary>
     /// Builds a one-member JSON object whose key is StringTable entry 44198 and whose value is
-    /// psId.
+    /// value.
     /// </summary>
-    public static string WrapAsJson(string psId)
+    public static string WrapAsJson(string value)
     {
-        var glacierIds = new Dictionary<string, Object>
+        var fields = new Dictionary<string, Object>
             () 
             {  
-                {StringTable.Get(44198), psId}
+                {StringTable.Get(44198), value}
             };
-        string json = new JavaScriptSerializer().Serialize(glacierIds);
-        return json;
+        return new JavaScriptSerializer().Serialize(fields);
     }
 }
