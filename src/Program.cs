@@ -93,30 +93,30 @@ public static class Program
             throw new FileNotFoundException("no such file or folder: " + path);
     }
 
-    private static Header[] ParseTags(string[] a, int start)
+    private static Header[] ParseTags(string[] args, int start)
     {
         List<Header> headers = new List<Header>();
-        for (int i = start; i < a.Length; i++)
+        for (int i = start; i < args.Length; i++)
         {
-            int equals = a[i].IndexOf('=');
-            headers.Add(equals < 0 ? new Header(a[i], null) : new Header(a[i].Substring(0, equals), a[i].Substring(equals + 1)));
+            int equals = args[i].IndexOf('=');
+            headers.Add(equals < 0 ? new Header(args[i], null) : new Header(args[i].Substring(0, equals), args[i].Substring(equals + 1)));
         }
         return headers.ToArray();
     }
 
-    private static void Need(string[] a, int count, string usage)
+    private static void Need(string[] args, int count, string usage)
     {
-        if (a.Length < count)
+        if (args.Length < count)
             throw new ArgumentException("usage: " + usage);
     }
 
-    public static void Run(string[] a)
+    public static void Run(string[] args)
     {
-        if (a.Length == 0)
+        if (args.Length == 0)
             return;
         try
         {
-            Execute(a);
+            Execute(args);
         }
         catch (Exception ex)
         {
@@ -126,21 +126,21 @@ public static class Program
 
     private static readonly string[] LocalCommands = { "account", "accounts", "settings", "filter", "filters", "rule", "rules", "report", "send-report", "log" };
 
-    private static void Execute(string[] a)
+    private static void Execute(string[] args)
     {
-        if (Array.IndexOf(LocalCommands, a[0]) < 0 && ProfileManager.Current == null)
+        if (Array.IndexOf(LocalCommands, args[0]) < 0 && ProfileManager.Current == null)
             throw new InvalidOperationException("no current profile; add one with: account TYPE NAME ACCESSKEY SECRETKEY");
-        NameValue vault = a.Length > 2 ? Vault(a[1], a[2]) : null;
-        switch (a[0])
+        NameValue vault = args.Length > 2 ? Vault(args[1], args[2]) : null;
+        switch (args[0])
         {
         case "account":
-            Need(a, 3, "account TYPE NAME [ACCESSKEY SECRETKEY]");
-            CloudAccount added = CloudAccount.Create((AccountType)Enum.Parse(typeof(AccountType), a[1], true));
-            added.DisplayName = a[2];
-            if (a.Length > 4)
+            Need(args, 3, "account TYPE NAME [ACCESSKEY SECRETKEY]");
+            CloudAccount added = CloudAccount.Create((AccountType)Enum.Parse(typeof(AccountType), args[1], true));
+            added.DisplayName = args[2];
+            if (args.Length > 4)
             {
-                added.AccessKey = a[3];
-                added.SecretKey = a[4];
+                added.AccessKey = args[3];
+                added.SecretKey = args[4];
             }
             ProfileManager.AddProfile(added);
             ProfileManager.Current = added;
@@ -155,9 +155,9 @@ public static class Program
                 SettingNode node = field.GetValue(AppSettings.Instance) as SettingNode;
                 if (node == null)
                     continue;
-                if (a.Length > 2 && node.Name == a[1])
+                if (args.Length > 2 && node.Name == args[1])
                 {
-                    node.StringValue = a[2];
+                    node.StringValue = args[2];
                     AppSettings.Instance.WriteToDisk();
                 }
                 Console.WriteLine("{0} = {1}", node.Name, node.StringValue);
@@ -165,44 +165,44 @@ public static class Program
             Console.WriteLine("pools: {0}", string.Join(" ", Array.ConvertAll(Pools(), pool => pool.MaxThreads.ToString())));
             break;
         case "vaults":
-            Need(a, 2, "vaults REGION");
-            PagedListLoader list = new PagedListLoader(a[1]);
+            Need(args, 2, "vaults REGION");
+            PagedListLoader list = new PagedListLoader(args[1]);
             if (RunTask(list))
-                ProfileManager.Current.RecordUsage(a[1], list.Completed);
+                ProfileManager.Current.RecordUsage(args[1], list.Completed);
             foreach (StoredItem item in list.Completed)
                 Console.WriteLine("{0} archives:{1} bytes:{2} created:{3}", item.VaultName, item.NumberOfArchives, item.Offset, item.CreationDate);
             foreach (XmlItem imported in ProfileManager.Current.Options)
-                if (imported.Name == a[1])
+                if (imported.Name == args[1])
                     Console.WriteLine("{0} imported from account {1}", imported.Value, imported.Description);
             Console.WriteLine("total usage: {0}", ByteFormatter.FormatSize(ProfileManager.Current.TotalUsage, true));
             break;
         case "vault":
-            Need(a, 3, "vault REGION VAULT");
+            Need(args, 3, "vault REGION VAULT");
             JsonInfoLoader info = new JsonInfoLoader(vault);
             if (RunTask(info))
                 Console.WriteLine("{0} archives:{1} bytes:{2} created:{3} inventory:{4}", info.Detail.VaultName, info.Detail.NumberOfArchives, info.Detail.Offset, info.Detail.CreationDate, info.Detail.LastInventoryDate);
             break;
         case "probe":
-            Need(a, 3, "probe REGION VAULT");
+            Need(args, 3, "probe REGION VAULT");
             RunTask(new ConfigProbe(vault));
             break;
         case "ping":
-            Need(a, 3, "ping REGION VAULT");
+            Need(args, 3, "ping REGION VAULT");
             RunTask(new EndpointPinger(vault));
             break;
         case "retry-ping":
-            Need(a, 3, "retry-ping REGION VAULT");
+            Need(args, 3, "retry-ping REGION VAULT");
             RunTask(new RetryingPinger(vault));
             break;
         case "import":
-            Need(a, 4, "import REGION VAULT ACCOUNTID");
-            RunTask(new RetryingPinger(new XmlItem(a[1], a[2], a[3])));
+            Need(args, 4, "import REGION VAULT ACCOUNTID");
+            RunTask(new RetryingPinger(new XmlItem(args[1], args[2], args[3])));
             break;
         case "notifications":
-            Need(a, 3, "notifications REGION VAULT [VALUE]");
-            if (a.Length > 3)
+            Need(args, 3, "notifications REGION VAULT [VALUE]");
+            if (args.Length > 3)
             {
-                RunTask(new PostFetcher(vault, a[3]));
+                RunTask(new PostFetcher(vault, args[3]));
                 break;
             }
             JsonValueFetcher notifications = new JsonValueFetcher(vault);
@@ -210,35 +210,35 @@ public static class Program
                 Console.WriteLine(notifications.Value);
             break;
         case "tags":
-            Need(a, 3, "tags REGION VAULT");
+            Need(args, 3, "tags REGION VAULT");
             ArchiveDownloader tags = new ArchiveDownloader(vault);
             RunTask(tags);
             foreach (Header tag in tags.chunks)
                 Console.WriteLine("{0}={1}", tag.Key, tag.Value);
             break;
         case "tag-add":
-            Need(a, 4, "tag-add REGION VAULT KEY=VALUE...");
-            RunTask(new ChunkUploader(vault, ParseTags(a, 3)));
+            Need(args, 4, "tag-add REGION VAULT KEY=VALUE...");
+            RunTask(new ChunkUploader(vault, ParseTags(args, 3)));
             break;
         case "tag-remove":
-            Need(a, 4, "tag-remove REGION VAULT KEY...");
-            RunTask(new PostItemsTask(vault, ParseTags(a, 3)));
+            Need(args, 4, "tag-remove REGION VAULT KEY...");
+            RunTask(new PostItemsTask(vault, ParseTags(args, 3)));
             break;
         case "jobs":
-            Need(a, 3, "jobs REGION VAULT");
+            Need(args, 3, "jobs REGION VAULT");
             PageListTask jobs = new PageListTask(vault);
             RunTask(jobs);
             foreach (ByteRange job in jobs.Completed)
                 PrintJob(job);
             break;
         case "job":
-            Need(a, 4, "job REGION VAULT JOBID");
-            ResourceFetchTask described = new ResourceFetchTask(vault, a[3]);
+            Need(args, 4, "job REGION VAULT JOBID");
+            ResourceFetchTask described = new ResourceFetchTask(vault, args[3]);
             if (RunTask(described))
                 PrintJob(described.Info);
             break;
         case "inventory":
-            Need(a, 3, "inventory REGION VAULT");
+            Need(args, 3, "inventory REGION VAULT");
             ListingRequestTask request = new ListingRequestTask(vault);
             if (!RunTask(request))
                 break;
@@ -250,40 +250,40 @@ public static class Program
                 DataCache.Store(inventory.CredentialId, vault, inventory.Completed);
             goto case "archives";
         case "archives":
-            Need(a, 3, "archives REGION VAULT");
+            Need(args, 3, "archives REGION VAULT");
             foreach (Track track in Listing(vault).Tracks)
                 Console.WriteLine("{0} {1} bytes:{2} added:{3}", track.Title, track.Metadata.Source, track.Duration, track.AddedOn);
             break;
         case "upload":
-            Need(a, 5, "upload REGION VAULT REMOTEPATH LOCALPATH...");
-            string[] paths = new string[a.Length - 4];
-            Array.Copy(a, 4, paths, 0, paths.Length);
+            Need(args, 5, "upload REGION VAULT REMOTEPATH LOCALPATH...");
+            string[] paths = new string[args.Length - 4];
+            Array.Copy(args, 4, paths, 0, paths.Length);
             Array.ForEach(paths, Exists);
-            PageCacheHost.QueueFetch(vault, a[3], paths, Listing(vault));
+            PageCacheHost.QueueFetch(vault, args[3], paths, Listing(vault));
             WaitForPools();
             break;
         case "uploads":
-            Need(a, 3, "uploads REGION VAULT");
+            Need(args, 3, "uploads REGION VAULT");
             PagedListFetch uploads = new PagedListFetch(vault);
             RunTask(uploads);
             foreach (ManifestEntry upload in uploads.Completed)
                 Console.WriteLine("{0} {1} part:{2} created:{3}", upload.Name, upload.Checksum.Source, upload.Size, upload.Modified);
             break;
         case "parts":
-            Need(a, 4, "parts REGION VAULT UPLOADID");
-            TagFetch parts = new TagFetch(vault, a[3]);
+            Need(args, 4, "parts REGION VAULT UPLOADID");
+            TagFetch parts = new TagFetch(vault, args[3]);
             RunTask(parts);
             foreach (ByteRange2 part in parts.Entries)
                 Console.WriteLine("{0} {1}", part.Start, part.Length);
             break;
         case "abort":
-            Need(a, 4, "abort REGION VAULT UPLOADID");
-            RunTask(new TagRefresh(vault, a[3]));
+            Need(args, 4, "abort REGION VAULT UPLOADID");
+            RunTask(new TagRefresh(vault, args[3]));
             break;
         case "download":
-            Need(a, 5, "download REGION VAULT ARCHIVEID FOLDER [START LENGTH]");
-            Track archive = FindTrack(vault, a[3]);
-            ResourceTask retrieval = a.Length > 6 ? new RangedResourceTask(vault, archive, a[4], long.Parse(a[5]), long.Parse(a[6]), Mode.Standard) : new ResourceTask(vault, archive, a[4], Mode.Standard);
+            Need(args, 5, "download REGION VAULT ARCHIVEID FOLDER [START LENGTH]");
+            Track archive = FindTrack(vault, args[3]);
+            ResourceTask retrieval = args.Length > 6 ? new RangedResourceTask(vault, archive, args[4], long.Parse(args[5]), long.Parse(args[6]), Mode.Standard) : new ResourceTask(vault, archive, args[4], Mode.Standard);
             if (!RunTask(retrieval))
                 break;
             CooldownTask retrievalWait = new CooldownTask(vault, retrieval.Info);
@@ -292,36 +292,36 @@ public static class Program
             RunTask(retrievalWait.Target.HasRange ? (ApiRequest)new PatchOperation(vault, retrievalWait.Target) : new ExtractOperation(vault, retrievalWait.Target));
             break;
         case "delete":
-            Need(a, 4, "delete REGION VAULT ARCHIVEID...");
+            Need(args, 4, "delete REGION VAULT ARCHIVEID...");
             List<Track> doomed = new List<Track>();
-            for (int i = 3; i < a.Length; i++)
-                doomed.Add(FindTrack(vault, a[i]));
+            for (int i = 3; i < args.Length; i++)
+                doomed.Add(FindTrack(vault, args[i]));
             PageCacheHost.LoadEntries(vault, doomed.ToArray(), Listing(vault));
             WaitForPools();
             break;
         case "delete-all":
-            Need(a, 3, "delete-all REGION VAULT");
+            Need(args, 3, "delete-all REGION VAULT");
             RunTask(new ParallelDownloader(vault));
             WaitForPools();
             break;
         case "compare":
         case "sync":
-            Need(a, 4, a[0] + " FOLDER REGION VAULT [PREFIX]");
-            Exists(a[1]);
-            Compare(a[0] == "sync", a[1], Vault(a[2], a[3]), a.Length > 4 ? a[4] : string.Empty);
+            Need(args, 4, args[0] + " FOLDER REGION VAULT [PREFIX]");
+            Exists(args[1]);
+            Compare(args[0] == "sync", args[1], Vault(args[2], args[3]), args.Length > 4 ? args[4] : string.Empty);
             break;
         case "filter":
-            Need(a, 5, "filter INCLUDE KIND COMPARISON VALUE");
-            AddFilter(bool.Parse(a[1]), (ConditionKind)Enum.Parse(typeof(ConditionKind), a[2], true), (ComparisonKind)Enum.Parse(typeof(ComparisonKind), a[3], true), a[4]);
+            Need(args, 5, "filter INCLUDE KIND COMPARISON VALUE");
+            AddFilter(bool.Parse(args[1]), (ConditionKind)Enum.Parse(typeof(ConditionKind), args[2], true), (ComparisonKind)Enum.Parse(typeof(ComparisonKind), args[3], true), args[4]);
             goto case "filters";
         case "filters":
             foreach (FileMatchCondition condition in AppStore.Instance.PersistentEntries)
                 Console.WriteLine(condition.ToConfigString());
             break;
         case "rule":
-            Need(a, 5, "rule REGION VAULTPATTERN PATHPATTERN LEVEL [SECRET]");
+            Need(args, 5, "rule REGION VAULTPATTERN PATHPATTERN LEVEL [SECRET]");
             List<ServerProfile> rules = new List<ServerProfile>(RuleStore.Rules);
-            rules.Add(new ServerProfile(true, a[1], a[2], a[3], (Ionic.Zlib.CompressionLevel)int.Parse(a[4]), a.Length > 5 ? a[5] : null));
+            rules.Add(new ServerProfile(true, args[1], args[2], args[3], (Ionic.Zlib.CompressionLevel)int.Parse(args[4]), args.Length > 5 ? args[5] : null));
             RuleStore.Save(rules.ToArray());
             goto case "rules";
         case "rules":
@@ -339,7 +339,7 @@ public static class Program
             Console.WriteLine(AppLogger.Instance.ReadRecentLog());
             break;
         default:
-            Console.WriteLine("error: unknown command " + a[0]);
+            Console.WriteLine("error: unknown command " + args[0]);
             break;
         }
     }
