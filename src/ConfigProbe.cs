@@ -43,13 +43,13 @@ public class ConfigProbe : ApiRequest
             finally
             {
                 if (stream != null)
-                    ((IDisposable)stream).Dispose();
+                    stream.Dispose();
             }
         }
         finally
         {
             if (response != null)
-                ((IDisposable)response).Dispose();
+                response.Dispose();
         }
 
         SetStatusInfo(string.Format(StringTable.Get(44384), account.Value, ProfileManager.Current.GetRegionName(account.Name)));

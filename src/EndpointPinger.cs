@@ -41,13 +41,13 @@ public class EndpointPinger : ApiRequest
             finally
             {
                 if (stream != null)
-                    ((IDisposable)stream).Dispose();
+                    stream.Dispose();
             }
         }
         finally
         {
             if (response != null)
-                ((IDisposable)response).Dispose();
+                response.Dispose();
         }
         SetStatusInfo(string.Format(StringTable.Get(41955), account.Value, ProfileManager.Current.GetRegionName(account.Name)));
         return true;

@@ -48,13 +48,13 @@ public class JsonInfoLoader : ApiRequest
             finally
             {
                 if (reader != null)
-                    ((IDisposable)reader).Dispose();
+                    reader.Dispose();
             }
         }
         finally
         {
             if (response != null)
-                ((IDisposable)response).Dispose();
+                response.Dispose();
         }
 
         SetStatusInfo(string.Format(StringTable.Get(41523), account.Value, ProfileManager.Current.GetRegionName(account.Name)));

@@ -44,13 +44,13 @@ public class JsonValueFetcher : ApiRequest
             finally
             {
                 if (reader != null)
-                    ((IDisposable)reader).Dispose();
+                    reader.Dispose();
             }
         }
         finally
         {
             if (response != null)
-                ((IDisposable)response).Dispose();
+                response.Dispose();
         }
 
         SetStatusInfo(string.Format(StringTable.Get(44136), account.Value, ProfileManager.Current.GetRegionName(account.Name)));

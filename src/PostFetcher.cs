@@ -47,7 +47,7 @@ public class PostFetcher : ApiRequest
             // Disposing the writer closes the request stream, which must happen before
             // GetResponse.
             if (writer != null)
-                ((IDisposable)writer).Dispose();
+                writer.Dispose();
         }
 
         System.Net.WebResponse response = request.GetResponse();
@@ -61,13 +61,13 @@ public class PostFetcher : ApiRequest
             finally
             {
                 if (stream != null)
-                    ((IDisposable)stream).Dispose();
+                    stream.Dispose();
             }
         }
         finally
         {
             if (response != null)
-                ((IDisposable)response).Dispose();
+                response.Dispose();
         }
 
         SetStatusInfo(string.Format(StringTable.Get(44517), account.Value, ProfileManager.Current.GetRegionName(account.Name)));

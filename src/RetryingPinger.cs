@@ -51,13 +51,13 @@ public class RetryingPinger : ApiRequest
             finally
             {
                 if (stream != null)
-                    ((IDisposable)stream).Dispose();
+                    stream.Dispose();
             }
         }
         finally
         {
             if (response != null)
-                ((IDisposable)response).Dispose();
+                response.Dispose();
         }
 
         SetStatusInfo(string.Format(StringTable.Get(41830), account.Value, ProfileManager.Current.GetRegionName(account.Name)));
