@@ -19,9 +19,9 @@ public class TagFetch : ArchiveWriter
 
 	private List<ByteRange2> ranges = new List<ByteRange2>();
 
-	public TagFetch(NameValue value, string tag) : base(value, null)
+	public TagFetch(NameValue value, string uploadId) : base(value, null)
 	{
-		base.ActiveSelection.Tag = tag;
+		base.ActiveSelection.Tag = uploadId;
 		AssignStatus();
 	}
 

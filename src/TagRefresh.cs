@@ -7,9 +7,9 @@ public class TagRefresh : ArchiveWriter
 		Status = string.Format(StringTable.a(55877), ActiveSelection.Tag);
 	}
 
-	public TagRefresh(NameValue value, string tag) : base(value, null)
+	public TagRefresh(NameValue value, string uploadId) : base(value, null)
 	{
-		ActiveSelection.Tag = tag;
+		ActiveSelection.Tag = uploadId;
 		AssignStatus();
 	}
 
