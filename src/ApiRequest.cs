@@ -383,7 +383,7 @@ public abstract class ApiRequest
         wrq.ContentLength = 0;
         wrq.Method = method;
         wrq.Proxy = ProxyFactory.CreateWebProxy();
-        wrq.UserAgent = String.Format("{0} Build/{1} (v{2}; dalberel.com/costy&glacier)", AppInfo2.CompanyName, AppInfo2.ProductName, AppInfo2.Version);
+        wrq.UserAgent = String.Format("{0} Build/{1} (v{2}; dalberel.com/costy&glacier)", ProductInfo.CompanyName, ProductInfo.ProductName, ProductInfo.Version);
         wrq.KeepAlive = true;
         wrq.AllowAutoRedirect = false;
         wrq.AllowWriteStreamBuffering = false;

@@ -160,7 +160,7 @@ public class CooldownTask : ApiRequest
         if (Target.Kind == ResourceKind.Archive && (String.IsNullOrEmpty(Target.Record.Key) || String.IsNullOrEmpty(Target.Record.Description)))
         {
             this.LogTag = StringTable.Get(44861);
-            this.EndpointName = String.Format(StringTable.Get(43218), AppInfo2.CompanyName);
+            this.EndpointName = String.Format(StringTable.Get(43218), ProductInfo.CompanyName);
             return false;
         }
 

@@ -182,14 +182,14 @@ public sealed class AppLogger
 
 	private void AddEntry(LogLevel level, string message)
 	{
-		LogLevel2 priority = AppSettings.Instance.Priority;
+		LogPriority priority = AppSettings.Instance.Priority;
 		// With priority b, entries from Debug are dropped. With c, only Warning and Error entries
 		// pass.
-		if (priority == LogLevel2.b && level == LogLevel.b)
+		if (priority == LogPriority.b && level == LogLevel.b)
 		{
 			return;
 		}
-		if (AppSettings.Instance.Priority == LogLevel2.c && level != LogLevel.c && level != LogLevel.d)
+		if (AppSettings.Instance.Priority == LogPriority.c && level != LogLevel.c && level != LogLevel.d)
 		{
 			return;
 		}

@@ -60,7 +60,7 @@ public class AppSettings : SettingsStore
     /// </summary>
     public SettingNode<FileDecision> LogTargetSetting = new SettingNode<FileDecision>("LogTarget", FileDecision.None);
 
-    public SettingNode<LogLevel2> PrioritySetting = new SettingNode<LogLevel2>("Priority", LogLevel2.a);
+    public SettingNode<LogPriority> PrioritySetting = new SettingNode<LogPriority>("Priority", LogPriority.a);
 
     /// <summary>
     /// The saved adapter addresses, separated by commas.
@@ -114,7 +114,7 @@ public class AppSettings : SettingsStore
         get { return this.LogTargetSetting.Value; }
     }
 
-    public LogLevel2 Priority
+    public LogPriority Priority
     {
         get { return this.PrioritySetting.Value; }
     }

@@ -273,7 +273,7 @@ public abstract class ArchiveWriter : ArchiveOperation
 			if (!string.IsNullOrEmpty(this.ArchiveFileName))
 			{
 				var track = new Track(this.ArchiveFileName, this.Session.Metadata);
-				if (WorkerPool.ProcessTask(new ArchiveJob2(this.account, track) { Credentials = this.Credentials }))
+				if (WorkerPool.ProcessTask(new ArchiveDeleteTask(this.account, track) { Credentials = this.Credentials }))
 				{
 					TempFiles.Default.Add(this.ArchiveFileName);
 				}

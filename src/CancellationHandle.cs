@@ -71,7 +71,7 @@ public class CancellationHandle : ArchiveWriter
                 using (this.SendBody("PUT", "multipart-uploads/" + this.Selection.Tag, stream, this.length, treeHash))
                 {
                 }
-                this.Selection.AddSegment(new ByteRange2(this.offset, this.length, treeHash));
+                this.Selection.AddSegment(new PartRange(this.offset, this.length, treeHash));
             }
 
             // Only one part completes the upload: the one that finds the file covered first.

@@ -128,7 +128,7 @@ public enum LogLevel
 /// The log priority setting: a keeps every entry, b drops debug entries, c keeps warnings and
 /// errors only.
 /// </summary>
-public enum LogLevel2
+public enum LogPriority
 {
     a,
     b,

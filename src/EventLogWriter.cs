@@ -10,7 +10,7 @@ public static class EventLogWriter
     {
         get
         {
-            return AppInfo2.ProductName;
+            return ProductInfo.ProductName;
         }
     }
 

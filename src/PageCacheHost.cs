@@ -61,7 +61,7 @@ public class PageCacheHost
         CacheSlot slot = new CacheSlot(tracks.Length, playlist);
         foreach (Track track in tracks)
         {
-            ArchiveJob2 job = new ArchiveJob2(account, track);
+            ArchiveDeleteTask job = new ArchiveDeleteTask(account, track);
             job.Credentials = ProfileManager.Current;
             job.ErrorInfo = slot;
             job.Completed += OnDeleteCompleted;
@@ -89,7 +89,7 @@ public class PageCacheHost
         lock (request.ErrorInfo.Gate)
         {
             if (request.State == OperationResult.Pending)
-                request.ErrorInfo.Owner.RemoveTrack((request as ArchiveJob2).TrackKey);
+                request.ErrorInfo.Owner.RemoveTrack((request as ArchiveDeleteTask).TrackKey);
 
             // lastSave is static, so the five-second save window is shared by every listing, not
             // kept per slot.

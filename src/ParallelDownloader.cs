@@ -52,7 +52,7 @@ public class ParallelDownloader : ArchiveOperation
                 while (runningCount >= 100L)
                     Thread.Sleep(100);
 
-                ArchiveJob2 job = new ArchiveJob2(account, track);
+                ArchiveDeleteTask job = new ArchiveDeleteTask(account, track);
                 job.Completed += OnJobCompleted;
                 NotifyHub.Instance.FourthNotice.Enqueue(job);
                 Interlocked.Increment(ref runningCount);

@@ -273,7 +273,7 @@ public static class Program
             Need(args, 4, "parts REGION VAULT UPLOADID");
             TagFetch parts = new TagFetch(vault, args[3]);
             RunTask(parts);
-            foreach (ByteRange2 part in parts.Entries)
+            foreach (PartRange part in parts.Entries)
                 Console.WriteLine("{0} {1}", part.Start, part.Length);
             break;
         case "abort":

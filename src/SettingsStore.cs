@@ -16,7 +16,7 @@ public abstract class SettingsStore
 		get
 		{
 			// The app folder is created whenever it is missing, on any access.
-			string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), AppInfo2.CompanyName.Replace(StringTable.a(48986), ""));
+			string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ProductInfo.CompanyName.Replace(StringTable.a(48986), ""));
 			if (!PathHelper.DirectoryExists(folder))
 			{
 				PathHelper.CreateDirectory(folder);

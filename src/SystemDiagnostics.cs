@@ -53,7 +53,7 @@ public static class SystemDiagnostics
         catch
         {
         }
-        builder.AppendFormat(StringTable.Get(33453), Environment.OSVersion.Version.Major, Environment.OSVersion.Version.Minor, Environment.OSVersion.Version.Build, Environment.OSVersion.ServicePack.Replace(StringTable.Get(33348), StringTable.Get(33398)), AppInfo2.Platform);
+        builder.AppendFormat(StringTable.Get(33453), Environment.OSVersion.Version.Major, Environment.OSVersion.Version.Minor, Environment.OSVersion.Version.Build, Environment.OSVersion.ServicePack.Replace(StringTable.Get(33348), StringTable.Get(33398)), ProductInfo.Platform);
         builder.AppendFormat(StringTable.Get(33403), Environment.Version);
         return builder.ToString();
     }
@@ -207,7 +207,7 @@ public static class SystemDiagnostics
                     continue;
                 // Entries from the application's own log are always kept. Entries from other logs
                 // are kept only if their text mentions the company name.
-                if (!description.Contains(AppInfo2.CompanyName)
+                if (!description.Contains(ProductInfo.CompanyName)
                     && EventLogWriter.EventSourceName != logName)
                     continue;
 

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 public class TagFetch : ArchiveWriter
 {
-	public ByteRange2[] Entries
+	public PartRange[] Entries
 	{
 		get
 		{
@@ -17,7 +17,7 @@ public class TagFetch : ArchiveWriter
 		Status = string.Format(StringTable.a(56056), base.ActiveSelection.Tag);
 	}
 
-	private List<ByteRange2> ranges = new List<ByteRange2>();
+	private List<PartRange> ranges = new List<PartRange>();
 
 	public TagFetch(NameValue value, string uploadId) : base(value, null)
 	{

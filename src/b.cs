@@ -438,7 +438,7 @@ public class Ec2RoleAccount : DefaultAccount
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Ec2RoleAccount.metadataUrl + this.GetRoleName());
             request.ContentLength = 0L;
             request.Method = StringTable.a(37417);
-            request.UserAgent = AppInfo2.Title;
+            request.UserAgent = ProductInfo.Title;
             request.KeepAlive = false;
             // Three-second timeout, so a missing role service cannot hold up a key lookup for
             // long.
@@ -457,7 +457,7 @@ public class Ec2RoleAccount : DefaultAccount
         }
         catch (System.Exception ex)
         {
-            AppLogger.Instance.Error(string.Format(StringTable.a(37421), AppInfo2.CompanyName, ex));
+            AppLogger.Instance.Error(string.Format(StringTable.a(37421), ProductInfo.CompanyName, ex));
         }
         return result;
     }
@@ -477,7 +477,7 @@ public class Ec2RoleAccount : DefaultAccount
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Ec2RoleAccount.metadataUrl);
             request.ContentLength = 0L;
             request.Method = StringTable.a(37811);
-            request.UserAgent = AppInfo2.Title;
+            request.UserAgent = ProductInfo.Title;
             request.KeepAlive = false;
             request.Timeout = 3000;
             request.Proxy = ProxyFactory.CreateWebProxy();
@@ -495,7 +495,7 @@ public class Ec2RoleAccount : DefaultAccount
         }
         catch (System.Exception ex)
         {
-            AppLogger.Instance.Error(string.Format(StringTable.a(37815), AppInfo2.CompanyName, ex));
+            AppLogger.Instance.Error(string.Format(StringTable.a(37815), ProductInfo.CompanyName, ex));
         }
         return this.roleName;
     }

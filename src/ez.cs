@@ -38,7 +38,7 @@ public class PayloadPoster : StatusTaskBase
 		{
 			return true;
 		}
-		HttpWebRequest request = (HttpWebRequest)WebRequest.Create(AppInfo2.ShareLink);
+		HttpWebRequest request = (HttpWebRequest)WebRequest.Create(ProductInfo.ShareLink);
 		request.Method = StringTable.a(50325);
 		// A failed proxy setup is ignored, leaving the request's default proxy.
 		try

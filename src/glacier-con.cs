@@ -22,7 +22,7 @@ public class SegmentTracker
 
     CancellationHandle[] handles;
 
-    List<ByteRange2> members = new List<ByteRange2>();
+    List<PartRange> members = new List<PartRange>();
 
     public int SelectedIndex = -1;
 
@@ -33,7 +33,7 @@ public class SegmentTracker
         this.totalSize = totalSize;
     }
 
-    public void AddSegment( ByteRange2 range )
+    public void AddSegment( PartRange range )
     {
         lock (members)
         {
@@ -121,7 +121,7 @@ public class RangeManifest
     /// <summary>
     /// The byte ranges
     /// </summary>
-    public ByteRange2[] Ranges
+    public PartRange[] Ranges
     {
         get
         {
@@ -138,7 +138,7 @@ public class RangeManifest
         }
     }
 
-    List<ByteRange2> ranges = new List<ByteRange2>();
+    List<PartRange> ranges = new List<PartRange>();
 
     string m_Marker = string.Empty;
 
@@ -170,7 +170,7 @@ public class RangeManifest
                 var elements = obj[ "Parts" ] as object[];
                 foreach( var element in elements )
                 {
-                    toReturn.ranges.Add( ByteRange2.FromObject( element ) );
+                    toReturn.ranges.Add( PartRange.FromObject( element ) );
                 }
             }
         }
@@ -189,7 +189,7 @@ public class RangeManifest
 /// <summary>
 /// Byte range
 /// </summary>
-public class ByteRange2
+public class PartRange
 {
     /// <summary>
     /// Offset to start download in the archive
@@ -207,13 +207,13 @@ public class ByteRange2
     public string Label;
 
     /// <summary>
-    /// Prevents a default instance of the <see cref="ByteRange2"/> class from being created.
+    /// Prevents a default instance of the <see cref="PartRange"/> class from being created.
     /// </summary>
-    ByteRange2()
+    PartRange()
     { 
     }
 
-    public ByteRange2( long start, long length, string label )
+    public PartRange( long start, long length, string label )
     {
         Start = start;
         this.Length = length;
@@ -225,9 +225,9 @@ public class ByteRange2
     /// </summary>
     /// <param name="obj">The obj.</param>
     /// <returns></returns>
-    public static ByteRange2 FromObject( object obj )
+    public static PartRange FromObject( object obj )
     {
-        ByteRange2 result = new ByteRange2();
+        PartRange result = new PartRange();
         var dict = obj as Dictionary<string, object>;
 
         //Get the information range of this file

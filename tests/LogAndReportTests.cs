@@ -27,13 +27,13 @@ public class LogAndReportTests
     /// (The line format is hidden text, so lines are counted, not read.)
     /// </summary>
     [Theory]
-    [InlineData(LogLevel2.a, 4)]
-    [InlineData(LogLevel2.b, 3)]
-    [InlineData(LogLevel2.c, 2)]
-    public void EntriesReachTheDailyLogUnderThePriority(LogLevel2 priority, int expectedLines)
+    [InlineData(LogPriority.a, 4)]
+    [InlineData(LogPriority.b, 3)]
+    [InlineData(LogPriority.c, 2)]
+    public void EntriesReachTheDailyLogUnderThePriority(LogPriority priority, int expectedLines)
     {
         AppSettings settings = AppSettings.Instance;
-        LogLevel2 saved = settings.Priority;
+        LogPriority saved = settings.Priority;
         AppLogger log = AppLogger.Instance;
         settings.CheckCertificate.Value = true;
         settings.PrioritySetting.Value = priority;

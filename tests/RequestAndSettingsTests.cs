@@ -266,7 +266,7 @@ public class RequestAndSettingsTests
         NotifyHub hub = NotifyHub.Instance;
         WorkerPool first = hub.FirstNotice, third = hub.ThirdNotice, fourth = hub.FourthNotice, fifth = hub.FifthNotice;
         int retryCount = settings.RetryCount, retryDelay = settings.RetryDelay, backoff = settings.BackoffLimit;
-        LogLevel2 priority = settings.Priority;
+        LogPriority priority = settings.Priority;
         int changed = 0;
         SettingNode.ChangedHandler onChanged = () => changed++;
         settings.RetryCountSetting.Changed += onChanged;
@@ -276,10 +276,10 @@ public class RequestAndSettingsTests
             settings.ReadXml("<s>" + new SettingNode<int>("RetryCount", retryCount + 3).ToXml()
                 + new SettingNode<int>("RetryDelay", retryDelay + 2).ToXml()
                 + new SettingNode<int>("BackoffLimit", backoff + 1).ToXml()
-                + new SettingNode<LogLevel2>("Priority", LogLevel2.c).ToXml() + "</s>");
+                + new SettingNode<LogPriority>("Priority", LogPriority.c).ToXml() + "</s>");
 
             Assert.Equal(1, changed);
-            Assert.Equal(LogLevel2.c, settings.Priority);
+            Assert.Equal(LogPriority.c, settings.Priority);
             Assert.Equal(retryCount + 3, first.MaxThreads);
             Assert.Equal(retryDelay + 2, third.MaxThreads);
             Assert.Equal(backoff + 1, fourth.MaxThreads);

@@ -3,7 +3,7 @@ using System.Net;
 /// <summary>
 /// Deletes one archive; the track's Title is the archive id.
 /// </summary>
-public class ArchiveJob2 : ApiRequest
+public class ArchiveDeleteTask : ApiRequest
 {
     private Track track;
 
@@ -20,7 +20,7 @@ public class ArchiveJob2 : ApiRequest
         Status = string.Format("Delete archive {0} from {1} ({2})", this.TrackKey, account.Value, ProfileManager.Current.GetRegionName(account.Name));
     }
 
-    public ArchiveJob2(NameValue account, Track track) : base(account)
+    public ArchiveDeleteTask(NameValue account, Track track) : base(account)
     {
         this.track = track;
         this.ElapsedTicks = track.Duration;

@@ -6,9 +6,9 @@ using System.Reflection;
 /// platform. ShareLink, the address a diagnostic report is posted to, is a setting: the
 /// SHARE_LINK environment variable.
 /// </summary>
-public static class AppInfo2
+public static class ProductInfo
 {
-    private static readonly Assembly OwnAssembly = typeof(AppInfo2).Assembly;
+    private static readonly Assembly OwnAssembly = typeof(ProductInfo).Assembly;
 
     public static string CompanyName
     {
