@@ -212,13 +212,13 @@ public abstract class ArchiveJob : DownloadTaskBase
     protected bool PrepareExtraction()
     {
         // With no target rule the default move is used.
-        if (this.current.Record.f == null)
+        if (this.current.Record.Options == null)
         {
             return true;
         }
-        this.IsCompressed = this.current.Record.f.Recursive;
-        this.IsEncrypted = this.current.Record.f.Flatten;
-        this.OriginalChecksum = this.current.Record.f.Comment;
+        this.IsCompressed = this.current.Record.Options.Recursive;
+        this.IsEncrypted = this.current.Record.Options.Flatten;
+        this.OriginalChecksum = this.current.Record.Options.Comment;
         if (!this.IsEncrypted)
         {
             return true;
@@ -350,7 +350,7 @@ public abstract class ArchiveJob : DownloadTaskBase
         {
             return true;
         }
-        if (this.VerifyEntryChecksum(this.OriginalChecksum, to, this.current.Record.f.Length))
+        if (this.VerifyEntryChecksum(this.OriginalChecksum, to, this.current.Record.Options.Length))
         {
             return true;
         }

@@ -27,11 +27,11 @@ public class ByteRange
     /// <summary>
     /// The tree hash of the whole archive.
     /// </summary>
-    public string asq;
+    public string ArchiveTreeHash;
     /// <summary>
     /// The tree hash of the job's output (the range when the job has one).
     /// </summary>
-    public string m;
+    public string TreeHash;
 
     /// <summary>
     /// Only part of the archive is retrieved. A job that the service describes with a range over
@@ -92,8 +92,8 @@ public class ByteRange
         result.InventorySize = Number(job, "InventorySizeInBytes");
         result.Mode = TierFromName(Text(job, "Tier"));
         result.Record = CacheRecord.Parse(Text(job, "JobDescription"));
-        result.asq = Text(job, "ArchiveSHA256TreeHash");
-        result.m = Text(job, "SHA256TreeHash");
+        result.ArchiveTreeHash = Text(job, "ArchiveSHA256TreeHash");
+        result.TreeHash = Text(job, "SHA256TreeHash");
         object completed;
         result.IsComplete = job.TryGetValue("Completed", out completed) && completed is bool && (bool)completed;
         string created = Text(job, "CreationDate");

@@ -19,18 +19,18 @@ public class CacheRecord
     /// <summary>
     /// The archive's modified time.
     /// </summary>
-    public DateTime i;
+    public DateTime Modified;
     /// <summary>
     /// The archive's options.
     /// </summary>
-    public EntryHeader f;
+    public EntryHeader Options;
 
     public CacheRecord(string path, TrackMetadata meta)
     {
         this.Key = path ?? string.Empty;
         this.Description = meta.Source;
-        this.i = meta.Modified;
-        this.f = meta.Options;
+        this.Modified = meta.Modified;
+        this.Options = meta.Options;
     }
 
     /// <summary>
@@ -42,8 +42,8 @@ public class CacheRecord
     {
         return Convert.ToBase64String(Encoding.UTF8.GetBytes(this.Key)) + "|"
             + Convert.ToBase64String(Encoding.UTF8.GetBytes(this.Description)) + "|"
-            + this.i.ToString("o", CultureInfo.InvariantCulture) + "|"
-            + (this.f == null ? string.Empty : this.f.Serialize());
+            + this.Modified.ToString("o", CultureInfo.InvariantCulture) + "|"
+            + (this.Options == null ? string.Empty : this.Options.Serialize());
     }
 
     /// <summary>

@@ -30,7 +30,7 @@ public class ExtractOperation : ArchiveJob
             return true;
         }
         this.SetStatusInfo(string.Format(StringTable.a(54811), account.Value, this.current.Record.Description));
-        if (!this.IsFileValid(this.current.m, TmpFileName, this.ElapsedTicks))
+        if (!this.IsFileValid(this.current.TreeHash, TmpFileName, this.ElapsedTicks))
         {
             // Progress is reset so a retry starts from zero.
             this.StartTicks = 0L;
@@ -59,14 +59,14 @@ public class ExtractOperation : ArchiveJob
         {
             // MinValue means no known time; a time the file system rejects is only logged and the
             // job still succeeds.
-            if (Current.Record.i > DateTime.MinValue)
+            if (Current.Record.Modified > DateTime.MinValue)
             {
-                PathHelper.SetLastWriteTime(BodyText, Current.Record.i);
+                PathHelper.SetLastWriteTime(BodyText, Current.Record.Modified);
             }
         }
         catch (ArgumentOutOfRangeException ex)
         {
-            AppLogger.Instance.Warning(string.Concat(StringTable.a(55175), Current.Record.i.ToString(), StringTable.a(55125), ex.Message));
+            AppLogger.Instance.Warning(string.Concat(StringTable.a(55175), Current.Record.Modified.ToString(), StringTable.a(55125), ex.Message));
         }
         return true;
     }

@@ -204,7 +204,7 @@ public class PartRange
     /// <summary>
     /// The hash
     /// </summary>
-    public string Label;
+    public string TreeHash;
 
     /// <summary>
     /// Prevents a default instance of the <see cref="PartRange"/> class from being created.
@@ -213,11 +213,11 @@ public class PartRange
     { 
     }
 
-    public PartRange( long start, long length, string label )
+    public PartRange( long start, long length, string treeHash )
     {
         Start = start;
         this.Length = length;
-        this.Label = label;
+        this.TreeHash = treeHash;
     }
 
     /// <summary>
@@ -246,7 +246,7 @@ public class PartRange
             result.Length = long.Parse( range.Substring( index + 1 ) ) - result.Start + 1;
         }
         if( dict[ "SHA256TreeHash" ] != null )
-            result.Label = dict[ "SHA256TreeHash" ].ToString();
+            result.TreeHash = dict[ "SHA256TreeHash" ].ToString();
 
         return result;
     }

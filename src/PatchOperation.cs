@@ -53,7 +53,7 @@ public class PatchOperation : ArchiveJob
             return true;
         }
         this.SetStatusInfo(string.Format(StringTable.a(55153), ByteRangeText, account.Value, this.current.Record.Description));
-        if (!this.IsFileValid(this.current.m, TmpFileName, this.ElapsedTicks))
+        if (!this.IsFileValid(this.current.TreeHash, TmpFileName, this.ElapsedTicks))
         {
             this.StartTicks = 0L;
             this.SetStatusWarning(string.Format(StringTable.a(55052), ByteRangeText, account.Value, this.current.Record.Description));
@@ -110,7 +110,7 @@ public class PatchOperation : ArchiveJob
             }
             this.SetStatusInfo(string.Format(StringTable.a(53334), account.Value, this.current.Record.Description));
             Status = string.Format(StringTable.a(53357), account.Value, this.current.Record.Description);
-            if (!this.IsFileValid(this.current.asq, base.TmpFileName, this.current.ArchiveSize))
+            if (!this.IsFileValid(this.current.ArchiveTreeHash, base.TmpFileName, this.current.ArchiveSize))
             {
                 this.StartTicks = 0L;
                 this.SetStatusWarning(string.Format(StringTable.a(53297), account.Value, this.current.Record.Description));
@@ -143,14 +143,14 @@ public class PatchOperation : ArchiveJob
         }
         try
         {
-            if (Current.Record.i > DateTime.MinValue)
+            if (Current.Record.Modified > DateTime.MinValue)
             {
-                PathHelper.SetLastWriteTime(BodyText, Current.Record.i);
+                PathHelper.SetLastWriteTime(BodyText, Current.Record.Modified);
             }
         }
         catch (ArgumentOutOfRangeException ex)
         {
-            AppLogger.Instance.Warning(string.Concat(StringTable.a(53728), Current.Record.i.ToString(), StringTable.a(53690), ex.Message));
+            AppLogger.Instance.Warning(string.Concat(StringTable.a(53728), Current.Record.Modified.ToString(), StringTable.a(53690), ex.Message));
         }
         return true;
     }

@@ -56,8 +56,8 @@ public class DownloadTests : IDisposable
             Id = "job-" + Guid.NewGuid().ToString("N"),
             Title = "arch-" + Guid.NewGuid().ToString("N"),
             ArchiveSize = output.Length,
-            m = TreeHash(output),
-            asq = TreeHash(output),
+            TreeHash = TreeHash(output),
+            ArchiveTreeHash = TreeHash(output),
             IsComplete = true,
             Record = new CacheRecord(Target, new TrackMetadata("docs/report.txt", modified, options)),
         };
@@ -116,7 +116,7 @@ public class DownloadTests : IDisposable
         {
             var account = ServiceListener.Account();
             ByteRange job = Job(data, new EntryHeader());
-            job.m = TreeHash(new byte[] { 1 });
+            job.TreeHash = TreeHash(new byte[] { 1 });
             var download = new ExtractOperation(vault, job) { Credentials = account };
             Assert.False(WorkerPool.ProcessTask(download));
             Assert.Equal(StringTable.Get(54348), download.LogTag);
@@ -138,12 +138,12 @@ public class DownloadTests : IDisposable
             var account = ServiceListener.Account();
             ByteRange first = Job(whole, new EntryHeader());
             first.RangeLength = half.Length;
-            first.m = TreeHash(half);
+            first.TreeHash = TreeHash(half);
             ByteRange second = Job(whole, new EntryHeader());
             second.Title = first.Title;
             second.RangeStart = half.Length;
             second.RangeLength = half.Length;
-            second.m = TreeHash(half);
+            second.TreeHash = TreeHash(half);
 
             var piece = new PatchOperation(vault, first) { Credentials = account };
             Assert.True(WorkerPool.ProcessTask(piece));

@@ -282,7 +282,7 @@ public class VaultAndJobTests
             Assert.Equal(start.Info.Record.Key, describe.Info.Record.Key);
             Assert.EndsWith("report.pdf", describe.Info.Record.Key);
             Assert.Equal("docs/report.pdf", describe.Info.Record.Description);
-            Assert.Equal(new DateTime(2024, 1, 2, 3, 4, 5, DateTimeKind.Utc), describe.Info.Record.i.ToUniversalTime());
+            Assert.Equal(new DateTime(2024, 1, 2, 3, 4, 5, DateTimeKind.Utc), describe.Info.Record.Modified.ToUniversalTime());
         }
     }
 
@@ -390,7 +390,7 @@ public class VaultAndJobTests
 
             Assert.EndsWith("u1", l.Requests[0].Path);
             Assert.Equal(StringTable.a(55936) + "=p2", l.Requests[1].Query);
-            Assert.Equal(new[] { "0:4194304:h1", "4194304:1048576:h2" }, parts.Entries.Select(p => p.Start + ":" + p.Length + ":" + p.Label));
+            Assert.Equal(new[] { "0:4194304:h1", "4194304:1048576:h2" }, parts.Entries.Select(p => p.Start + ":" + p.Length + ":" + p.TreeHash));
             Assert.EndsWith("u1", l.Requests[2].Path);
         }
     }
