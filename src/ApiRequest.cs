@@ -484,7 +484,7 @@ public abstract class ApiRequest
         {
             switch (State)
             {
-                case OperationResult.Pending:
+                case OperationResult.Succeeded:
                     return "Pending";
 
                 case OperationResult.Finished:

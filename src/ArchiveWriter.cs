@@ -268,7 +268,7 @@ public abstract class ArchiveWriter : ArchiveOperation
 		// The replaced archive is deleted only once this writer stored the new one (a compression
 		// or a part that did not complete the upload has none). It is registered as a temp file
 		// only when the worker pool accepts the job; base.Finally always runs.
-		if (this.State == OperationResult.Success && !string.IsNullOrEmpty(this.Session.Title))
+		if (this.State == OperationResult.Succeeded && !string.IsNullOrEmpty(this.Session.Title))
 		{
 			if (!string.IsNullOrEmpty(this.ArchiveFileName))
 			{

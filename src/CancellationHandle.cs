@@ -128,7 +128,7 @@ public class CancellationHandle : ArchiveWriter
     public override void Finally()
     {
         // The first part that ends without success ends the upload and cancels the other parts.
-        if (this.State != OperationResult.Success)
+        if (this.State != OperationResult.Succeeded)
         {
             bool ends = false;
             lock (this.Selection)

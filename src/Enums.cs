@@ -54,39 +54,32 @@ public enum ResourceKind
 
 /// <summary>
 /// The retrieval tier. Its value indexes the three prices of a region, so the tiers are 0, 1
-/// and 2; Finish, Disregard and Retry are the same three values under the names ModeConverter uses.
+/// and 2.
 /// </summary>
 public enum Mode
 {
     Expedited = 0,
     Standard = 1,
     Bulk = 2,
-    Unknown = 3,
-    Finish = Expedited,
-    Disregard = Standard,
-    Retry = Bulk
+    Unknown = 3
 }
 
 /// <summary>
-/// The state of a request. Pending is the state of a finished, successful request;
-/// Succeeded and Success are the same value.
+/// The state of a request. Succeeded is the state of a finished, successful request.
 /// </summary>
 public enum OperationResult
 {
     Starting,
     Sending,
     Receiving,
-    Pending,
+    Succeeded,
     Finished,
     Failed,
-    Cancelled,
-    Succeeded = Pending,
-    Success = Pending
+    Cancelled
 }
 
 /// <summary>
-/// What is done with a target that already exists; a to d are the same values as None, Skip,
-/// Replace and Rename, e is the fallback of ReportTypeRegistry.
+/// What is done with a target that already exists; Unknown is the fallback of ReportTypeRegistry.
 /// </summary>
 public enum FileDecision
 {
@@ -94,12 +87,7 @@ public enum FileDecision
     Skip,
     Replace,
     Rename,
-    Unknown,
-    a = None,
-    b = Skip,
-    c = Replace,
-    d = Rename,
-    e = Unknown
+    Unknown
 }
 
 /// <summary>

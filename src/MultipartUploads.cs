@@ -493,11 +493,11 @@ public static class ModeConverter
     {
         switch( mode )
         {
-            case Mode.Finish:
+            case Mode.Expedited:
                 return "finish";
-            case Mode.Disregard:
+            case Mode.Standard:
                 return "disregard";
-            case Mode.Retry:
+            case Mode.Bulk:
                 return "retry";
             case Mode.Unknown:
             // Values with no case of their own also become "unknown", which FromText turns back
@@ -511,13 +511,13 @@ public static class ModeConverter
     {
         // Matching is exact and case-sensitive. Any other text, including null, maps to Unknown.
         if( value == "finish" )
-            return Mode.Finish;
+            return Mode.Expedited;
 
         if( value == "disregard" )
-            return Mode.Disregard;
+            return Mode.Standard;
 
         if( value == "retry" )
-            return Mode.Retry;
+            return Mode.Bulk;
 
         return Mode.Unknown;
     }

@@ -88,7 +88,7 @@ public class PageCacheHost
         // counter and the listing changes for that slot.
         lock (request.ErrorInfo.Gate)
         {
-            if (request.State == OperationResult.Pending)
+            if (request.State == OperationResult.Succeeded)
                 request.ErrorInfo.Owner.RemoveTrack((request as ArchiveDeleteTask).TrackKey);
 
             // lastSave is static, so the five-second save window is shared by every listing, not
@@ -359,9 +359,9 @@ public class PageCacheHost
     private static void OnCompressed(ApiRequest request)
     {
         CompressTask task = request as CompressTask;
-        // Only a Pending result goes on. Any other state queues nothing and ends the file's count
+        // Only a Succeeded result goes on. Any other state queues nothing and ends the file's count
         // as a finished transfer would.
-        if (request.State != OperationResult.Pending)
+        if (request.State != OperationResult.Succeeded)
         {
             OnFetchFailed(request);
             return;
@@ -512,14 +512,14 @@ public class PageCacheHost
                 return;
             }
 
-            // An entry is added to the listing only for a Pending request with a positive
+            // An entry is added to the listing only for a Succeeded request with a positive
             // ElapsedTicks.
-            if (request.State == OperationResult.Pending && request.ElapsedTicks > 0L)
+            if (request.State == OperationResult.Succeeded && request.ElapsedTicks > 0L)
                 request.ErrorInfo.Owner.AddTrack((request as ArchiveWriter).Context);
 
             // The archive this upload replaced leaves the listing once its delete was accepted.
             ArchiveWriter writer = request as ArchiveWriter;
-            if (request.State == OperationResult.Pending && writer != null && Array.IndexOf(TempFiles.Default.Entries, writer.ArchiveFile) >= 0)
+            if (request.State == OperationResult.Succeeded && writer != null && Array.IndexOf(TempFiles.Default.Entries, writer.ArchiveFile) >= 0)
                 request.ErrorInfo.Owner.RemoveTrack(writer.ArchiveFile);
 
             if (request.Credentials == null)

@@ -12,27 +12,27 @@ public class ReportTypeRegistry : KeyNameMap<FileDecision>
     }
 
     /// <summary>
-    /// FileDecision.e has no name entry and is passed to the base separately.
+    /// FileDecision.Unknown has no name entry and is passed to the base separately.
     /// </summary>
     private ReportTypeRegistry() : base(new Dictionary<FileDecision, string>
     {
       {
-        FileDecision.a,
+        FileDecision.None,
         StringTable.a(48655)
       },
       {
-        FileDecision.b,
+        FileDecision.Skip,
         StringTable.a(48678)
       },
       {
-        FileDecision.c,
+        FileDecision.Replace,
         StringTable.a(49142)
       },
       {
-        FileDecision.d,
+        FileDecision.Rename,
         StringTable.a(49026)
       }
-    }, FileDecision.e)
+    }, FileDecision.Unknown)
     {
     }
 
