@@ -14,7 +14,7 @@ public abstract class ApiRequest
 
     public WorkerPool requestQueue;
     public NameValue account;
-    public TrackMetadata transport;
+    public TrackMetadata metadata;
 
     private String m_payloadHash;
     private SortedDictionary<String, String> m_parameters;
@@ -25,12 +25,12 @@ public abstract class ApiRequest
     private Byte[] m_body;
 
     public Object tag;
-    protected CacheSlot errorInfo;
+    protected CacheSlot slot;
     private Int32 m_retryLimit;
     private Int32 m_attempts;
     private Int32 m_sequence;
     public Boolean isStopped;
-    protected Boolean isCancelled;
+    protected Boolean requiresCredentials;
     public static Boolean isBlocked;
 
     private CloudAccount m_credentials;
@@ -55,7 +55,7 @@ public abstract class ApiRequest
     protected abstract void AssignStatus();
 
     /// <summary>
-    /// isCancelled set means the request needs credentials; local tasks clear it.
+    /// requiresCredentials set means the request needs credentials; local tasks clear it.
     /// </summary>
     protected ApiRequest(NameValue account)
     {
@@ -64,7 +64,7 @@ public abstract class ApiRequest
         this.m_statusLocker = new Object();
         this.m_sequence = System.Threading.Interlocked.Increment(ref ApiRequest.lastSequence);
         this.m_retryLimit = ApiRequest.DefaultRetries;
-        this.isCancelled = true;
+        this.requiresCredentials = true;
     }
 
     /// <summary>
@@ -122,8 +122,8 @@ public abstract class ApiRequest
 
         if (!ValidateCredentials())
         {
-            // The failure text is carried in EndpointName for display.
-            this.EndpointName = "INIT ERROR; See Log File for Details";
+            // The failure text is carried in FailureMessage for display.
+            this.FailureMessage = "INIT ERROR; See Log File for Details";
             return false;
         }
 
@@ -131,12 +131,12 @@ public abstract class ApiRequest
     }
 
     /// <summary>
-    /// Does nothing unless isCancelled is set. It falls back to the current profile when no
+    /// Does nothing unless requiresCredentials is set. It falls back to the current profile when no
     /// credentials are assigned.
     /// </summary>
     private Boolean ValidateCredentials()
     {
-        if (!this.isCancelled) return true;
+        if (!this.requiresCredentials) return true;
 
         if (Credentials == null) Credentials = ProfileManager.Current;
 
@@ -261,7 +261,7 @@ public abstract class ApiRequest
     /// <summary>
     /// Returns the lowercase-free hex SHA-256 of the UTF-8 bytes, the bytes that a body is sent as.
     /// </summary>
-    protected String BuildTempFileName(String hashTarget)
+    protected String Sha256Hex(String hashTarget)
     {
         return HexEncoder.ToHexString(
             SHA256.Create().ComputeHash(new UTF8Encoding().GetBytes(hashTarget))
@@ -353,14 +353,14 @@ public abstract class ApiRequest
         canonicalRequest.Append(this.BuildCanonicalHeaders() + "\n");
         canonicalRequest.Append(this.BuildSignedHeaders() + "\n");
         // Payload hash as the last line of the canonical request. When no body hash is set, the
-        // Signature getter supplies the hash of an empty string.
-        canonicalRequest.Append(this.Signature);
+        // PayloadHash getter supplies the hash of an empty string.
+        canonicalRequest.Append(this.PayloadHash);
 
         stringToSign = new StringBuilder();
         stringToSign.Append("AWS4-HMAC-SHA256\n");
         stringToSign.Append(TimeOffsetHelper.FormatUtcShort(now) + "\n");
         stringToSign.Append(this.BuildCredentialScope(now) + "\n");
-        stringToSign.Append(this.BuildTempFileName(canonicalRequest.ToString()));
+        stringToSign.Append(this.Sha256Hex(canonicalRequest.ToString()));
 
         signingKey = this.BuildSigningKey(now);
 
@@ -411,8 +411,8 @@ public abstract class ApiRequest
     {
         this.isStopped = false;
         this.Attempts = 0;
-        this.EndpointName = "";
-        this.LogTag = "";
+        this.FailureMessage = "";
+        this.FailureCode = "";
 
         if (requestQueue != null)
         {
@@ -439,14 +439,14 @@ public abstract class ApiRequest
 
     public virtual void Finally()
     {
-        if (this.Attempts > this.ErrorCode)
+        if (this.Attempts > this.RetryLimit)
         {
             AppLogger.Instance.Info(String.Format("Operation Failed (Retries:{0})", this.Sequence));
         }
 
         if (OperationResult.Finished == this.State)
         {
-            AppLogger.Instance.Warning(String.Format("Operation [{0}] '{1}' ({2}) was cancelled", this.LogTag, this.EndpointName, this.Sequence));
+            AppLogger.Instance.Warning(String.Format("Operation [{0}] '{1}' ({2}) was cancelled", this.FailureCode, this.FailureMessage, this.Sequence));
         }
 
         // Copies the delegate so an unsubscribe on another thread between the null check and the
@@ -515,12 +515,12 @@ public abstract class ApiRequest
         }
     }
 
-    public String Signature
+    public String PayloadHash
     {
         get
         {
             if (String.IsNullOrEmpty(m_payloadHash))
-                return this.BuildTempFileName(String.Empty);
+                return this.Sha256Hex(String.Empty);
             return m_payloadHash;
         }
         set
@@ -612,19 +612,19 @@ public abstract class ApiRequest
         }
     }
 
-    public CacheSlot ErrorInfo
+    public CacheSlot Slot
     {
         get
         {
-            return this.errorInfo;
+            return this.slot;
         }
         set
         {
-            this.errorInfo = value;
+            this.slot = value;
         }
     }
 
-    public int ErrorCode
+    public int RetryLimit
     {
         get
         {
@@ -679,7 +679,7 @@ public abstract class ApiRequest
         }
     }
 
-    public String LogTag
+    public String FailureCode
     {
         get
         {
@@ -691,7 +691,7 @@ public abstract class ApiRequest
         }
     }
 
-    public String EndpointName
+    public String FailureMessage
     {
         get
         {
@@ -703,7 +703,7 @@ public abstract class ApiRequest
         }
     }
 
-    public Int64 StartTicks
+    public Int64 BytesTransferred
     {
         get
         {
@@ -715,7 +715,7 @@ public abstract class ApiRequest
         }
     }
 
-    public Int64 EndTicks
+    public Int64 BytesPerSecond
     {
         get
         {
@@ -727,7 +727,7 @@ public abstract class ApiRequest
         }
     }
 
-    public Int64 ElapsedTicks
+    public Int64 TotalBytes
     {
         get
         {

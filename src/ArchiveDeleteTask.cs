@@ -23,7 +23,7 @@ public class ArchiveDeleteTask : ApiRequest
     public ArchiveDeleteTask(NameValue account, Track track) : base(account)
     {
         this.track = track;
-        this.ElapsedTicks = track.Duration;
+        this.TotalBytes = track.Duration;
         AssignStatus();
     }
 

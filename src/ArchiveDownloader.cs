@@ -29,9 +29,9 @@ public class ArchiveDownloader : ApiRequest
         if (this.isStopped)
             return true;
 
-        // When LogTag equals entry 44762, no request is sent and chunks keeps its earlier value;
+        // When FailureCode equals entry 44762, no request is sent and chunks keeps its earlier value;
         // the status line still reports its count.
-        if (StringTable.Get(44762) != LogTag)
+        if (StringTable.Get(44762) != FailureCode)
         {
             PrepareRequest();
 

@@ -81,7 +81,7 @@ public abstract class ArchiveJob : DownloadTaskBase
             // Inclusive end offset: start 100 with length 50 shows 100 to 149.
             if (!this.current.HasRange)
             {
-                return string.Format(StringTable.a(43980), this.ElapsedTicks);
+                return string.Format(StringTable.a(43980), this.TotalBytes);
             }
             return string.Format(StringTable.a(44026), this.current.RangeStart, this.current.RangeStart + this.current.RangeLength - 1L);
         }
@@ -97,14 +97,14 @@ public abstract class ArchiveJob : DownloadTaskBase
     {
         this.current = range;
         BodyText = range.Record.Key;
-        // ElapsedTicks starts as the length the downloaded file is checked against.
-        this.ElapsedTicks = this.current.ArchiveSize;
+        // TotalBytes starts as the length the downloaded file is checked against.
+        this.TotalBytes = this.current.ArchiveSize;
         AssignStatus();
         this.Archive = HandlerCache.GetOrCreate(item);
     }
 
     /// <summary>
-    /// Downloads the job's output into TmpFileName, sized to ElapsedTicks; a positive StartTicks
+    /// Downloads the job's output into TmpFileName, sized to TotalBytes; a positive BytesTransferred
     /// resumes from that offset.
     /// </summary>
     public override bool Do()
@@ -121,17 +121,17 @@ public abstract class ArchiveJob : DownloadTaskBase
         System.Net.HttpWebRequest httpRequest = GetRequest(StringTable.Get(43283), StringTable.Get(43287) + this.current.Id + StringTable.Get(43289));
         // No timeout, so a large output is never cut off by the request timeout.
         httpRequest.Timeout = -1;
-        if (this.StartTicks > 0)
+        if (this.BytesTransferred > 0)
         {
-            SetRangeHeader(httpRequest, this.StartTicks);
+            SetRangeHeader(httpRequest, this.BytesTransferred);
         }
         PathHelper.EnsureDirectoryTree(TempFolder);
         using (System.Net.WebResponse response = httpRequest.GetResponse())
         using (Stream input = new ChunkedStream(response.GetResponseStream(), ChunkSize))
         using (FileStream output = PathHelper.OpenWriteStream(TmpFileName))
         {
-            output.SetLength(this.ElapsedTicks);
-            output.Seek(this.StartTicks, SeekOrigin.Begin);
+            output.SetLength(this.TotalBytes);
+            output.Seek(this.BytesTransferred, SeekOrigin.Begin);
             this.CopyStream(input, output, false);
         }
         return true;
@@ -167,16 +167,16 @@ public abstract class ArchiveJob : DownloadTaskBase
             // Length is compared first, so a wrong-sized file is never hashed.
             if (expectedLength != stream.Length)
             {
-                LogTag = StringTable.a(54411);
-                this.EndpointName = StringTable.a(54459);
+                FailureCode = StringTable.a(54411);
+                this.FailureMessage = StringTable.a(54459);
                 return false;
             }
             // Plain string comparison, so the expected hash must use the same hex case HexEncoder
             // produces.
             if (HexEncoder.ToHexString(this.ComputeLockedChunkHash(stream, stream.Length)) != expectedHash)
             {
-                LogTag = StringTable.a(54348);
-                this.EndpointName = StringTable.a(54396);
+                FailureCode = StringTable.a(54348);
+                this.FailureMessage = StringTable.a(54396);
                 return false;
             }
             return true;
@@ -195,14 +195,14 @@ public abstract class ArchiveJob : DownloadTaskBase
         {
             if (expectedLength != stream.Length)
             {
-                LogTag = StringTable.a(54321);
-                this.EndpointName = StringTable.a(54305);
+                FailureCode = StringTable.a(54321);
+                this.FailureMessage = StringTable.a(54305);
                 return false;
             }
             if (HexEncoder.ToHexString(this.ComputeFileHash(stream, stream.Length)) != expectedHash)
             {
-                LogTag = StringTable.a(54778);
-                this.EndpointName = StringTable.a(54762);
+                FailureCode = StringTable.a(54778);
+                this.FailureMessage = StringTable.a(54762);
                 return false;
             }
             return true;
@@ -232,8 +232,8 @@ public abstract class ArchiveJob : DownloadTaskBase
         {
             return true;
         }
-        LogTag = StringTable.a(54719);
-        this.EndpointName = StringTable.a(54696);
+        FailureCode = StringTable.a(54719);
+        this.FailureMessage = StringTable.a(54696);
         return false;
     }
 
@@ -328,7 +328,7 @@ public abstract class ArchiveJob : DownloadTaskBase
         {
             zip.ExtractProgress += this.OnExtractProgress;
             ZipEntry entry = zip[0];
-            this.ElapsedTicks = entry.UncompressedSize;
+            this.TotalBytes = entry.UncompressedSize;
             this.ResetProgress();
             this.ProgressTimer.Enabled = true;
             using (FileStream output = PathHelper.OpenWriteStream(to))
@@ -360,7 +360,7 @@ public abstract class ArchiveJob : DownloadTaskBase
 
     private void OnExtractProgress(object sender, ExtractProgressEventArgs e)
     {
-        this.StartTicks = e.BytesTransferred;
+        this.BytesTransferred = e.BytesTransferred;
         // Setting e.Cancel stops DotNetZip mid-extraction once the job is stopped.
         e.Cancel = this.isStopped;
     }

@@ -48,25 +48,25 @@ public abstract class ArchiveOperation : ApiRequest
     private void OnProgressTimerElapsed(object sender, ElapsedEventArgs e)
     {
         // Average bytes per tick since the last reset. At the third tick with 6,000,000 bytes
-        // counted, EndTicks is 2,000,000. SampleCount starts at 1, so the divisor is never zero.
-        this.EndTicks = this.StartTicks / this.SampleCount;
+        // counted, BytesPerSecond is 2,000,000. SampleCount starts at 1, so the divisor is never zero.
+        this.BytesPerSecond = this.BytesTransferred / this.SampleCount;
         ++this.SampleCount;
 	}
 
     protected void ResetProgress()
     {
         this.SampleCount = 1;
-        this.StartTicks = 0;
-        this.EndTicks = 0;
+        this.BytesTransferred = 0;
+        this.BytesPerSecond = 0;
 	}
 
 	protected void CopyStream(Stream source, Stream destination, bool resetProgress)
 	{
-		// Without a reset, StartTicks keeps counting from earlier copies against the same
-		// ElapsedTicks total.
+		// Without a reset, BytesTransferred keeps counting from earlier copies against the same
+		// TotalBytes.
 		if (resetProgress)
 		{
-			this.StartTicks = 0;
+			this.BytesTransferred = 0;
 		}
 		if (this.isStopped)
 		{
@@ -93,10 +93,10 @@ public abstract class ArchiveOperation : ApiRequest
 			}
 
 			destination.Write(buffer, 0, count);
-			this.StartTicks += count;
+			this.BytesTransferred += count;
 
 			// Stops once the expected total has been copied, even if the source has more data.
-			if (this.StartTicks >= this.ElapsedTicks)
+			if (this.BytesTransferred >= this.TotalBytes)
 			{
 				break;
 			}
@@ -178,7 +178,7 @@ public abstract class ArchiveOperation : ApiRequest
 					}
 
 					position += count;
-					this.StartTicks += count;
+					this.BytesTransferred += count;
 
 					if (position < length)
 					{
@@ -312,7 +312,7 @@ public abstract class ArchiveOperation : ApiRequest
 
 				blockHashes[index++] = this.HashBlock(buffer, readSize);
 				readBytes += readSize;
-				this.StartTicks += readSize;
+				this.BytesTransferred += readSize;
 			}
 			return blockHashes;
 		}

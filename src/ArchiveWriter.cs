@@ -95,7 +95,7 @@ public abstract class ArchiveWriter : ArchiveOperation
 	/// </summary>
 	void saveProgress(object obj, SaveProgressEventArgs e)
 	{
-		this.StartTicks = e.BytesTransferred;
+		this.BytesTransferred = e.BytesTransferred;
 		e.Cancel = this.isStopped;
 	}
 
@@ -143,7 +143,7 @@ public abstract class ArchiveWriter : ArchiveOperation
 	{
 		bool useCompression;
 		bool useSecret;
-		RuleStore.FindMatch(this.account, this.transport.Source, out useCompression, out useSecret, out this.compressionLevel, out this.password);
+		RuleStore.FindMatch(this.account, this.metadata.Source, out useCompression, out useSecret, out this.compressionLevel, out this.password);
 		this.Recursive = useCompression;
 		this.Flatten = useSecret;
 		string targetFile = GetTempPath(sourceFile);
@@ -175,7 +175,7 @@ public abstract class ArchiveWriter : ArchiveOperation
 		string treeHash = HexEncoder.ToHexString(this.ComputeLockedChunkHash(input, length));
 		input.Seek(offset, SeekOrigin.Begin);
 		// An empty body keeps the default payload hash, the hash of no bytes.
-		this.Signature = length > 0 ? HexEncoder.ToHexString(this.ComputeFileHashWithAlgorithm(input, length)) : null;
+		this.PayloadHash = length > 0 ? HexEncoder.ToHexString(this.ComputeFileHashWithAlgorithm(input, length)) : null;
 		input.Seek(offset, SeekOrigin.Begin);
 		return treeHash;
 	}
@@ -187,8 +187,8 @@ public abstract class ArchiveWriter : ArchiveOperation
 	protected WebResponse SendBody(string method, string path, Stream input, long length, string treeHash)
 	{
 		this.SetHeader("x-amz-sha256-tree-hash", treeHash);
-		this.SetHeader("x-amz-content-sha256", this.Signature);
-		this.ElapsedTicks = length;
+		this.SetHeader("x-amz-content-sha256", this.PayloadHash);
+		this.TotalBytes = length;
 		HttpWebRequest request = this.GetRequest(method, path);
 		request.ContentLength = length;
 		using (Stream output = request.GetRequestStream())
@@ -213,9 +213,9 @@ public abstract class ArchiveWriter : ArchiveOperation
 	{
 		try
 		{
-			// One header object is shared by the context metadata and the transport. The source
+			// One header object is shared by the context metadata and the request's metadata. The source
 			// length is read here, so a missing source throws and is wrapped.
-			base.Context.Metadata.Options = this.transport.Options = new EntryHeader(this.Recursive, this.Flatten, this.Comment, PathHelper.GetFileLength(this.SourcePath));
+			base.Context.Metadata.Options = this.metadata.Options = new EntryHeader(this.Recursive, this.Flatten, this.Comment, PathHelper.GetFileLength(this.SourcePath));
 		}
 		catch (Exception ex)
 		{
@@ -234,14 +234,14 @@ public abstract class ArchiveWriter : ArchiveOperation
 			this.Session.Metadata.Options.Reset();
 		}
 
-		if (this.transport != null)
+		if (this.metadata != null)
 		{
-			this.transport.Options.Reset();
+			this.metadata.Options.Reset();
 		}
 	}
 
 	/// <summary>
-	/// Does nothing unless both paths are set. A replaced target is queued, and ElapsedTicks, the
+	/// Does nothing unless both paths are set. A replaced target is queued, and TotalBytes, the
 	/// total CopyStream stops at, is updated only when the file exists.
 	/// </summary>
 	public void UpdateTargetPath()
@@ -259,7 +259,7 @@ public abstract class ArchiveWriter : ArchiveOperation
 		this.BodyText = this.SourcePath;
 		if (PathHelper.FileExists(this.BodyText))
 		{
-			this.ElapsedTicks = PathHelper.GetFileLength(this.BodyText);
+			this.TotalBytes = PathHelper.GetFileLength(this.BodyText);
 		}
 	}
 

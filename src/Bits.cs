@@ -37,10 +37,10 @@ public class Bits : ApiRequest
 
         // The scan holds a count of the batch while it runs, so transfers that end before the
         // last file is handed on cannot bring it to zero; Finally releases it.
-        if (this.ErrorInfo != null && !this.counted)
+        if (this.Slot != null && !this.counted)
         {
-            lock (this.ErrorInfo.Gate)
-                this.ErrorInfo.Timestamp++;
+            lock (this.Slot.Gate)
+                this.Slot.PendingCount++;
             this.counted = true;
         }
 

@@ -5,7 +5,7 @@ public class CacheSlot
 	/// </summary>
 	public object Gate = new object();
 
-	public long Timestamp;
+	public long PendingCount;
 
 	public Playlist Owner;
 
@@ -13,7 +13,7 @@ public class CacheSlot
 
 	public CacheSlot(long timestamp, Playlist owner)
 	{
-		Timestamp = timestamp;
+		PendingCount = timestamp;
 		Owner = owner;
 	}
 }

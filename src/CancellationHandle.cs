@@ -22,12 +22,12 @@ public class CancellationHandle : ArchiveWriter
 
     protected override void AssignStatus()
     {
-        Status = string.Format("Upload part {0} of {1} of {2} to {3} ({4})", this.index, this.count, this.transport.Source, account.Value, ProfileManager.Current.GetRegionName(account.Name));
+        Status = string.Format("Upload part {0} of {1} of {2} to {3} ({4})", this.index, this.count, this.metadata.Source, account.Value, ProfileManager.Current.GetRegionName(account.Name));
     }
 
     public CancellationHandle(NameValue account, TrackMetadata metadata, string localPath, long size, long offset, long length, int index, long count, long partSize, string title) : base(account, title)
     {
-        this.transport = metadata;
+        this.metadata = metadata;
         this.Session = new Track((string)null, metadata);
         this.localPath = localPath;
         this.BodyText = localPath;
@@ -37,7 +37,7 @@ public class CancellationHandle : ArchiveWriter
         this.index = index;
         this.count = count;
         this.partSize = partSize;
-        this.ElapsedTicks = length;
+        this.TotalBytes = length;
         AssignStatus();
     }
 
@@ -93,18 +93,18 @@ public class CancellationHandle : ArchiveWriter
                     return true;
 
                 this.ClearHeaders();
-                this.Signature = null;
+                this.PayloadHash = null;
                 this.SetHeader("x-amz-sha256-tree-hash", archiveHash);
                 this.SetHeader("x-amz-archive-size", this.size.ToString());
                 using (WebResponse response = this.GetRequest("POST", "multipart-uploads/" + this.Selection.Tag).GetResponse())
                     this.StoreArchive(response.Headers["x-amz-archive-id"], this.size, archiveHash);
 
-                this.SetStatusInfo(string.Format("Uploaded {0} to {1} as {2}", this.transport.Source, account.Value, this.Session.Title));
+                this.SetStatusInfo(string.Format("Uploaded {0} to {1} as {2}", this.metadata.Source, account.Value, this.Session.Title));
                 return true;
             }
         }
 
-        this.SetStatusInfo(string.Format("Uploaded part {0} of {1} of {2}", this.index, this.count, this.transport.Source));
+        this.SetStatusInfo(string.Format("Uploaded part {0} of {1} of {2}", this.index, this.count, this.metadata.Source));
         return true;
     }
 
@@ -118,8 +118,8 @@ public class CancellationHandle : ArchiveWriter
             this.ApplySettings();
 
         this.ClearHeaders();
-        this.Signature = null;
-        this.SetHeader("x-amz-archive-description", this.transport.Serialize());
+        this.PayloadHash = null;
+        this.SetHeader("x-amz-archive-description", this.metadata.Serialize());
         this.SetHeader("x-amz-part-size", this.partSize.ToString());
         using (WebResponse response = this.GetRequest("POST", "multipart-uploads").GetResponse())
             return response.Headers["x-amz-multipart-upload-id"];

@@ -37,7 +37,7 @@ public class ChunkUploader : ApiRequest
         PrepareRequest();
 
         string body = HeaderJson.SerializeAsMap(headers);
-        Signature = BuildTempFileName(body);
+        PayloadHash = Sha256Hex(body);
         System.Net.HttpWebRequest request = GetRequest(StringTable.Get(44719), StringTable.Get(44626));
         // Measured in UTF-8 bytes to match what StreamWriter writes, and it must be set before
         // GetRequestStream.

@@ -7,12 +7,12 @@ public class CompressTask : ArchiveWriter
 {
     protected override void AssignStatus()
     {
-        Status = string.Format("Compress {0} for {1}", this.SourcePath, this.transport.Source);
+        Status = string.Format("Compress {0} for {1}", this.SourcePath, this.metadata.Source);
     }
 
     public CompressTask(NameValue account, TrackMetadata metadata, string title, string localPath) : base(account, title)
     {
-        this.transport = metadata;
+        this.metadata = metadata;
         this.Session = new Track((string)null, metadata);
         this.SourcePath = localPath;
         this.BodyText = localPath;
@@ -31,7 +31,7 @@ public class CompressTask : ArchiveWriter
         // The checksum of the original file, checked once the archive has been unpacked.
         using (FileStream stream = PathHelper.OpenReadStream(this.SourcePath))
         {
-            this.ElapsedTicks = stream.Length;
+            this.TotalBytes = stream.Length;
             this.Comment = HexEncoder.ToHexString(this.ComputeFileHash(stream, stream.Length));
         }
 

@@ -9,13 +9,13 @@ public class DirectoryTask : ArchiveWriter
 {
     protected override void AssignStatus()
     {
-        Status = string.Format("Create folder {0} in {1} ({2})", this.transport.Source, account.Value, ProfileManager.Current.GetRegionName(account.Name));
+        Status = string.Format("Create folder {0} in {1} ({2})", this.metadata.Source, account.Value, ProfileManager.Current.GetRegionName(account.Name));
     }
 
     public DirectoryTask(NameValue account, string remotePath) : base(account, null)
     {
-        this.transport = new TrackMetadata(remotePath);
-        this.Session = new Track(null, this.transport);
+        this.metadata = new TrackMetadata(remotePath);
+        this.Session = new Track(null, this.metadata);
         AssignStatus();
     }
 
@@ -28,17 +28,17 @@ public class DirectoryTask : ArchiveWriter
             return true;
 
         PrepareRequest();
-        byte[] body = Encoding.UTF8.GetBytes(this.transport.Source);
+        byte[] body = Encoding.UTF8.GetBytes(this.metadata.Source);
         // A body under 1 MiB is one block, so its tree hash is its SHA-256.
         string treeHash = HexEncoder.ToHexString(HashFactory.CreateSha256().ComputeHash(body));
-        this.Signature = treeHash;
+        this.PayloadHash = treeHash;
         this.ClearHeaders();
-        this.SetHeader("x-amz-archive-description", this.transport.Serialize());
+        this.SetHeader("x-amz-archive-description", this.metadata.Serialize());
         using (MemoryStream stream = new MemoryStream(body))
         using (WebResponse response = this.SendBody("POST", "archives", stream, body.Length, treeHash))
             this.StoreArchive(response.Headers["x-amz-archive-id"], body.Length, treeHash);
 
-        this.SetStatusInfo(string.Format("Created folder {0} in {1} as {2}", this.transport.Source, account.Value, this.Session.Title));
+        this.SetStatusInfo(string.Format("Created folder {0} in {1} as {2}", this.metadata.Source, account.Value, this.Session.Title));
         return true;
     }
 }

@@ -11,22 +11,22 @@ public abstract class ErrorReportingBase : ArchiveOperation
 	public ErrorReportingBase()
 		: base(null)
 		{
-		this.isCancelled = false;
+		this.requiresCredentials = false;
 		}
 
 	/// <summary>
-	/// The exception type and message are kept in LogTag and EndpointName. The error node shows
+	/// The exception type and message are kept in FailureCode and FailureMessage. The error node shows
 	/// them as "type : message". Nothing is reported when Handler is null.
 	/// </summary>
 	protected void ReportError(Exception exception, string path)
 		{
-		LogTag			= exception.GetType().ToString();
-		EndpointName	= exception.Message;
+		FailureCode			= exception.GetType().ToString();
+		FailureMessage	= exception.Message;
 
 		TreeNode	node	= new TreeNode(path)
 			{
 			IsError		= true,
-			Location	= LogTag + " : " + EndpointName
+			Location	= FailureCode + " : " + FailureMessage
 			};
 
 		if (Handler != null)

@@ -30,10 +30,10 @@ public class ExtractOperation : ArchiveJob
             return true;
         }
         this.SetStatusInfo(string.Format(StringTable.a(54811), account.Value, this.current.Record.Description));
-        if (!this.IsFileValid(this.current.TreeHash, TmpFileName, this.ElapsedTicks))
+        if (!this.IsFileValid(this.current.TreeHash, TmpFileName, this.TotalBytes))
         {
             // Progress is reset so a retry starts from zero.
-            this.StartTicks = 0L;
+            this.BytesTransferred = 0L;
             this.SetStatusWarning(string.Format(StringTable.a(55248), account.Value, this.current.Record.Description));
             return false;
         }

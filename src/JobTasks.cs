@@ -39,7 +39,7 @@ public class PostItemsTask : ApiRequest
 
         PrepareRequest();
         string body = HeaderJson.SerializeAsList(this.headers);
-        Signature = BuildTempFileName(body);
+        PayloadHash = Sha256Hex(body);
         System.Net.HttpWebRequest webRequest = GetRequest(StringTable.Get(44598), StringTable.Get(44601));
         webRequest.ContentLength = Encoding.UTF8.GetByteCount(body);
         using (var writer = new StreamWriter(webRequest.GetRequestStream()))
@@ -131,7 +131,7 @@ public class CooldownTask : ApiRequest
             Status = String.Format(StringTable.Get(44936), ByteRange.KindName(this.Target.Kind), account.Value, account.Name);
             break;
         case ResourceKind.Archive:
-            this.ElapsedTicks = this.Target.HasRange ? this.Target.RangeLength : this.Target.ArchiveSize;
+            this.TotalBytes = this.Target.HasRange ? this.Target.RangeLength : this.Target.ArchiveSize;
             // The range end is inclusive. For example, start 0 with length 1048576 is shown as 0
             // to 1048575.
             String kindText = this.Target.HasRange ?
@@ -159,8 +159,8 @@ public class CooldownTask : ApiRequest
         // fails before any polling.
         if (Target.Kind == ResourceKind.Archive && (String.IsNullOrEmpty(Target.Record.Key) || String.IsNullOrEmpty(Target.Record.Description)))
         {
-            this.LogTag = StringTable.Get(44861);
-            this.EndpointName = String.Format(StringTable.Get(43218), ProductInfo.CompanyName);
+            this.FailureCode = StringTable.Get(44861);
+            this.FailureMessage = String.Format(StringTable.Get(43218), ProductInfo.CompanyName);
             return false;
         }
 
@@ -171,8 +171,8 @@ public class CooldownTask : ApiRequest
             ResourceFetchTask stat = new ResourceFetchTask(account, Target.Id) { Credentials = this.Credentials };
             if (!WorkerPool.ProcessTask(stat))
             {
-                this.LogTag = stat.LogTag;
-                this.EndpointName = stat.EndpointName;
+                this.FailureCode = stat.FailureCode;
+                this.FailureMessage = stat.FailureMessage;
                 return false;
             }
 
@@ -289,7 +289,7 @@ public abstract class HttpPostTask : ApiRequest
 
         PrepareRequest();
         string body = Info.ToRequestBody();
-        Signature = BuildTempFileName(body);
+        PayloadHash = Sha256Hex(body);
         AppLogger.Instance.Debug(body);
         System.Net.HttpWebRequest httpRequest = GetRequest(StringTable.Get(43028), StringTable.Get(43039));
         httpRequest.ContentLength = body.Length;
@@ -342,7 +342,7 @@ public class ResourceTask : HttpPostTask
         string path = PathHelper.CombinePaths(folder, track.Metadata.FileName);
         this.Info.Mode = mode;
         this.Info.Title = track.Title;
-        this.ElapsedTicks = track.Duration;
+        this.TotalBytes = track.Duration;
         this.Info.Record = new CacheRecord(path, track.Metadata);
         AssignStatus();
     }
@@ -350,7 +350,7 @@ public class ResourceTask : HttpPostTask
     public ResourceTask(NameValue account, ByteRange info) : base(account)
     {
         this.Info = info;
-        this.ElapsedTicks = info.HasRange ? info.RangeLength : info.ArchiveSize;
+        this.TotalBytes = info.HasRange ? info.RangeLength : info.ArchiveSize;
         AssignStatus();
     }
 }
@@ -361,7 +361,7 @@ public class RangedResourceTask : ResourceTask
     public RangedResourceTask(NameValue account, Track track, string folder, long start, long length, Mode mode) : base(account, track, folder, mode)
     {
         this.Info.RangeStart = start;
-        this.ElapsedTicks = length;
+        this.TotalBytes = length;
         this.Info.RangeLength = length;
         // The base constructor already set the status before the range was known. It is set again
         // so the range appears.
@@ -409,7 +409,7 @@ public class FileDownloadTask : DownloadTaskBase
     {
         this.current = info;
         AssignStatus();
-        this.ElapsedTicks = this.current.InventorySize;
+        this.TotalBytes = this.current.InventorySize;
     }
     public override bool Do()
     {
@@ -423,10 +423,10 @@ public class FileDownloadTask : DownloadTaskBase
         System.Net.HttpWebRequest httpRequest = GetRequest(StringTable.Get(43283), StringTable.Get(43287) + this.current.Id + StringTable.Get(43289));
         // -1 means no timeout, so large job output is never cut off by the request timeout.
         httpRequest.Timeout = -1;
-        // A positive StartTicks resumes the download from that byte offset instead of starting
+        // A positive BytesTransferred resumes the download from that byte offset instead of starting
         // over.
-        if (this.StartTicks > 0)
-            SetRangeHeader(httpRequest, this.StartTicks);
+        if (this.BytesTransferred > 0)
+            SetRangeHeader(httpRequest, this.BytesTransferred);
         using (WebResponse webResp = httpRequest.GetResponse())
         {
             string path = DataCache.GetCachePath(CredentialId, account);
@@ -438,8 +438,8 @@ public class FileDownloadTask : DownloadTaskBase
                 // The temp file is sized to the full inventory length before seeking. Bytes
                 // already written before the offset are kept, and the copy continues from the
                 // offset.
-                output.SetLength(this.ElapsedTicks);
-                output.Seek(this.StartTicks, SeekOrigin.Begin);
+                output.SetLength(this.TotalBytes);
+                output.Seek(this.BytesTransferred, SeekOrigin.Begin);
                 this.CopyStream(input, output, false);
             }
 

@@ -63,7 +63,7 @@ public class PageCacheHost
         {
             ArchiveDeleteTask job = new ArchiveDeleteTask(account, track);
             job.Credentials = ProfileManager.Current;
-            job.ErrorInfo = slot;
+            job.Slot = slot;
             job.Completed += OnDeleteCompleted;
             NotifyHub.Instance.FourthNotice.Enqueue(job);
         }
@@ -86,35 +86,35 @@ public class PageCacheHost
 
         // Completions can arrive from several queue threads. The slot's Gate serialises the
         // counter and the listing changes for that slot.
-        lock (request.ErrorInfo.Gate)
+        lock (request.Slot.Gate)
         {
             if (request.State == OperationResult.Succeeded)
-                request.ErrorInfo.Owner.RemoveTrack((request as ArchiveDeleteTask).TrackKey);
+                request.Slot.Owner.RemoveTrack((request as ArchiveDeleteTask).TrackKey);
 
             // lastSave is static, so the five-second save window is shared by every listing, not
             // kept per slot.
             TimeSpan elapsed = DateTime.Now - lastSave;
             if (elapsed.TotalSeconds > 5.0)
             {
-                DataCache.Store(request.Credentials.DisplayName, request.account, request.ErrorInfo.Owner);
-                Notify(request.account, request.ErrorInfo.Owner);
+                DataCache.Store(request.Credentials.DisplayName, request.account, request.Slot.Owner);
+                Notify(request.account, request.Slot.Owner);
                 lastSave = DateTime.Now;
             }
 
             // A counter already at zero or below is left alone. It never goes negative, and the
             // final store and Expired fire only on the step from one to zero.
-            if (request.ErrorInfo.Timestamp <= 0L)
+            if (request.Slot.PendingCount <= 0L)
                 return;
 
-            request.ErrorInfo.Timestamp--;
+            request.Slot.PendingCount--;
             // With a slot of 3, the first two completions return here and the third does the final
             // store.
-            if (request.ErrorInfo.Timestamp > 0L)
+            if (request.Slot.PendingCount > 0L)
                 return;
 
             Reporting.Reset();
-            DataCache.Store(request.Credentials.DisplayName, request.account, request.ErrorInfo.Owner);
-            Notify(request.account, request.ErrorInfo.Owner);
+            DataCache.Store(request.Credentials.DisplayName, request.account, request.Slot.Owner);
+            Notify(request.account, request.Slot.Owner);
 
             EventHandler expired = Expired;
             if (expired == null)
@@ -135,7 +135,7 @@ public class PageCacheHost
     {
         Bits job = new Bits(account, remotePath, paths);
         // The counter starts at zero and only grows as entries are found or files are accepted.
-        job.ErrorInfo = new CacheSlot(0L, playlist);
+        job.Slot = new CacheSlot(0L, playlist);
         job.Completed += OnScanCompleted;
         job.EntryFound += OnEntryFound;
         // Multicast delegates run in subscription order. OnScanCompleted has therefore already
@@ -145,7 +145,7 @@ public class PageCacheHost
             Reporting.Reset();
             // A counter still at zero means nothing was queued. No completion will raise Evicted
             // in that case, so it is raised here.
-            if (request.ErrorInfo.Timestamp <= 0L)
+            if (request.Slot.PendingCount <= 0L)
             {
                 EventHandler evicted = Evicted;
                 if (evicted == null)
@@ -184,7 +184,7 @@ public class PageCacheHost
                 string title = !settings.ReportChanged && node.Anchor != null ? node.Anchor.Title : null;
                 LoadResource(account, remoteName, title, node.FullPath, null, null, slot, true);
             }
-            accepted = slot.Timestamp > 0L;
+            accepted = slot.PendingCount > 0L;
         }
 
         Reporting.Reset();
@@ -208,7 +208,7 @@ public class PageCacheHost
     private static void OnScanCompleted(ApiRequest request)
     {
         Bits scan = (Bits)request;
-        LoadResource(scan.account, scan.RemotePath, null, scan.LocalPath, null, request.Credentials, request.ErrorInfo, true);
+        LoadResource(scan.account, scan.RemotePath, null, scan.LocalPath, null, request.Credentials, request.Slot, true);
     }
 
     /// <summary>
@@ -229,12 +229,12 @@ public class PageCacheHost
 
         DirectoryTask task = new DirectoryTask(request.account, remotePath);
         task.Credentials = request.Credentials;
-        task.ErrorInfo = request.ErrorInfo;
+        task.Slot = request.Slot;
         // The counter is raised before the task is queued. Its completion therefore cannot
         // decrement first and reach zero early.
-        lock (task.ErrorInfo.Gate)
+        lock (task.Slot.Gate)
         {
-            task.ErrorInfo.Timestamp++;
+            task.Slot.PendingCount++;
         }
         task.Completed += OnFetchFailed;
         NotifyHub.Instance.FirstNotice.Enqueue(task);
@@ -266,7 +266,7 @@ public class PageCacheHost
             long size = PathHelper.GetFileLength(localPath);
             lock (slot.Gate)
             {
-                slot.Timestamp++;
+                slot.PendingCount++;
             }
 
             TrackMetadata metadata = new TrackMetadata(remotePath, PathHelper.GetLastWriteTime(localPath));
@@ -305,7 +305,7 @@ public class PageCacheHost
     {
         UploadTask task = new UploadTask(account, metadata, title, localPath);
         task.Credentials = credentials;
-        task.ErrorInfo = slot;
+        task.Slot = slot;
         task.Completed += OnFetchFailed;
 
         if (enqueue)
@@ -335,7 +335,7 @@ public class PageCacheHost
     {
         CompressTask task = new CompressTask(account, metadata, title, localPath);
         task.Credentials = credentials;
-        task.ErrorInfo = slot;
+        task.Slot = slot;
         // The compression task does not decrement the counter itself. The one count taken in
         // LoadResource is consumed by the upload or the parts queued from OnCompressed, or by
         // OnCompressed when the compression failed.
@@ -373,11 +373,11 @@ public class PageCacheHost
         {
             // Output that is still larger than MaxMessageSize is split. The follow-up is always
             // enqueued, whatever enqueue was for the original file.
-            SplitIntoChunks(request.account, request.transport, request.BodyText, task.SourcePath, request.Credentials, request.ErrorInfo, null, task.ArchiveFile, true);
+            SplitIntoChunks(request.account, request.metadata, request.BodyText, task.SourcePath, request.Credentials, request.Slot, null, task.ArchiveFile, true);
             return;
         }
 
-        QueueUpload(request.account, request.transport, task.ArchiveFile, request.BodyText, request.Credentials, request.ErrorInfo, true);
+        QueueUpload(request.account, request.metadata, task.ArchiveFile, request.BodyText, request.Credentials, request.Slot, true);
     }
 
     /// <summary>
@@ -419,7 +419,7 @@ public class PageCacheHost
                 chunk.ReuseExisting = metadata.Options.ReuseExisting;
             }
             chunk.Credentials = credentials;
-            chunk.ErrorInfo = slot;
+            chunk.Slot = slot;
             chunk.ChunkCompleted += OnFetchFailed;
             chunks.Add(chunk);
         }
@@ -490,7 +490,7 @@ public class PageCacheHost
             return;
         }
 
-        // Changed is raised before the ErrorInfo checks and outside the lock.
+        // Changed is raised before the Slot checks and outside the lock.
         if (request.State == OperationResult.Succeeded)
         {
             EventHandler changed = Changed;
@@ -498,29 +498,29 @@ public class PageCacheHost
                 changed(request, new EventArgs());
         }
 
-        if (request.ErrorInfo == null)
+        if (request.Slot == null)
         {
             AppLogger.Instance.Warning(StringTable.Get(36852));
             return;
         }
 
-        lock (request.ErrorInfo.Gate)
+        lock (request.Slot.Gate)
         {
-            if (request.ErrorInfo.Owner == null)
+            if (request.Slot.Owner == null)
             {
                 AppLogger.Instance.Warning(StringTable.Get(36766));
                 return;
             }
 
             // An entry is added to the listing only for a Succeeded request with a positive
-            // ElapsedTicks.
-            if (request.State == OperationResult.Succeeded && request.ElapsedTicks > 0L)
-                request.ErrorInfo.Owner.AddTrack((request as ArchiveWriter).Context);
+            // TotalBytes.
+            if (request.State == OperationResult.Succeeded && request.TotalBytes > 0L)
+                request.Slot.Owner.AddTrack((request as ArchiveWriter).Context);
 
             // The archive this upload replaced leaves the listing once its delete was accepted.
             ArchiveWriter writer = request as ArchiveWriter;
             if (request.State == OperationResult.Succeeded && writer != null && Array.IndexOf(TempFiles.Default.Entries, writer.ArchiveFile) >= 0)
-                request.ErrorInfo.Owner.RemoveTrack(writer.ArchiveFile);
+                request.Slot.Owner.RemoveTrack(writer.ArchiveFile);
 
             if (request.Credentials == null)
             {
@@ -531,23 +531,23 @@ public class PageCacheHost
             TimeSpan elapsed = DateTime.Now - lastSave;
             if (elapsed.TotalSeconds > 5.0)
             {
-                DataCache.Store(request.Credentials.DisplayName, request.account, request.ErrorInfo.Owner);
-                Notify(request.account, request.ErrorInfo.Owner);
+                DataCache.Store(request.Credentials.DisplayName, request.account, request.Slot.Owner);
+                Notify(request.account, request.Slot.Owner);
                 lastSave = DateTime.Now;
             }
 
             // This follows the same counting rule as OnDeleteCompleted, but the last completion raises
             // Evicted instead of Expired.
-            if (request.ErrorInfo.Timestamp <= 0L)
+            if (request.Slot.PendingCount <= 0L)
                 return;
 
-            request.ErrorInfo.Timestamp--;
-            if (request.ErrorInfo.Timestamp > 0L)
+            request.Slot.PendingCount--;
+            if (request.Slot.PendingCount > 0L)
                 return;
 
             Reporting.Reset();
-            DataCache.Store(request.Credentials.DisplayName, request.account, request.ErrorInfo.Owner);
-            Notify(request.account, request.ErrorInfo.Owner);
+            DataCache.Store(request.Credentials.DisplayName, request.account, request.Slot.Owner);
+            Notify(request.account, request.Slot.Owner);
 
             EventHandler evicted = Evicted;
             if (evicted == null)

@@ -37,7 +37,7 @@ public class ParallelDownloader : ArchiveOperation
         try
         {
             Playlist playlist = DataCache.Load(Credentials.DisplayName, account);
-            ElapsedTicks = playlist.TotalDuration;
+            TotalBytes = playlist.TotalDuration;
             Track[] tracks = playlist.Tracks;
             for (int i = 0; i < tracks.Length; i++)
             {
@@ -78,7 +78,7 @@ public class ParallelDownloader : ArchiveOperation
     {
         Interlocked.Decrement(ref runningCount);
         lock (this)
-            StartTicks += request.ElapsedTicks;
+            BytesTransferred += request.TotalBytes;
         Interlocked.Increment(ref completedCount);
     }
 }

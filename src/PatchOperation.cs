@@ -13,7 +13,7 @@ public class PatchOperation : ArchiveJob
         : base(item, range)
     {
         // Each piece is checked against its range length, not the whole file.
-        this.ElapsedTicks = range.RangeLength;
+        this.TotalBytes = range.RangeLength;
         this.Patcher = PageIndexRegistry.Open(TempFolder, range.Title, range.ArchiveSize);
         AssignStatus();
     }
@@ -35,7 +35,7 @@ public class PatchOperation : ArchiveJob
             return true;
         }
         this.Patcher.AddEntry(this);
-        this.ElapsedTicks = Current.RangeLength;
+        this.TotalBytes = Current.RangeLength;
         if (!this.PrepareExtraction())
         {
             return false;
@@ -53,9 +53,9 @@ public class PatchOperation : ArchiveJob
             return true;
         }
         this.SetStatusInfo(string.Format(StringTable.a(55153), ByteRangeText, account.Value, this.current.Record.Description));
-        if (!this.IsFileValid(this.current.TreeHash, TmpFileName, this.ElapsedTicks))
+        if (!this.IsFileValid(this.current.TreeHash, TmpFileName, this.TotalBytes))
         {
-            this.StartTicks = 0L;
+            this.BytesTransferred = 0L;
             this.SetStatusWarning(string.Format(StringTable.a(55052), ByteRangeText, account.Value, this.current.Record.Description));
             return false;
         }
@@ -74,7 +74,7 @@ public class PatchOperation : ArchiveJob
             this.SetStatusInfo(string.Format(StringTable.a(53403), account.Value, this.current.Record.Description));
             Status = string.Format(StringTable.a(53410), account.Value, this.current.Record.Description);
             // Progress now runs over the whole file length.
-            this.ElapsedTicks = this.Patcher.ExpectedLength;
+            this.TotalBytes = this.Patcher.ExpectedLength;
             this.ResetProgress();
             this.ProgressTimer.Enabled = true;
             using (FileStream output = PathHelper.OpenWriteStream(base.TmpFileName))
@@ -95,7 +95,7 @@ public class PatchOperation : ArchiveJob
                             int read = input.Read(buffer, 0, 65536);
                             output.Write(buffer, 0, read);
                             copied += read;
-                            this.StartTicks += read;
+                            this.BytesTransferred += read;
                         }
                         while (copied < pageLength && !this.isStopped);
                     }
@@ -112,7 +112,7 @@ public class PatchOperation : ArchiveJob
             Status = string.Format(StringTable.a(53357), account.Value, this.current.Record.Description);
             if (!this.IsFileValid(this.current.ArchiveTreeHash, base.TmpFileName, this.current.ArchiveSize))
             {
-                this.StartTicks = 0L;
+                this.BytesTransferred = 0L;
                 this.SetStatusWarning(string.Format(StringTable.a(53297), account.Value, this.current.Record.Description));
                 return false;
             }

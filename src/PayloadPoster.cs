@@ -7,7 +7,7 @@ public abstract class StatusTaskBase : ApiRequest
 {
 	public StatusTaskBase() : base(null)
 	{
-		this.isCancelled = false;
+		this.requiresCredentials = false;
 		// This virtual call runs the derived override before the derived constructor body, so
 		// overrides must not rely on fields set there.
 		AssignStatus();

@@ -31,7 +31,7 @@ public class PostFetcher : ApiRequest
         PrepareRequest();
 
         // Computed from the exact body that is sent below.
-        Signature = BuildTempFileName(body);
+        PayloadHash = Sha256Hex(body);
         System.Net.HttpWebRequest request = GetRequest(StringTable.Get(44535), StringTable.Get(44539));
         // Counted in UTF-8 bytes, not characters: "é" is one character but two bytes. It has to be
         // set before GetRequestStream, and StreamWriter writes UTF-8 without a BOM, so the count

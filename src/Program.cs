@@ -58,13 +58,13 @@ public static class Program
     private static void WaitForPools()
     {
         Thread.Sleep(100);
-        while (Array.Exists(Pools(), pool => pool.QueuedCount > 0 || !pool.IsAccepting))
+        while (Array.Exists(Pools(), pool => pool.QueuedCount > 0 || !pool.IsIdle))
             Thread.Sleep(100);
     }
 
     private static void Print(ApiRequest task)
     {
-        Console.WriteLine("{0} {1}: {2} [{3}] {4}", task.GetType().Name, task.State, task.Status, task.LogTag, task.EndpointName);
+        Console.WriteLine("{0} {1}: {2} [{3}] {4}", task.GetType().Name, task.State, task.Status, task.FailureCode, task.FailureMessage);
     }
 
     private static bool RunTask(ApiRequest task)

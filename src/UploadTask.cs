@@ -8,12 +8,12 @@ public class UploadTask : ArchiveWriter
 {
     protected override void AssignStatus()
     {
-        Status = string.Format("Upload {0} to {1} ({2})", this.transport.Source, account.Value, ProfileManager.Current.GetRegionName(account.Name));
+        Status = string.Format("Upload {0} to {1} ({2})", this.metadata.Source, account.Value, ProfileManager.Current.GetRegionName(account.Name));
     }
 
     public UploadTask(NameValue account, TrackMetadata metadata, string title, string localPath) : base(account, title)
     {
-        this.transport = metadata;
+        this.metadata = metadata;
         this.Session = new Track((string)null, metadata);
         this.BodyText = localPath;
         AssignStatus();
@@ -36,7 +36,7 @@ public class UploadTask : ArchiveWriter
                 return true;
 
             this.ClearHeaders();
-            this.SetHeader("x-amz-archive-description", this.transport.Serialize());
+            this.SetHeader("x-amz-archive-description", this.metadata.Serialize());
             using (WebResponse response = this.SendBody("POST", "archives", stream, length, treeHash))
                 this.StoreArchive(response.Headers["x-amz-archive-id"], length, treeHash);
         }
@@ -44,7 +44,7 @@ public class UploadTask : ArchiveWriter
         if (this.isStopped)
             return true;
 
-        this.SetStatusInfo(string.Format("Uploaded {0} to {1} as {2}", this.transport.Source, account.Value, this.Session.Title));
+        this.SetStatusInfo(string.Format("Uploaded {0} to {1} as {2}", this.metadata.Source, account.Value, this.Session.Title));
         return true;
     }
 }

@@ -20,7 +20,7 @@ public partial class WorkerPool
 	/// <summary>
 	/// Takes queued tasks until the queue is empty, then leaves the pool; Enqueue starts workers
 	/// again. A task is taken and counted in activeCount under one lock, so QueuedCount == 0 with
-	/// IsAccepting true means the queue is empty and no task runs.
+	/// IsIdle true means the queue is empty and no task runs.
 	/// </summary>
 	private void WorkerLoop()
 	{

@@ -43,7 +43,7 @@ public partial class WorkerPool
 		}
 	}
 
-	public bool IsAccepting => activeCount <= 0;
+	public bool IsIdle => activeCount <= 0;
 
 	public event TaskHandler TaskCompleted;
 
@@ -92,8 +92,8 @@ public partial class WorkerPool
 	public static bool ProcessTask(ApiRequest task)
 	{
 		bool result = false;
-		// Retries until Attempts passes ErrorCode, a call succeeds, or the task is stopped.
-		while (task.Attempts <= task.ErrorCode && !result && !task.isStopped)
+		// Retries until Attempts passes RetryLimit, a call succeeds, or the task is stopped.
+		while (task.Attempts <= task.RetryLimit && !result && !task.isStopped)
 		{
 			if (task.Attempts > 0)
 			{
@@ -113,7 +113,7 @@ public partial class WorkerPool
 			}
 			catch (WebException ex)
 			{
-				task.EndpointName = ex.Message;
+				task.FailureMessage = ex.Message;
 				WebResponse response = ex.Response;
 				if (response == null)
 				{
@@ -124,7 +124,7 @@ public partial class WorkerPool
 				HttpWebResponse httpResponse = response as HttpWebResponse;
 				if (httpResponse != null)
 				{
-					task.LogTag = httpResponse.StatusCode.ToString();
+					task.FailureCode = httpResponse.StatusCode.ToString();
 				}
 				string body = string.Empty;
 				using (Stream stream = response.GetResponseStream())
@@ -153,26 +153,26 @@ public partial class WorkerPool
 					}
 					if (json != null && json.ContainsKey(StringTable.a(50770)) && json[StringTable.a(50770)] != null)
 					{
-						task.LogTag = json[StringTable.a(50770)].ToString();
+						task.FailureCode = json[StringTable.a(50770)].ToString();
 					}
 					if (json != null && json.ContainsKey(StringTable.a(50773)) && json[StringTable.a(50773)] != null)
 					{
-						task.EndpointName = json[StringTable.a(50773)].ToString();
+						task.FailureMessage = json[StringTable.a(50773)].ToString();
 					}
 				}
-				bool otherCode = StringTable.a(50781) != task.LogTag;
-				if (otherCode && task.Attempts == task.ErrorCode)
+				bool otherCode = StringTable.a(50781) != task.FailureCode;
+				if (otherCode && task.Attempts == task.RetryLimit)
 				{
-					AppLogger.Instance.Warning(task.LogTag + StringTable.a(50811) + task.EndpointName + StringTable.a(50850) + task.Sequence);
-					task.SetFailed(task.LogTag);
+					AppLogger.Instance.Warning(task.FailureCode + StringTable.a(50811) + task.FailureMessage + StringTable.a(50850) + task.Sequence);
+					task.SetFailed(task.FailureCode);
 				}
 				else
 				{
-					AppLogger.Instance.Info(task.LogTag + StringTable.a(50811) + task.EndpointName + StringTable.a(50850) + task.Sequence);
+					AppLogger.Instance.Info(task.FailureCode + StringTable.a(50811) + task.FailureMessage + StringTable.a(50850) + task.Sequence);
 				}
 				// Applies the service's time header to the local clock offset only for this one
 				// tag.
-				if (StringTable.a(50808) == task.LogTag && response.Headers[StringTable.a(50710)] != null)
+				if (StringTable.a(50808) == task.FailureCode && response.Headers[StringTable.a(50710)] != null)
 				{
 					TimeOffsetHelper.SetReferenceTime(response.Headers[StringTable.a(50710)]);
 				}
@@ -193,8 +193,8 @@ public partial class WorkerPool
 			}
 			catch (Exception ex)
 			{
-				task.LogTag = ex.GetType().ToString();
-				task.EndpointName = ex.Message;
+				task.FailureCode = ex.GetType().ToString();
+				task.FailureMessage = ex.Message;
 				AppLogger.Instance.Warning(ex.ToString() + StringTable.a(50850) + task.Sequence);
 				task.Attempts++;
 				continue;
@@ -213,11 +213,11 @@ public partial class WorkerPool
 
 	private static void CheckFatalError(ApiRequest task)
 	{
-		string failureCode = task.LogTag;
+		string failureCode = task.FailureCode;
 		if (failureCode == StringTable.a(50713) || failureCode == StringTable.a(50739) || failureCode == StringTable.a(50729))
 		{
 			// Sets one below int.MaxValue so the increment after this call lands exactly on
-			// int.MaxValue without wrapping negative; the loop then ends unless ErrorCode is
+			// int.MaxValue without wrapping negative; the loop then ends unless RetryLimit is
 			// int.MaxValue.
 			task.Attempts = int.MaxValue - 1;
 		}

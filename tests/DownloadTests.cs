@@ -65,7 +65,7 @@ public class DownloadTests : IDisposable
 
     private static void WaitForDrain(WorkerPool pool)
     {
-        for (int i = 0; i < 200 && !(pool.QueuedCount == 0 && pool.IsAccepting); i++)
+        for (int i = 0; i < 200 && !(pool.QueuedCount == 0 && pool.IsIdle); i++)
             Thread.Sleep(10);
     }
 
@@ -119,7 +119,7 @@ public class DownloadTests : IDisposable
             job.TreeHash = TreeHash(new byte[] { 1 });
             var download = new ExtractOperation(vault, job) { Credentials = account };
             Assert.False(WorkerPool.ProcessTask(download));
-            Assert.Equal(StringTable.Get(54348), download.LogTag);
+            Assert.Equal(StringTable.Get(54348), download.FailureCode);
             Assert.False(File.Exists(Target));
         }
     }

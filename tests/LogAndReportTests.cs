@@ -163,7 +163,7 @@ public class LogAndReportTests
         Environment.SetEnvironmentVariable("SHARE_LINK", null);
         try
         {
-            Assert.False(WorkerPool.ProcessTask(new PayloadPoster("report") { ErrorCode = 0 }));
+            Assert.False(WorkerPool.ProcessTask(new PayloadPoster("report") { RetryLimit = 0 }));
         }
         finally
         {

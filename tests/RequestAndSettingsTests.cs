@@ -205,12 +205,12 @@ public class RequestAndSettingsTests
             Assert.Equal(0, failed);
             Assert.Equal(OperationResult.Succeeded, task.State);
             Assert.Equal(0, pool.QueuedCount);
-            Assert.True(pool.IsAccepting);
+            Assert.True(pool.IsIdle);
         }
     }
 
     /// <summary>
-    /// A service error is retried until Attempts passes ErrorCode; the three fatal codes end the
+    /// A service error is retried until Attempts passes RetryLimit; the three fatal codes end the
     /// retries at once. Completed is raised once either way.
     /// </summary>
     [Theory]
@@ -222,15 +222,15 @@ public class RequestAndSettingsTests
         using (var listener = new ServiceListener(r => ServiceError(StringTable.a(codeId))))
         {
             ServiceListener.Account();
-            var task = new PostFetcher(new NameValue(Region, "v"), "x") { ErrorCode = 2 };
+            var task = new PostFetcher(new NameValue(Region, "v"), "x") { RetryLimit = 2 };
             int completed = 0;
             task.Completed += t => completed++;
 
             Assert.False(WorkerPool.ProcessTask(task));
             Assert.Equal(expectedRequests, listener.Requests.Count);
             Assert.Equal(1, completed);
-            Assert.Equal(StringTable.a(codeId), task.LogTag);
-            Assert.Equal("m", task.EndpointName);
+            Assert.Equal(StringTable.a(codeId), task.FailureCode);
+            Assert.Equal("m", task.FailureMessage);
             Assert.NotEqual(OperationResult.Succeeded, task.State);
         }
     }
@@ -247,7 +247,7 @@ public class RequestAndSettingsTests
         using (var listener = new ServiceListener(r => reply))
         {
             ServiceListener.Account();
-            var task = new PostFetcher(new NameValue(Region, "v"), "x") { ErrorCode = 1 };
+            var task = new PostFetcher(new NameValue(Region, "v"), "x") { RetryLimit = 1 };
             int completed = 0;
             task.Completed += t => completed++;
 

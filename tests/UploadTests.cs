@@ -62,7 +62,7 @@ public class UploadTests : IDisposable
         var hub = NotifyHub.Instance;
         var pools = new[] { hub.FourthNotice, hub.SecondNotice, hub.FirstNotice };
         var clock = Stopwatch.StartNew();
-        while (!pools.All(p => p.QueuedCount == 0 && p.IsAccepting))
+        while (!pools.All(p => p.QueuedCount == 0 && p.IsIdle))
         {
             Assert.True(clock.ElapsedMilliseconds < 30000, "pools did not drain");
             Thread.Sleep(20);
@@ -122,7 +122,7 @@ public class UploadTests : IDisposable
         {
             var pool = NotifyHub.Instance.FirstNotice;
             if (path.EndsWith(name))
-                SpinWait.SpinUntil(() => pool.QueuedCount == 0 && pool.IsAccepting, 1000);
+                SpinWait.SpinUntil(() => pool.QueuedCount == 0 && pool.IsIdle, 1000);
             return false;
         }
     }

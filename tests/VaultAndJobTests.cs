@@ -205,7 +205,7 @@ public class VaultAndJobTests
             var add = new ChunkUploader(Vault, new[] { new Header("owner", "ana"), new Header("größe", "groß"), new Header("kind", "raw") });
             Assert.True(WorkerPool.ProcessTask(add));
             // The payload hash that is signed is the hash of the UTF-8 bytes received.
-            Assert.Equal(HexEncoder.ToHexString(SHA256.Create().ComputeHash(l.Requests[0].Body)), add.Signature);
+            Assert.Equal(HexEncoder.ToHexString(SHA256.Create().ComputeHash(l.Requests[0].Body)), add.PayloadHash);
             var remove = new PostItemsTask(Vault, new[] { new Header("größe", null), new Header("kind", null) });
             Assert.True(WorkerPool.ProcessTask(remove));
             var list = new ArchiveDownloader(Vault);
@@ -302,7 +302,7 @@ public class VaultAndJobTests
             Assert.False(WorkerPool.ProcessTask(task));
 
             Assert.Empty(l.Requests);
-            Assert.Equal(StringTable.Get(44861), task.LogTag);
+            Assert.Equal(StringTable.Get(44861), task.FailureCode);
         }
     }
 
