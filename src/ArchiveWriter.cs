@@ -10,8 +10,8 @@ public abstract class ArchiveWriter : ArchiveOperation
 	public long CompressedSize;
 	public long EntryCount;
 	protected string ArchiveFileName;
-	public bool Recursive;
-	public bool Flatten;
+	public bool IsCompressed;
+	public bool IsEncrypted;
 	CompressionLevel compressionLevel;
 	string password;
 	protected bool IsReadOnly;
@@ -19,7 +19,7 @@ public abstract class ArchiveWriter : ArchiveOperation
 	protected bool IsDestinationMissing;
 	protected bool HasFailed;
 	public bool ReuseExisting;
-	public string Comment;
+	public string OriginalChecksum;
 	public string SourcePath;
 
 	/// <summary>
@@ -136,7 +136,7 @@ public abstract class ArchiveWriter : ArchiveOperation
 
 	/// <summary>
 	/// Zips the file into the data folder with the level and secret the upload rules give for this
-	/// archive's remote path, and returns the zip's path. Recursive and Flatten record whether it
+	/// archive's remote path, and returns the zip's path. IsCompressed and IsEncrypted record whether it
 	/// was compressed and encrypted.
 	/// </summary>
 	protected string CompressFile(string sourceFile)
@@ -144,8 +144,8 @@ public abstract class ArchiveWriter : ArchiveOperation
 		bool useCompression;
 		bool useSecret;
 		RuleStore.FindMatch(this.account, this.metadata.Source, out useCompression, out useSecret, out this.compressionLevel, out this.password);
-		this.Recursive = useCompression;
-		this.Flatten = useSecret;
+		this.IsCompressed = useCompression;
+		this.IsEncrypted = useSecret;
 		string targetFile = GetTempPath(sourceFile);
 		lock (zipLock)
 		{
@@ -215,7 +215,7 @@ public abstract class ArchiveWriter : ArchiveOperation
 		{
 			// One header object is shared by the context metadata and the request's metadata. The source
 			// length is read here, so a missing source throws and is wrapped.
-			base.Context.Metadata.Options = this.metadata.Options = new EntryHeader(this.Recursive, this.Flatten, this.Comment, PathHelper.GetFileLength(this.SourcePath));
+			base.Context.Metadata.Options = this.metadata.Options = new EntryHeader(this.IsCompressed, this.IsEncrypted, this.OriginalChecksum, PathHelper.GetFileLength(this.SourcePath));
 		}
 		catch (Exception ex)
 		{
@@ -228,7 +228,7 @@ public abstract class ArchiveWriter : ArchiveOperation
 		// Runs before the options are cleared, so the previous target is queued first.
 		this.UpdateTargetPath();
 		this.ReuseExisting = false;
-		this.Comment = null;
+		this.OriginalChecksum = null;
 		if (this.Session != null && this.Session.Metadata != null)
 		{
 			this.Session.Metadata.Options.Reset();

@@ -32,7 +32,7 @@ public class CompressTask : ArchiveWriter
         using (FileStream stream = PathHelper.OpenReadStream(this.SourcePath))
         {
             this.TotalBytes = stream.Length;
-            this.Comment = HexEncoder.ToHexString(this.ComputeFileHash(stream, stream.Length));
+            this.OriginalChecksum = HexEncoder.ToHexString(this.ComputeFileHash(stream, stream.Length));
         }
 
         if (this.isStopped)

@@ -31,7 +31,7 @@ public class EntryHeader
     /// <summary>
     /// True when the archive is not the original file, so the description must carry the options.
     /// </summary>
-    public bool HasExpiry
+    public bool IsTransformed
     {
         get
         {

@@ -413,9 +413,9 @@ public class PageCacheHost
             // The options are copied onto each part only when ReuseExisting is set.
             if (metadata.Options.ReuseExisting)
             {
-                chunk.Comment = metadata.Options.Comment;
-                chunk.Recursive = metadata.Options.Recursive;
-                chunk.Flatten = metadata.Options.Flatten;
+                chunk.OriginalChecksum = metadata.Options.Comment;
+                chunk.IsCompressed = metadata.Options.Recursive;
+                chunk.IsEncrypted = metadata.Options.Flatten;
                 chunk.ReuseExisting = metadata.Options.ReuseExisting;
             }
             chunk.Credentials = credentials;

@@ -47,7 +47,7 @@ public class TrackMetadata
 
     /// <summary>
     /// Source is Base64 of its UTF-8 bytes, so any characters survive the surrounding text. The
-    /// options part is added only when HasExpiry is true.
+    /// options part is added only when IsTransformed is true.
     /// </summary>
     public string Serialize()
     {
@@ -55,7 +55,7 @@ public class TrackMetadata
         builder.AppendFormat(StringTable.a(45245), Convert.ToBase64String(TrackMetadata.m_Encoding.GetBytes(this.Source)));
         builder.AppendFormat(StringTable.a(45226), TimeOffsetHelper.FormatUtcShort(this.Modified));
         builder.AppendFormat(StringTable.a(45141), TrackMetadata.FormatTag);
-        if (this.Options.HasExpiry)
+        if (this.Options.IsTransformed)
         {
             builder.AppendFormat(StringTable.a(45127), this.Options.Serialize());
         }

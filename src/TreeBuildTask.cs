@@ -131,7 +131,7 @@ public class TreeBuildTask : ErrorReportingBase
                 TreeNode file = new TreeNode(name) { Title = track.Title, Timestamp = track.Metadata.Modified };
                 // Items without remote data use Duration and Artist as size and location, and are
                 // marked for TreeHash checks.
-                if (track.Metadata.Options.HasExpiry)
+                if (track.Metadata.Options.IsTransformed)
                 {
                     file.OwnSize = track.Metadata.Options.Length;
                     file.Location = track.Metadata.Options.Comment;
