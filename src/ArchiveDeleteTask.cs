@@ -1,7 +1,7 @@
 using System.Net;
 
 /// <summary>
-/// Deletes one archive; the track's Title is the archive id.
+/// Deletes one archive; the track's ArchiveId names it.
 /// </summary>
 public class ArchiveDeleteTask : ApiRequest
 {
@@ -12,7 +12,7 @@ public class ArchiveDeleteTask : ApiRequest
     /// </summary>
     public string TrackKey
     {
-        get { return this.track.Title; }
+        get { return this.track.ArchiveId; }
     }
 
     protected override void AssignStatus()
@@ -23,7 +23,7 @@ public class ArchiveDeleteTask : ApiRequest
     public ArchiveDeleteTask(NameValue account, Track track) : base(account)
     {
         this.track = track;
-        this.TotalBytes = track.Duration;
+        this.TotalBytes = track.Size;
         AssignStatus();
     }
 

@@ -70,7 +70,7 @@ public abstract class ArchiveJob : DownloadTaskBase
     {
         get
         {
-            return PathHelper.CombinePaths(TempFolder, StringTools.Hashing.ComputeHash(Current.Title) + StringTable.a(43977));
+            return PathHelper.CombinePaths(TempFolder, StringTools.Hashing.ComputeHash(Current.ArchiveId) + StringTable.a(43977));
         }
     }
 
@@ -304,7 +304,7 @@ public abstract class ArchiveJob : DownloadTaskBase
             bool rename;
             // Every read that gets rename back gives BodyText a new id, so each read can change
             // the target.
-            if (!this.Archive.ShouldFileBeProcessed(Current.Title, BodyText, out rename))
+            if (!this.Archive.ShouldFileBeProcessed(Current.ArchiveId, BodyText, out rename))
             {
                 return false;
             }

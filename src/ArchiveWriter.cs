@@ -203,10 +203,10 @@ public abstract class ArchiveWriter : ArchiveOperation
 	/// </summary>
 	protected void StoreArchive(string archiveId, long size, string treeHash)
 	{
-		this.Session.Title = archiveId;
-		this.Session.Duration = size;
-		this.Session.Artist = treeHash;
-		this.Session.AddedOn = DateTime.Now;
+		this.Session.ArchiveId = archiveId;
+		this.Session.Size = size;
+		this.Session.TreeHash = treeHash;
+		this.Session.CreationDate = DateTime.Now;
 	}
 
 	public void ApplySettings()
@@ -268,7 +268,7 @@ public abstract class ArchiveWriter : ArchiveOperation
 		// The replaced archive is deleted only once this writer stored the new one (a compression
 		// or a part that did not complete the upload has none). It is registered as a temp file
 		// only when the worker pool accepts the job; base.Finally always runs.
-		if (this.State == OperationResult.Succeeded && !string.IsNullOrEmpty(this.Session.Title))
+		if (this.State == OperationResult.Succeeded && !string.IsNullOrEmpty(this.Session.ArchiveId))
 		{
 			if (!string.IsNullOrEmpty(this.ArchiveFileName))
 			{

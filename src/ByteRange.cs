@@ -21,7 +21,7 @@ public class ByteRange
     /// <summary>
     /// The archive id.
     /// </summary>
-    public string Title;
+    public string ArchiveId;
     public DateTime CreationDate = DateTime.MinValue;
     public bool IsComplete;
     /// <summary>
@@ -60,7 +60,7 @@ public class ByteRange
         }
         else
         {
-            body.Add("ArchiveId", this.Title);
+            body.Add("ArchiveId", this.ArchiveId);
             body.Add("Tier", TierName(this.Mode));
             if (this.HasRange)
                 body.Add("RetrievalByteRange", this.RangeStart + "-" + (this.RangeStart + this.RangeLength - 1));
@@ -87,7 +87,7 @@ public class ByteRange
         ByteRange result = new ByteRange();
         result.Id = Text(job, "JobId");
         result.Kind = Text(job, "Action") == "InventoryRetrieval" ? ResourceKind.Inventory : ResourceKind.Archive;
-        result.Title = Text(job, "ArchiveId");
+        result.ArchiveId = Text(job, "ArchiveId");
         result.ArchiveSize = Number(job, "ArchiveSizeInBytes");
         result.InventorySize = Number(job, "InventorySizeInBytes");
         result.Mode = TierFromName(Text(job, "Tier"));

@@ -99,7 +99,7 @@ public class CancellationHandle : ArchiveWriter
                 using (WebResponse response = this.GetRequest("POST", "multipart-uploads/" + this.Selection.Tag).GetResponse())
                     this.StoreArchive(response.Headers["x-amz-archive-id"], this.size, archiveHash);
 
-                this.SetStatusInfo(string.Format("Uploaded {0} to {1} as {2}", this.metadata.Source, account.Value, this.Session.Title));
+                this.SetStatusInfo(string.Format("Uploaded {0} to {1} as {2}", this.metadata.Source, account.Value, this.Session.ArchiveId));
                 return true;
             }
         }

@@ -38,7 +38,7 @@ public class DirectoryTask : ArchiveWriter
         using (WebResponse response = this.SendBody("POST", "archives", stream, body.Length, treeHash))
             this.StoreArchive(response.Headers["x-amz-archive-id"], body.Length, treeHash);
 
-        this.SetStatusInfo(string.Format("Created folder {0} in {1} as {2}", this.metadata.Source, account.Value, this.Session.Title));
+        this.SetStatusInfo(string.Format("Created folder {0} in {1} as {2}", this.metadata.Source, account.Value, this.Session.ArchiveId));
         return true;
     }
 }

@@ -19,11 +19,11 @@ public class DurationComparer : IComparer<Track>
         {
             return 1;
         }
-        if (x.Duration == y.Duration)
+        if (x.Size == y.Size)
         {
             return 0;
         }
-        if (x.Duration <= y.Duration)
+        if (x.Size <= y.Size)
         {
             return -1;
         }

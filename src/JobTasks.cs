@@ -341,8 +341,8 @@ public class ResourceTask : HttpPostTask
         this.Info.Kind = ResourceKind.Archive;
         string path = PathHelper.CombinePaths(folder, track.Metadata.FileName);
         this.Info.Mode = mode;
-        this.Info.Title = track.Title;
-        this.TotalBytes = track.Duration;
+        this.Info.ArchiveId = track.ArchiveId;
+        this.TotalBytes = track.Size;
         this.Info.Record = new CacheRecord(path, track.Metadata);
         AssignStatus();
     }
@@ -455,7 +455,7 @@ public class FileDownloadTask : DownloadTaskBase
         if (this.isStopped)
             return true;
 
-        this.SetStatusInfo(String.Format(StringTable.Get(43268), this.playlist.CreatedOn.ToString(), account.Value, ProfileManager.Current.GetRegionName(account.Name)));
+        this.SetStatusInfo(String.Format(StringTable.Get(43268), this.playlist.InventoryDate.ToString(), account.Value, ProfileManager.Current.GetRegionName(account.Name)));
         return true;
     }
 }

@@ -181,7 +181,7 @@ public class PageCacheHost
                 // node.FullPath must begin with basePath. A shorter path makes Remove throw.
                 string remoteName = string.Concat(remotePrefix, node.FullPath.Remove(0, basePath.Length).Trim(new char[] { StringTable.Get(36585)[0] }).Replace(StringTable.Get(36585), StringTable.Get(36591)));
                 // A title is passed only when ReportChanged is off and the node has an Anchor.
-                string title = !settings.ReportChanged && node.Anchor != null ? node.Anchor.Title : null;
+                string title = !settings.ReportChanged && node.Anchor != null ? node.Anchor.ArchiveId : null;
                 LoadResource(account, remoteName, title, node.FullPath, null, null, slot, true);
             }
             accepted = slot.PendingCount > 0L;

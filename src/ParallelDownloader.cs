@@ -37,7 +37,7 @@ public class ParallelDownloader : ArchiveOperation
         try
         {
             Playlist playlist = DataCache.Load(Credentials.DisplayName, account);
-            TotalBytes = playlist.TotalDuration;
+            TotalBytes = playlist.TotalSize;
             Track[] tracks = playlist.Tracks;
             for (int i = 0; i < tracks.Length; i++)
             {

@@ -14,7 +14,7 @@ public class PatchOperation : ArchiveJob
     {
         // Each piece is checked against its range length, not the whole file.
         this.TotalBytes = range.RangeLength;
-        this.Patcher = PageIndexRegistry.Open(TempFolder, range.Title, range.ArchiveSize);
+        this.Patcher = PageIndexRegistry.Open(TempFolder, range.ArchiveId, range.ArchiveSize);
         AssignStatus();
     }
 
@@ -120,7 +120,7 @@ public class PatchOperation : ArchiveJob
             // Pieces and the registry entry are only dropped after the whole file passes, so a
             // failed check keeps them.
             this.Patcher.Clear();
-            PageIndexRegistry.Remove(this.current.Title);
+            PageIndexRegistry.Remove(this.current.ArchiveId);
         }
         if (!NeedsExtraction)
         {

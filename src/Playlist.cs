@@ -13,8 +13,8 @@ using System.Threading;
 public class Playlist
 {
     private List<Track> m_cache = new List<Track>();
-    public string Title;
-    public DateTime CreatedOn = DateTime.MinValue;
+    public string VaultArn;
+    public DateTime InventoryDate = DateTime.MinValue;
 
     public Track[] Tracks
     {
@@ -68,9 +68,9 @@ public class Playlist
     }
 
     /// <summary>
-    /// Sums Duration over all tracks, e.g. 100, 200 and 50 give 350; an empty list gives 0.
+    /// Sums Size over all tracks, e.g. 100, 200 and 50 give 350; an empty list gives 0.
     /// </summary>
-    public long TotalDuration
+    public long TotalSize
     {
         get
         {
@@ -83,7 +83,7 @@ public class Playlist
                 Monitor.Enter(@lock, ref lockTaken);
                 foreach (Track track in m_cache)
                 {
-                    total += track.Duration;
+                    total += track.Size;
                 }
             }
             finally
@@ -125,7 +125,7 @@ public class Playlist
                     {
                         // Advances from the property name to its value token.
                         jsonTextReader.Read();
-                        playlist.Title = (string)jsonTextReader.Value;
+                        playlist.VaultArn = (string)jsonTextReader.Value;
                     }
                     else if (text != "InventoryDate")
                     {
@@ -142,14 +142,14 @@ public class Playlist
                         try
                         {
                             // The reader may hand back the date already as a DateTime or as a
-                            // string. If both fail, CreatedOn keeps DateTime.MinValue.
+                            // string. If both fail, InventoryDate keeps DateTime.MinValue.
                             if (jsonTextReader.Value is DateTime)
                             {
-                                playlist.CreatedOn = ((DateTime)jsonTextReader.Value);
+                                playlist.InventoryDate = ((DateTime)jsonTextReader.Value);
                             }
                             else
                             {
-                                playlist.CreatedOn = DateTime.Parse((string)jsonTextReader.Value);
+                                playlist.InventoryDate = DateTime.Parse((string)jsonTextReader.Value);
                             }
                         }
                         catch
@@ -191,13 +191,13 @@ public class Playlist
         Stream stream = File.Open(tempFile, FileMode.Create, FileAccess.Write, FileShare.Read);
         try
         {
-            // {0} is "VaultARN", {1} Title, {3} "InventoryDate", {2} the formatted CreatedOn, {4}
+            // {0} is "VaultARN", {1} VaultArn, {3} "InventoryDate", {2} the formatted InventoryDate, {4}
             // "ArchiveList"; note {3} comes before {2}.
             string header = string.Format("{{\"{0}\":{1},\"{3}\":\"{2}\",\"{4}\":[", new object[]
 			{
 				"VaultARN",
-				JsonConvert.ToString(this.Title),
-				TimeOffsetHelper.FormatUtcLong(this.CreatedOn),
+				JsonConvert.ToString(this.VaultArn),
+				TimeOffsetHelper.FormatUtcLong(this.InventoryDate),
 				"InventoryDate",
 				"ArchiveList"
 			});
@@ -216,15 +216,15 @@ public class Playlist
                     string text = string.Concat(new string[]
 					{
 						"{\"ArchiveId\":",
-						JsonConvert.ToString(track.Title),
+						JsonConvert.ToString(track.ArchiveId),
 						",\"ArchiveDescription\":",
 						JsonConvert.ToString(track.Metadata.Serialize()),
 						",\"CreationDate\":",
-						string.Format("\"{0}\",", track.AddedOn),
-						string.Format("\"Size\":{0},\"", track.Duration),
+						string.Format("\"{0}\",", track.CreationDate),
+						string.Format("\"Size\":{0},\"", track.Size),
 						StringTable.a(46981),
 						"\":",
-						JsonConvert.ToString(track.Artist),
+						JsonConvert.ToString(track.TreeHash),
 						"}",
 						(i + 1 < m_cache.Count) ? ",\r\n" : "\r\n"
 					});
@@ -253,10 +253,10 @@ public class Playlist
     }
 
     /// <summary>
-    /// Removes only the first track whose Title matches; if none matches, it logs a warning and
+    /// Removes only the first track whose ArchiveId matches; if none matches, it logs a warning and
     /// leaves the list unchanged.
     /// </summary>
-    public void RemoveTrack(string title)
+    public void RemoveTrack(string archiveId)
     {
         object @lock = this.m_cache;
         bool lockTaken = false;
@@ -266,7 +266,7 @@ public class Playlist
             Track found = null;
             foreach (Track track in m_cache)
             {
-                if (track.Title == title)
+                if (track.ArchiveId == archiveId)
                 {
                     found = track;
                     break;

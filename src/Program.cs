@@ -81,7 +81,7 @@ public static class Program
 
     private static Track FindTrack(NameValue vault, string archiveId)
     {
-        Track track = Array.Find(Listing(vault).Tracks, t => t.Title == archiveId);
+        Track track = Array.Find(Listing(vault).Tracks, t => t.ArchiveId == archiveId);
         if (track == null)
             throw new ArgumentException("archive " + archiveId + " is not in the cached listing of " + vault.Value);
         return track;
@@ -252,7 +252,7 @@ public static class Program
         case "archives":
             Need(args, 3, "archives REGION VAULT");
             foreach (Track track in Listing(vault).Tracks)
-                Console.WriteLine("{0} {1} bytes:{2} added:{3}", track.Title, track.Metadata.Source, track.Duration, track.AddedOn);
+                Console.WriteLine("{0} {1} bytes:{2} added:{3}", track.ArchiveId, track.Metadata.Source, track.Size, track.CreationDate);
             break;
         case "upload":
             Need(args, 5, "upload REGION VAULT REMOTEPATH LOCALPATH...");
@@ -357,7 +357,7 @@ public static class Program
 
     private static void PrintJob(ByteRange job)
     {
-        Console.WriteLine("{0} {1} {2} complete:{3} archive:{4} range:{5}+{6} target:{7}", job.Id, ByteRange.KindName(job.Kind), ByteRange.TierName(job.Mode), job.IsComplete, job.Title, job.RangeStart, job.RangeLength, job.Record.Key);
+        Console.WriteLine("{0} {1} {2} complete:{3} archive:{4} range:{5}+{6} target:{7}", job.Id, ByteRange.KindName(job.Kind), ByteRange.TierName(job.Mode), job.IsComplete, job.ArchiveId, job.RangeStart, job.RangeLength, job.Record.Key);
     }
 
     private static void AddFilter(bool inclusive, ConditionKind kind, ComparisonKind comparison, string value)

@@ -4,19 +4,19 @@ using System.Text;
 using Newtonsoft.Json;
 
 /// <summary>
-/// Title and Artist are held as UTF-8 bytes; their getters return an empty string when unset.
+/// ArchiveId and TreeHash are held as UTF-8 bytes; their getters return an empty string when unset.
 /// </summary>
 public class Track
 {
     private byte[] m_ArchiveId;
-    public long Duration;
+    public long Size;
     private byte[] m_TreeHash;
     public TrackMetadata Metadata = new TrackMetadata(null);
-    public DateTime AddedOn = DateTime.MinValue;
+    public DateTime CreationDate = DateTime.MinValue;
 
-    public Track(string title, TrackMetadata metadata)
+    public Track(string archiveId, TrackMetadata metadata)
     {
-        this.Title = title;
+        this.ArchiveId = archiveId;
         this.Metadata = metadata;
     }
 
@@ -27,7 +27,7 @@ public class Track
     {
     }
 
-    public string Title
+    public string ArchiveId
     {
         get
         {
@@ -39,7 +39,7 @@ public class Track
         }
         set
         {
-            // A null or empty value is ignored, so once set the title cannot be cleared.
+            // A null or empty value is ignored, so once set the archive id cannot be cleared.
             if (string.IsNullOrEmpty(value))
             {
                 return;
@@ -48,7 +48,7 @@ public class Track
         }
     }
 
-    public string Artist
+    public string TreeHash
     {
         get
         {
@@ -95,7 +95,7 @@ public class Track
             {
                 // Moves from the property name to its value.
                 reader.Read();
-                track.Title = (string)reader.Value;
+                track.ArchiveId = (string)reader.Value;
             }
             else if (!(text != ("CreationDate")))
             {
@@ -103,14 +103,14 @@ public class Track
                 {
                     reader.Read();
                     // Accepts a reader-converted DateTime or a string; on failure it logs and
-                    // AddedOn stays MinValue.
+                    // CreationDate stays MinValue.
                     if (reader.Value is DateTime)
                     {
-                        track.AddedOn = ((DateTime)reader.Value);
+                        track.CreationDate = ((DateTime)reader.Value);
                     }
                     else
                     {
-                        track.AddedOn = DateTime.Parse((string)reader.Value);
+                        track.CreationDate = DateTime.Parse((string)reader.Value);
                     }
                 }
                 catch (Exception ex)
@@ -125,17 +125,17 @@ public class Track
                 // here; nothing here catches it, so it ends Load's reading loop.
                 if (reader.Value is long)
                 {
-                    track.Duration = (long)reader.Value;
+                    track.Size = (long)reader.Value;
                 }
                 else
                 {
-                    track.Duration = long.Parse((string)reader.Value);
+                    track.Size = long.Parse((string)reader.Value);
                 }
             }
             else if (!(text != ("SHA256TreeHash")) || text == StringTable.a(46981))
             {
                 reader.Read();
-                track.Artist = ((string)reader.Value);
+                track.TreeHash = ((string)reader.Value);
             }
             else if (!(text != ("ArchiveDescription")))
             {
@@ -144,11 +144,11 @@ public class Track
                 try
                 {
                     track.Metadata = TrackMetadata.Parse(metadata);
-                    // The title fallback works only if ArchiveId came before ArchiveDescription in
+                    // The archive-id fallback works only if ArchiveId came before ArchiveDescription in
                     // the object.
                     if (string.IsNullOrEmpty(track.Metadata.Source))
                     {
-                        track.Metadata.Source = track.Title;
+                        track.Metadata.Source = track.ArchiveId;
                     }
                 }
                 catch (Exception ex)

@@ -122,14 +122,14 @@ public class TreeBuildTask : ErrorReportingBase
 
                     // The folder takes its title and timestamp from the first item found below it.
                     // The node is named without the separator, as the local folder it is compared with.
-                    TreeNode folder = new TreeNode(name.Substring(0, separator)) { Title = track.Title, Timestamp = track.Metadata.Modified };
+                    TreeNode folder = new TreeNode(name.Substring(0, separator)) { ArchiveId = track.ArchiveId, Timestamp = track.Metadata.Modified };
                     parent.AddChild(folder);
                     AddTracks(folder, tracks, prefix + name);
                     continue;
                 }
 
-                TreeNode file = new TreeNode(name) { Title = track.Title, Timestamp = track.Metadata.Modified };
-                // Items without remote data use Duration and Artist as size and location, and are
+                TreeNode file = new TreeNode(name) { ArchiveId = track.ArchiveId, Timestamp = track.Metadata.Modified };
+                // Items without remote data use Size and TreeHash as size and location, and are
                 // marked for TreeHash checks.
                 if (track.Metadata.Options.IsTransformed)
                 {
@@ -139,8 +139,8 @@ public class TreeBuildTask : ErrorReportingBase
                 }
                 else
                 {
-                    file.OwnSize = track.Duration;
-                    file.Location = track.Artist;
+                    file.OwnSize = track.Size;
+                    file.Location = track.TreeHash;
                     file.HashMode = ContentMode.TreeHash;
                 }
 

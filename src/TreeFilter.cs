@@ -40,7 +40,7 @@ public static class TreeFilter
 				}
 			else
 				{
-				result.Add(new Track(child.Title, new TrackMetadata(child.FullPath)));
+				result.Add(new Track(child.ArchiveId, new TrackMetadata(child.FullPath)));
 				}
 			}
 		}

@@ -5,7 +5,7 @@ using System.Linq;
 public class TreeNode
 	{
 	public	string			Name;
-	public	string			Title;
+	public	string			ArchiveId;
 	public	string			Location;
 	public	ContentMode		HashMode;
 	public	DateTime		Timestamp;
@@ -40,7 +40,7 @@ public class TreeNode
 		this.children	= new List<TreeNode>();
 		this.Name		= source.Name;
 
-		this.Title		= source.Title;
+		this.ArchiveId		= source.ArchiveId;
 		this.Location	= source.Location;
 		this.Timestamp	= source.Timestamp;
 		this.OwnSize	= source.OwnSize;

@@ -44,7 +44,7 @@ public class UploadTask : ArchiveWriter
         if (this.isStopped)
             return true;
 
-        this.SetStatusInfo(string.Format("Uploaded {0} to {1} as {2}", this.metadata.Source, account.Value, this.Session.Title));
+        this.SetStatusInfo(string.Format("Uploaded {0} to {1} as {2}", this.metadata.Source, account.Value, this.Session.ArchiveId));
         return true;
     }
 }

@@ -48,7 +48,7 @@ public class CompareTests : IDisposable
         var metadata = new TrackMetadata(path, time);
         if (mode == ContentMode.FileHash)
             metadata.Options = new EntryHeader(true, false, hash, size);
-        return new Track("id-" + path, metadata) { Duration = size, Artist = hash };
+        return new Track("id-" + path, metadata) { Size = size, TreeHash = hash };
     }
 
     static string Hash(string text, ContentMode mode)

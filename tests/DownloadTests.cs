@@ -54,7 +54,7 @@ public class DownloadTests : IDisposable
         return new ByteRange
         {
             Id = "job-" + Guid.NewGuid().ToString("N"),
-            Title = "arch-" + Guid.NewGuid().ToString("N"),
+            ArchiveId = "arch-" + Guid.NewGuid().ToString("N"),
             ArchiveSize = output.Length,
             TreeHash = TreeHash(output),
             ArchiveTreeHash = TreeHash(output),
@@ -92,7 +92,7 @@ public class DownloadTests : IDisposable
         }))
         {
             var account = ServiceListener.Account();
-            var track = new Track("arch-1", new TrackMetadata("docs/report.txt", modified, new EntryHeader())) { Duration = data.Length };
+            var track = new Track("arch-1", new TrackMetadata("docs/report.txt", modified, new EntryHeader())) { Size = data.Length };
 
             var start = new ResourceTask(vault, track, folder, Mode.Standard) { Credentials = account };
             Assert.True(WorkerPool.ProcessTask(start));
@@ -140,7 +140,7 @@ public class DownloadTests : IDisposable
             first.RangeLength = half.Length;
             first.TreeHash = TreeHash(half);
             ByteRange second = Job(whole, new EntryHeader());
-            second.Title = first.Title;
+            second.ArchiveId = first.ArchiveId;
             second.RangeStart = half.Length;
             second.RangeLength = half.Length;
             second.TreeHash = TreeHash(half);
@@ -280,7 +280,7 @@ public class DownloadTests : IDisposable
 
             Assert.Contains(listener.Requests, r => r.Method == "DELETE" && r.Path.EndsWith("gone"));
             Playlist cached = (Playlist)InventoryTests.Cache("Load", account.DisplayName, vault);
-            Assert.Equal(new[] { "refused" }, cached.Tracks.Select(t => t.Title));
+            Assert.Equal(new[] { "refused" }, cached.Tracks.Select(t => t.ArchiveId));
         }
     }
 

@@ -71,15 +71,15 @@ public class InventoryTests : IDisposable
             var body = (System.Collections.Generic.Dictionary<string, object>)new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(listener.Requests[0].BodyText);
             Assert.Equal("inventory-retrieval", body["Type"]);
             Assert.Equal("JSON", body["Format"]);
-            Assert.Equal(new DateTime(2021, 3, 4, 5, 6, 7, DateTimeKind.Utc), download.Completed.CreatedOn.ToUniversalTime());
+            Assert.Equal(new DateTime(2021, 3, 4, 5, 6, 7, DateTimeKind.Utc), download.Completed.InventoryDate.ToUniversalTime());
 
             Playlist cached = (Playlist)Cache("Load", account.DisplayName, vault);
-            Assert.Equal("arn:aws:glacier:r:1:vaults/v", cached.Title);
+            Assert.Equal("arn:aws:glacier:r:1:vaults/v", cached.VaultArn);
             Track[] tracks = cached.Tracks;
-            Assert.Equal(new[] { "id-1", "id-2" }, tracks.Select(t => t.Title));
-            Assert.Equal(new long[] { 11, 22 }, tracks.Select(t => t.Duration));
-            Assert.Equal(new[] { "aa11", "bb22" }, tracks.Select(t => t.Artist));
-            Assert.Equal(new DateTime(2020, 1, 3, 0, 0, 0, DateTimeKind.Utc), tracks[0].AddedOn.ToUniversalTime());
+            Assert.Equal(new[] { "id-1", "id-2" }, tracks.Select(t => t.ArchiveId));
+            Assert.Equal(new long[] { 11, 22 }, tracks.Select(t => t.Size));
+            Assert.Equal(new[] { "aa11", "bb22" }, tracks.Select(t => t.TreeHash));
+            Assert.Equal(new DateTime(2020, 1, 3, 0, 0, 0, DateTimeKind.Utc), tracks[0].CreationDate.ToUniversalTime());
             Assert.Equal("docs/a.txt", tracks[0].Metadata.Source);
             Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5), tracks[0].Metadata.Modified);
             Assert.Equal("b.bin", tracks[1].Metadata.FileName);
@@ -109,24 +109,24 @@ public class InventoryTests : IDisposable
     {
         string json = "{\"Version\":1,\"VaultARN\":\"v\",\"ArchiveList\":[{\"ArchiveId\":\"id-1\",\"Extra\":true,\"Size\":11}]}";
         Playlist read = Playlist.Load(new MemoryStream(Encoding.UTF8.GetBytes(json)));
-        Assert.Equal("id-1", read.Tracks.Single().Title);
-        Assert.Equal(11, read.Tracks[0].Duration);
+        Assert.Equal("id-1", read.Tracks.Single().ArchiveId);
+        Assert.Equal(11, read.Tracks[0].Size);
     }
 
     [Fact]
     public void ASavedListingWithQuotesLoadsAgain()
     {
-        var saved = new Playlist { Title = "a \"b\" c:{d}" };
-        saved.AddTrack(new Track("id \"2\"", new TrackMetadata("x")) { Artist = "h\\1", Duration = 5 });
+        var saved = new Playlist { VaultArn = "a \"b\" c:{d}" };
+        saved.AddTrack(new Track("id \"2\"", new TrackMetadata("x")) { TreeHash = "h\\1", Size = 5 });
         string file = Path.Combine(cacheFolder, "saved");
         Directory.CreateDirectory(cacheFolder);
         saved.Save(file);
         Playlist back = Playlist.Load(File.OpenRead(file));
-        Assert.Equal(saved.Title, back.Title);
+        Assert.Equal(saved.VaultArn, back.VaultArn);
         Track track = back.Tracks.Single();
-        Assert.Equal("id \"2\"", track.Title);
-        Assert.Equal("h\\1", track.Artist);
-        Assert.Equal(5, track.Duration);
+        Assert.Equal("id \"2\"", track.ArchiveId);
+        Assert.Equal("h\\1", track.TreeHash);
+        Assert.Equal(5, track.Size);
     }
 
     [Fact]

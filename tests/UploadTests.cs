@@ -178,9 +178,9 @@ public class UploadTests : IDisposable
             var tracks = listing.Tracks.ToDictionary(t => t.Metadata.Source);
             Assert.Equal(new[] { folder, folder + entry, PathUtil.AddTrailingSlash("backup") + "B.bin" }.OrderBy(s => s), tracks.Keys.OrderBy(s => s));
             Track file = tracks[folder + entry];
-            Assert.Equal(TreeHash(inner), file.Artist);
-            Assert.Equal("id-" + file.Artist, file.Title);
-            Assert.Equal(inner.Length, file.Duration);
+            Assert.Equal(TreeHash(inner), file.TreeHash);
+            Assert.Equal("id-" + file.TreeHash, file.ArchiveId);
+            Assert.Equal(inner.Length, file.Size);
         }
     }
 
@@ -221,8 +221,8 @@ public class UploadTests : IDisposable
             Assert.Equal(TreeHash(data), complete.Headers["x-amz-sha256-tree-hash"]);
             Assert.Equal(data.Length.ToString(), complete.Headers["x-amz-archive-size"]);
             var track = Assert.Single(listing.Tracks);
-            Assert.Equal("id-" + TreeHash(data), track.Title);
-            Assert.Equal(data.Length, track.Duration);
+            Assert.Equal("id-" + TreeHash(data), track.ArchiveId);
+            Assert.Equal(data.Length, track.Size);
         }
     }
 
@@ -386,7 +386,7 @@ public class UploadTests : IDisposable
             lock (l.Requests) calls = l.Requests.Select(r => r.Method + " " + r.Path).ToArray();
             Assert.Equal(new[] { "POST /-/vault/archives", "DELETE /-/vault/archives/old-id" }, calls);
             Assert.Contains("old-id", TempFiles.Default.Entries);
-            Assert.Equal(new[] { "id-" + TreeHash(data) }, listing.Tracks.Select(t => t.Title));
+            Assert.Equal(new[] { "id-" + TreeHash(data) }, listing.Tracks.Select(t => t.ArchiveId));
         }
     }
 

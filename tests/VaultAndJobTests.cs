@@ -241,7 +241,7 @@ public class VaultAndJobTests
             Assert.Equal(new[] { true, false, false }, jobs.Select(j => j.HasRange));
             Assert.Equal(1048576, jobs[0].RangeStart);
             Assert.Equal(2097152, jobs[0].RangeLength);
-            Assert.Equal("archive-j1", jobs[0].Title);
+            Assert.Equal("archive-j1", jobs[0].ArchiveId);
             Assert.Equal(512, jobs[1].InventorySize);
         }
     }
