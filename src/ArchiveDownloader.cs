@@ -10,9 +10,9 @@ public class ArchiveDownloader : ApiRequest
     #endregion
 
     /// <summary>
-    /// Starts as an empty array, so chunks.Length is 0 rather than a null error.
+    /// Starts as an empty array, so tags.Length is 0 rather than a null error.
     /// </summary>
-    public Header[] chunks = new Header[0];
+    public Header[] tags = new Header[0];
 
     #region constructors
     public ArchiveDownloader(NameValue source) : base(source)
@@ -29,7 +29,7 @@ public class ArchiveDownloader : ApiRequest
         if (this.isStopped)
             return true;
 
-        // When FailureCode equals entry 44762, no request is sent and chunks keeps its earlier value;
+        // When FailureCode equals entry 44762, no request is sent and tags keeps its earlier value;
         // the status line still reports its count.
         if (StringTable.Get(44762) != FailureCode)
         {
@@ -41,8 +41,8 @@ public class ArchiveDownloader : ApiRequest
                 System.IO.Stream stream = response.GetResponseStream();
                 try
                 {
-                    // chunks is replaced only when parsing finishes.
-                    chunks = HeaderJson.ParseHeaders(stream);
+                    // tags is replaced only when parsing finishes.
+                    tags = HeaderJson.ParseHeaders(stream);
                 }
                 finally
                 {
@@ -57,7 +57,7 @@ public class ArchiveDownloader : ApiRequest
             }
         }
 
-        SetStatusInfo(string.Format(StringTable.Get(44748), chunks.Length, account.Value, ProfileManager.Current.GetRegionName(account.Name)));
+        SetStatusInfo(string.Format(StringTable.Get(44748), tags.Length, account.Value, ProfileManager.Current.GetRegionName(account.Name)));
 
         return true;
     }

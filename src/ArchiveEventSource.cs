@@ -9,16 +9,15 @@ public class ArchiveEventSource : ArchiveFileFilter
   public string LastMessage;
 
   /// <summary>
-  /// Hides the base conflict event of the same name. InvokeBefore raises this one, not the conflict
-  /// callback.
+  /// InvokeBefore raises this one, not the base's ConflictResolver.
   /// </summary>
-  public static new event ArchiveEventSource.FileCallback RuleResolver;
+  public static event ArchiveEventSource.FileCallback BeforeFile;
 
   public static event ArchiveEventSource.FileCallback AfterFile;
 
   public bool InvokeBefore(string _file_name, ref ArchiveEntry _entry, ref string _message)
   {
-    return this.Dispatch(ArchiveEventSource.RuleResolver, _file_name, ref _entry, ref _message);
+    return this.Dispatch(ArchiveEventSource.BeforeFile, _file_name, ref _entry, ref _message);
   }
 
   public bool InvokeAfter(string _file_name, ref ArchiveEntry _entry, ref string _message)

@@ -9,7 +9,7 @@ public class ArchiveFileFilter
 
   private readonly Dictionary<string, FileDecision> mArchiveIdToSelectedAction = new Dictionary<string, FileDecision>();
 
-  public static event ArchiveFileFilter.ResolveRule RuleResolver;
+  public static event ArchiveFileFilter.ResolveConflict ConflictResolver;
 
   public virtual bool ShouldFileBeProcessed(string _archive_id, string _local_file, out bool _rename)
   {
@@ -43,7 +43,7 @@ public class ArchiveFileFilter
           return true;
         // The callback is asked only for the first conflict of each archive id. Later conflicts in
         // that archive reuse the stored answer.
-        FileDecision _user_chosen_solution = !this.mArchiveIdToSelectedAction.ContainsKey(_archive_id) ? ArchiveFileFilter.RuleResolver(_local_file, out justForThisOne) : this.mArchiveIdToSelectedAction[_archive_id];
+        FileDecision _user_chosen_solution = !this.mArchiveIdToSelectedAction.ContainsKey(_archive_id) ? ArchiveFileFilter.ConflictResolver(_local_file, out justForThisOne) : this.mArchiveIdToSelectedAction[_archive_id];
         if (!this.mArchiveIdToSelectedAction.ContainsKey(_archive_id))
           this.mArchiveIdToSelectedAction.Add(_archive_id, _user_chosen_solution);
         // An answer meant just for this file leaves currentDecision alone. A remembered answer
@@ -64,5 +64,5 @@ public class ArchiveFileFilter
     return process;
   }
 
-  public delegate FileDecision ResolveRule(string _local_file, out bool _just_for_this_one);
+  public delegate FileDecision ResolveConflict(string _local_file, out bool _just_for_this_one);
 }

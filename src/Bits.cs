@@ -64,9 +64,9 @@ public class Bits : ApiRequest
     public override void Finally()
     {
         base.Finally();
-        // Releases the scan's count as a finished transfer would, raising Evicted when it is the last.
+        // Releases the scan's count as a finished transfer would, raising TransfersFinished when it is the last.
         if (this.counted)
-            PageCacheHost.OnFetchFailed(this);
+            PageCacheHost.OnTransferCompleted(this);
     }
 
     private void Scan(string localPath, string remotePath)

@@ -53,8 +53,8 @@ public class CancellationHandle : ArchiveWriter
         // The first part to run starts the upload; the others wait here for its id.
         lock (this.Selection)
         {
-            if (!this.Selection.HasTag)
-                this.Selection.Tag = this.Initiate();
+            if (!this.Selection.HasUploadId)
+                this.Selection.UploadId = this.Initiate();
         }
 
         using (FileStream stream = PathHelper.OpenReadStream(this.localPath))
@@ -68,7 +68,7 @@ public class CancellationHandle : ArchiveWriter
 
                 this.ClearHeaders();
                 this.SetHeader("Content-Range", string.Format("bytes {0}-{1}/*", this.offset, this.offset + this.length - 1L));
-                using (this.SendBody("PUT", "multipart-uploads/" + this.Selection.Tag, stream, this.length, treeHash))
+                using (this.SendBody("PUT", "multipart-uploads/" + this.Selection.UploadId, stream, this.length, treeHash))
                 {
                 }
                 this.Selection.AddSegment(new PartRange(this.offset, this.length, treeHash));
@@ -96,7 +96,7 @@ public class CancellationHandle : ArchiveWriter
                 this.PayloadHash = null;
                 this.SetHeader("x-amz-sha256-tree-hash", archiveHash);
                 this.SetHeader("x-amz-archive-size", this.size.ToString());
-                using (WebResponse response = this.GetRequest("POST", "multipart-uploads/" + this.Selection.Tag).GetResponse())
+                using (WebResponse response = this.GetRequest("POST", "multipart-uploads/" + this.Selection.UploadId).GetResponse())
                     this.StoreArchive(response.Headers["x-amz-archive-id"], this.size, archiveHash);
 
                 this.SetStatusInfo(string.Format("Uploaded {0} to {1} as {2}", this.metadata.Source, account.Value, this.Session.ArchiveId));

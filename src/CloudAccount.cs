@@ -103,12 +103,12 @@ public abstract class CloudAccount
 			return false;
 		}
 		var e = new DecryptEventArgs();
-		// Repeats until both keys decrypt or a handler sets Flag to cancel. Each pass asks for a
+		// Repeats until both keys decrypt or a handler sets Cancel. Each pass asks for a
 		// region name and retries with it.
-		while (AreKeysMissing && !e.Flag)
+		while (AreKeysMissing && !e.Cancel)
 		{
 			DecryptRequested(this, e);
-			if (e.Flag) break;
+			if (e.Cancel) break;
 			// The setter re-encrypts only keys that are non-empty, so a key that is still empty
 			// keeps its old ciphertext for the next try.
 			RegionName = e.RegionName;
@@ -116,7 +116,7 @@ public abstract class CloudAccount
 			m_secretkey = CipherDispatcher.Decrypt(m_secretkey_encrypted, RegionName, CryptVersion);
 			if (AreKeysMissing) KeysDecrypted(this, e);
 		}
-		var r = !e.Flag && !AreKeysMissing;
+		var r = !e.Cancel && !AreKeysMissing;
 		// Keys stored under version 1 or 2 are rewritten as version 3 once they decrypt, and the
 		// new ciphertext is saved on the next ToXml.
 		if (CryptVersion <= 2 && r)
@@ -408,7 +408,7 @@ public abstract class CloudAccount
 	#region Usage accounting
 	/// <summary>
 	/// Replaces the project's total rather than adding to it. Each call resets the total to zero
-	/// and then sums the Offset of every item, so an empty array records 0.
+	/// and then sums the SizeInBytes of every item, so an empty array records 0.
 	/// </summary>
 	public void RecordUsage(string project_id, StoredItem[] items)
 	{
@@ -418,7 +418,7 @@ public abstract class CloudAccount
 			else m_accounting_data[project_id] = 0;
 			foreach (var item in items)
 			{
-				m_accounting_data[project_id] = m_accounting_data[project_id] + item.Offset;
+				m_accounting_data[project_id] = m_accounting_data[project_id] + item.SizeInBytes;
 			}
 		}
 	}

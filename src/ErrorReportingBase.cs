@@ -26,7 +26,7 @@ public abstract class ErrorReportingBase : ArchiveOperation
 		TreeNode	node	= new TreeNode(path)
 			{
 			IsError		= true,
-			Location	= FailureCode + " : " + FailureMessage
+			Checksum	= FailureCode + " : " + FailureMessage
 			};
 
 		if (Handler != null)

@@ -2,5 +2,5 @@
 /// Carries one boolean with an event; handlers read the public field directly.
 /// </summary>
 public class FlagEventArgs : System.EventArgs {
-    public bool Flag;
+    public bool Cancel;
 }

@@ -12,7 +12,7 @@ public class ItemCollection
     /// <summary>
     /// The marker of the next page; null on the last page.
     /// </summary>
-    public string Label;
+    public string Marker;
 
     public static ItemCollection Deserialize(Stream stream, string region)
     {
@@ -28,7 +28,7 @@ public class ItemCollection
             result.Items = items.ToArray();
         }
         if (page.TryGetValue("Marker", out value) && value != null)
-            result.Label = value.ToString();
+            result.Marker = value.ToString();
         return result;
     }
 }

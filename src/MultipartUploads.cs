@@ -14,7 +14,7 @@ using System.Management;
 /// </summary>
 public class SegmentTracker
 {
-    public string Tag;
+    public string UploadId;
 
     public bool IsActive;
 
@@ -80,11 +80,11 @@ public class SegmentTracker
         }
     }
 
-    public bool HasTag
+    public bool HasUploadId
     {
         get
         {
-            return !string.IsNullOrEmpty( Tag );
+            return !string.IsNullOrEmpty( UploadId );
         }
     }
 
@@ -130,7 +130,7 @@ public class RangeManifest
         }
     }
 
-    public string Version
+    public string Marker
     {
         get
         {
@@ -175,7 +175,7 @@ public class RangeManifest
             }
         }
 
-        // Version stays an empty string when the marker is absent or null.
+        // Marker stays an empty string when the marker is absent or null.
         if( obj.ContainsKey( "Marker" ) )
         {
             if(obj["Marker"] != null)
@@ -268,7 +268,7 @@ public class Manifest
         }
     }
 
-    public string Version
+    public string Marker
     {
         get
         {
@@ -327,21 +327,21 @@ public class Manifest
 /// </summary>
 public class ManifestEntry
 {
-    public TrackMetadata Checksum = new TrackMetadata( (string)null );
+    public TrackMetadata Metadata = new TrackMetadata( (string)null );
 
     /// <summary>
     /// The time
     /// </summary>
     public DateTime Modified = DateTime.MinValue;
 
-    public string Name;
+    public string UploadId;
 
     /// <summary>
     /// Size of the content of this item
     /// </summary>
-    public long Size;
+    public long PartSize;
 
-    public string Hash;
+    public string VaultArn;
 
     public ManifestEntry()
     {
@@ -361,7 +361,7 @@ public class ManifestEntry
         if( dict[ "ArchiveDescription" ] != null )
         {
             string description = dict[ "ArchiveDescription" ].ToString();
-            entry.Checksum = TrackMetadata.Parse( description );
+            entry.Metadata = TrackMetadata.Parse( description );
         }
 
         if( dict[ "CreationDate" ] != null )
@@ -372,18 +372,17 @@ public class ManifestEntry
         }
 
         if( dict[ "MultipartUploadId" ] != null )
-            entry.Name = dict[ "MultipartUploadId" ].ToString();
+            entry.UploadId = dict[ "MultipartUploadId" ].ToString();
 
         if( dict[ "PartSizeInBytes" ] != null )
         {
             // The value goes through ToString before parsing, so both a JSON number and a numeric
             // string are accepted.
-            entry.Size = long.Parse( dict[ "PartSizeInBytes" ].ToString() );
+            entry.PartSize = long.Parse( dict[ "PartSizeInBytes" ].ToString() );
         }
 
-        // The VaultARN value is stored in Hash.
         if( dict[ "VaultARN" ] != null )
-            entry.Hash = dict[ "VaultARN" ].ToString();
+            entry.VaultArn = dict[ "VaultARN" ].ToString();
 
         return entry;
     }

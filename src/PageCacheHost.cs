@@ -15,12 +15,12 @@ public class PageCacheHost
     /// <summary>
     /// Event raised when the last pending cache request of a listing has finished.
     /// </summary>
-    public static EventHandler Expired = null;
+    public static EventHandler DeletesFinished = null;
 
     /// <summary>
     /// Event raised when the last pending transfer of a listing has finished.
     /// </summary>
-    public static EventHandler Evicted = null;
+    public static EventHandler TransfersFinished = null;
 
     /// <summary>
     /// Time the cached listing was last stored.
@@ -54,7 +54,7 @@ public class PageCacheHost
     /// <param name="account"></param>
     /// <param name="tracks"></param>
     /// <param name="playlist"></param>
-    public static void LoadEntries(NameValue account, Track[] tracks, Playlist playlist)
+    public static void QueueDeletes(NameValue account, Track[] tracks, Playlist playlist)
     {
         // The slot's counter starts at the number of queued entries. Each completion in
         // OnDeleteCompleted takes one off, and the one that reaches zero does the final store.
@@ -102,7 +102,7 @@ public class PageCacheHost
             }
 
             // A counter already at zero or below is left alone. It never goes negative, and the
-            // final store and Expired fire only on the step from one to zero.
+            // final store and DeletesFinished fire only on the step from one to zero.
             if (request.Slot.PendingCount <= 0L)
                 return;
 
@@ -116,7 +116,7 @@ public class PageCacheHost
             DataCache.Store(request.Credentials.DisplayName, request.account, request.Slot.Owner);
             Notify(request.account, request.Slot.Owner);
 
-            EventHandler expired = Expired;
+            EventHandler expired = DeletesFinished;
             if (expired == null)
                 return;
 
@@ -143,11 +143,11 @@ public class PageCacheHost
         job.Completed += delegate(ApiRequest request)
         {
             Reporting.Reset();
-            // A counter still at zero means nothing was queued. No completion will raise Evicted
+            // A counter still at zero means nothing was queued. No completion will raise TransfersFinished
             // in that case, so it is raised here.
             if (request.Slot.PendingCount <= 0L)
             {
-                EventHandler evicted = Evicted;
+                EventHandler evicted = TransfersFinished;
                 if (evicted == null)
                     return;
 
@@ -168,7 +168,7 @@ public class PageCacheHost
     /// <param name="settings"></param>
     public static void ProcessBatch(NameValue account, string remotePrefix, TreeNode[] nodes, string basePath, Playlist playlist, ReportSettings settings)
     {
-        // One slot is shared by all nodes, so Evicted follows the whole batch and not each file.
+        // One slot is shared by all nodes, so TransfersFinished follows the whole batch and not each file.
         CacheSlot slot = new CacheSlot(0L, playlist);
         remotePrefix = PathUtil.AddTrailingSlash(remotePrefix);
         bool accepted;
@@ -180,8 +180,8 @@ public class PageCacheHost
             {
                 // node.FullPath must begin with basePath. A shorter path makes Remove throw.
                 string remoteName = string.Concat(remotePrefix, node.FullPath.Remove(0, basePath.Length).Trim(new char[] { StringTable.Get(36585)[0] }).Replace(StringTable.Get(36585), StringTable.Get(36591)));
-                // A title is passed only when ReportChanged is off and the node has an Anchor.
-                string title = !settings.ReportChanged && node.Anchor != null ? node.Anchor.ArchiveId : null;
+                // A title is passed only when ReportChanged is off and the node has a Counterpart.
+                string title = !settings.ReportChanged && node.Counterpart != null ? node.Counterpart.ArchiveId : null;
                 LoadResource(account, remoteName, title, node.FullPath, null, null, slot, true);
             }
             accepted = slot.PendingCount > 0L;
@@ -190,11 +190,11 @@ public class PageCacheHost
         Reporting.Reset();
 
         // When no file was accepted, the counter stays at zero and no completion will ever raise
-        // Evicted. It is raised here with a null sender instead.
+        // TransfersFinished. It is raised here with a null sender instead.
         if (accepted)
             return;
 
-        EventHandler evicted = Evicted;
+        EventHandler evicted = TransfersFinished;
         if (evicted == null)
             return;
 
@@ -236,7 +236,7 @@ public class PageCacheHost
         {
             task.Slot.PendingCount++;
         }
-        task.Completed += OnFetchFailed;
+        task.Completed += OnTransferCompleted;
         NotifyHub.Instance.FirstNotice.Enqueue(task);
     }
 
@@ -306,7 +306,7 @@ public class PageCacheHost
         UploadTask task = new UploadTask(account, metadata, title, localPath);
         task.Credentials = credentials;
         task.Slot = slot;
-        task.Completed += OnFetchFailed;
+        task.Completed += OnTransferCompleted;
 
         if (enqueue)
         {
@@ -363,7 +363,7 @@ public class PageCacheHost
         // as a finished transfer would.
         if (request.State != OperationResult.Succeeded)
         {
-            OnFetchFailed(request);
+            OnTransferCompleted(request);
             return;
         }
 
@@ -392,7 +392,7 @@ public class PageCacheHost
     /// <param name="tag"></param>
     /// <param name="title"></param>
     /// <param name="enqueue"></param>
-    public static void SplitIntoChunks(NameValue account, TrackMetadata metadata, string localPath, string sourcePath, CloudAccount credentials, CacheSlot slot, string tag, string title, bool enqueue)
+    public static void SplitIntoChunks(NameValue account, TrackMetadata metadata, string localPath, string sourcePath, CloudAccount credentials, CacheSlot slot, string uploadId, string title, bool enqueue)
     {
         long size = PathHelper.GetFileLength(localPath);
         long chunkSize = ChooseChunkSize(size);
@@ -420,14 +420,14 @@ public class PageCacheHost
             }
             chunk.Credentials = credentials;
             chunk.Slot = slot;
-            chunk.ChunkCompleted += OnFetchFailed;
+            chunk.ChunkCompleted += OnTransferCompleted;
             chunks.Add(chunk);
         }
 
         // The tracker is set on every part before any of them is queued, so no part runs without
         // it.
         SegmentTracker tracker = new SegmentTracker(chunks.ToArray(), size);
-        tracker.Tag = tag;
+        tracker.UploadId = uploadId;
         foreach (CancellationHandle chunk in chunks)
             chunk.ActiveSelection = tracker;
 
@@ -482,7 +482,7 @@ public class PageCacheHost
     /// Called when a transfer request has finished.
     /// </summary>
     /// <param name="request"></param>
-    public static void OnFetchFailed(ApiRequest request)
+    public static void OnTransferCompleted(ApiRequest request)
     {
         if (request == null)
         {
@@ -537,7 +537,7 @@ public class PageCacheHost
             }
 
             // This follows the same counting rule as OnDeleteCompleted, but the last completion raises
-            // Evicted instead of Expired.
+            // TransfersFinished instead of DeletesFinished.
             if (request.Slot.PendingCount <= 0L)
                 return;
 
@@ -549,7 +549,7 @@ public class PageCacheHost
             DataCache.Store(request.Credentials.DisplayName, request.account, request.Slot.Owner);
             Notify(request.account, request.Slot.Owner);
 
-            EventHandler evicted = Evicted;
+            EventHandler evicted = TransfersFinished;
             if (evicted == null)
                 return;
 

@@ -58,7 +58,7 @@ public class PagedListFetch : ApiRequest
 					this.entries.AddRange(manifest.Entries);
 					// A null or empty version ends the loop; any other value is sent back as the
 					// marker for the next page.
-					marker = manifest.Version;
+					marker = manifest.Marker;
 				}
 			}
 		}

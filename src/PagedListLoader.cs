@@ -51,7 +51,7 @@ public class PagedListLoader : ApiRequest
                 {
                     ItemCollection page = ItemCollection.Deserialize(rs, account.Name);
                     iListItems.AddRange(page.Items);
-                    marker = page.Label;
+                    marker = page.Marker;
                 }
             }
         } while (!string.IsNullOrEmpty(marker) && !isStopped);

@@ -110,8 +110,8 @@ public static class ProfileManager
 						}
 						ProfileManager.ProfileEventArgs args = new ProfileManager.ProfileEventArgs();
 						ProfileSwitching(null, args);
-						// If the handler sets Flag, nothing is added and Current stays null.
-						if (!args.Flag)
+						// If the handler sets Cancel, nothing is added and Current stays null.
+						if (!args.Cancel)
 						{
 							AddProfile(args.ChangedProfile);
 							Current = args.ChangedProfile;

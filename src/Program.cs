@@ -32,14 +32,14 @@ public static class Program
         MacAddressFilter.RefreshSavedAddresses();
         // No profile is made up when none exists, and keys are decrypted under the region name
         // they were stored under (an account added here has none); a wrong one ends the attempt.
-        ProfileManager.ProfileSwitching += (sender, e) => e.Flag = true;
+        ProfileManager.ProfileSwitching += (sender, e) => e.Cancel = true;
         ProfileManager.ErrorRaised += (sender, e) => Console.WriteLine("profile error: " + e.Message);
         CloudAccount.DecryptRequested += (sender, e) => e.RegionName = ((CloudAccount)sender).RegionName;
-        CloudAccount.KeysDecrypted += (sender, e) => e.Flag = true;
+        CloudAccount.KeysDecrypted += (sender, e) => e.Cancel = true;
         // A download target that exists is handled as the LogTarget setting says; where it says to
         // ask, the file is skipped. An archive secret comes from the rules or the job is cancelled.
-        ArchiveFileFilter.RuleResolver += (string file, out bool justThisOne) => { justThisOne = true; return FileDecision.Skip; };
-        ArchiveEventSource.RuleResolver += (string file, ref ArchiveEntry entry, ref bool handled, ref string message) => { entry = ArchiveEntry.d; handled = true; };
+        ArchiveFileFilter.ConflictResolver += (string file, out bool justThisOne) => { justThisOne = true; return FileDecision.Skip; };
+        ArchiveEventSource.BeforeFile += (string file, ref ArchiveEntry entry, ref bool handled, ref string message) => { entry = ArchiveEntry.d; handled = true; };
         NotifyHub.Instance.Notified += pool => { pool.TaskCompleted += Print; pool.TaskFailed += Print; };
         // Reading the pools creates them, so each is heard of by the listener above.
         Pools();
@@ -170,7 +170,7 @@ public static class Program
             if (RunTask(list))
                 ProfileManager.Current.RecordUsage(args[1], list.Completed);
             foreach (StoredItem item in list.Completed)
-                Console.WriteLine("{0} archives:{1} bytes:{2} created:{3}", item.VaultName, item.NumberOfArchives, item.Offset, item.CreationDate);
+                Console.WriteLine("{0} archives:{1} bytes:{2} created:{3}", item.VaultName, item.NumberOfArchives, item.SizeInBytes, item.CreationDate);
             foreach (XmlItem imported in ProfileManager.Current.Options)
                 if (imported.Name == args[1])
                     Console.WriteLine("{0} imported from account {1}", imported.Value, imported.Description);
@@ -180,7 +180,7 @@ public static class Program
             Need(args, 3, "vault REGION VAULT");
             JsonInfoLoader info = new JsonInfoLoader(vault);
             if (RunTask(info))
-                Console.WriteLine("{0} archives:{1} bytes:{2} created:{3} inventory:{4}", info.Detail.VaultName, info.Detail.NumberOfArchives, info.Detail.Offset, info.Detail.CreationDate, info.Detail.LastInventoryDate);
+                Console.WriteLine("{0} archives:{1} bytes:{2} created:{3} inventory:{4}", info.Detail.VaultName, info.Detail.NumberOfArchives, info.Detail.SizeInBytes, info.Detail.CreationDate, info.Detail.LastInventoryDate);
             break;
         case "probe":
             Need(args, 3, "probe REGION VAULT");
@@ -211,9 +211,9 @@ public static class Program
             break;
         case "tags":
             Need(args, 3, "tags REGION VAULT");
-            ArchiveDownloader tags = new ArchiveDownloader(vault);
-            RunTask(tags);
-            foreach (Header tag in tags.chunks)
+            ArchiveDownloader tagList = new ArchiveDownloader(vault);
+            RunTask(tagList);
+            foreach (Header tag in tagList.tags)
                 Console.WriteLine("{0}={1}", tag.Key, tag.Value);
             break;
         case "tag-add":
@@ -267,7 +267,7 @@ public static class Program
             PagedListFetch uploads = new PagedListFetch(vault);
             RunTask(uploads);
             foreach (ManifestEntry upload in uploads.Completed)
-                Console.WriteLine("{0} {1} part:{2} created:{3}", upload.Name, upload.Checksum.Source, upload.Size, upload.Modified);
+                Console.WriteLine("{0} {1} part:{2} created:{3}", upload.UploadId, upload.Metadata.Source, upload.PartSize, upload.Modified);
             break;
         case "parts":
             Need(args, 4, "parts REGION VAULT UPLOADID");
@@ -296,7 +296,7 @@ public static class Program
             List<Track> doomed = new List<Track>();
             for (int i = 3; i < args.Length; i++)
                 doomed.Add(FindTrack(vault, args[i]));
-            PageCacheHost.LoadEntries(vault, doomed.ToArray(), Listing(vault));
+            PageCacheHost.QueueDeletes(vault, doomed.ToArray(), Listing(vault));
             WaitForPools();
             break;
         case "delete-all":

@@ -18,7 +18,7 @@ public class StoredItem
     /// <summary>
     /// The vault's size in bytes.
     /// </summary>
-    public long Offset;
+    public long SizeInBytes;
 
     public StoredItem(string region)
     {
@@ -39,7 +39,7 @@ public class StoredItem
         if (vault.TryGetValue("NumberOfArchives", out value) && value != null)
             result.NumberOfArchives = Convert.ToInt64(value, CultureInfo.InvariantCulture);
         if (vault.TryGetValue("SizeInBytes", out value) && value != null)
-            result.Offset = Convert.ToInt64(value, CultureInfo.InvariantCulture);
+            result.SizeInBytes = Convert.ToInt64(value, CultureInfo.InvariantCulture);
         return result;
     }
 }

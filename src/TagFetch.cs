@@ -14,14 +14,14 @@ public class TagFetch : ArchiveWriter
 
 	protected override void AssignStatus()
 	{
-		Status = string.Format(StringTable.a(56056), base.ActiveSelection.Tag);
+		Status = string.Format(StringTable.a(56056), base.ActiveSelection.UploadId);
 	}
 
 	private List<PartRange> ranges = new List<PartRange>();
 
 	public TagFetch(NameValue value, string uploadId) : base(value, null)
 	{
-		base.ActiveSelection.Tag = uploadId;
+		base.ActiveSelection.UploadId = uploadId;
 		AssignStatus();
 	}
 
@@ -50,7 +50,7 @@ public class TagFetch : ArchiveWriter
 				this.RemoveParameter(StringTable.a(55936));
 			}
 			// The tag is appended to the path on every page.
-			using (var response = GetRequest(StringTable.a(55945), StringTable.a(55949) + base.ActiveSelection.Tag).GetResponse())
+			using (var response = GetRequest(StringTable.a(55945), StringTable.a(55949) + base.ActiveSelection.UploadId).GetResponse())
 			{
 				using (var stream = response.GetResponseStream())
 				{
@@ -58,12 +58,12 @@ public class TagFetch : ArchiveWriter
 					this.ranges.AddRange(manifest.Ranges);
 					// A null or empty version stops paging; any other value is passed back as the
 					// marker.
-					marker = manifest.Version;
+					marker = manifest.Marker;
 				}
 			}
 		}
 		while (!string.IsNullOrEmpty(marker));
-		this.SetStatusInfo(string.Format(StringTable.a(55970), this.ranges.Count, base.ActiveSelection.Tag));
+		this.SetStatusInfo(string.Format(StringTable.a(55970), this.ranges.Count, base.ActiveSelection.UploadId));
 		return true;
 	}
 }

@@ -4,12 +4,12 @@ public class TagRefresh : ArchiveWriter
 {
 	protected override void AssignStatus()
 	{
-		Status = string.Format(StringTable.a(55877), ActiveSelection.Tag);
+		Status = string.Format(StringTable.a(55877), ActiveSelection.UploadId);
 	}
 
 	public TagRefresh(NameValue value, string uploadId) : base(value, null)
 	{
-		ActiveSelection.Tag = uploadId;
+		ActiveSelection.UploadId = uploadId;
 		AssignStatus();
 	}
 
@@ -24,7 +24,7 @@ public class TagRefresh : ArchiveWriter
 			return true;
 		}
 		this.PrepareRequest();
-		using (var response = GetRequest(StringTable.a(55911), StringTable.a(55912) + ActiveSelection.Tag).GetResponse())
+		using (var response = GetRequest(StringTable.a(55911), StringTable.a(55912) + ActiveSelection.UploadId).GetResponse())
 		{
 			using (var stream = response.GetResponseStream())
 			{
@@ -33,7 +33,7 @@ public class TagRefresh : ArchiveWriter
 				new StreamReader(stream).ReadToEnd();
 			}
 		}
-		this.SetStatusInfo(string.Format(StringTable.a(55837), ActiveSelection.Tag));
+		this.SetStatusInfo(string.Format(StringTable.a(55837), ActiveSelection.UploadId));
 		return true;
 	}
 }

@@ -134,13 +134,13 @@ public class TreeBuildTask : ErrorReportingBase
                 if (track.Metadata.Options.IsTransformed)
                 {
                     file.OwnSize = track.Metadata.Options.Length;
-                    file.Location = track.Metadata.Options.Comment;
+                    file.Checksum = track.Metadata.Options.Comment;
                     file.HashMode = ContentMode.FileHash;
                 }
                 else
                 {
                     file.OwnSize = track.Size;
-                    file.Location = track.TreeHash;
+                    file.Checksum = track.TreeHash;
                     file.HashMode = ContentMode.TreeHash;
                 }
 

@@ -138,7 +138,7 @@ public class TreeCompareTask : ErrorReportingBase
                 }
 
                 // Links the file to its counterpart in the target.
-                node.Anchor = match;
+                node.Counterpart = match;
 
                 if (mSettings.Mode == CompareMode.Content || mSettings.Mode == CompareMode.PresenceAndContent)
                 {
@@ -146,8 +146,8 @@ public class TreeCompareTask : ErrorReportingBase
                     // the target node's HashMode asks. Otherwise it is compared by timestamp.
                     if (mSettings.ReportExtra)
                     {
-                        // The local checksum overwrites Location. It is null when hashing failed.
-                        node.Location = ComputeHash(node.FullPath, match.HashMode);
+                        // The local checksum overwrites Checksum. It is null when hashing failed.
+                        node.Checksum = ComputeHash(node.FullPath, match.HashMode);
                         if (target.FindMatch(node) == null)
                         {
                             ErrorReportingBase.NodeHandler handler = ChangedItemFound;

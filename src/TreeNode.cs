@@ -6,14 +6,14 @@ public class TreeNode
 	{
 	public	string			Name;
 	public	string			ArchiveId;
-	public	string			Location;
+	public	string			Checksum;
 	public	ContentMode		HashMode;
 	public	DateTime		Timestamp;
 	public	bool			IsVisible;
 	public	bool			IsError;
 	public	bool			IsLocked;
 	public	bool			IsMarked;
-	public	TreeNode		Anchor;
+	public	TreeNode		Counterpart;
 	public	long			TotalSize;
 	public	long			TotalCount;
 
@@ -31,7 +31,7 @@ public class TreeNode
 	public	bool			HasChildren			{ get { lock (children) { return this.children.Count > 0; } } }
 
 	/// <summary>
-	/// Copies only the node's own fields. Children, parent, IsMarked, HashMode and Anchor are not
+	/// Copies only the node's own fields. Children, parent, IsMarked, HashMode and Counterpart are not
 	/// copied.
 	/// </summary>
 	public TreeNode(TreeNode source)
@@ -41,7 +41,7 @@ public class TreeNode
 		this.Name		= source.Name;
 
 		this.ArchiveId		= source.ArchiveId;
-		this.Location	= source.Location;
+		this.Checksum	= source.Checksum;
 		this.Timestamp	= source.Timestamp;
 		this.OwnSize	= source.OwnSize;
 		this.IsVisible	= source.IsVisible;
@@ -251,7 +251,7 @@ public class TreeNode
 			{
 			foreach(TreeNode child in this.children)
 				{
-				if (other.Name == child.Name && other.Location == child.Location)
+				if (other.Name == child.Name && other.Checksum == child.Checksum)
 					{
 					return child;
 					}

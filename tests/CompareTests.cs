@@ -73,7 +73,7 @@ public class CompareTests : IDisposable
         task.ExtraItemFound = n => reports.Extra.Add(n.Name);
         task.ChangedItemFound = n => reports.Changed.Add(n.Name);
         task.MissingItemFound = n => reports.Missing.Add(n.Name);
-        task.Handler = n => reports.Errors.Add(n.Location);
+        task.Handler = n => reports.Errors.Add(n.Checksum);
         Assert.True(WorkerPool.ProcessTask(task));
         return reports;
     }

@@ -169,7 +169,7 @@ public class DownloadTests : IDisposable
             zip.AddEntry("report.txt", data);
             zip.Save(zipped);
         }
-        ArchiveEventSource.RuleResolver += prompt;
+        ArchiveEventSource.BeforeFile += prompt;
         try
         {
             using (var listener = new ServiceListener(r => Output(zipped.ToArray())))
@@ -177,7 +177,7 @@ public class DownloadTests : IDisposable
         }
         finally
         {
-            ArchiveEventSource.RuleResolver -= prompt;
+            ArchiveEventSource.BeforeFile -= prompt;
         }
     }
 
@@ -235,12 +235,12 @@ public class DownloadTests : IDisposable
     public void ExistingTargetFollowsTheDecision(FileDecision decision)
     {
         File.WriteAllText(Target, "old");
-        ArchiveFileFilter.ResolveRule ask = (string file, out bool justThisOne) =>
+        ArchiveFileFilter.ResolveConflict ask = (string file, out bool justThisOne) =>
         {
             justThisOne = false;
             return decision;
         };
-        ArchiveFileFilter.RuleResolver += ask;
+        ArchiveFileFilter.ConflictResolver += ask;
         try
         {
             using (var listener = new ServiceListener(r => Output(data)))
@@ -257,7 +257,7 @@ public class DownloadTests : IDisposable
         }
         finally
         {
-            ArchiveFileFilter.RuleResolver -= ask;
+            ArchiveFileFilter.ConflictResolver -= ask;
         }
     }
 
@@ -275,7 +275,7 @@ public class DownloadTests : IDisposable
             playlist.AddTrack(new Track("refused", new TrackMetadata("b.txt")));
             InventoryTests.Cache("Store", account.DisplayName, vault, playlist);
 
-            PageCacheHost.LoadEntries(vault, playlist.Tracks, playlist);
+            PageCacheHost.QueueDeletes(vault, playlist.Tracks, playlist);
             WaitForDrain(NotifyHub.Instance.FourthNotice);
 
             Assert.Contains(listener.Requests, r => r.Method == "DELETE" && r.Path.EndsWith("gone"));

@@ -108,7 +108,7 @@ public class ProfileTests
         Assert.True(right.AreKeysMissing);
         right.RegionName = "region-one";
         int asked = 0;
-        CloudAccount.DecryptEventHandler ask = (s, e) => { asked++; e.Flag = true; };
+        CloudAccount.DecryptEventHandler ask = (s, e) => { asked++; e.Cancel = true; };
         CloudAccount.DecryptRequested += ask;
         CloudAccount.KeysDecrypted += ask;
         try

@@ -31,7 +31,7 @@ public class UploadTests : IDisposable
     public void Dispose()
     {
         AppSettings.Instance.MaxMessageSize.Value = partSize;
-        PageCacheHost.Evicted = null;
+        PageCacheHost.TransfersFinished = null;
         // The zip's hidden name format gives every compression this one name.
         File.Delete(Path.Combine(AppSettings.Instance.DataFolder, StringTable.Get(53806)));
         Directory.Delete(dir, true);
@@ -128,14 +128,14 @@ public class UploadTests : IDisposable
     }
 
     /// <summary>
-    /// Runs an upload with the filters given and returns the listing's size at each Evicted.
+    /// Runs an upload with the filters given and returns the listing's size at each TransfersFinished.
     /// </summary>
     internal static List<int> RunWatched(Playlist listing, FileMatchCondition[] filters, Action upload)
     {
         var counts = new List<int>();
         var saved = AppStore.Instance.SessionEntries;
         AppStore.Instance.SessionEntries = filters;
-        PageCacheHost.Evicted = (s, e) => { lock (counts) counts.Add(listing.Tracks.Length); };
+        PageCacheHost.TransfersFinished = (s, e) => { lock (counts) counts.Add(listing.Tracks.Length); };
         try
         {
             upload();
@@ -143,7 +143,7 @@ public class UploadTests : IDisposable
         }
         finally
         {
-            PageCacheHost.Evicted = null;
+            PageCacheHost.TransfersFinished = null;
             AppStore.Instance.SessionEntries = saved;
         }
         return counts;
@@ -161,7 +161,7 @@ public class UploadTests : IDisposable
             ServiceListener.Account();
             var evicted = RunWatched(listing, new FileMatchCondition[] { new HoldUntilIdle("B.bin") }, () =>
                 PageCacheHost.QueueFetch(vault, "backup", new[] { Path.Combine(dir, "A"), Path.Combine(dir, "B.bin") }, listing));
-            // Evicted ends the batch once, when every file is in.
+            // TransfersFinished ends the batch once, when every file is in.
             Assert.Equal(new[] { 3 }, evicted);
 
             string folder = PathUtil.AddTrailingSlash(PathUtil.AddTrailingSlash("backup") + "A");

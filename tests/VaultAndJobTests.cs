@@ -107,7 +107,7 @@ public class VaultAndJobTests
             Assert.Equal("photos", task.Detail.VaultName);
             Assert.Equal(Region, task.Detail.Region);
             Assert.Equal(7, task.Detail.NumberOfArchives);
-            Assert.Equal(4096, task.Detail.Offset);
+            Assert.Equal(4096, task.Detail.SizeInBytes);
             Assert.Equal(new DateTime(2024, 2, 3, 4, 5, 6, DateTimeKind.Utc), task.Detail.LastInventoryDate.ToUniversalTime());
         }
     }
@@ -212,7 +212,7 @@ public class VaultAndJobTests
             Assert.True(WorkerPool.ProcessTask(list));
 
             Assert.Equal(3, l.Requests.Count);
-            Assert.Equal("owner=ana", string.Join(",", list.chunks.Select(h => h.Key + "=" + h.Value)));
+            Assert.Equal("owner=ana", string.Join(",", list.tags.Select(h => h.Key + "=" + h.Value)));
         }
     }
 
@@ -360,9 +360,9 @@ public class VaultAndJobTests
 
             Assert.Equal(StringTable.a(55563) + "=u2", l.Requests[1].Query);
             ManifestEntry[] uploads = task.Completed;
-            Assert.Equal(new[] { "u1", "u2" }, uploads.Select(u => u.Name));
-            Assert.Equal("docs/u1.bin", uploads[0].Checksum.Source);
-            Assert.Equal(4194304, uploads[0].Size);
+            Assert.Equal(new[] { "u1", "u2" }, uploads.Select(u => u.UploadId));
+            Assert.Equal("docs/u1.bin", uploads[0].Metadata.Source);
+            Assert.Equal(4194304, uploads[0].PartSize);
             Assert.Equal(new DateTime(2024, 3, 4, 5, 6, 7, DateTimeKind.Utc), uploads[0].Modified.ToUniversalTime());
         }
     }
