@@ -60,7 +60,7 @@ public class PostItemsTask : ApiRequest
 }
 public class PageListTask : ApiRequest
 {
-	public ByteRange[] Completed { get { return this.entries.ToArray(); } }
+	public ByteRange[] Jobs { get { return this.entries.ToArray(); } }
     protected override void AssignStatus()
     {
         Status = StringTable.Get(45007) + account.Value + StringTable.Get(45053) + ProfileManager.Current.GetRegionName(account.Name);
@@ -397,7 +397,7 @@ public abstract class DownloadTaskBase : ArchiveOperation
 
 public class FileDownloadTask : DownloadTaskBase
 {
-    public Playlist Completed { get { return this.playlist; } }
+    public Playlist Playlist { get { return this.playlist; } }
     protected override void AssignStatus()
     {
         Status = String.Format(StringTable.Get(43329), account.Value, account.Name);

@@ -4,7 +4,7 @@ using Newtonsoft.Json.Linq;
 
 public class PagedListFetch : ApiRequest
 {
-	public ManifestEntry[] Completed
+	public ManifestEntry[] Uploads
 	{
 		get
 		{

@@ -6,7 +6,7 @@ public class PagedListLoader : ApiRequest
     /// <summary>
     /// Returns a copy, so callers cannot change the loader's own list.
     /// </summary>
-    public StoredItem[] Completed { get { return iListItems.ToArray(); } }
+    public StoredItem[] Vaults { get { return iListItems.ToArray(); } }
 
     #region properties
     protected override void AssignStatus()

@@ -168,8 +168,8 @@ public static class Program
             Need(args, 2, "vaults REGION");
             PagedListLoader list = new PagedListLoader(args[1]);
             if (RunTask(list))
-                ProfileManager.Current.RecordUsage(args[1], list.Completed);
-            foreach (StoredItem item in list.Completed)
+                ProfileManager.Current.RecordUsage(args[1], list.Vaults);
+            foreach (StoredItem item in list.Vaults)
                 Console.WriteLine("{0} archives:{1} bytes:{2} created:{3}", item.VaultName, item.NumberOfArchives, item.SizeInBytes, item.CreationDate);
             foreach (XmlItem imported in ProfileManager.Current.Options)
                 if (imported.Name == args[1])
@@ -228,7 +228,7 @@ public static class Program
             Need(args, 3, "jobs REGION VAULT");
             PageListTask jobs = new PageListTask(vault);
             RunTask(jobs);
-            foreach (ByteRange job in jobs.Completed)
+            foreach (ByteRange job in jobs.Jobs)
                 PrintJob(job);
             break;
         case "job":
@@ -247,7 +247,7 @@ public static class Program
                 break;
             FileDownloadTask inventory = new FileDownloadTask(vault, inventoryWait.Target);
             if (RunTask(inventory))
-                DataCache.Store(inventory.CredentialId, vault, inventory.Completed);
+                DataCache.Store(inventory.CredentialId, vault, inventory.Playlist);
             goto case "archives";
         case "archives":
             Need(args, 3, "archives REGION VAULT");
@@ -266,7 +266,7 @@ public static class Program
             Need(args, 3, "uploads REGION VAULT");
             PagedListFetch uploads = new PagedListFetch(vault);
             RunTask(uploads);
-            foreach (ManifestEntry upload in uploads.Completed)
+            foreach (ManifestEntry upload in uploads.Uploads)
                 Console.WriteLine("{0} {1} part:{2} created:{3}", upload.UploadId, upload.Metadata.Source, upload.PartSize, upload.Modified);
             break;
         case "parts":

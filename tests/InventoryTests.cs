@@ -66,12 +66,12 @@ public class InventoryTests : IDisposable
             Assert.True(WorkerPool.ProcessTask(wait));
             var download = new FileDownloadTask(vault, wait.Target) { Credentials = account };
             Assert.True(WorkerPool.ProcessTask(download));
-            Cache("Store", account.DisplayName, vault, download.Completed);
+            Cache("Store", account.DisplayName, vault, download.Playlist);
             Assert.Contains("job-7", listener.Requests.Last().Path);
             var body = (System.Collections.Generic.Dictionary<string, object>)new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(listener.Requests[0].BodyText);
             Assert.Equal("inventory-retrieval", body["Type"]);
             Assert.Equal("JSON", body["Format"]);
-            Assert.Equal(new DateTime(2021, 3, 4, 5, 6, 7, DateTimeKind.Utc), download.Completed.InventoryDate.ToUniversalTime());
+            Assert.Equal(new DateTime(2021, 3, 4, 5, 6, 7, DateTimeKind.Utc), download.Playlist.InventoryDate.ToUniversalTime());
 
             Playlist cached = (Playlist)Cache("Load", account.DisplayName, vault);
             Assert.Equal("arn:aws:glacier:r:1:vaults/v", cached.VaultArn);

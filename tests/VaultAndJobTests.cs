@@ -88,8 +88,8 @@ public class VaultAndJobTests
             Assert.Equal(4, l.Requests.Count);
             Assert.Equal(StringTable.Get(41648) + "=" + marker, Uri.UnescapeDataString(l.Requests[1].Query));
             Assert.Equal("", l.Requests[2].Query);
-            Assert.Equal(new[] { "a", "b", "c" }, task.Completed.Select(v => v.VaultName));
-            account.RecordUsage(Region, task.Completed);
+            Assert.Equal(new[] { "a", "b", "c" }, task.Vaults.Select(v => v.VaultName));
+            account.RecordUsage(Region, task.Vaults);
             Assert.Equal(350, account.TotalUsage);
         }
     }
@@ -233,7 +233,7 @@ public class VaultAndJobTests
             Assert.True(WorkerPool.ProcessTask(task));
 
             Assert.Equal(StringTable.Get(45027) + "=j2", l.Requests[1].Query);
-            ByteRange[] jobs = task.Completed;
+            ByteRange[] jobs = task.Jobs;
             Assert.Equal(new[] { "j1", "j2", "j3" }, jobs.Select(j => j.Id));
             Assert.Equal(new[] { ResourceKind.Archive, ResourceKind.Inventory, ResourceKind.Archive }, jobs.Select(j => j.Kind).ToArray());
             Assert.Equal(new[] { Mode.Bulk, Mode.Standard, Mode.Expedited }, jobs.Select(j => j.Mode).ToArray());
@@ -359,7 +359,7 @@ public class VaultAndJobTests
             Assert.True(WorkerPool.ProcessTask(task));
 
             Assert.Equal(StringTable.a(55563) + "=u2", l.Requests[1].Query);
-            ManifestEntry[] uploads = task.Completed;
+            ManifestEntry[] uploads = task.Uploads;
             Assert.Equal(new[] { "u1", "u2" }, uploads.Select(u => u.UploadId));
             Assert.Equal("docs/u1.bin", uploads[0].Metadata.Source);
             Assert.Equal(4194304, uploads[0].PartSize);
