@@ -117,7 +117,7 @@ public abstract class ArchiveOperation : ApiRequest
 		{
 			return EmptyDigest;
 		}
-		return this.HashWithOptionalLock(new HashAlgorithmWrapper(), stream, readBytes);
+		return this.HashWithOptionalLock(MD5.Create(), stream, readBytes);
     }
 
     protected byte[] ComputeFileHashWithAlgorithm(FileStream stream, long readBytes)
