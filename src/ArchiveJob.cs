@@ -127,7 +127,7 @@ public abstract class ArchiveJob : DownloadTaskBase
         }
         PathHelper.EnsureDirectoryTree(TempFolder);
         using (System.Net.WebResponse response = httpRequest.GetResponse())
-        using (Stream input = new ChunkedStream(response.GetResponseStream(), ChunkSize))
+        using (Stream input = new ChunkedStream(response.GetResponseStream(), BytesPerSecondLimit))
         using (FileStream output = PathHelper.OpenWriteStream(TmpFileName))
         {
             output.SetLength(this.TotalBytes);

@@ -16,9 +16,9 @@ public abstract class ArchiveOperation : ApiRequest
 	private static int blockSize = 1048576;
 	protected static object SyncRoot = new object();
     /// <summary>
-    /// BufferSize is in KiB, so 64 gives 65536 bytes; 0 while tracing is off.
+    /// BufferSize is in KiB, so 64 gives 65536 bytes; 0 while EnableTracing is off.
     /// </summary>
-    protected int ChunkSize
+    protected int BytesPerSecondLimit
     {
         get
         {
@@ -78,13 +78,13 @@ public abstract class ArchiveOperation : ApiRequest
 		while (true)
 		{
 			// Reapplied on every pass so a settings change takes effect in the middle of a copy.
-			if (source is ChunkedStream && ((ChunkedStream)source).ChunkSize != ChunkSize)
+			if (source is ChunkedStream && ((ChunkedStream)source).BytesPerSecondLimit != BytesPerSecondLimit)
 			{
-				((ChunkedStream)source).ChunkSize = ChunkSize;
+				((ChunkedStream)source).BytesPerSecondLimit = BytesPerSecondLimit;
 			}
-			if (destination is ChunkedStream && ((ChunkedStream)destination).ChunkSize != ChunkSize)
+			if (destination is ChunkedStream && ((ChunkedStream)destination).BytesPerSecondLimit != BytesPerSecondLimit)
 			{
-				((ChunkedStream)destination).ChunkSize = ChunkSize;
+				((ChunkedStream)destination).BytesPerSecondLimit = BytesPerSecondLimit;
 			}
 			count = source.Read(buffer, 0, 32768);
 			if (count < 1)

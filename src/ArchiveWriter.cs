@@ -193,7 +193,7 @@ public abstract class ArchiveWriter : ArchiveOperation
 		request.ContentLength = length;
 		using (Stream output = request.GetRequestStream())
 		{
-			this.CopyStream(new ChunkedStream(input, this.ChunkSize), output, true);
+			this.CopyStream(new ChunkedStream(input, this.BytesPerSecondLimit), output, true);
 		}
 		return request.GetResponse();
 	}

@@ -4,31 +4,31 @@ using System.IO;
 using System.Threading;
 
 /// <summary>
-/// Wraps a stream and limits reads and writes through it to ChunkSize bytes a second; 0 means no
-/// limit. ChunkSize may change while a copy runs.
+/// Wraps a stream and limits reads and writes through it to BytesPerSecondLimit bytes a second; 0 means no
+/// limit. BytesPerSecondLimit may change while a copy runs.
 /// </summary>
 public class ChunkedStream : Stream
 {
     private Stream inner;
-    private long chunkSize;
+    private long bytesPerSecondLimit;
     private long windowBytes;
     private Stopwatch window = Stopwatch.StartNew();
 
-    public ChunkedStream(Stream inner, long chunkSize)
+    public ChunkedStream(Stream inner, long bytesPerSecondLimit)
     {
         this.inner = inner;
-        this.chunkSize = chunkSize;
+        this.bytesPerSecondLimit = bytesPerSecondLimit;
     }
 
-    public long ChunkSize
+    public long BytesPerSecondLimit
     {
         get
         {
-            return this.chunkSize;
+            return this.bytesPerSecondLimit;
         }
         set
         {
-            this.chunkSize = value;
+            this.bytesPerSecondLimit = value;
         }
     }
 
@@ -40,7 +40,7 @@ public class ChunkedStream : Stream
     {
         while (true)
         {
-            long limit = this.chunkSize;
+            long limit = this.bytesPerSecondLimit;
             if (limit <= 0)
             {
                 return count;

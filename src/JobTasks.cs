@@ -432,7 +432,7 @@ public class FileDownloadTask : DownloadTaskBase
             string path = DataCache.GetCachePath(CredentialId, account);
             string tempPath = path + StringTable.Get(43265);
 
-            using (Stream input = new ChunkedStream(webResp.GetResponseStream(), ChunkSize))
+            using (Stream input = new ChunkedStream(webResp.GetResponseStream(), BytesPerSecondLimit))
             using (FileStream output = PathHelper.OpenWriteStream(tempPath))
             {
                 // The temp file is sized to the full inventory length before seeking. Bytes
