@@ -373,8 +373,8 @@ public abstract class CloudAccount
 	{
 		var type = AccountType.Default;
 		{
-			var t2_ = k[StringTable.Get(38454)];
-			if (t2_ != null) type = (AccountType)int.Parse(t2_.InnerText);
+			var typeNode = k[StringTable.Get(38454)];
+			if (typeNode != null) type = (AccountType)int.Parse(typeNode.InnerText);
 		}
 		var r = Create(type);
 		r.m_accesskey_encrypted = k[StringTable.Get(38460)].InnerText;
@@ -388,7 +388,7 @@ public abstract class CloudAccount
 		{
 			if (k[StringTable.Get(38861)].HasChildNodes)
 			{
-				foreach (XmlNode q in k[StringTable.Get(38861)].ChildNodes) r.AddOption(XmlItem.FromXml(q));
+				foreach (XmlNode option in k[StringTable.Get(38861)].ChildNodes) r.AddOption(XmlItem.FromXml(option));
 			}
 		}
 		if (k[StringTable.Get(38910)] != null) r.Tag = k[StringTable.Get(38910)].InnerText;
@@ -396,9 +396,9 @@ public abstract class CloudAccount
 		{
 			if (k[StringTable.Get(38882)].HasChildNodes)
 			{
-				var t = new List<string>();
-				foreach (XmlNode u in k[StringTable.Get(38882)].ChildNodes) t.Add(u.InnerText);
-				r.ExcludedRegions = t.ToArray();
+				var excluded = new List<string>();
+				foreach (XmlNode region in k[StringTable.Get(38882)].ChildNodes) excluded.Add(region.InnerText);
+				r.ExcludedRegions = excluded.ToArray();
 			}
 		}
 		return r;
