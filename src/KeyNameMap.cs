@@ -4,13 +4,13 @@ using System.Collections.Generic;
 /// FromString returns the first key in enumeration order whose text matches, so duplicate texts map
 /// back to one key. Unknown input logs a warning and returns the fallback.
 /// </summary>
-public class KeyNameMap<T0>
+public class KeyNameMap<TEnum>
 {
-    private Dictionary<T0,string> enumMap;
+    private Dictionary<TEnum,string> enumMap;
 
-    private T0 errorEnum;
+    private TEnum errorEnum;
 
-    public KeyNameMap(Dictionary<T0,string> map, T0 errorValue)
+    public KeyNameMap(Dictionary<TEnum,string> map, TEnum errorValue)
     {
       this.enumMap = map;
       this.errorEnum = errorValue;
@@ -21,14 +21,14 @@ public class KeyNameMap<T0>
     /// </summary>
     public string[] Values => new List<string>(enumMap.Values).ToArray();
 
-    public virtual string ToString(T0 _type){
+    public virtual string ToString(TEnum _type){
       if (enumMap.ContainsKey(_type))
         return enumMap[_type];
       AppLogger.Instance.Warning(StringTable.Get(32787) + _type.ToString());
       return StringTable.Get(32829);
     }
 
-    public virtual T0 FromString(string _string){
+    public virtual TEnum FromString(string _string){
       foreach( var _key in enumMap.Keys )
       {
         if( enumMap[_key] == _string )
