@@ -42,6 +42,8 @@ public static class TimeOffsetHelper
       if (!hasReference)
         return now;
 
+      var dt = referenceTime;
+
       int hour = now.Hour + hourOffset;
       int minute = now.Minute + minuteOffset;
 
@@ -56,7 +58,7 @@ public static class TimeOffsetHelper
         minute = now.Minute;
         minuteOffset = 0;
       }
-      return new DateTime(referenceTime.Year, referenceTime.Month, referenceTime.Day, hour, minute, 0);
+      return new DateTime(dt.Year, dt.Month, dt.Day, hour, minute, 0);
     }
 
     public static string FormatUtcLong(DateTime dt)
