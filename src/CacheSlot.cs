@@ -11,9 +11,9 @@ public class CacheSlot
 
 	public bool IsDirty;
 
-	public CacheSlot(long timestamp, Playlist owner)
+	public CacheSlot(long pendingCount, Playlist owner)
 	{
-		PendingCount = timestamp;
+		PendingCount = pendingCount;
 		Owner = owner;
 	}
 }

@@ -4,7 +4,7 @@ using System.Net;
 
 /// <summary>
 /// One part of a multipart upload. The parts of one file share a SegmentTracker: the first part
-/// to run starts the upload (its id is the tracker's Tag), each part adds its range, the part that
+/// to run starts the upload (its id is the tracker's UploadId), each part adds its range, the part that
 /// covers the file completes the upload, and the first part that fails cancels the others.
 /// ChunkCompleted is raised once a file, by the part that completed or ended the upload.
 /// </summary>

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 
 /// <summary>
-/// Orders tracks by Duration, smallest first; null sorts before any track, and two nulls are equal.
+/// Orders tracks by Size, smallest first; null sorts before any track, and two nulls are equal.
 /// </summary>
 public class DurationComparer : IComparer<Track>
 {

@@ -247,11 +247,11 @@ public class PageCacheHost
     /// <param name="remotePath"></param>
     /// <param name="title"></param>
     /// <param name="localPath"></param>
-    /// <param name="tag"></param>
+    /// <param name="uploadId"></param>
     /// <param name="credentials"></param>
     /// <param name="slot"></param>
     /// <param name="enqueue"></param>
-    public static void LoadResource(NameValue account, string remotePath, string title, string localPath, string tag, CloudAccount credentials, CacheSlot slot, bool enqueue)
+    public static void LoadResource(NameValue account, string remotePath, string title, string localPath, string uploadId, CloudAccount credentials, CacheSlot slot, bool enqueue)
     {
         try
         {
@@ -278,7 +278,7 @@ public class PageCacheHost
             }
             else if (AppSettings.Instance.UseCompression.BoolValue && size > AppSettings.Instance.MaxMessageSize.LongValue)
             {
-                SplitIntoChunks(account, metadata, localPath, localPath, credentials, slot, tag, title, enqueue);
+                SplitIntoChunks(account, metadata, localPath, localPath, credentials, slot, uploadId, title, enqueue);
             }
             else
             {
@@ -389,7 +389,7 @@ public class PageCacheHost
     /// <param name="sourcePath"></param>
     /// <param name="credentials"></param>
     /// <param name="slot"></param>
-    /// <param name="tag"></param>
+    /// <param name="uploadId"></param>
     /// <param name="title"></param>
     /// <param name="enqueue"></param>
     public static void SplitIntoChunks(NameValue account, TrackMetadata metadata, string localPath, string sourcePath, CloudAccount credentials, CacheSlot slot, string uploadId, string title, bool enqueue)

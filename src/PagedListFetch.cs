@@ -56,7 +56,7 @@ public class PagedListFetch : ApiRequest
 				{
 					var manifest = Manifest.Parse(stream);
 					this.entries.AddRange(manifest.Entries);
-					// A null or empty version ends the loop; any other value is sent back as the
+					// A null or empty marker ends the loop; any other value is sent back as the
 					// marker for the next page.
 					marker = manifest.Marker;
 				}

@@ -35,11 +35,11 @@ public class PagedListLoader : ApiRequest
         string marker = null;
         // Cleared first so that a second Do does not append to the items of an earlier run.
         iListItems.Clear();
-        // Repeats until a page comes back with no label or the request is stopped; a stop keeps
+        // Repeats until a page comes back with no marker or the request is stopped; a stop keeps
         // the pages already read.
         do
         {
-            // The first page goes without a marker; each later page sends the label returned by
+            // The first page goes without a marker; each later page sends the marker returned by
             // the page before it.
             if (!string.IsNullOrEmpty(marker))
                 SetParameter(StringTable.Get(41648), marker);

@@ -74,7 +74,7 @@ public class Playlist
     {
         get
         {
-            //total duration of all tracks
+            //total size of all tracks
             long total = 0L;
             object @lock = this.m_cache;
             bool lockTaken = false;

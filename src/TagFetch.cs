@@ -49,14 +49,14 @@ public class TagFetch : ArchiveWriter
 			{
 				this.RemoveParameter(StringTable.a(55936));
 			}
-			// The tag is appended to the path on every page.
+			// The upload id is appended to the path on every page.
 			using (var response = GetRequest(StringTable.a(55945), StringTable.a(55949) + base.ActiveSelection.UploadId).GetResponse())
 			{
 				using (var stream = response.GetResponseStream())
 				{
 					var manifest = RangeManifest.Parse(stream);
 					this.ranges.AddRange(manifest.Ranges);
-					// A null or empty version stops paging; any other value is passed back as the
+					// A null or empty marker stops paging; any other value is passed back as the
 					// marker.
 					marker = manifest.Marker;
 				}

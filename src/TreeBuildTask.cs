@@ -120,7 +120,7 @@ public class TreeBuildTask : ErrorReportingBase
 
                     folders.Add(name);
 
-                    // The folder takes its title and timestamp from the first item found below it.
+                    // The folder takes its archive id and timestamp from the first item found below it.
                     // The node is named without the separator, as the local folder it is compared with.
                     TreeNode folder = new TreeNode(name.Substring(0, separator)) { ArchiveId = track.ArchiveId, Timestamp = track.Metadata.Modified };
                     parent.AddChild(folder);
@@ -129,7 +129,7 @@ public class TreeBuildTask : ErrorReportingBase
                 }
 
                 TreeNode file = new TreeNode(name) { ArchiveId = track.ArchiveId, Timestamp = track.Metadata.Modified };
-                // Items without remote data use Size and TreeHash as size and location, and are
+                // Items without remote data use Size and TreeHash as size and checksum, and are
                 // marked for TreeHash checks.
                 if (track.Metadata.Options.IsTransformed)
                 {
